@@ -1,0 +1,11 @@
+using System;
+
+namespace org.symefen.lumos.Kernel.PropertyType.Converter
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    class EnumTypeConverter
+    {
+    }
+}

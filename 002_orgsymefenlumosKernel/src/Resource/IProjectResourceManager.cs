@@ -1,0 +1,19 @@
+namespace org.symefen.lumos.Kernel.Resource {
+    /// <summary>
+    /// The project-level load, close and save entry points.
+    /// </summary>
+    public interface IProjectResourceManager {
+        /// <summary>
+        /// Returns false when the project could not be loaded.
+        /// </summary>
+        bool loadProject(string filename, LumosIOContext context);
+        /// <summary>
+        /// The context decides what is removed on close.
+        /// </summary>
+        void closeProject(LumosIOContext context);
+        /// <summary>
+        /// Unlike loadProject, this reports no success value.
+        /// </summary>
+        void saveProject(string filename, LumosIOContext context);
+    }
+}
