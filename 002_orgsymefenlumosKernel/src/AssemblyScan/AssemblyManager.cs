@@ -16,7 +16,7 @@ namespace org.symefen.lumos.Kernel.AssemblyScan {
     /// Singleton that loads the core and plugin assemblies and provides the "Assembly" console
     /// menu.
     /// </summary>
-    public class AssemblyManager : AbstractAssemblyManager, ILumosManager, IService, IConsoleMenuProvider {
+    public class AssemblyManager : AbstractAssemblyManager, ILumosManager, ILumosService, IService, IConsoleMenuProvider {
         private static readonly AssemblyManager instance = new AssemblyManager();
         private AssemblyManager() {
         }

@@ -189,11 +189,10 @@ namespace org.symefen.lumos.Kernel.Audio
                         int height = 101;
 
                         int maxWidth = 2000;
-                        // Integer division: w.Bins / maxWidth is computed in int before the float
-                        // conversion, so the fraction is dropped. With 4500 bins the factor is 2,
-                        // giving a 2250 px wide image, which can be wider than maxWidth. Below
-                        // 4000 bins it is 1 and every bin gets its own column.
-                        float pixelPerBin = Math.Max(1f, w.Bins / maxWidth);
+                        // Bins per column, so the image is at most maxWidth wide: with 4500 bins the
+                        // factor is 2.25, giving 2000 px. Up to 2000 bins it is 1 and every bin
+                        // gets its own column.
+                        float pixelPerBin = Math.Max(1f, (float)w.Bins / maxWidth);
 
                         Bitmap bm = new Bitmap((int)(w.Bins / pixelPerBin), height);
                         float last = 0f;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using LumosLIB.Tools.ReflectionTools;
+using static LumosLIB.Tools.ReflectionTools;
 
 namespace org.symefen.lumos.Kernel.Command
 {

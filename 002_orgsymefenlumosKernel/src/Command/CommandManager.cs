@@ -13,7 +13,7 @@ namespace org.symefen.lumos.Kernel.Command
     /// <summary>
     /// Central Manager for handing out Commands
     /// </summary>
-    public sealed class CommandManager : AbstractManagerAndService, ICommandManager
+    public sealed class CommandManager : AbstractManagerAndService, ILumosManager, ICommandManager, IConsoleMenuProvider
     {
         // instance
         private static readonly CommandManager instance = new CommandManager();

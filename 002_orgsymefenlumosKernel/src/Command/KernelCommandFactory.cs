@@ -46,7 +46,6 @@ using LumosLIB.Kernel.Devices;
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Devices.Descriptor;
 using LumosLIB.GUI.Windows.Programmer;
-using LumosLIB.Kernel.Audio;
 using log4net.Util;
 
 namespace org.symefen.lumos.Kernel.Command

@@ -4,7 +4,6 @@ using org.symefen.lumos.Kernel.Log;
 using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.Resource;
-using org.symefen.lumos.Kernel.Tools;
 
 namespace org.symefen.lumos.Kernel.DefaultConfiguration {
     /// <summary>

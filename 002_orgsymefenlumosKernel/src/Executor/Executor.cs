@@ -10,16 +10,10 @@ using LumosLIB.Kernel.Log;
 using System;
 using System.Collections.Generic;
 using org.symefen.lumos.Kernel.Messaging.Producer;
-using org.symefen.lumos.Kernel.Messaging.Channel;
 using System.Linq;
-using org.symefen.lumos.Kernel.Project.ChildParameters;
-using LumosLIB.Reference;
-using org.symefen.lumos.Kernel.Processing;
 using org.symefen.lumos.Kernel.Messaging.Message;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.Application;
 using org.symefen.lumos.Kernel.Executor;
-using LumosLIB.Kernel.Console;
 
 
 namespace org.symefen.lumos.Kernel.Executor

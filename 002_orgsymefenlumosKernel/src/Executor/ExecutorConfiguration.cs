@@ -389,7 +389,7 @@ namespace org.symefen.lumos.Kernel.Executor
 			}
 			if (name.StartsWith("Options"))
 			{
-				ParameterTools.SetValueForFlagsParameter(parameter, (bool) value, SetOption, ClearOption);
+				ParameterTools.SetValueForFlagsParameter<EExecutorOptions>(parameter, (bool) value, SetOption, ClearOption);
 				return true;
 			}
 			return dirty;

@@ -4,7 +4,6 @@ using System.Linq;
 using org.symefen.lumos.Kernel.DefaultConfiguration;
 using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.Naming;
-using org.symefen.lumos.Kernel.ParameterType;
 using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Settings;

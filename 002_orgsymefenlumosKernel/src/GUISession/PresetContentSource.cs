@@ -1,19 +1,12 @@
 using LumosLIB.GUI;
 using LumosLIB.GUI.Windows;
 using LumosLIB.GUI.Windows.Programmer;
-using org.symefen.gobo.Kernel.Logging;
 using org.symefen.lumos.Kernel;
 using org.symefen.lumos.Kernel.Command;
-using org.symefen.lumos.Kernel.GUI;
-using org.symefen.lumos.Kernel.GUI.Window;
-using org.symefen.lumos.Kernel.Manager;
 using org.symefen.lumos.Kernel.Messaging.Message;
 using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.Scene;
-using org.symefen.lumos.Kernel.Scene.Container;
-using org.symefen.lumos.Kernel.Scene.Parameter;
 using org.symefen.lumos.Kernel.Scene.Preset;
-using org.symefen.lumos.Kernel.Scheduler;
 using org.symefen.lumos.Kernel.SceneList;
 using System;
 

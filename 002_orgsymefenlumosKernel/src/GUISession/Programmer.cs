@@ -9,20 +9,15 @@ using System.Linq;
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Kernel.Scene.Fanning;
-using LumosLIB.Kernel.Serialization;
-using LumosLIB.Kernel.Serialization.LumDoc.Serializer;
 using LumosLIB.Tools;
 using LumosLIB.GUI.Windows.Programmer;
 
-using org.symefen.lumos.Kernel.Application;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
 using org.symefen.lumos.Kernel.DeviceProperties.SubProperties;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.Fading;
 using org.symefen.lumos.Kernel.HAL;
-using org.symefen.lumos.Kernel.Library;
 using org.symefen.lumos.Kernel.Messaging;
 using org.symefen.lumos.Kernel.Messaging.Listener;
 using org.symefen.lumos.Kernel.Messaging.Message;
@@ -43,8 +38,8 @@ using org.symefen.lumos.Kernel.Scene.Fade;
 using org.symefen.lumos.Kernel.Scene.Fanning;
 using org.symefen.lumos.Kernel.Scene.Preset;
 using org.symefen.lumos.Kernel.SceneList;
-using org.symefen.lumos.Kernel.Scene.Transform;
 using org.symefen.lumos.Kernel.Settings;
+using org.symefen.lumos.Kernel.PropertyType;
 
 namespace org.symefen.lumos.Kernel.GUISession {
     /// <summary>
@@ -178,7 +173,7 @@ namespace org.symefen.lumos.Kernel.GUISession {
         /// </summary>
         /// <param name="markAsSaved">true to mark the content of the scene as saved, false otherwise</param>
         /// <returns>the programmer scene</returns>
-        public IGUIScene getProgrammerScene(bool markAsSaved) {
+        public IScene getProgrammerScene(bool markAsSaved = true) {
             // Unneeded entries are removed before the scene is handed out or marked saved.
             deleteUnneededEntrys();
             if (markAsSaved) {
@@ -1664,7 +1659,7 @@ namespace org.symefen.lumos.Kernel.GUISession {
             // disposed programmer.
             if (!IsDisposed) {
                 Register = SYMEFENMixer.getInstance().getRegister(Name, this);
-                Register.Priority = ProgrammerSettings.Priority;
+                Register.Priority = (long)ProgrammerSettings.Priority;
                 Register.SceneListTimestamp = SceneListTimestamp;
             }
         }

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using LumosLIB.Reflection;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.Manager;
 using org.symefen.lumos.Kernel.Mixer;
 using org.symefen.lumos.Kernel.Settings;
 using System;

@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 using org.symefen.lumos.Kernel.Command;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.Exceptions.Connection;
 using org.symefen.lumos.Kernel.Executor;
 using org.symefen.lumos.Kernel.Messaging;
 using org.symefen.lumos.Kernel.Messaging.Listener;
@@ -35,7 +34,7 @@ using EventHandler = System.EventHandler;
 
 namespace org.symefen.lumos.Kernel.GUISession
 {
-	public sealed class Session : LumosRemoteObject, ISession
+	public sealed class Session : LumosRemoteObject, ISession, IMessageListener, ILookupable, IValueSource, IMixerUser
 	{
 		private static readonly ILumosLog log = LumosLogger.getInstance(typeof(Session));
 		private static readonly ILumosLog messageOverwriteLog = LumosLogger.getInstance(typeof(Session), "MessageOverwrite");

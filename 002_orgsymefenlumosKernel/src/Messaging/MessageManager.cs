@@ -17,7 +17,7 @@ namespace org.symefen.lumos.Kernel.Messaging
 	/// The message manager manages the messages and
 	/// message listeners for a lumos system.
 	/// </summary>
-	public sealed class MessageManager : AbstractManagerAndService, IMessageManager
+	public sealed class MessageManager : AbstractManagerAndService, ILumosManager, IMessageManager, IConsoleMenuProvider
 	{
 		private static readonly MessageManager instance = new MessageManager();
 		/// <summary>

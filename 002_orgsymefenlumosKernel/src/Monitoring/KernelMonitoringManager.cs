@@ -8,7 +8,6 @@ using org.symefen.lumos.Kernel.DMX;
 using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Run;
-using org.symefen.lumos.Kernel.Statistic;
 using LumosLIB.Tools;
 
 namespace org.symefen.lumos.Kernel.Monitoring
@@ -21,7 +20,7 @@ namespace org.symefen.lumos.Kernel.Monitoring
     /// </summary>
     /// <seealso cref="org.symefen.lumos.Kernel.Monitoring.AbstractMonitoringManager" />
     /// <seealso cref="org.symefen.lumos.Kernel.Run.ILumosManager" />
-    public sealed class KernelMonitoringManager : AbstractMonitoringManager, ILumosManager, IConsoleMenuProvider
+    public sealed class KernelMonitoringManager : AbstractMonitoringManager, ILumosManager, ILumosService, IConsoleMenuProvider
     {
         /// <summary>
         /// The instance

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text;
-using PathNamingDictionary = System.Collections.Generic.Dictionary<string, LumosLIB.Kernel.LumosNamingLookup>;
+using PathNamingDictionary = System.Collections.Generic.Dictionary<string, org.symefen.lumos.Kernel.Naming.LumosNamingLookup>;
 
 namespace org.symefen.lumos.Kernel.Naming
 {

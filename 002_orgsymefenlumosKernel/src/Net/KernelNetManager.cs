@@ -25,7 +25,7 @@ using org.symefen.lumos.Kernel.PropertyValue;
 
 namespace org.symefen.lumos.Kernel.Net
 {
-    public sealed class KernelNetManager : AbstractNetManager, ILumosService, IMessageListener
+    public sealed class KernelNetManager : AbstractNetManager, INetManager, ILumosService, IMessageListener
     {
         #region singleton
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using org.symefen.lumos.Kernel;
-using org.symefen.lumos.Kernel.DMX.Output;
 using org.symefen.lumos.Kernel.DMX.Register;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.Mixer;

@@ -1,5 +1,6 @@
 using System;
 using DMXLIB;
+using LumosLIB.Kernel.Plugin;
 using org.symefen.lumos.Kernel.Messaging;
 
 namespace org.symefen.lumos.Kernel.Plugin

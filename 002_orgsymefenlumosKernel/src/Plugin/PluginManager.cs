@@ -1,5 +1,4 @@
 using DMXLIB;
-using LumosLIB.GUI.Images;
 using LumosLIB.GUI.Windows;
 using LumosLIB.Kernel.Plugin;
 using LumosLIB.Tools;
@@ -10,7 +9,6 @@ using org.symefen.lumos.Kernel.AssemblyScan;
 using org.symefen.lumos.Kernel.Command;
 using org.symefen.lumos.Kernel.DMX;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.GUI.GUIManager.condition;
 using org.symefen.lumos.Kernel.HAL.Handler;
 using org.symefen.lumos.Kernel.Input.v2;
 using org.symefen.lumos.Kernel.Messaging;
@@ -590,7 +588,7 @@ namespace org.symefen.lumos.Kernel.Plugin
 		{
 			get
 			{
-				return new Type[] { typeof(IKernelPlugin) };
+				return new Type[] { typeof(IKernelPlugin), typeof(IPluginWindow), typeof(IDMXInterfaceFactory) };
 			}
 		}
 
@@ -711,6 +709,8 @@ namespace org.symefen.lumos.Kernel.Plugin
 			
 			//load offline interfaces -> after FactoryPlugins!
 			this.loadOfflineInterfaces();
+			KernelRunManager.getInstance().registerConsoleMenuProvider(new DMXConsoleMenuProvider());
+			KernelRunManager.getInstance().registerConsoleMenuProvider(new RDMConsoleMenuProvider());
 
 			lock (this.kernelPlugins)
 			{

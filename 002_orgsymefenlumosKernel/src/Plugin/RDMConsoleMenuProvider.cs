@@ -1,13 +1,10 @@
 using System;
 using System.Linq;
 using System.Text;
-using org.symefen.lumos.Kernel.Attribute;
-using org.symefen.lumos.Kernel.DMX.Output;
 using org.symefen.lumos.Kernel.Run;
 using LumosLIB.Tools;
 using DMXLIB;
 using LumosLIB.Kernel.Log;
-using org.symefen.lumos.Kernel.RDM;
 
 namespace org.symefen.lumos.Kernel.Plugin {
     /// <summary>

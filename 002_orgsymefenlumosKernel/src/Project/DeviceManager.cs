@@ -10,10 +10,8 @@ using LumosLIB.Kernel.Devices;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
-using org.symefen.lumos.Kernel.Version;
 using org.symefen.lumos.Kernel.HAL;
 using org.symefen.lumos.Kernel.Messaging;
-using org.symefen.lumos.Kernel.Messaging.Service.Member;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Messaging.Message;
 using org.symefen.lumos.Kernel.DeviceProperties;
@@ -21,9 +19,7 @@ using org.symefen.lumos.Kernel.DeviceProperties.Base;
 using org.symefen.lumos.Kernel.DeviceProperties.SubProperties;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.Devices.Factory;
-using LumosLIB.Tools.IO;
 using org.symefen.lumos.Kernel.DMX;
-using org.symefen.lumos.Kernel.DeviceProperties.Types;
 using org.symefen.lumos.Kernel.Mixer;
 using org.symefen.lumos.Kernel.Mixer.Register;
 using org.symefen.lumos.Kernel.GUISession;
@@ -35,8 +31,6 @@ using org.symefen.lumos.Kernel.Scene.Entry;
 using org.symefen.lumos.Kernel.Scene.Entry.Factory;
 using org.symefen.lumos.Kernel.Misc;
 using org.symefen.lumos.Kernel.Naming;
-using org.symefen.lumos.Kernel.DeviceProperties.Values;
-using org.symefen.lumos.Kernel.DeviceProperties.Tools;
 using org.symefen.lumos.Kernel.Electricity;
 
 
@@ -1006,21 +1000,21 @@ namespace org.symefen.lumos.Kernel.Project {
 			if (_fogDevicesMixerRegister != null) _fogDevicesMixerRegister.Dispose();
 			_fogDevicesMixerRegister = SYMEFENMixer.getInstance().getRegister(((IMessageProducer) this).ProducerID + "-FogControl", this);
 			_fogDevicesMixerRegister.UseIntensity = false;
-			_fogDevicesMixerRegister.Priority = ProjectSettings.FoggerPriority;
+			_fogDevicesMixerRegister.Priority = (long)ProjectSettings.FoggerPriority;
 		}
 		private void recreateHeatRegister()
 		{
 			if (_heatDevicesMixerRegister != null) _heatDevicesMixerRegister.Dispose();
 			_heatDevicesMixerRegister = SYMEFENMixer.getInstance().getRegister(((IMessageProducer)this).ProducerID + "-HeatControl", this);
 			_heatDevicesMixerRegister.UseIntensity = false;
-			_heatDevicesMixerRegister.Priority = ProjectSettings.FoggerPriority;
+			_heatDevicesMixerRegister.Priority = (long)ProjectSettings.FoggerPriority;
 		}
 		private void recreateCoolRegister()
 		{
 			if (_coolDevicesMixerRegister != null) _coolDevicesMixerRegister.Dispose();
 			_coolDevicesMixerRegister = SYMEFENMixer.getInstance().getRegister(((IMessageProducer)this).ProducerID + "-CoolControl", this);
 			_coolDevicesMixerRegister.UseIntensity = false;
-			_coolDevicesMixerRegister.Priority = ProjectSettings.FoggerPriority;
+			_coolDevicesMixerRegister.Priority = (long)ProjectSettings.FoggerPriority;
 		}
 
 		#endregion

@@ -7,6 +7,7 @@ using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.SubProperties;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Run;
+using org.symefen.lumos.Kernel.Messaging;
 
 namespace org.symefen.lumos.Kernel.Project
 {
@@ -24,6 +25,26 @@ namespace org.symefen.lumos.Kernel.Project
         /// Dispatched when a device has been removed.
         /// </summary>
         event EventHandler<DeviceEventArgs> DeviceRemoved;
+
+        /// <summary>
+        /// Dispatched when a device group has changed.
+        /// </summary>
+        event LumosMessageEvent DeviceGroupChanged;
+
+        /// <summary>
+        /// Dispatched when the selected device group of a session has changed.
+        /// </summary>
+        event LumosMessageEvent SelectedDeviceGroupChanged;
+
+        /// <summary>
+        /// Checks whether a device number is unique.
+        /// </summary>
+        bool IsDeviceNumberUnique(uint number, params string[] excludedDevices);
+
+        /// <summary>
+        /// Checks whether a device group number is unique.
+        /// </summary>
+        bool IsGroupNumberUnique(uint number, params string[] excludedGroups);
 
         /// <summary>
         /// All root devices.

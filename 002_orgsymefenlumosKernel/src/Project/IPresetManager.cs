@@ -32,7 +32,7 @@ namespace org.symefen.lumos.Kernel.Project
         /// <param name="container">A container of entries</param>
         /// <param name="isCopy">Whether this is a copy operation.</param>
         /// <returns>A new preset.</returns>
-        IPreset AddPresetFromEntryContainer(IEntryContainer container, bool isCopy);
+        IPreset AddPresetFromEntryContainer(IEntryContainer container, bool isCopy = false);
 
         /// <summary>
         /// Remove a preset from this manager.

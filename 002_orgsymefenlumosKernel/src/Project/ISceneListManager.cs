@@ -22,6 +22,11 @@ namespace org.symefen.lumos.Kernel.Project
         event EventHandler<SceneListEventArgs> SceneListRemoved;
 
         /// <summary>
+        /// Dispatched when the state of a scenelist has changed.
+        /// </summary>
+        event EventHandler<SceneListEventArgs> SceneListStateChanged;
+
+        /// <summary>
         /// Dispatched when a scenelist group has been added.
         /// </summary>
         event EventHandler<SceneListGroupEventArgs> SceneListGroupAdded;
@@ -94,7 +99,7 @@ namespace org.symefen.lumos.Kernel.Project
         /// <summary>
         /// Stop all running scenelists.
         /// </summary>
-        void StopAllCuelists(bool? immediate);
+        void StopAllCuelists(bool? immediate = null);
 
         /// <summary>
         /// Checks whether a scenelist number is unique.

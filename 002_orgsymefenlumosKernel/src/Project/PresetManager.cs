@@ -12,13 +12,12 @@ using org.symefen.lumos.Kernel.Messaging.Message;
 using log4net;
 using System.Xml.Linq;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.Utils;
 using org.symefen.lumos.Kernel.Scene.Entry;
 using L = LumosLIB.Tools.LumosTools;
 
 namespace org.symefen.lumos.Kernel.Project
 {
-    public sealed class PresetManager : AbstractManagerAndService, IPresetManager, IProjectResourceUser<IPreset>
+    public sealed class PresetManager : AbstractManagerAndService, IPresetManager, IProjectResourceUser<IPreset>, Messaging.Producer.IMessageProducer
     {
         private static readonly PresetManager instance = new PresetManager();
         private IProjectResource<IPreset> presets;

@@ -8,7 +8,6 @@ using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Naming;
-using org.symefen.lumos.Kernel.Patterns.Properties;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Run;
 

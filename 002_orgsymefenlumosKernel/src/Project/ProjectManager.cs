@@ -28,7 +28,7 @@ namespace org.symefen.lumos.Kernel.Project
     /// <summary>
     /// The <see cref="ProjectManager" /> handles load and save to project files.
     /// </summary>
-    public sealed class ProjectManager : AbstractManagerAndService, IProjectManager
+    public sealed class ProjectManager : AbstractManagerAndService, IProjectManager, IMessageProducer
     {
         #region Singleton
 
@@ -432,7 +432,7 @@ namespace org.symefen.lumos.Kernel.Project
                         sessionName,
                         name,
                         ProjectData.ProjectName);
-                    ILumosIOContext context = new LumosIOContext(Project.ID, Project.ProjectFileVersion);
+                    LumosIOContext context = new LumosIOContext(Project.ID, Project.ProjectFileVersion);
                     // This defines which information is forwarded to the GUI Splash
                     context.ContextChanged += SaveContext_ContextChanged;
                     context.Picture = "Compress.gif";

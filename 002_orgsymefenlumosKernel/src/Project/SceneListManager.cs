@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Linq;
-using LumosLIB.Kernel.InstanceQueue;
-using org.symefen.lumos.Helper;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Messaging;
 using org.symefen.lumos.Kernel.Messaging.Message;
@@ -17,7 +15,7 @@ using org.symefen.lumos.Kernel.Run;
 using org.symefen.lumos.Kernel.SceneList;
 using org.symefen.lumos.Kernel.SceneList.Factory;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.Device;
+using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.Input.v2;
 using org.symefen.lumos.Kernel.Scene;
 using org.symefen.lumos.Kernel.Scene.Entry;
@@ -427,9 +425,9 @@ namespace org.symefen.lumos.Kernel.Project
 
             MessageManager.getInstance().registerMessageProducer(this);
 
-            sceneLists = ProjectManager.getInstance().registerProjectResource("SceneLists.xml", "SceneLists", this,
+            sceneLists = ProjectManager.getInstance().registerProjectResource<ISceneList>("SceneLists.xml", "SceneLists", this,
                 "Cue Lists");
-            sceneListGroups = ProjectManager.getInstance().registerProjectResource("SceneListGroups.xml",
+            sceneListGroups = ProjectManager.getInstance().registerProjectResource<ISceneListGroup>("SceneListGroups.xml",
                 "SceneListGroups", this, "Cue List Groups");
 
             // Added and removed events are forwarded only for the current project; changes in

@@ -11,7 +11,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue
     /// <summary>
     /// Defines the behaviour of a property value.
     /// </summary>
-    public interface IPropertyValue : IGUIPropertyValue, IOutputValue, IComparable<IPropertyValue>
+    public interface IPropertyValue : IGUIPropertyValue, IOutputValue, IComparable<IPropertyValue>, Resource.ILumosSaveable
     {
         /// <summary>
         /// The value of this property value.

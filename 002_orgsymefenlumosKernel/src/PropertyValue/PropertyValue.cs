@@ -481,7 +481,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue
                     if (!item.hasValue<IFannedValue>("Value")) throw ItemLoadException.UnableToLoad("Value", "PropertyValue");
                     break;
                 default:
-                    throw new ItemLoadException(I18n.Translatable._("Unknown ValueType in PropertyValue: {0}", valueType));
+                    throw new ItemLoadException(LumosLIB.Tools.I18n.Translatable._("Unknown ValueType in PropertyValue: {0}", valueType));
             }
             
             if(valueType == "Normal") Type.loadFromManagedTree(item.GetChild("Value"), context);

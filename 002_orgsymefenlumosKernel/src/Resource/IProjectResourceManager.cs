@@ -11,9 +11,6 @@ namespace org.symefen.lumos.Kernel.Resource {
         /// The context decides what is removed on close.
         /// </summary>
         void closeProject(LumosIOContext context);
-        /// <summary>
-        /// Unlike loadProject, this reports no success value.
-        /// </summary>
-        void saveProject(string filename, LumosIOContext context);
+        bool saveProject(string filename, LumosIOContext context);
     }
 }

@@ -12,7 +12,7 @@ namespace org.symefen.lumos.Kernel.Resource
     /// to-dos and progress text. The collections each lock on themselves, while the Picture,
     /// message and progress setters lock on the instance.
     /// </summary>
-    public sealed class LumosIOContext
+    public sealed class LumosIOContext : ILumosIOContext
     {
         public event EventHandler<ContextChangedEventArgs> ContextChanged;
         

@@ -41,7 +41,7 @@ namespace org.symefen.lumos.Kernel.Resource
             LocalDatastore = new FileBackendDatastore(this);
         }
 
-        public static IResourceManager getInstance()
+        public static ResourceManager getInstance()
         {
             return instance;
         }
@@ -297,12 +297,12 @@ namespace org.symefen.lumos.Kernel.Resource
             LocalDatastore.closeProject(context);
         }
 
-        void IProjectResourceManager.saveProject(String filename, LumosIOContext context)
+        bool IProjectResourceManager.saveProject(String filename, LumosIOContext context)
         {
             // The metadata file is saved into the project before the datastore writes the project
             // out, so the save includes it.
             SaveProjectResources();
-            LocalDatastore.saveProject(filename, context);
+            return LocalDatastore.saveProject(filename, context);
         } 
         
         private void SaveProjectResources()

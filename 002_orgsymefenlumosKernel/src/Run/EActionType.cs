@@ -1,7 +1,6 @@
 using A=org.symefen.lumos.Kernel.Resource.Datastore;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.HAL;
-using org.symefen.lumos.Kernel.Network;
 using org.symefen.lumos.Kernel.SceneList;
 using org.symefen.lumos.Kernel.Scene;
 using org.symefen.lumos.Kernel.Scene.Fade;

@@ -64,7 +64,7 @@ namespace org.symefen.lumos.Kernel.Run
         /// <summary>
         /// Führt eine Aktion aus und gibt diese zurück. Bei Mainprozess-Actions wird diese im Scheduling-Mechanismus ausgeführt
         /// </summary>
-        public ILumosRunable ProcessAction(Func<RunContext, bool> action, EActionType type, int actionFrequency)
+        public ILumosRunable ProcessAction(Func<RunContext, bool> action, EActionType type = EActionType.THREAD, int actionFrequency = 0)
         {
             // Scene ticker, mixer and DMX output actions never get their own thread; they join the
             // shared main chain and are returned as its registered action.

@@ -23,6 +23,7 @@ using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.Log;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.GUISession;
+using org.symefen.lumos.Kernel.Messaging;
 
 namespace org.symefen.lumos.Kernel.Scene
 {

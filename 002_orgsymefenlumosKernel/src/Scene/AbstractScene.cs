@@ -6,7 +6,6 @@ using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.GUISession;
 using org.symefen.lumos.Kernel.HAL;
-using org.symefen.lumos.Kernel.Messaging.Analysis;
 using org.symefen.lumos.Kernel.Messaging.Message;
 using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.Project;
@@ -21,6 +20,7 @@ using org.symefen.lumos.Kernel.SceneList.Bypass;
 using org.symefen.lumos.Kernel.SceneList.ValuesStack;
 using LumosLIB.GUI.Windows.Programmer;
 using LumosLIB.Tools;
+using org.symefen.lumos.Kernel.Mixer;
 
 namespace org.symefen.lumos.Kernel.Scene
 {

@@ -29,7 +29,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// <param name="added">Enumerable contains all entries which will be added.</param>
         /// <param name="removed">Enumerable contains all entries which will be removed.</param>
         /// <param name="merged">Enumerable contains all entries which will be merged and therefore keeped.</param>
-        public static void PreviewReplace(IEntryContainer org, IEntryContainer replace, out IEnumerable<ISceneEntry> added, out IEnumerable<ISceneEntry> removed, out IEnumerable<ISceneEntry> merged)
+        public static void PreviewReplace(this IEntryContainer org, IEntryContainer replace, out IEnumerable<ISceneEntry> added, out IEnumerable<ISceneEntry> removed, out IEnumerable<ISceneEntry> merged)
         {
             if (org == null)
                 throw new ArgumentNullException("org");
@@ -48,7 +48,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// </summary>
         /// <param name="org">The contain to replace.</param>
         /// <param name="replace">The contain to replace with.</param>
-        public static void Replace(IEntryContainer org, IEntryContainer replace)
+        public static void Replace(this IEntryContainer org, IEntryContainer replace)
         {
             if (org == null)
                 throw new ArgumentNullException("org");
@@ -147,7 +147,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// </summary>
         /// <param name="org">The original container which will be overriten.</param>
         /// <param name="merge">The container with the new device values.</param>
-        public static void Merge(IEntryContainer org, IEntryContainer merge)
+        public static void Merge(this IEntryContainer org, IEntryContainer merge)
         {
             if (org == null)
                 throw new ArgumentNullException("org");
@@ -242,7 +242,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// </summary>
         /// <param name="org">The container to append to.</param>
         /// <param name="append">The container to append with.</param>
-        public static void Append(IEntryContainer org, IEntryContainer append)
+        public static void Append(this IEntryContainer org, IEntryContainer append)
         {
             if (org == null)
                 throw new ArgumentNullException("org");
@@ -267,7 +267,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// <param name="subtract">The container to subtract with.</param>
         /// <param name="subtracted">Enumerable contains all entries which will be subtracted.</param>
         /// <param name="changed">Enumerable containing all devicegroups which will be reducted by an included device.</param>
-        public static void PreviewSubtract(IEntryContainer org, IEntryContainer subtract, out IEnumerable<ISceneEntry> subtracted, out IEnumerable<Pair<ISceneEntry, string[]>> changed)
+        public static void PreviewSubtract(this IEntryContainer org, IEntryContainer subtract, out IEnumerable<ISceneEntry> subtracted, out IEnumerable<Pair<ISceneEntry, string[]>> changed)
         {
             if (org == null)
                 throw new ArgumentNullException("org");
@@ -336,7 +336,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// </summary>
         /// <param name="org">The container to accept the new device values.</param>
         /// <param name="subtract">The container with the device values to subtract.</param>
-        public static void Subtract(IEntryContainer org, IEntryContainer subtract)
+        public static void Subtract(this IEntryContainer org, IEntryContainer subtract)
         {
             if (org == null)
                 throw new ArgumentNullException("org");
@@ -363,7 +363,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// <param name="c">The container.</param>
         /// <param name="group">The group.</param>
         /// <returns>Indexes</returns>
-        public static IEnumerable<int> ContainsGroup(IEntryContainer c, IDeviceGroup group)
+        public static IEnumerable<int> ContainsGroup(this IEntryContainer c, IDeviceGroup group)
         {
             if (c == null)
                 throw new ArgumentNullException("c");
@@ -392,7 +392,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// <param name="c">The container.</param>
         /// <param name="prop">The property.</param>
         /// <returns>Indexes</returns>
-        public static IEnumerable<Int32> ContainsProperty(IEntryContainer c, IDeviceProperty prop)
+        public static IEnumerable<Int32> ContainsProperty(this IEntryContainer c, IDeviceProperty prop)
         {
             if (c == null)
                 throw new ArgumentNullException("c");
@@ -418,7 +418,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// <param name="group">The group.</param>
         /// <param name="prop">The property.</param>
         /// <returns>Indexes</returns>
-        public static IEnumerable<Int32> ContainsGroupAndProperty(IEntryContainer c, IDeviceGroup group, IDeviceProperty prop)
+        public static IEnumerable<Int32> ContainsGroupAndProperty(this IEntryContainer c, IDeviceGroup group, IDeviceProperty prop)
         {
             // Intersect keeps the order of the group search, so the indexes still run from last to
             // first.
@@ -432,7 +432,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// <param name="device">The device.</param>
         /// <param name="solo">Flag indicating whether to just find entrys where the devicegroup contains only the one (<code>true</code>) given device or not (<code>false</code>).</param>
         /// <returns>Indexes</returns>
-        public static IEnumerable<Int32> ContainsDevice(IEntryContainer c, IDevice device, bool solo)
+        public static IEnumerable<Int32> ContainsDevice(this IEntryContainer c, IDevice device, bool solo = true)
         {
             if (c == null)
                 throw new ArgumentNullException("c");
@@ -472,7 +472,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// <param name="prop">The property.</param>
         /// <param name="solo">Flag indicating whether to just find entrys where the devicegroup contains only the one (<code>true</code>) given device or not (<code>false</code>).</param>
         /// <returns>Indexes</returns>
-        public static IEnumerable<Int32> ContainsDeviceAndProperty(IEntryContainer c, IDevice device, IDeviceProperty prop, bool solo)
+        public static IEnumerable<Int32> ContainsDeviceAndProperty(this IEntryContainer c, IDevice device, IDeviceProperty prop, bool solo = true)
         {
             return ContainsDevice(c, device,solo).Intersect(ContainsProperty(c,prop));
         }
@@ -482,7 +482,7 @@ namespace org.symefen.lumos.Kernel.Scene
         /// <summary>
         /// Create a scene of container. This is only a helping method.
         /// </summary>
-        public static IScene CreateSceneFromEntryContainer(IEntryContainer container)
+        public static IScene CreateSceneFromEntryContainer(this IEntryContainer container)
         {
             IScene ns = SceneFactory.CreateScene();
             // Entry change events are held back while the entries and times are filled in and

@@ -1,9 +1,6 @@
 using org.symefen.lumos.Kernel.Mixer;
 using org.symefen.lumos.Kernel.PropertyValue;
 using org.symefen.lumos.Kernel.DeviceProperties;
-using DeskLamp.Lib.Utils;
-using org.symefen.lumos.Kernel.PropertyValue.Compositum;
-using org.symefen.lumos.Kernel.PropertyValue.Range;
 using org.symefen.lumos.Kernel.Scene.Fade;
 using org.symefen.lumos.Kernel.Mixer.Register;
 using org.symefen.lumos.Kernel.Scene.Entry;

@@ -4,7 +4,6 @@ using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.Scene.Trigger;
 using org.symefen.lumos.Kernel.SceneList;
 using org.symefen.lumos.Kernel.Log;
-using org.symefen.lumos.Kernel.Network;
 using org.symefen.lumos.Kernel.Mixer.Register;
 using org.symefen.lumos.Kernel.Scene.Preset;
 using org.symefen.lumos.Kernel.Scene.Entry;

@@ -9,7 +9,6 @@ using org.symefen.lumos.Kernel.Scene.Fade;
 using org.symefen.lumos.Kernel.Scene.Trigger;
 using org.symefen.lumos.Kernel.SceneList;
 using org.symefen.lumos.Kernel.Log;
-using org.symefen.lumos.Kernel.Network;
 using org.symefen.lumos.Kernel.Mixer.Register;
 using org.symefen.lumos.Kernel.Resource;
 using System.Runtime.Remoting;

@@ -7,7 +7,6 @@ using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.SceneList;
 using org.symefen.lumos.Kernel.Scene.Trigger;
 using org.symefen.lumos.Kernel.Log;
-using org.symefen.lumos.Kernel.Network;
 using org.symefen.lumos.Kernel.Mixer.Register;
 using org.symefen.lumos.Kernel.Scene.Entry;
 using org.symefen.lumos.Kernel.Resource;

@@ -3,7 +3,6 @@ using org.symefen.lumos.Kernel.GUISession;
 using org.symefen.lumos.Kernel.Scene.Entry;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.Devices;
-using org.symefen.lumos.Kernel.Persistence;
 
 namespace org.symefen.lumos.Kernel.Scene
 {

@@ -3,7 +3,6 @@ using org.symefen.lumos.Kernel.Log;
 using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.Scene;
 using org.symefen.lumos.Kernel.Scene.Trigger;
-using org.symefen.lumos.Kernel.Timestamp;
 
 namespace org.symefen.lumos.Kernel.SceneList {
     /// <summary>

@@ -21,7 +21,6 @@ using LumosLIB.Tools.Collections;
 using org.symefen.lumos.Kernel.Scene.Fanning;
 using org.symefen.lumos.Kernel.Scene.Trigger;
 using org.symefen.lumos.Kernel.DeviceProperties;
-using org.symefen.lumos.Kernel.DataConnection;
 using org.symefen.lumos.Kernel.HAL;
 using LumosLIB.Tools.I18n;
 using org.symefen.lumos.Kernel.Project;
@@ -1382,7 +1381,7 @@ namespace org.symefen.lumos.Kernel.SceneList
                             _stack.setAutoprepareEnabled(index, scene.GUIAutoprepareEnabled);
                         }
                         else {
-                            log.Warn("Cue {0} of Type {1} returned empty OutputValues. This can cause unintended behaviour.", scene.GUIName, scene.GetType());
+                            log.Warn("Cue {0} of Type {1} returned empty OutputValues. This can cause unintended behaviour.", scene.Name, scene.GetType());
                         }
                            
                     }
@@ -1495,7 +1494,7 @@ namespace org.symefen.lumos.Kernel.SceneList
                 long time = releaseFadeable.FadeTime;
                 time = (long)(time / FadeFactor * (1 - (e.Percent / 100)));
                 FadeChangedMessage msg = new FadeChangedMessage(e.Percent, time, 0, time, ID, Int32.MinValue);
-                msg.Type = EFadeChangeType.RELEASE;
+                msg.Type = EFadeType.RELEASE;
                 this.OnFadeChanged(msg);
             }
         }
@@ -1683,14 +1682,14 @@ namespace org.symefen.lumos.Kernel.SceneList
                         if (!args.Absolute)
                             s = (long) (s / FadeFactor);
                         var msg = new FadeChangedMessage(s, p, ID, args.SceneIndex);
-                        msg.Type = EFadeChangeType.WAITING;
+                        msg.Type = EFadeType.WAITING;
                         OnFadeChanged(msg);
                         
                     }
                     else
                     {
                         var msg = new FadeChangedMessage(args.WaitText, ID, args.SceneIndex);
-                        msg.Type = EFadeChangeType.WAITING;
+                        msg.Type = EFadeType.WAITING;
                         OnFadeChanged(msg);
                     }
                 }

@@ -13,6 +13,7 @@ using org.symefen.lumos.Kernel.Scene.Fanning;
 using org.symefen.lumos.Kernel.Scene.Trigger;
 using LumosLIB.Tools;
 using Lumos.GUI.UICustomization;
+using LumosLIB.Kernel.Scene.Fanning;
 
 namespace org.symefen.lumos.Kernel.SceneList
 {

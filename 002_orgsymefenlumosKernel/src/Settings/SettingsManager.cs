@@ -6,10 +6,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reflection;
 using org.symefen.lumos.Kernel.DefaultConfiguration;
-using org.symefen.lumos.Kernel.Distribution;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Executor;
-using org.symefen.lumos.Kernel.Expressions;
 using org.symefen.lumos.Kernel.GUISession;
 using org.symefen.lumos.Kernel.HAL;
 using org.symefen.lumos.Kernel.Input.v2;
@@ -20,19 +18,16 @@ using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.PropertyType.Converter;
-using org.symefen.lumos.Kernel.PropertyType.Data;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Run;
 using org.symefen.lumos.Kernel.Scene.Fanning;
 using org.symefen.lumos.Kernel.SceneList;
 using org.symefen.lumos.Kernel.SceneList.ValuesStack;
-using org.symefen.lumos.Kernel.Show;
 using org.symefen.lumos.Kernel.Timecode;
 using org.symefen.lumos.Kernel.Timecode.Tracks;
 using Lumos.GUI.Windows.LiveView;
 using Lumos.GUI.Windows.TimecodePlayer;
 using LumosLIB.Attributes;
-using LumosLIB.Exceptions;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
@@ -43,7 +38,7 @@ namespace org.symefen.lumos.Kernel.Settings {
     /// <summary>
     ///     Manager for application and project settings
     /// </summary>
-    public sealed class SettingsManager : AbstractSettingsManager, ILumosProjectManager, IProjectResourceUser<IDefaultConfiguration>, IMessageProducer {
+    public sealed class SettingsManager : AbstractSettingsManager, ILumosProjectManager, ILumosService, IProjectResourceUser<IDefaultConfiguration>, IMessageProducer {
         /// <summary>
         ///     Logger
         /// </summary>
@@ -121,8 +116,8 @@ namespace org.symefen.lumos.Kernel.Settings {
 
             // If the file is missing, an empty "Config" tree is used, so settings fall back to
             // their registered defaults and the tree is written at shutdown.
-            if (ResourceManager.getInstance().existsResource(EResourceType.MANAGED, applicationSettingsFile))
-                settingsApplication = ResourceManager.getInstance().loadResource(EResourceAccess.READ_ONLY, EResourceType.MANAGED, applicationSettingsFile);
+            if (ResourceManager.getInstance().existsResource(EResourceType.CONFIG, applicationSettingsFile))
+                settingsApplication = ResourceManager.getInstance().loadResource(EResourceAccess.READ_ONLY, EResourceType.CONFIG, applicationSettingsFile);
             else {
                 log.Warn("{0} File not found!", applicationSettingsFile.Name);
                 settingsApplication = new LumosResource(applicationSettingsFile.Name, new ManagedTreeItem("Config"));
@@ -185,6 +180,8 @@ namespace org.symefen.lumos.Kernel.Settings {
 
             registerSetting(new SettingsMetadata(ESettingsRegisterType.COMPLETE, "Settings:General", DummyT._("Freeze on Shutdown"), "KERNEL.FREEZE_ON_SHUTDOWN",
                                                  string.Empty), false);
+            registerSetting(new SettingsMetadata(ESettingsRegisterType.ForceHidden, "Settings:General", DummyT._("Connection Ping Timeout [ms]"), "CONNECTION.PING_TIMEOUT",
+                                                 string.Empty), 1000);
 
             // setting from modules
             HALSettings.initialize();
@@ -216,7 +213,7 @@ namespace org.symefen.lumos.Kernel.Settings {
             // that the naming entries are removed.
             shutdownManager();
 
-            ResourceManager.getInstance().saveResource(EResourceType.MANAGED, settingsApplication);
+            ResourceManager.getInstance().saveResource(EResourceType.CONFIG, settingsApplication);
 
             NamingManager.getInstance().deregisterMapping("ApplicationDefaultConfiguration");
             NamingManager.getInstance().deregisterMapping("ProjectDefaultConfiguration");
@@ -584,9 +581,9 @@ namespace org.symefen.lumos.Kernel.Settings {
         }
 
         void IService.startService() {
-            bool _appDefConfFileExist = ResourceManager.getInstance().existsResource(EResourceType.MANAGED, _appDefConfFile);
+            bool _appDefConfFileExist = ResourceManager.getInstance().existsResource(EResourceType.CONFIG, _appDefConfFile);
             if (_appDefConfFileExist)
-                _appDefConf = ResourceManager.getInstance().loadResource(EResourceAccess.READ_ONLY, EResourceType.MANAGED, _appDefConfFile);
+                _appDefConf = ResourceManager.getInstance().loadResource(EResourceAccess.READ_ONLY, EResourceType.CONFIG, _appDefConfFile);
 
             // The flag suppresses the warning when the file was absent, since an empty resource is
             // expected then. If the file existed but loading gave null data, the warning is
@@ -609,7 +606,7 @@ namespace org.symefen.lumos.Kernel.Settings {
             // copy of every config.
             _appDefConf.ManagedData.RemoveAllChildren();
             saveApplicationDefaultConfigurations(_appDefConf.ManagedData);
-            ResourceManager.getInstance().saveResource(EResourceType.MANAGED, _appDefConf);
+            ResourceManager.getInstance().saveResource(EResourceType.CONFIG, _appDefConf);
         }
 
         private void EnsureApplicationDefaultConfigurationNotNull(bool writeLog = true) {

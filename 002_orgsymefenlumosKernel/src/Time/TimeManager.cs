@@ -6,7 +6,7 @@ using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Run;
 
 namespace org.symefen.lumos.Kernel.Time {
-    public sealed class TimeManager : AbstractManagerAndService {
+    public sealed class TimeManager : AbstractManagerAndService, ILumosManager {
         /// <summary>
         /// All access goes through lock(slots); the Dictionary itself is not thread-safe.
         /// </summary>

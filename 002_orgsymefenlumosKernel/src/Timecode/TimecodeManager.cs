@@ -109,7 +109,7 @@ namespace org.symefen.lumos.Kernel.Timecode
 
 		public bool IsTimecodeNumberUnique(uint number)
 		{
-			return this._timecodes.Any((ITimecode c) => c.Number == number);
+			return !this._timecodes.Any((ITimecode c) => c.Number == number);
 		}
 
 		public HashSet<uint> UsedTimecodeNumbers()

@@ -89,22 +89,22 @@ public class TimecodePlusSceneTrigger : AbstractSceneTrigger<long> {
 
 	protected override ETriggerAction performTriggerScene(IScene scene, SceneBag<long> bag, ETriggerReason reason, bool isRunning, long? prevSceneOffset, long? prevSceneDuration) {
 		switch (reason) {
-			case ETriggerReason.SCENE_STARTED:
-			case ETriggerReason.REWIND:
-			case ETriggerReason.FORWARD:
+			case ETriggerReason.SCENELIST_START:
+			case ETriggerReason.SCENE_FADING:
+			case ETriggerReason.SCENE_PLAYING:
 				// start and stop on first setting scene
 				if (!isRunning) // setting first scene and scene can restart -> just start the scene
-					return ETriggerAction.StartScene;
+					return ETriggerAction.RUNNING;
 				break;
 
-			case ETriggerReason.SCENE_STOPPED:
+			case ETriggerReason.GO:
 				// do it normally
 				if (!isRunning) // set scene no running
-					return ETriggerAction.StartScene;
+					return ETriggerAction.RUNNING;
 				break;
 		}
 		
-		return ETriggerAction.NoAction;
+		return ETriggerAction.NONE;
 	}
 
     private bool timecodeThreadRun(RunContext ctx) {
@@ -147,7 +147,7 @@ public class TimecodePlusSceneTrigger : AbstractSceneTrigger<long> {
 			InformWaitScene(t, msLeft, percentLeft);
 		}
 		else
-        	triggerScene(t);
+        	triggerScene(t, true);
     }
 
     private void InformWaitScene(TimecodeSceneBag b, long msLeft, double percentLeft) {
@@ -159,7 +159,7 @@ public class TimecodePlusSceneTrigger : AbstractSceneTrigger<long> {
 		// The millisecond trigger value is scaled to ticks, 10000 per millisecond, before being
 		// passed to the start arguments.
 		long millis = (bag).TriggerValue * TimeSpan.TicksPerMillisecond;
-		var startOptions = TriggerEventArgs.EOffsetOptions.Millis;
+		var startOptions = TriggerEventArgs.EOffsetOptions.ABSOLUTE;
 		return new TriggerEventArgs(bag.Scene.ID, bag.Scene.SceneIndex, millis, startOptions);
 	}
 

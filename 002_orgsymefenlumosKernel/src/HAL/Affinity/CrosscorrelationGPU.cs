@@ -18,6 +18,7 @@ using System.Threading;
 using System.Windows.Forms;
 using DrawingB = System.Drawing.Bitmap;
 using MPoint = System.Drawing.Point;
+using Matrix = Microsoft.Xna.Framework.Matrix;
 
 namespace org.symefen.lumos.Kernel.HAL.Affinity
 {

@@ -88,7 +88,7 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
             // Without force, the SKIP flag in the start mode suppresses the run.
             if (force || (runManager.CorrelationMode & ECorrelationMode.SKIP) == 0)
             {
-                correlationThread = ThreadManager.getInstance().ProcessAction(ctx => correlate(ctx, clean));
+                correlationThread = ThreadManager.getInstance().ProcessAction(ctx => correlate(ctx, clean), EActionType.THREAD);
                 correlationThread.Name = "GoboAffinity-Thread";
                 correlationThread.Priority = ThreadPriority.Lowest;
                 correlationThread.Start();

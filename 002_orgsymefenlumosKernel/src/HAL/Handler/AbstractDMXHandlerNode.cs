@@ -257,6 +257,14 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
             return false;
         }
 
+        /// <summary>
+        /// Writes 255 - value when invert is set, for channels wired the other way round.
+        /// </summary>
+        protected bool setDMXValue(int dmxOffset, byte value, HALHandleContext ctx, bool invert)
+        {
+            return setDMXValue(dmxOffset, invert ? (byte)(byte.MaxValue - value) : value, ctx);
+        }
+
         protected IEnumerable<string> getDMXDependencies()
         {
             if (dependencies == null)

@@ -11,7 +11,6 @@ using System.Collections.ObjectModel;
 using org.symefen.lumos.Kernel.PropertyValue;
 using LumosLIB.Tools;
 using System.Globalization;
-using org.symefen.lumos.Tools;
 using System.Linq;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
 using org.symefen.lumos.Kernel.Exceptions;
@@ -243,7 +242,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
 		/// <returns>true if one of the requested values exists</returns>
 		public bool HasHandlerValues(EHandlerValueType type, Type classType, string[] valueTypes)
 		{
-			List<org.symefen.lumos.Kernel.PropertyValue.AbstractValue> l = new List<AbstractValue>(HandlerValues);
+			List<AbstractValue> l = new List<AbstractValue>(HandlerValues);
 			FilterOutput(l, classType, valueTypes);
 			return l.Count > 0;
 		}

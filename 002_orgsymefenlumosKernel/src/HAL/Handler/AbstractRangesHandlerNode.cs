@@ -9,8 +9,6 @@ using LumosLIB.Tools.I18n;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.HAL.DMXProvider;
-using org.symefen.lumos.Kernel.HAL.Handler.Services;
 using org.symefen.lumos.Kernel.Mixer;
 using org.symefen.lumos.Kernel.PropertyType;
 
@@ -397,12 +395,12 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
                 {
                     // The default range width follows the finest channel present. An ultra-fine
                     // offset means four bytes, even if the others are -1.
-                    var range = EDMXRangeType.Byte;
+                    var range = EDMXRangeType.DMX;
                     if (UltraFineDMXOffset >= 0)
-                        range = EDMXRangeType.FourByte;
+                        range = EDMXRangeType.ULTRAFINE;
                     else if (UltraDMXOffset >= 0)
-                        range = EDMXRangeType.TriByte;
-                    else if (FineDMXOffset >= 0) range = EDMXRangeType.Word;
+                        range = EDMXRangeType.ULTRA;
+                    else if (FineDMXOffset >= 0) range = EDMXRangeType.FINE;
                     // Equal bounds produce a single discrete step instead of a zero-width range.
                     if (defaultRangeMin == defaultRangeMax)
                         AddHandlerValue(new DMXRangeWithDiscreteValue(defaultRangeMin, range));
@@ -637,7 +635,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
                         var dependencies = getDMXDependencies();
                         // If a bag already in this context touches the same channels, this handler
                         // skips writing so it does not overwrite that output.
-                        dependencyEqual = ctx.Bags().Any(c => c.Dependencys.Intersect(dependencies).Any());
+                        dependencyEqual = ctx.Bags(false).Any(c => c.Dependencys.Intersect(dependencies).Any());
                     }
 
                     // A zero request counts as an actual change only under NORMAL zero handling.

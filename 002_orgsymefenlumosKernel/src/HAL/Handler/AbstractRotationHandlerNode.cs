@@ -7,7 +7,6 @@ using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.Fixture;
 using org.symefen.lumos.Kernel.PropertyType;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler
@@ -82,14 +81,14 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
 			{
 				// The error lists the device node plus every non-stop range, so the missing CW/CCW
 				// step can be located.
-				var errorNode = getPossibleValues().Where(c => !c.Type.EqualsIgnoreCase("stop")).Select(c => c.BaseNode).Prepend(ddfnode).ToArray();
+				var errorNode = getPossibleValues(EHandlerValueType.ALL).Where(c => !c.Type.EqualsIgnoreCase("stop")).Select(c => c.BaseNode).Prepend(ddfnode).ToArray();
 				throw XmlParseExceptionFactory.RangeStepMissing(errorNode,new[]{ "CW", "CCW" });
 			}
 			//handle special rotation type hints
 			_hasValuesRotationTypes.Clear();
 			// Only typed ranges with both bounds count. Names are lowercased to match the lookups
 			// in handleRotationValue.
-			var enumtypes = getPossibleValues()
+			var enumtypes = getPossibleValues(EHandlerValueType.ALL)
 				.Where(c => c.Min != null && c.Max != null)
 				.Select(c=>c.Type)
 				.NotNullOrEmpty()

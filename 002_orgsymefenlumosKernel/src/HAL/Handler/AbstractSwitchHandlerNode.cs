@@ -172,7 +172,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
                 return false;
 
             // True maps to the top of the range and false to the bottom, e.g. on gives MaxValue.
-            int? dmx = handlePropValue(val ? MaxValue : MinValue, ctx);
+            double? dmx = handlePropValue(val ? MaxValue : MinValue, ctx);
             // SwitchValue and the handle bag are only updated once a DMX value was actually
             // produced.
             if (dmx != null)

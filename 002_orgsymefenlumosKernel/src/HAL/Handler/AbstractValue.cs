@@ -291,7 +291,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
             }
         }
 
-        public object getValue(Object value, IList<string> nestedHandlerNames, EValueOptions options)
+        public object getValue(Object value, IList<string> nestedHandlerNames, EValueOptions options = EValueOptions.NONE)
         {
             // Changes the caller's list: consumed names are removed, and a name with no "for"
             // value is dropped before this value is used directly.

@@ -8,7 +8,8 @@ using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.Mixer;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.Project;
-using org.symefen.lumos.Kernel.Resources;
+using org.symefen.lumos.Kernel.Resource;
+using LumosLIB.Tools;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler
 {
@@ -97,7 +98,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
                 // Falls back to an empty context, so callers never receive null.
                 if (ctx == null)
                 {
-                    ctx = new HALHandleContext(null, null, false, DeviceManager.getInstance() as IValueSource);
+                    ctx = new HALHandleContext(null, null, false, DeviceManager.getInstance() as IValueSource, null);
                 }
                 return ctx;
             }

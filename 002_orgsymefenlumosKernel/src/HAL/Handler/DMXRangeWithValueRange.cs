@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Xml;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.HAL.Channel;
 using System.Xml.Linq;
 using System.Linq;
 using System.Globalization;

@@ -6,7 +6,6 @@ using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.HAL.Handler;
-using org.symefen.lumos.Kernel.Values;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler
 {

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Xml;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
-using org.symefen.lumos.Kernel.HAL.ChannelFunction;
-using org.symefen.lumos.Kernel.HAL.TargetBeam;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler {
     /// <summary>
@@ -102,7 +100,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler {
             curGobo.SetGobowheelValue(gw.WheelIndex, newValue as PropertyType.Gobo);
             setCurrentValue(GoboProperty, curGobo);
             if (ctx != null) {
-                HALHandleContext subContext = ctx.CreateNestedContext(GoboProperty, curGobo, handlerName: HandlerName);
+                HALHandleContext subContext = ctx.CreateNestedContext(GoboProperty, curGobo, null, parentHandlerName: HandlerName);
                 // The nested context is marked as a side effect of the wheel change rather than as
                 // a direct request.
                 subContext.IsSideEffect = true;
@@ -158,7 +156,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler {
 
                         newValue = PropertyType.Gobo.GetOpen(i);
                     }
-                    HALHandleContext proxyContext = ctx.CreateNestedContext(GoboProperty, newValue, ctx.PropertyValue.Timestamp, handlerName: HandlerName);
+                    HALHandleContext proxyContext = ctx.CreateNestedContext(GoboProperty, newValue, ctx.PropertyValue.Timestamp, parentHandlerName: HandlerName);
                     // The value was already matched against PossibleValues above, so the wheel
                     // does not need to search for it again.
                     proxyContext.SkipValueSearch = true;
@@ -180,7 +178,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler {
                         continue;
                     }
 
-                    HALHandleContext proxyContext = ctx.CreateNestedContext(GoboProperty, newValue, ctx.PropertyValue.Timestamp, handlerName: HandlerName);
+                    HALHandleContext proxyContext = ctx.CreateNestedContext(GoboProperty, newValue, ctx.PropertyValue.Timestamp, parentHandlerName: HandlerName);
                     if (!gw.handleValue(proxyContext))
                         log.Debug("Gobowheel was unable to handle Gobo Value");
                     // The wheel's value is read again after handling, so the combined value
@@ -233,7 +231,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler {
                 int i = prop.WheelIndex;
                 // A wheel with no entry in the incoming value gets 0.
                 double newCurrentValue = whatever.GetValueFor(i) ?? 0;
-                HALHandleContext proxyContext = ctx.CreateNestedContext(prop.RootDeviceProperty, newCurrentValue, ctx.PropertyValue.Timestamp, handlerName: HandlerName);
+                HALHandleContext proxyContext = ctx.CreateNestedContext(prop.RootDeviceProperty, newCurrentValue, ctx.PropertyValue.Timestamp, parentHandlerName: HandlerName);
                 // A slot is only filled when the wheel accepted the value. It takes the wheel's
                 // own reported value if it has one, and otherwise the value that was sent.
                 if (gobowheels[i].handleValue(proxyContext)) {

@@ -36,7 +36,9 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
       BY_TIMESTAMP = 20,
       BELOW_TIMESTAMP = 10,
       SINGLE = 0,
-      EXCLUSIVE = 30
+      EXCLUSIVE = 30,
+      // loses against every other block (support channels following a DMX parent)
+      NONE = -10
    };
 
    public enum EHandlerValueType

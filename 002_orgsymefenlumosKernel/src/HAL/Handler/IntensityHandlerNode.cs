@@ -47,7 +47,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
         }
 
         public IntensityHandlerNode(int dmxOffset)
-            : base(0, 100, EAddDefaultRangeType.NO_NESTED_HANDLERS, EZeroValueHandling.BLOCKING, EDependencyBlockType.BELOW_TIMESTAMP, dmxOffset) {
+            : base(0, 100, EAddDefaultRangeType.NO_NESTED_HANDLERS, EZeroValueHandling.BLOCKING, EDependencyBlockType.BELOW_TIMESTAMP, dmxOffset, -1, -1, -1) {
             Limit = 100;
             DimmingCurve = CurveManager.getInstance().getFadeCurveInstance(CurveManager.DEFAULT_FADE_CURVE);
             RequireValues = ERequiresValues.ONE;
@@ -285,7 +285,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
             if (parameter.Name == BEAM_COLOR_PARA)
             {
                 if (value is DeviceColor) BeamColor = (DeviceColor)value;
-                else if(value is Color) BeamColor = (DeviceColor)(Color)value;
+                else if(value is System.Drawing.Color) BeamColor = (DeviceColor)(System.Drawing.Color)value;
                 else return false;
                 return true;
             }

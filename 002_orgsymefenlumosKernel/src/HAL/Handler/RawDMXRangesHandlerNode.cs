@@ -95,7 +95,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
                 throw XmlParseExceptionFactory.MissingAttribute("name", ddfnode);
 
 
-            var possibleValues = getPossibleValues().ToList();
+            var possibleValues = getPossibleValues(EHandlerValueType.ALL).ToList();
             
             //check if types for all DMXRanges are specified. Otherwise missing properties are inherited by further 
             //less specified DMXRanges and an exception is thrown

@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.HAL.Placeholders;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.PropertyType;
-using org.symefen.lumos.Kernel.Resources;
+using org.symefen.lumos.Kernel.Resource;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler
 {

@@ -1,4 +1,3 @@
-using LumosLIB.Kernel.Resources;
 using org.symefen.lumos.Kernel.Resource;
 using System;
 using System.Collections.Generic;

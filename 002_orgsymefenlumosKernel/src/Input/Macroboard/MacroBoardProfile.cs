@@ -3,10 +3,8 @@ using LumosLIB.GUI.Windows.PropertyGrid;
 using LumosLIB.Kernel;
 using LumosLIB.Tools;
 using OpenMacroBoard.SDK;
-using org.symefen.lumos.Kernel.Config;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Input.v2;
-using org.symefen.lumos.Kernel.Input.v2.GeneralInput;
 using org.symefen.lumos.Kernel.Messaging;
 using org.symefen.lumos.Kernel.Messaging.Message;
 using org.symefen.lumos.Kernel.Messaging.Producer;
@@ -27,7 +25,7 @@ namespace org.symefen.lumos.Kernel.Input.Macroboard
     /// Holds one key panel's state: a Width by Height grid of pressed flags, per-button foreground
     /// images, background tiles cut from one picture, and the merged image shown per button.
     /// </summary>
-    public class MacroBoardProfile : LumosRemoteObject, IMacroBoardProfile, IMessageProducer
+    public class MacroBoardProfile : LumosRemoteObject, IMacroBoardProfile, IMessageProducer, ILookupable, ILumosSaveable
     {
         public event EventHandler<ProfileButtonPressedEventArgs> PressedChanged;
         public event EventHandler<ProfileButtonImageEventArgs> ImageChanged;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using LumosLIB.Kernel.Input.Macroboard;
+using org.symefen.lumos.Kernel.Input.Macroboard;
 using org.symefen.lumos.Kernel.Input.v2;
 using org.symefen.lumos.Kernel.Log;
 using org.symefen.lumos.Kernel.Net;

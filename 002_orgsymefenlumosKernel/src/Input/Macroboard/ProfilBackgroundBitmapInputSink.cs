@@ -3,7 +3,6 @@ using LumosLIB.Kernel;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Input;
 using org.symefen.lumos.Kernel.Input.v2;
-using org.symefen.lumos.Kernel.Input.v2.GeneralInput;
 using org.symefen.lumos.src.Kernel.Input.v2.GeneralInput;
 using System;
 

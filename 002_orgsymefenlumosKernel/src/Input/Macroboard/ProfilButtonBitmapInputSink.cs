@@ -3,9 +3,9 @@ using LumosLIB.Kernel;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Input;
 using org.symefen.lumos.Kernel.Input.v2;
-using org.symefen.lumos.Kernel.Input.v2.GeneralInput;
 using org.symefen.lumos.src.Kernel.Input.v2.GeneralInput;
 using System;
+using I18n = LumosLIB.Tools.I18n;
 
 namespace org.symefen.lumos.Kernel.Input.Macroboard
 {

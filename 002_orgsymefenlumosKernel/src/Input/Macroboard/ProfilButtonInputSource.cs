@@ -3,6 +3,7 @@ using LumosLIB.Kernel;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Input.v2;
 using System;
+using I18n = LumosLIB.Tools.I18n;
 
 namespace org.symefen.lumos.Kernel.Input.Macroboard
 {

@@ -89,6 +89,17 @@ namespace org.symefen.lumos.Kernel.Input.v2
       LOAD
     }
 
+    /// <summary>
+    /// Init states under which value changes are not held back for a later replay.
+    /// </summary>
+    protected static class PortInitStates
+    {
+      /// <summary>
+      /// Before InitAfterLoadOrCreate has run.
+      /// </summary>
+      public const EInitState Initializing = EInitState.NONE;
+    }
+
     #endregion
 
     #region Properties

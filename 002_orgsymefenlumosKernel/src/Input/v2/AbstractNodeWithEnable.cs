@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using org.symefen.lumos.Kernel.Types;
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;

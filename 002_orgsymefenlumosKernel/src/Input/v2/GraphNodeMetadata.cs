@@ -16,7 +16,7 @@ namespace org.symefen.lumos.Kernel.Input.v2
         public readonly string Description;
         public readonly ParameterCategory Category;
 
-        public GraphNodeMetadata( GraphNodeID id , string type , string name , string description ,ParameterCategory cat )
+        public GraphNodeMetadata( GraphNodeID id , string type , string name , string description ,ParameterCategory cat = null )
         {
             this.ID = id;
             this.Name = name;

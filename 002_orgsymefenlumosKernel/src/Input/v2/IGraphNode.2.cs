@@ -1,5 +1,5 @@
 using LumosLIB.Kernel;
-using LumosLIB.Kernel.Resources;
+using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Naming;
 using System;
 using System.Collections.ObjectModel;

@@ -182,6 +182,16 @@ namespace org.symefen.lumos.Kernel.Input.v2
             return p;
         }
 
+        protected IGraphNodeInputPort AddInputPort( string inputName )
+        {
+            return AddInputPort( null , inputName );
+        }
+
+        protected IGraphNodeOutputPort AddOutputPort( string outputName )
+        {
+            return AddOutputPort( null , outputName );
+        }
+
         protected void RemovePort( IGraphNodeInputPort port )
         {
             // The check matches by ID, but Remove uses the list's equality, so an equal ID held by

@@ -1,5 +1,5 @@
 using LumosLIB.Kernel;
-using LumosLIB.Kernel.Resources;
+using org.symefen.lumos.Kernel.Resource;
 using System;
 
 namespace org.symefen.lumos.Kernel.Input.v2

@@ -31,6 +31,7 @@ using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.Settings;
 using LumosLIB.Tools.I18n;
 using LumosLIB.Kernel;
+using EChangeType = org.symefen.lumos.Kernel.Messaging.Message.AbstractChangedMessage.EChangeType;
 
 namespace org.symefen.lumos.Kernel.Input.v2
 {
@@ -1350,7 +1351,7 @@ namespace org.symefen.lumos.Kernel.Input.v2
             if (item.hasValue<string>("Name")) bank.Name = item.getValue<string>("Name");
             // A bank saved without a number gets the lowest free number among banks already
             // registered, as in CreateNewBank.
-            if (item.hasValue<string>("Number")) bank.Number = item.getValue<uint>("Number");
+            if (item.hasValue<uint>("Number")) bank.Number = item.getValue<uint>("Number");
             else
             {
                 var usedNumbers = UsedBankNumbers();
@@ -1460,7 +1461,7 @@ namespace org.symefen.lumos.Kernel.Input.v2
                         // Normal Node
                         ManagedTreeItem nodeItem = new ManagedTreeItem(node.Type);
                         nodeItem.setValue("ID", node.ID);
-                        nodeItem.setValue("Name", nodeItem.Name);
+                        nodeItem.setValue("Name", node.Name);
                         node.SaveParameters(nodeItem);
                         AbstractNodeFactory.SaveInputAndOutputPortIDsAndNames(node, nodeItem);
                         nodes.AddChild(nodeItem);
@@ -1698,7 +1699,7 @@ namespace org.symefen.lumos.Kernel.Input.v2
             {
                 return Environment.NewLine +
                        "status: Prints the overall status." + Environment.NewLine +
-                       "graphs: Prints the overall status." + Environment.NewLine +
+                       "graphs: Prints the status of every graph." + Environment.NewLine +
                        "exit: Return to previous menu." + Environment.NewLine +
                        "help: Prints this help." + Environment.NewLine +
                        Environment.NewLine;

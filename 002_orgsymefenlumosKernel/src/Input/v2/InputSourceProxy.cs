@@ -3,7 +3,6 @@ using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.Plugin;
-using org.symefen.lumos.Kernel.Session;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;

@@ -84,6 +84,12 @@ namespace org.symefen.lumos.Kernel.Input.v2 {
 			}
 		}
 
+		public static LumosLIB.Kernel.ParameterCategory MACROBOARDS {
+			get {
+				return new LumosLIB.Kernel.ParameterCategory(_("Wrapper"), new LumosLIB.Kernel.ParameterCategory(_("Macro Boards")));
+			}
+		}
+
 		public static LumosLIB.Kernel.ParameterCategory MODBUS {
 			get {
 				// Three levels deep: Wrapper, then Fieldbus, then Modbus.

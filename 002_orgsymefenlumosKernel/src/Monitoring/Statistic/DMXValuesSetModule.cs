@@ -1,5 +1,4 @@
 using org.symefen.lumos.Kernel.Run;
-using org.symefen.lumos.Kernel.Statistic;
 using LumosLIB.Tools;
 
 namespace org.symefen.lumos.Kernel.Monitoring.Statistic

@@ -6,11 +6,9 @@ using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
 using LumosLIB.Tools.Saving;
 using org.symefen.lumos.Kernel.Naming;
-using org.symefen.lumos.Kernel.PropertyValue.Attachable.Fanning;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Scene;
 using org.symefen.lumos.Kernel.Scene.Fanning;
-using org.symefen.lumos.Kernel.Services.GarbageCollection;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Attachable
 {

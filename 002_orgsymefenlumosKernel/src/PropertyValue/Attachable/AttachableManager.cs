@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Drawing;
 using System.Linq;
 using LumosLIB.Kernel;
-using LumosLIB.Kernel.ColorConstants;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
@@ -19,7 +18,6 @@ using org.symefen.lumos.Kernel.PropertyValue.Effect;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Run;
 using org.symefen.lumos.Kernel.Scene.Fanning;
-using org.symefen.lumos.Kernel.Serialization;
 using org.symefen.lumos.Kernel.Settings;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Attachable {

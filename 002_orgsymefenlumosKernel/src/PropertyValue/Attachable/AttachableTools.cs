@@ -1,4 +1,3 @@
-using LumosLIB.Cloning;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.PropertyValue.Effect;
 using System;
@@ -16,7 +15,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Attachable {
         /// A fanned value is expanded to one entry per target; any other value becomes a
         /// one-element array that every target shares.
         /// </summary>
-        public static Object[] FillObjectArrays(Object value, int count) {
+        public static Object[] FillObjectArrays(this Object value, int count) {
             if (value is Scene.Fanning.IFannedValue)
                 return ((Scene.Fanning.IFannedValue)value).getFannedValues(count);
             else

@@ -1,5 +1,4 @@
 using System;
-using org.symefen.lumos.Libs;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Blending
 {

@@ -1,21 +1,13 @@
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Scene.Fanning;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.Impl;
 using org.symefen.lumos.Kernel.Parameter;
-using org.symefen.lumos.Kernel.Parameter.Attachable;
 using org.symefen.lumos.Kernel.PropertyValue;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable;
-using org.symefen.lumos.Kernel.PropertyValue.Effect.Library;
-using org.symefen.lumos.Kernel.PropertyValue.Effect.Library.Composition;
 using org.symefen.lumos.Kernel.PropertyValue.EffectVisalizationData;
-using org.symefen.lumos.Kernel.PropertyValue.Function.Extension.Custom;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.Scene.Fanning;
-using org.symefen.lumos.Kernel.Scene.PropertyValue.Effect.Library.Composition;
-using org.symefen.lumos.Kernel.Scene.PropertyValue.Function.Extension.Custom;
-using org.symefen.lumos.Resource;
-using org.symefen.lumos.Security;
+using org.symefen.lumos.Kernel.Resource;
 using System;
 using System.Linq;
 

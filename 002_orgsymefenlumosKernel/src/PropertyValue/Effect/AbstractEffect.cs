@@ -1,5 +1,5 @@
 using org.symefen.lumos.Kernel.PropertyValue.Attachable;
-using org.symefen.lumos.Resource;
+using org.symefen.lumos.Kernel.Resource;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -48,7 +48,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect {
             // Children inherit the context, timestamp and parent ID before their first parameter
             // update.
             abstractEffect.setUsingContext(UsingContext);
-            abstractEffect.setUsingPropertyContext(UsingPropertyContext);
+            abstractEffect.setUsingPropertyContext(UsingPropertyContext, false);
             abstractEffect.Timestamp = Timestamp;
             abstractEffect.ParentID = ID;
             currentFreeChildren.Add(abstractEffect);

@@ -1,8 +1,6 @@
-using org.symefen.lumos.Kernel.App;
 using org.symefen.lumos.Kernel.Log;
 using org.symefen.lumos.Kernel.PropertyValue.EffectVisalizationData;
-using LumosLIB.Kernel.PropertyType;
-using LumosLIB.Kernel.PropertyType.BaseType;
+using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable;
 using org.symefen.lumos.Kernel.Scene.Fanning;
 using LumosLIB.Tools;

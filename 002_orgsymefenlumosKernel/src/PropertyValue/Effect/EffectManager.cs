@@ -15,7 +15,6 @@ using org.symefen.lumos.Kernel.PropertyValue.Attachable;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable.Adapter;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Run;
-using org.symefen.lumos.Kernel.Services;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -4,14 +4,10 @@ using System.Linq;
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Kernel.Scene.Fanning;
-using LumosLIB.Kernel.Source;
-using LumosLIB.Kernel.Source.Default;
 using LumosLIB;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable;
-using org.symefen.lumos.Kernel.PropertyValue.Attachable.Effect;
-using org.symefen.lumos.Kernel.PropertyValue.Attachable.Filter;
 using org.symefen.lumos.Kernel.Scene.Fanning;
 using Lumos.GUI.UICustomization;
 

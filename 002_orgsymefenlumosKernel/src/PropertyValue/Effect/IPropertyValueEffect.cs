@@ -12,7 +12,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect {
     /// assembly.
     /// </summary>
     [AssemblyScanInterface]
-    public interface IPropertyValueEffect : ILumosSaveable, IGUIPropertyValueEffect {
+    public interface IPropertyValueEffect : IPropertyAttachable, ILumosSaveable, IGUIPropertyValueEffect {
         /// <summary>
         /// Creates a 'dataCount'*'cardinality'-matrix which represents the 
         /// production of data of the effect in a 'dataCount'-time-span.

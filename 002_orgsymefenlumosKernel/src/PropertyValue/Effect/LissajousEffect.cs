@@ -8,7 +8,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using org.symefen.lumos.Kernel.PropertyType;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.Mover;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Effect
 {

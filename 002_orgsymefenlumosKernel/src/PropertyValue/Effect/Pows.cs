@@ -4,7 +4,6 @@ using System.Linq;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.Scene.Fanning;
 using LumosLIB.Kernel;
-using LumosLIB.Kernel.Attributes;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable;
 using LumosLIB.Tools;
 using LumosLIB.Kernel.Log;

@@ -5,7 +5,6 @@ using org.symefen.lumos.Kernel.Scene.Fanning;
 using System.Collections.Generic;
 using LumosLIB.Tools;
 using System;
-using org.symefen.lumos.Kernel.Mover;
 using Lumos.GUI.UICustomization;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Effect

@@ -1,7 +1,6 @@
 using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.Scene.Fanning;
-using org.symefen.lumos.Kernel.Mover;
 using LumosLIB.Tools;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Effect

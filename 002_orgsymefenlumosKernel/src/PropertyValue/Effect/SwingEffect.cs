@@ -1,7 +1,6 @@
 using System;
 using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.Scene.Fanning;
-using org.symefen.lumos.Kernel.Mover;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Effect
 {

@@ -2,7 +2,6 @@ using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Scene.Fanning;
 using System;
-using org.symefen.lumos.Kernel.Mover;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Effect
 {

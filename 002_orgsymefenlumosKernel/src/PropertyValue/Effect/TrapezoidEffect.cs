@@ -5,7 +5,6 @@ using org.symefen.lumos.Kernel.Scene.Fanning;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using org.symefen.lumos.Kernel.Mover;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Effect
 {

@@ -1,6 +1,5 @@
 using System;
 using LumosLIB.Kernel.Log;
-using org.symefen.lumos.Kernel.Mover;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Effect
 {

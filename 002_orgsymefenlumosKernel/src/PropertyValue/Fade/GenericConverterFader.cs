@@ -2,6 +2,7 @@ using System;
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
+using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.PropertyType.Converter;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Fade

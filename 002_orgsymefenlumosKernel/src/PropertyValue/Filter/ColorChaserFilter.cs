@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Log;
@@ -7,7 +8,6 @@ using org.symefen.lumos.Kernel.PropertyValue.Attachable;
 using org.symefen.lumos.Kernel.PropertyValue.Fade;
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Log;
-using org.symefen.lumos.Kernel.PropertyValue.Filter.Range;
 using org.symefen.lumos.Kernel.Scene.Fanning;
 using org.symefen.lumos.Kernel.PropertyType.Converter;
 using LumosLIB.Tools;

@@ -73,7 +73,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
             Bitmap result = new Bitmap(iconSize, iconSize);
             // The preview advances one gobo every 250 ms.
             long time = timeInMs / 250;
-            var items = GoboItemList.DefaultGobos;
+            IList<string> items = GoboItemList.DefaultGobos;
             if (ElementListInternal.Count > 1)
             {
                 var goboList = ElementListInternal.Select(c => c.ToGobo(false)).NotNull().Select(c => c.GoboName).ToList();

@@ -14,7 +14,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter {
     /// </summary>
     [AssemblyScanInterface]
     public interface IPropertyValueFilter:
-        ILumosSaveable, IGUIPropertyValueFilter {
+        IPropertyAttachable, ILumosSaveable, IGUIPropertyValueFilter {
         /// <summary>
         /// Checks if the given parameter bag defines all neccessary parameters to set up 
         /// this filter and that the given device property supports this filter

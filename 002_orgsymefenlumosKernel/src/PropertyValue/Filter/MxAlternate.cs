@@ -10,7 +10,6 @@ using System.Linq;
 using System.Runtime.Remoting;
 using LumosLIB.Kernel.Log;
 using Lumos.GUI.UICustomization;
-using org.symefen.lumos.Kernel.Scene.Programming;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Filter {
 

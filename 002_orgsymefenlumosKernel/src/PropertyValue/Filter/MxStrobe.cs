@@ -10,7 +10,6 @@ using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.Scene.Fanning;
 using LumosLIB.Kernel.Scene.Fanning;
 
-using org.symefen.lumos.Kernel.Utilities;
 using System.Linq;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Filter

@@ -12,7 +12,6 @@ using LumosLIB.Kernel.Scene.Fanning;
 using System.Drawing;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
-using org.symefen.lumos.Kernel.Application;
 using org.symefen.lumos.Kernel;
 using LumosLIB.Tools;
 

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using org.symefen.lumos.Kernel.Resource.Datastore.File;
 using LumosLIB.Kernel.Log;
 using System.Collections.ObjectModel;
 using LumosLIB.Tools;
-using LumosLIB.Tools.IO;
 using org.symefen.lumos.Kernel.HAL.Affinity;
 using org.symefen.lumos.Kernel.Resource.Filter;
 using org.symefen.lumos.Kernel.Run;
@@ -255,7 +253,7 @@ namespace org.symefen.lumos.Kernel.Resource.Datastore {
                         addedFromOtherPaths = true;
                     }
 
-                if (singleLog.IsDebugEnabled) singleLog.Debug($"Found {ret.Count} resources of type {type} in Project and all paths [{Implode(relativePaths, ", ", false)}]. Now filtering.");
+                if (singleLog.IsDebugEnabled) singleLog.Debug($"Found {ret.Count} resources of type {type} in Project and all paths [{relativePaths.Implode(", ", false)}]. Now filtering.");
 
                 filter.FilterList(ret, type, c => c.Name);
 
@@ -274,7 +272,7 @@ namespace org.symefen.lumos.Kernel.Resource.Datastore {
                     }
                 }
 
-                if (singleLog.IsDebugEnabled) singleLog.Debug($"Returning {ret.Count} resources of type {type} in Project and all paths [{Implode(relativePaths, ", ", false)}].");
+                if (singleLog.IsDebugEnabled) singleLog.Debug($"Returning {ret.Count} resources of type {type} in Project and all paths [{relativePaths.Implode(", ", false)}].");
                 return ret.AsReadOnly();
             } else return null;
         }

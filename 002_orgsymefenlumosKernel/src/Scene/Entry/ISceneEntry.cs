@@ -17,7 +17,7 @@ namespace org.symefen.lumos.Kernel.Scene.Entry {
     /// <summary>
     /// Encapsulates a device property with value, delay, and fade time to bo orchestrated.
     /// </summary>
-    public interface ISceneEntry : IGUISceneEntry {
+    public interface ISceneEntry : IGUISceneEntry, ILookupable, ILumosSaveable, System.IDisposable {
         /// <summary>
         /// Gets or sets target device group.
         /// </summary>

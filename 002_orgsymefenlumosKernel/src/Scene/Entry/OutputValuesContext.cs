@@ -15,7 +15,7 @@ namespace org.symefen.lumos.Kernel.Scene.Entry
         public readonly IFannedValue ContainerDelayDown;
         public readonly IRealtimeTimestamp FilterTimestamp;
 
-        public OutputValuesContext(IFannedValue containerFade, IFannedValue containerFadeDown, IFannedValue containerDelay, IFannedValue containerDelayDown, IRealtimeTimestamp filterTimestamp)
+        public OutputValuesContext(IFannedValue containerFade, IFannedValue containerFadeDown, IFannedValue containerDelay, IFannedValue containerDelayDown, IRealtimeTimestamp filterTimestamp = null)
         {
             // Each timing value is checked up front so a caller fails here rather than when the
             // values are read later.

@@ -143,7 +143,7 @@ namespace org.symefen.lumos.Kernel.Scene.Entry
         /// <summary>
         /// Unknown view modes fall back to value rows.
         /// </summary>
-        public static IList<GroupState> GenerateStates(IList<ISceneEntry> entrys, EViewMode viewMode)
+        public static IList<GroupState> GenerateStates(this IList<ISceneEntry> entrys, EViewMode viewMode)
         {
             switch (viewMode)
             {
@@ -426,12 +426,12 @@ namespace org.symefen.lumos.Kernel.Scene.Entry
         /// <summary>
         /// Disabled devices are left out unless includeDisabledDevices is true.
         /// </summary>
-        public static ReadOnlyCollection<IDeviceProperty> GetUsableDeviceProperties(ISceneEntry entry, bool includeDisabledDevices = false)
+        public static ReadOnlyCollection<IDeviceProperty> GetUsableDeviceProperties(this ISceneEntry entry, bool includeDisabledDevices = false)
         {
             return GetUsableDeviceProperties(entry.DeviceGroup.Devices, entry.DeviceProperty, includeDisabledDevices);
         }
 
-        public static ReadOnlyCollection<IDeviceProperty> GetUsableDeviceProperties(IEnumerable<IDevice> devices, IDeviceProperty prop, bool includeDisabledDevices = false)
+        public static ReadOnlyCollection<IDeviceProperty> GetUsableDeviceProperties(this IEnumerable<IDevice> devices, IDeviceProperty prop, bool includeDisabledDevices = false)
         {
             var query = includeDisabledDevices ? devices : devices.Where(c => c.Enabled);
             // Each device may contribute several matching properties, one per match found by

@@ -175,7 +175,7 @@ namespace org.symefen.lumos.Kernel.Scene.Fade
         /// <returns>System.Int32</returns>
         public int trigger()
         {
-            EFadeType e = this.FadeIn ? EFadeType.IN : EFadeType.OUT;
+            EFadeType e = this.FadeIn ? EFadeType.FADE_IN : EFadeType.FADE_OUT;
             // An inactive register stops the fade immediately without calling the subclass.
             if (!this.Register.Active)
             {

@@ -5,7 +5,6 @@ using LumosLIB.Tools;
 using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.HAL;
 using org.symefen.lumos.Kernel.PropertyValue;
-using org.symefen.lumos.Kernel.Fixture.Property;
 
 namespace org.symefen.lumos.Kernel.Scene.Fade
 {

@@ -6,8 +6,8 @@ using LumosLIB.Kernel.Log;
 using LumosLIB.Kernel.Scene.Fanning;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.Property;
 using org.symefen.lumos.Kernel.PropertyType.Converter;
+using org.symefen.lumos.Kernel.PropertyType;
 
 namespace org.symefen.lumos.Kernel.Scene.Fanning
 {

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.Property;
 using org.symefen.lumos.Kernel.PropertyType.Converter;
 
 namespace org.symefen.lumos.Kernel.Scene.Fanning

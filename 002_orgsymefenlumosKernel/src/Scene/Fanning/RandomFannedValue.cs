@@ -3,6 +3,7 @@ using System.Linq;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.PropertyType.Converter;
+using org.symefen.lumos.Kernel.PropertyType;
 
 namespace org.symefen.lumos.Kernel.Scene.Fanning
 {

@@ -39,7 +39,7 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger {
         /// <summary>
         /// prevSceneOffset and prevSceneDuration are null when no previous scene applies.
         /// </summary>
-        bool triggerScene(IScene scene, ETriggerReason reason, long? prevSceneOffset, long? prevSceneDuration);
+        bool triggerScene(IScene scene, ETriggerReason reason, long? prevSceneOffset = null, long? prevSceneDuration = null);
 
         ETriggerReason getLastReason(IScene scene);
 

@@ -1,14 +1,10 @@
 using org.symefen.lumos.Kernel.PropertyValue.Attachable;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable.Adapter;
 using org.symefen.lumos.Kernel.PropertyValue.Effect;
-using org.symefen.lumos.Kernel.PropertyValue.Validatable;
 using org.symefen.lumos.Kernel.Run;
 using org.symefen.lumos.Kernel.Scene;
 using org.symefen.lumos.Kernel.Scene.Entry;
-using org.symefen.lumos.Kernel.Scene.Environment;
-using org.symefen.lumos.Kernel.Scene.Environment.Timestamp;
 using org.symefen.lumos.Kernel.Scene.Fade;
-using org.symefen.lumos.Kernel.Scene.Fader;
 using org.symefen.lumos.Kernel.SceneList;
 using System;
 using System.Collections.Generic;

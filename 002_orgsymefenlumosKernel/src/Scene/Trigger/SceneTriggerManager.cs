@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.RegularExpressions;
-using org.symefen.lumos.LumosLIB.Tools;
+using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.AssemblyScan;
 using org.symefen.lumos.Kernel.Exceptions;
 using System.Security;
@@ -17,7 +17,7 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger
     /// Singleton registry: it keeps one prototype per supported expression and creates a separate
     /// trigger instance for each scene list.
     /// </summary>
-    public class SceneTriggerManager : AbstractManagerAndService, AssemblyScan.IAssemblyListener
+    public class SceneTriggerManager : AbstractManagerAndService, ILumosManager, AssemblyScan.IAssemblyListener
     {
 
         /// <summary>

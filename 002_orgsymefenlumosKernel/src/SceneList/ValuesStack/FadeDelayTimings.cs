@@ -13,7 +13,7 @@ namespace org.symefen.lumos.Kernel.SceneList.ValuesStack
         public readonly long? DelayDown;
         public readonly long? DelayOut;
 
-        public FadeDelayTimings(long? fade, long? fadeDown, long? delay, long? delayDown, long? fadeOut, long? delayOut)
+        public FadeDelayTimings(long? fade, long? fadeDown, long? delay, long? delayDown, long? fadeOut = null, long? delayOut = null)
         {
             Fade = fade;
             FadeDown = fadeDown;

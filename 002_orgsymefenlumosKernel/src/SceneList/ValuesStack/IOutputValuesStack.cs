@@ -26,6 +26,10 @@ namespace org.symefen.lumos.Kernel.SceneList.ValuesStack
 		/// </summary>
 		REQUEST_PAUSE_DELAYED = 1 << 2,
 		/// <summary>
+		/// Fade-in finished, output goes on (e.g. a running effect).
+		/// </summary>
+		CONTINOUS = 1 << 3,
+		/// <summary>
 		/// Waiting for end of run to fade out.
 		/// </summary>
 		REQUEST_FADE_OUT = 1 << 5,

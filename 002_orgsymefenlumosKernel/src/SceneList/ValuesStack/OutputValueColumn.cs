@@ -60,7 +60,7 @@ namespace org.symefen.lumos.Kernel.SceneList.ValuesStack
         {
             lock (_items)
             {
-                if (_items.Remove(item))
+                if (_items.Remove(item.Index))
                     item.Column = null;
             }
         }

@@ -1035,7 +1035,7 @@ namespace org.symefen.lumos.Kernel.SceneList.ValuesStack
                             {
                                 Double percent = (item.FadePercent * 100d).Limit(0d, 100d);
                                 SceneFadeArgs e = new SceneFadeArgs(percent, item.Index,
-                                    item.IsAutoprepareItem ? EFadeType.AUTOPREPARE : EFadeType.PLAYBACK)
+                                    item.IsAutoprepareItem ? EFadeType.AUTOPREPARE : EFadeType.FADE_IN)
                                     {
                                         FadeTimeLeft =
                                             (Int64)((1d - item.LastFadePercent.Limit(0d, 1d)) * item.FadeTime),

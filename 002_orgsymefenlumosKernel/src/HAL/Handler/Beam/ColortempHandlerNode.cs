@@ -135,14 +135,14 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Beam
 
 
             var without = _customColorNodes.Where(c => !c.Colortemp.HasValue).Select(c => c.HandlerName).ToList();
-            if (without.NotEmpty()) throw new XmlParseException(I18n.Translatable._("Kelvin Values not properly defined in Nodes: {0}", without.Implode(", ")));
+            if (without.NotEmpty()) throw new XmlParseException(LumosLIB.Tools.I18n.Translatable._("Kelvin Values not properly defined in Nodes: {0}", without.Implode(", ")));
 
 
             var kelvins = _customColorNodes.Select(c => c.Colortemp).NotNull();
 
             // Duplicate Kelvin values would leave the blend undefined between two equal points.
             if (kelvins.Distinct().Count() != _customColorNodes.Count)
-                throw new XmlParseException(I18n.Translatable._("Kelvin Values not properly defined in Subnodes: {0}", kelvins.Implode(", ")), ddfnode);
+                throw new XmlParseException(LumosLIB.Tools.I18n.Translatable._("Kelvin Values not properly defined in Subnodes: {0}", kelvins.Implode(", ")), ddfnode);
 
             // ColortempLogic expects ascending Kelvin, and result indices map straight onto this
             // list.

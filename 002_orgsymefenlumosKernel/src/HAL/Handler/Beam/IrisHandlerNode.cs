@@ -1,5 +1,3 @@
-using LumosLIB.Kernel.HAL.DmxModel;
-using LumosLIB.Kernel.HAL.LumosFixtures;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.PropertyType;

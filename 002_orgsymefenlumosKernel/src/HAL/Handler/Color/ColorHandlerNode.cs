@@ -7,7 +7,6 @@ using System.Xml;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.HAL.Handler.Color.Mix;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.PropertyValue;
 using LumosLIB.Kernel.Log;

@@ -3,7 +3,6 @@ using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
 using org.symefen.lumos.Kernel.PropertyType;
-using org.symefen.lumos.StaticResources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,7 +34,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Effect
         /// Frost is a switch over 0 to 100 with On and Off states; a zero value releases the
         /// channel, and dependency blocking is decided by timestamp.
         /// </summary>
-        private FrostHandlerNode() : base(0, 100, "On", "Off", AbstractRangesHandlerNode.EZeroValueHandling.RELEASE, AbstractRangesHandlerNode.EDependencyBlockType.BY_TIMESTAMP)
+        private FrostHandlerNode() : base(0, 100, "On", "Off", EZeroValueHandling.RELEASE, EDependencyBlockType.BY_TIMESTAMP)
         {
             // One handler value is enough for this node to be usable.
             base.RequireValues = AbstractRangesHandlerNode.ERequiresValues.ONE;

@@ -5,7 +5,6 @@ using System.Linq;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.Labeling;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using LumosLIB.Tools;
 
@@ -132,7 +131,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Effect
 				// If no rotation node was parsed, a speed type with a range of 0–5 is used
 				// instead.
 				if (wheelrotationNode != null) return wheelrotationNode.getTypeInstance<LumosDouble>();
-				else return new SpeedType<LumosDouble>(defaultMin: 0, defaultMax: 5);
+				else return new SpeedType<LumosDouble>(min: 0, max: 5);
 			}
 			else return base.getPropTypeInstance(prop);
 		}

@@ -4,11 +4,9 @@ using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
-using org.symefen.lumos.Kernel.GridData;
 using org.symefen.lumos.Kernel.HAL.Handler.Color;
 using org.symefen.lumos.Kernel.HAL.Handler.Dimmer;
 using org.symefen.lumos.Kernel.PropertyType;
-using org.symefen.lumos.StaticResources;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -297,7 +295,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Matrix
                 }
                 if (colorProperty == null)
                 {
-                    colorProperty = new ColorProperty(ParentBeam, reportsChanges: true, isCaseSensitive: false, isUnichrome: false);
+                    colorProperty = new ColorProperty(ParentBeam, hasRgb: true, hasCmy: false, hasHsv: false);
                 }
                 return new List<PropertyDependencyBag> { new PropertyDependencyBag(dimmerProperty, getDependencies()), new PropertyDependencyBag(colorProperty, getDependencies()) };
             }

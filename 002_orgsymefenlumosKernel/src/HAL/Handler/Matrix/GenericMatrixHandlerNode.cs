@@ -7,12 +7,13 @@ using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
-using org.symefen.lumos.Kernel.Fixture;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.PropertyValue.Blending;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler.Matrix
 {
+    using Color = System.Drawing.Color;
+
     public static class MatrixHandlerTools
     {
         /// <summary>

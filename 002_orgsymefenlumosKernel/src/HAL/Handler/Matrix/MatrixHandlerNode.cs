@@ -5,6 +5,7 @@ using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
 using org.symefen.lumos.Kernel.DeviceProperties;
+using org.symefen.lumos.Kernel.DeviceProperties.Base;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.HAL.Handler.Color;
 using org.symefen.lumos.Kernel.HAL.Handler.Matrix.Decorator;

@@ -11,7 +11,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Misc
 		/// Switches between 0 (Off) and 100 (On) and needs exactly one value.
 		/// </summary>
 		CoolHandlerNode()
-			: base(0, 100, "On", "Off", HAL.AbstractFloatingPointHandlerNode.EZeroValueHandling.NORMAL, EDependencyBlockType.BY_TIMESTAMP)
+			: base(0, 100, "On", "Off", EZeroValueHandling.NORMAL, EDependencyBlockType.BY_TIMESTAMP)
 		{
 			RequireValues = ERequiresValues.ONE;
 		}
@@ -49,7 +49,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Misc
 		/// Same 0–100 On/Off switch setup as the cool handler, but for heat.
 		/// </summary>
 		HeatHandlerNode()
-			: base(0, 100, "On", "Off", HAL.AbstractFloatingPointHandlerNode.EZeroValueHandling.NORMAL, EDependencyBlockType.BY_TIMESTAMP)
+			: base(0, 100, "On", "Off", EZeroValueHandling.NORMAL, EDependencyBlockType.BY_TIMESTAMP)
 		{
 			RequireValues = ERequiresValues.ONE;
 		}

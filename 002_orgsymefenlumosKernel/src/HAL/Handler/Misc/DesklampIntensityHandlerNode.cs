@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using log4net;
 using log4net.Core;
 using LumosLIB.Kernel.Log;
-using org.symefen.lumos.Kernel.Devices.Base;
 using org.symefen.lumos.Kernel.Exceptions;
 using LumosLIB.Kernel;
 using System.Collections;
@@ -76,7 +75,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Misc
 
 		protected override IPropertyType getPropTypeInstance(IDeviceProperty prop)
 		{
-			return new IntensityType<double>();
+			return new IntensityType<double>(0, 100);
 		}
 
 		protected override IDeviceProperty SingleHandleProperty

@@ -4,7 +4,6 @@ using DeskLamp;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.Devices;
-using org.symefen.lumos.Kernel.HAL.Exceptions;
 using org.symefen.lumos.Kernel.PropertyType;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler.Misc

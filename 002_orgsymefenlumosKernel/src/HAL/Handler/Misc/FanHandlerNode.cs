@@ -1,22 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using org.symefen.lumos.Kernel.Validator;
-using org.symefen.lumos.Kernel.Validator.BaseProperty;
-using org.symefen.lumos.Kernel.Validator.DeviceProperty;
 using log4net.Core;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
-using org.symefen.lumos.Kernel.Labeling;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.Handler;
 using org.symefen.lumos.Kernel.HAL.Handler.Effect;
 using LumosLIB.Tools;
 using LumosLIB.Kernel.Log;
 using log4net;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using LumosLIB.Kernel;
-using static org.symefen.lumos.Kernel.HAL.AbstractFloatingPointHandlerNode;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler.Misc
 {
@@ -35,7 +29,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Misc
 
 		private double _autoFanIntensityFactor = 0.0;
 
-		FanHandlerNode() : base(0, 100, "On", "Off", HAL.AbstractFloatingPointHandlerNode.EZeroValueHandling.NORMAL, EDependencyBlockType.BY_TIMESTAMP)
+		FanHandlerNode() : base(0, 100, "On", "Off", EZeroValueHandling.NORMAL, EDependencyBlockType.BY_TIMESTAMP)
 		{
 			RequireValues = ERequiresValues.ONE;
 		}
@@ -203,7 +197,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Misc
 	{
 		FogProperty fogProperty;
 
-		FogHandlerNode() : base(0, 100, "On", "Off", HAL.AbstractFloatingPointHandlerNode.EZeroValueHandling.NORMAL, EDependencyBlockType.BY_TIMESTAMP)
+		FogHandlerNode() : base(0, 100, "On", "Off", EZeroValueHandling.NORMAL, EDependencyBlockType.BY_TIMESTAMP)
 		{
 			RequireValues = ERequiresValues.ONE;
 		}

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.DeviceProperties;
-using org.symefen.lumos.Kernel.HAL.Exceptions;
 using org.symefen.lumos.Kernel.PropertyType;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler.Position

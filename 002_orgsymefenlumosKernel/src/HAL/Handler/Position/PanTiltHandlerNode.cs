@@ -4,9 +4,7 @@ using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.Devices;
-using org.symefen.lumos.Kernel.HAL.Exceptions;
 using org.symefen.lumos.Kernel.PropertyType;
-using org.symefen.lumos.Kernel.Services;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler.Position
 {

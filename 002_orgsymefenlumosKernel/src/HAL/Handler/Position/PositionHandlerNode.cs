@@ -10,7 +10,6 @@ using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Mixer;
 using org.symefen.lumos.Kernel.PropertyType;
 using System;
-using org.symefen.lumos.Kernel.Services;
 using System.Collections;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler.Position

@@ -10,6 +10,7 @@ using org.symefen.lumos.Kernel.PropertyType;
 using DMXLIB;
 using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
+using static LumosLIB.Tools.I18n.Translatable;
 using org.symefen.lumos.Kernel.Exceptions;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Kernel;

@@ -2,19 +2,13 @@ using System;
 using System.Xml;
 using System.Collections.Generic;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.DeviceObjects;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.PropertyType;
 using Microsoft.Xna.Framework.Graphics;
-using org.symefen.lumos.Kernel.Editor;
-using org.symefen.lumos.Kernel.DeviceChannels;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Project;
-using org.symefen.lumos.Kernel.HAL.Exceptions;
-using org.symefen.lumos.Kernel.Application;
 using System.Linq;
 using org.symefen.lumos.Kernel.HAL.Handler.Helper;
-using org.symefen.lumos.Kernel.HAL.Handler.Exceptions;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler.ShutterDimmer
 {

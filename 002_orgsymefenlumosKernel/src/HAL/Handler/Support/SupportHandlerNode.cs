@@ -6,9 +6,7 @@ using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.PropertyType;
-using org.symefen.lumos.Kernel.HAL.Handler.Exceptions;
 using org.symefen.lumos.Kernel.Project;
-using org.symefen.lumos.Kernel.Editor;
 
 namespace org.symefen.lumos.Kernel.HAL.Handler.Support
 {
@@ -252,7 +250,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Support
             // Never returns null: callers get an empty context bound to the device manager
             // instead.
             if (result == null)
-                result = new HALHandleContext(null, null, false, DeviceManager.getInstance(), null);
+                result = new HALHandleContext(null, null, false, DeviceManager.getInstance() as Mixer.IValueSource, null);
             return result;
 
         }

@@ -3,7 +3,6 @@ using System.Xml;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.Procedure;
 
 namespace org.symefen.lumos.Kernel.HAL.Procedures.Action
 {

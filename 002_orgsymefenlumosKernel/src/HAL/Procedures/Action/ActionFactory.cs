@@ -4,7 +4,6 @@ using System.Xml;
 using LumosLIB.Tools;
 using log4net;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.Procedure;
 using org.symefen.lumos.Kernel.Run;
 
 namespace org.symefen.lumos.Kernel.HAL.Procedures.Action

@@ -20,6 +20,41 @@ namespace org.symefen.lumos.Kernel.Input.v2.Adaptor
         /// </summary>
         private const double EPSILON_NUMERIC_TO_NUMERIC = 0.001;
 
+        private static bool IsNumeric(EWellKnownInputType t) => t == EWellKnownInputType.SINGLE || t == EWellKnownInputType.DOUBLE;
+
+        private static bool IsBool(EWellKnownInputType t) => t == EWellKnownInputType.BOOL || t == EWellKnownInputType.TRIGGER;
+
+        /// <summary>
+        /// NONE and UNKNOWN on either side get no automatic graph (-1); equal kinds rate highest,
+        /// converter chains lower.
+        /// </summary>
+        protected override int GetGraphQuality(EWellKnownInputType sourceType, EWellKnownInputType sinkType)
+        {
+            if (sourceType == EWellKnownInputType.NONE || sourceType == EWellKnownInputType.UNKNOWN ||
+                sinkType == EWellKnownInputType.NONE || sinkType == EWellKnownInputType.UNKNOWN) return -1;
+            if (IsNumeric(sourceType) && IsNumeric(sinkType)) return 90;
+            if (IsBool(sourceType) && IsBool(sinkType)) return 90;
+            if (sourceType == sinkType) return 100;
+            if (IsNumeric(sourceType) && (IsBool(sinkType) || sinkType == EWellKnownInputType.COLOR)) return 50;
+            if (IsBool(sourceType) && IsNumeric(sinkType)) return 50;
+            return -1;
+        }
+
+        public override void FillGraph(QualityContext ctx, IGraph graph, GraphNodePortID sourcePortId, GraphNodePortID sinkPortId, bool addFeedbackIfPossible)
+        {
+            if (IsNumeric(ctx.SourceType))
+            {
+                if (IsNumeric(ctx.SinkType)) FillNumericToNumeric(graph, sourcePortId, sinkPortId, ctx);
+                else if (IsBool(ctx.SinkType)) FillNumericToBool(graph, sourcePortId, sinkPortId, ctx);
+                else if (ctx.SinkType == EWellKnownInputType.COLOR) FillNumericToColor(graph, sourcePortId, sinkPortId, ctx);
+            }
+            else if (IsBool(ctx.SourceType) && IsNumeric(ctx.SinkType))
+                FillBoolToNumeric(graph, sourcePortId, sinkPortId, ctx);
+            // Same kind on both sides: no conversion needed
+            else if (IsBool(ctx.SourceType) && IsBool(ctx.SinkType) || ctx.SourceType == ctx.SinkType)
+                InputManager.getInstance().LinkNodes(sourcePortId, sinkPortId);
+        }
+
         private void FillNumericToNumeric(IGraph graph, GraphNodePortID sourcePortId, GraphNodePortID sinkPortId, QualityContext ctx)
         {
             double srcMin, srcMax, snkMin, snkMax;

@@ -12,7 +12,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.InputClass
     /// of a prototype graph node. Element IDs are built from the class ID, the object ID and the
     /// port name, and the parsing methods below depend on that order.
     /// </summary>
-    public abstract class AbstractInputClassProvider<TNode, TType> : LumosRemoteObject
+    public abstract class AbstractInputClassProvider<TNode, TType> : LumosRemoteObject, IKernelInputClassProvider
         where TNode : IWrapperGraphNode
         where TType : class
     {

@@ -3,7 +3,6 @@ using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
 using NAudio.Wave;
 using org.symefen.lumos.Kernel.Audio;
-using org.symefen.lumos.Kernel.Input.Master;
 using org.symefen.lumos.Kernel.Input.v2;
 using org.symefen.lumos.Kernel.Project;
 using System;
@@ -41,7 +40,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             // The ports only exist after AddDefaultPorts; until then every setter returns false
             // and leaves the outputs unset.
             if (outputPlayingFiles == null) return false;
-            SceneListManager slm = SceneListManager.getInstance();
+            SceneListManager slm = (SceneListManager)SceneListManager.getInstance();
             IEnumerable<AudioManager.PlayerThreadObject> playing = audioManager.Player.Where(p => p.PlaybackState == PlaybackState.Playing);
             string value = null;
             // With no matching players the output stays null rather than an empty string; with two

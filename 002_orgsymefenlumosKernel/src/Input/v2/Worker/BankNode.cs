@@ -3,7 +3,6 @@ using System.Linq;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Input.v2.Bank;
 using org.symefen.lumos.Kernel.Input.v2.InputClass;
-using org.symefen.lumos.Kernel.Input.v2.Value;
 using LumosLIB.Tools.I18n;
 using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.Messaging.Message;

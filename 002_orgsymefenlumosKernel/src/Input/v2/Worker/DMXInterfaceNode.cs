@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using org.symefen.lumos.Kernel.Input.v2.InputClass;
 using LumosLIB.Tools.I18n;
-using org.symefen.lumos.Kernel.Input.v2.PortType;
 using org.symefen.lumos.Kernel.Plugin;
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Log;

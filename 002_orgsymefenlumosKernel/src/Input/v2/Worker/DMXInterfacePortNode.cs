@@ -3,13 +3,10 @@ using System.Linq;
 
 using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
-using LumosProtobuf;
 
 using org.symefen.lumos.Kernel.Plugin;
-using org.symefen.lumos.Kernel.Input.v2.Converter;
 using org.symefen.lumos.Kernel.Input.v2.InputClass;
 
-using lumosLIB.Misc.Vectors;
 using LumosLIB.Kernel.Log;
 
 using DMXLIB;

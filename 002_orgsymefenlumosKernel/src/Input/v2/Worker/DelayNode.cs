@@ -77,6 +77,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                 // The value is unboxed straight to uint, so any other boxed type throws here; the
                 // checking happens in testParameterInternal.
                 _timer.Interval = (uint)value;
+                return true;
             }
             return base.setParameterInternal(parameter, value);
         }

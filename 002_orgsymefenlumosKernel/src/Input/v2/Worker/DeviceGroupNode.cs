@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using LumosLIB.GUI.Windows.PropertyGrid;
 using LumosLIB.Kernel.Log;
-using LumosLIB.Kernel.Resource;
 using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
 using org.symefen.lumos.Kernel.Devices;

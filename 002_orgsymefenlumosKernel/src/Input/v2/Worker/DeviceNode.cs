@@ -1,11 +1,9 @@
 using LumosLIB.GUI.Windows.PropertyGrid;
 using LumosLIB.Kernel.Log;
-using LumosLIB.Serializer.Util;
 using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.GUISession;
-using org.symefen.lumos.Kernel.Input.v2.GUI;
 using org.symefen.lumos.Kernel.Input.v2.InputClass;
 using org.symefen.lumos.Kernel.Messaging.Message;
 using org.symefen.lumos.Kernel.Naming;

@@ -1,30 +1,14 @@
 using LumosLIB.Kernel.Log;
-using org.symefen.lumos.Kernel.Controller;
 using org.symefen.lumos.Kernel.Executor;
-using org.symefen.lumos.Kernel.FixtureQueue;
-using org.symefen.lumos.Kernel.InputWorker;
 using org.symefen.lumos.Kernel.Project;
 using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
-using org.symefen.lumos.Kernel.Presets.FudderShape;
 using System.Collections.Generic;
 using System.Linq;
-using org.symefen.lumos.Kernel.Presets.FudderFlow;
 using org.symefen.lumos.Kernel.SceneList;
-using org.symefen.lumos.Kernel.Presets.Dimmer;
-using org.symefen.lumos.Kernel.Fixture;
-using org.symefen.lumos.Presets.IDs;
-using org.symefen.lumos.Presets.References;
-using org.symefen.lumos.Presets.EffectSpeedTime;
 using LumosLIB.Kernel;
 using org.symefen.lumos.Kernel.Naming;
-using org.symefen.lumos.Kernel.Input.v2.ExecutorWorker;
-using org.symefen.lumos.Kernel.Input.v2.Ports;
 using org.symefen.lumos.Kernel.Input.v2.InputClass;
-using static org.symefen.lumos.Kernel.Input.v2.GraphNodeConstants;
-using org.symefen.lumos.Kernel.Input.v2.Elements;
-using org.symefen.lumos.Kernel.Executor.Values;
-using LumosLIB.Kernel.GUITransport;
 
 namespace org.symefen.lumos.Kernel.Input.v2.Worker
 {

@@ -5,7 +5,6 @@ using org.symefen.lumos.Kernel.Input.v2;
 using org.symefen.lumos.Kernel.Input.v2.Worker;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Tools.I18n;
-using LumosLIB.Reflection;
 // ReSharper disable LoopCanBeConvertedToQuery
 
 namespace org.symefen.lumos.Kernel.Input.v2.Worker {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using org.symefen.lumos.Kernel.DMX;
-using org.symefen.lumos.Kernel.Messaging.Handler;
 using org.symefen.lumos.Kernel.Messaging.Message;
 using org.symefen.lumos.Kernel.Project;
 using LumosLIB.Kernel.Log;

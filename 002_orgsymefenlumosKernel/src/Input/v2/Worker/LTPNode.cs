@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
-using org.symefen.lumos.Kernel.Types;
 
 namespace org.symefen.lumos.Kernel.Input.v2.Worker
 {

@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.Electricity;
-using org.symefen.lumos.Kernel.IO;
 using org.symefen.lumos.Kernel.Messaging.Message;
 using LumosLIB.Tools;
 using static LumosLIB.Tools.I18n.Text;
 using LumosLIB.Tools.I18n;
 using org.symefen.lumos.Kernel.Input.v2.InputClass;
-using org.symefen.lumos.Kernel.Values;
-using org.symefen.lumos.Kernel.Util;
-using org.symefen.lumos.Kernel.Input.v2.Properties;
 
 namespace org.symefen.lumos.Kernel.Input.v2.Worker
 {

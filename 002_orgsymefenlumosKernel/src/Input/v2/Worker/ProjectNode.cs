@@ -226,7 +226,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         public ProjectNode(GraphNodeID id) : base(id, PROJECT_TYPE, KnownCategories.WRAPPER)
         {
             Name = NAME;
-            ProjectManager = ProjectManager.getInstance();
+            ProjectManager = (ProjectManager)ProjectManager.getInstance();
         }
 
         protected override void OnAddedToGraph()

@@ -9,7 +9,7 @@ using org.symefen.lumos.Kernel.Input.v2.InputClass;
 using org.symefen.lumos.Kernel.Messaging.Message;
 using org.symefen.lumos.Kernel.Mixer;
 using org.symefen.lumos.Kernel.Project;
-using org.symefen.lumos.Kernel.Structs;
+using I18n = LumosLIB.Tools.I18n;
 
 namespace org.symefen.lumos.Kernel.Input.v2.Worker
 {

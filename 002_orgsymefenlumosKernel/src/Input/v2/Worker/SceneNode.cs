@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using org.symefen.lumos.Kernel.Input.v2.Helper;
 using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.Scene;
 using org.symefen.lumos.Kernel.Project;
@@ -275,7 +274,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 
         public SceneNode(GraphNodeID id)
             : base(id, SCENE_TYPE, KnownCategories.SCENELISTS) {
-            this.sm = SceneListManager.getInstance();
+            this.sm = (SceneListManager)SceneListManager.getInstance();
             this.Name = NAME;
         }
 

@@ -6,7 +6,6 @@ using LumosLIB.Tools.I18n;
 using org.symefen.lumos.Kernel.Input.v2.InputClass;
 using org.symefen.lumos.Kernel.Messaging;
 using org.symefen.lumos.Kernel.Messaging.Message;
-using org.symefen.lumos.Kernel.MyLumos;
 using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.SceneList;

@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using I18n = LumosLIB.Tools.I18n;
 
 namespace org.symefen.lumos.Kernel.Input.v2.Worker
 {

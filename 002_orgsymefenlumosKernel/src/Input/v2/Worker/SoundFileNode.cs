@@ -1,19 +1,16 @@
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Log;
-using LumosLIB.Serialization;
 using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
-using LumosLIB.Tools.Json;
 using org.symefen.lumos.Kernel.Audio;
 using org.symefen.lumos.Kernel.Input.v2.InputClass;
-using org.symefen.lumos.Kernel.Input.v2.View;
-using org.symefen.lumos.Kernel.Media;
 using org.symefen.lumos.Kernel.Resource;
 using System;
 using System.IO;
 using System.Linq;
 using static org.symefen.lumos.Kernel.Audio.AudioManager;
 using static org.symefen.lumos.Kernel.Audio.AudioMetadata;
+using AudioFile = org.symefen.lumos.Kernel.Audio.AudioMetadata;
 
 namespace org.symefen.lumos.Kernel.Input.v2.Worker
 {

@@ -6,6 +6,7 @@ using org.symefen.lumos.Kernel.Messaging;
 using org.symefen.lumos.Kernel.Messaging.Message;
 using System;
 using System.Linq;
+using I18n = LumosLIB.Tools.I18n;
 
 namespace org.symefen.lumos.Kernel.Input.v2.Worker
 {

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static LumosLIB.Kernel.Log.LumosLogger;
-using static org.symefen.lumos.Kernel.Input.v2.AbstractGraphSocketedNode;
 using static org.symefen.lumos.Kernel.Input.v2.KnownCategories;
 using static org.symefen.lumos.Kernel.Timecode.TimecodeManager;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Timers;
 using LumosLIB.Tools;
 using LumosLIB.Tools.I18n;
-using org.symefen.lumos.Kernel.Types;
 
 namespace org.symefen.lumos.Kernel.Input.v2.Worker
 {

@@ -3,7 +3,6 @@ using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
 
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
-using org.symefen.lumos.Kernel.LookupTable;
 using org.symefen.lumos.Kernel.PropertyValue.Filter;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Scene;
@@ -19,7 +18,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Attachable.Adapter
     /// Groups items of type T into one filter; dirty state, timestamp, using context and saving are
     /// passed on to every held item.
     /// </summary>
-    public abstract class AbstractFilterAdapter<T> : AbstractFilter, IPropertyValueFilterAdapter where T : class, IPropertyAttachable, ILumosSaveable 
+    public abstract class AbstractFilterAdapter<T> : AbstractFilter, IPropertyValueFilterAdapter, ICollection<IPropertyAttachable> where T : class, IPropertyAttachable, ILumosSaveable 
     {
         public static readonly String ADAPTER_TYPE_NAME = "Adapter";
 

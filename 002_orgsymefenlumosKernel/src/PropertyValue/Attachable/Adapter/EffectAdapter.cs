@@ -1,6 +1,7 @@
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
+using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.PropertyType.Converter;
 using org.symefen.lumos.Kernel.PropertyValue.Effect;
 using org.symefen.lumos.Kernel.PropertyValue.Filter;

@@ -8,9 +8,7 @@ using org.symefen.lumos.Kernel.Run;
 using Microsoft.Xna.Framework.Graphics;
 using org.symefen.lumos.Kernel.PropertyType;
 using System.Runtime.ExceptionServices;
-using org.symefen.lumos.Kernel.Naming.Location;
 using org.symefen.lumos.Kernel.Naming;
-using LumosLIB.Reflection;
 using LumosLIB.Kernel.Log;
 using LumosLIB.XNA;
 using org.symefen.lumos.Kernel.PropertyType.Converter;
@@ -61,8 +59,6 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter.BitmapTransform
 
             log.Info("Graphics devices: {0}", XNATools.CheckGraphicsCard());
             log.Info("Graphics devices found in XNA: {0}", XNATools.CheckGraphicsCardXNA());
-
-            renderer = new MatrixRendering();
 
             bitmapThread = new Thread(BitmapThreadRun);
             bitmapThread.Name = "BitmapThread";
@@ -250,6 +246,8 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter.BitmapTransform
             {
                 try
                 {
+                    // Created here, so a missing window system (Mono without X) is an XNA error.
+                    renderer = new MatrixRendering();
                     renderer.Initialize();
                     IsXNAInitialized = true;
                     log.Info("succesfully initialized XNA. YEAH!");

@@ -14,6 +14,7 @@ using Rectangle = Microsoft.Xna.Framework.Rectangle;
 
 namespace org.symefen.lumos.Kernel.PropertyValue.Filter.BitmapTransform
 {
+    using Effect = Microsoft.Xna.Framework.Graphics.Effect;
     /// <summary>
     ///     Rendering for matrix and bitmap operations using DirectX (hardware accelerated).
     ///     How to use:
@@ -217,8 +218,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter.BitmapTransform
                 using (var ms = new System.IO.MemoryStream())
                 {
                     map.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                    // The PNG bytes land in the stream without the stream being rewound, so
-                    // reading starts at its current position rather than at the first byte.
+                    ms.Position = 0;
                     newBitmap = Texture2D.FromStream(deviceService.GraphicsDevice, ms);
                     // Only textures of more than 10000 pixels are kept; a 100x100 source (exactly
                     // 10000) is converted again on every call, while a 101x100 one is reused.

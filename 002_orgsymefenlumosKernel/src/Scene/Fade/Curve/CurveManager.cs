@@ -34,7 +34,7 @@ namespace org.symefen.lumos.Kernel.Scene.Fade.Curve
     ///	}
     /// </code>
     /// </example>
-    public sealed class CurveManager : AbstractManagerAndService, IAssemblyListener
+    public sealed class CurveManager : AbstractManagerAndService, ILumosManager, IAssemblyListener
     {
          private static ILumosLog log = LumosLogger.getInstance(typeof(CurveManager));
         /// <summary>

@@ -2,6 +2,7 @@ namespace org.symefen.lumos.Kernel.Scene.Fanning.Parameter
 {
     using Lumos.GUI.UICustomization;
 
+    using LumosLIB.Kernel.Scene.Fanning;
     using LumosLIB.Kernel.Scene.Fanning.Parameter;
     using LumosLIB.Tools;
 

@@ -13,19 +13,12 @@ using org.symefen.lumos.Kernel;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Run;
 using org.symefen.lumos.Kernel.Project;
-using org.symefen.lumos.Kernel.Data;
-using org.symefen.lumos.Kernel.Effect;
-using org.symefen.lumos.Kernel.Services;
 using org.symefen.lumos.Kernel.Plugin;
 using org.symefen.lumos.Kernel.Scene;
 using org.symefen.lumos.Kernel.Settings;
 using org.symefen.lumos.Kernel.GUISession;
 using org.symefen.lumos.Kernel.HAL;
 using org.symefen.lumos.Kernel.HAL.Affinity;
-using org.symefen.lumos.Kernel.HAL.BasicSFX;
-using org.symefen.lumos.Kernel.HAL.Attribute;
-using org.symefen.lumos.Kernel.HAL.Container;
-using org.symefen.lumos.Kernel.HAL.RootMetadata;
 
 namespace org.symefen.lumos
 {	

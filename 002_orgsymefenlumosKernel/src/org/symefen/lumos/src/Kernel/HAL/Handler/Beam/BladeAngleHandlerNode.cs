@@ -6,8 +6,6 @@ using LumosLIB.Kernel;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.HAL.Device;
-using org.symefen.lumos.Kernel.HAL.Device.Beam;
 using org.symefen.lumos.Kernel.HAL.Handler;
 using org.symefen.lumos.Kernel.Input.v2;
 using org.symefen.lumos.Kernel.Mixer;

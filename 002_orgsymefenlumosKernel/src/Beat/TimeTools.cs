@@ -1,0 +1,6 @@
+namespace org.symefen.lumos.Kernel.Beat
+{
+    public static class TimeTools
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace org.symefen.lumos.Kernel.DMX
+{
+    public class AbstractDMXInterface
+    {
+    }
+}

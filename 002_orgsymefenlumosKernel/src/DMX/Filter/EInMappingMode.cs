@@ -1,0 +1,6 @@
+namespace org.symefen.lumos.Kernel.DMX.Filter
+{
+    public enum EInMappingMode
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace org.symefen.lumos.Kernel.DeviceProperties.SubProperties
+{
+    public interface IGUIDeviceSubProperty
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace org.symefen.lumos.Kernel.Devices.Electricity
+{
+    public class ElectricalMetadata
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace org.symefen.lumos.Kernel.HAL
+{
+    /// <summary>
+    /// Layout of a radix fixture's segments (DDF attribute "shape").
+    /// </summary>
+    public enum ERadixShape
+    {
+        ring
+    }
+}

@@ -1,0 +1,6 @@
+namespace org.symefen.lumos.Kernel.Mixer.Register
+{
+    public class MixerRegister
+    {
+    }
+}
