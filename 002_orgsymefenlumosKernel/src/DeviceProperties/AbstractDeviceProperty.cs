@@ -19,7 +19,7 @@ using org.symefen.lumos.Kernel.Resource;
 
 namespace org.symefen.lumos.Kernel.DeviceProperties
 {
-    public abstract class AbstractDeviceProperty<T> : AbstractDevicePropertyBase where T : class, IPropertyType
+    public abstract class AbstractDeviceProperty<T> : AbstractDevicePropertyBase, IDeviceProperty where T : class, IPropertyType
     {
         private static readonly ILumosLog log = LumosLogger.getInstance("AbstractDeviceProperty");
         private static readonly ILumosLog disposelog = LumosLogger.getInstance("AbstractDeviceProperty_Dispose");

@@ -1,6 +1,5 @@
 using LumosLIB.Kernel;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.Parameter;
 
 namespace org.symefen.lumos.Kernel.DeviceProperties
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LumosLIB.Kernel;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.Parameter;
 
 namespace org.symefen.lumos.Kernel.DeviceProperties
 {

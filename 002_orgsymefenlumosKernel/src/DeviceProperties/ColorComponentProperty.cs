@@ -1,7 +1,6 @@
 using System;
 using LumosLIB.Kernel;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.Parameter;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable.Adapter;
 

@@ -3,7 +3,6 @@ using System.Globalization;
 using LumosLIB.Kernel;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Devices;
-using org.symefen.lumos.Kernel.Parameter;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable.Adapter;
 

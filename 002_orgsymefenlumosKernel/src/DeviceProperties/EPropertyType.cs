@@ -92,8 +92,9 @@ namespace org.symefen.lumos.Kernel.DeviceProperties
         Matrix = MatrixProperty,
         MATRIX = MatrixProperty,
         MatrixMask = MatrixProperty,
+        // The matrix property carries the patching of a matrix device.
+        Patching = MatrixProperty,
         PIXELMATRIX = 43,
-        Patching = 44,
         Image = 45,
         Radix = 46,
         RADIX = Radix,

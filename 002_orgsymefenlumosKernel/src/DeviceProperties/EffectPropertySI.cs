@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.PropertyType;
-using Parameter = org.symefen.lumos.Kernel.Parameter.Parameter;
 
 namespace org.symefen.lumos.Kernel.DeviceProperties
 {

@@ -1,6 +1,5 @@
 using LumosLIB.Kernel;
 using org.symefen.lumos.Kernel.Devices;
-using org.symefen.lumos.Kernel.Parameter;
 using org.symefen.lumos.Kernel.PropertyType;
 
 namespace org.symefen.lumos.Kernel.DeviceProperties

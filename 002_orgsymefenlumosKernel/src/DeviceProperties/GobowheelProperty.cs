@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using LumosLIB.Kernel;
 using org.symefen.lumos.Kernel.Devices;
-using org.symefen.lumos.Kernel.Parameter;
 using org.symefen.lumos.Kernel.PropertyType;
 
 namespace org.symefen.lumos.Kernel.DeviceProperties

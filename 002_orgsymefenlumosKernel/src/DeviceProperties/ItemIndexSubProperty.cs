@@ -1,5 +1,4 @@
 using System;
-using LumosLIB.Kernel.Sequencer;
 using LumosLIB.Tools;
 
 namespace org.symefen.lumos.Kernel.DeviceProperties {

@@ -2,9 +2,7 @@ using System;
 using LumosLIB.Kernel;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Devices;
-using org.symefen.lumos.Kernel.Parameter;
 using org.symefen.lumos.Kernel.PropertyType;
-using Parameter = org.symefen.lumos.Kernel.Parameter.Parameter;
 
 namespace org.symefen.lumos.Kernel.DeviceProperties
 {

@@ -1,7 +1,6 @@
 using LumosLIB.Kernel;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.Devices;
-using org.symefen.lumos.Kernel.Parameter;
 using org.symefen.lumos.Kernel.PropertyType;
 
 namespace org.symefen.lumos.Kernel.DeviceProperties

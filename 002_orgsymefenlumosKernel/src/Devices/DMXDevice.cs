@@ -11,7 +11,6 @@ using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Resource;
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Devices;
-using LumosLIB.Kernel.I18n;
 using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.HAL;
 using LumosLIB.Tools;

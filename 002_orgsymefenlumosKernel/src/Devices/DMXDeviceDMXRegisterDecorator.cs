@@ -1,6 +1,5 @@
 using org.symefen.lumos.Kernel.DMX;
 using org.symefen.lumos.Kernel.DMX.Register;
-using org.symefen.lumos.Kernel.DMX.Source;
 using org.symefen.lumos.Kernel.Mixer;
 using System;
 using System.Collections.Generic;

@@ -13,7 +13,6 @@ using org.symefen.lumos.Kernel.Naming;
 using LumosLIB.Kernel.Log;
 using System.Diagnostics;
 using LumosLIB.Kernel;
-using LumosLIB.Kernel.Source;
 using LumosLIB.Tools.Collections;
 using LumosLIB.Tools.Saving;
 

@@ -6,8 +6,6 @@ using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Mixer.Register;
 using LumosLIB.Kernel;
-using org.symefen.lumos.Kernel.Masker;
-using org.symefen.lumos.UI.Device;
 using org.symefen.lumos.Kernel.DeviceProperties;
 
 namespace org.symefen.lumos.Kernel.Devices {
@@ -79,6 +77,11 @@ namespace org.symefen.lumos.Kernel.Devices {
         /// parts is the split lookup path and pointer the index of the segment to resolve next.
         /// </summary>
         object lookupDevice(string[] parts, int pointer);
+
+        /// <summary>
+        /// True between initialize and shutdown.
+        /// </summary>
+        bool Initialized { get; }
 
         /// <summary>
         /// Must be paired with shutdown.

@@ -1,4 +1,4 @@
-using LumosLIB.GUI.Windows.LiveView;
+using Lumos.GUI.Windows.LiveView;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.DeviceProperties;

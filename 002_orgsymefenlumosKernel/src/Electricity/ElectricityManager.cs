@@ -14,7 +14,6 @@ using org.symefen.lumos.Kernel.Messaging;
 using org.symefen.lumos.Kernel.Messaging.Message;
 using org.symefen.lumos.Kernel.Messaging.Producer;
 using org.symefen.lumos.Kernel.Naming;
-using org.symefen.lumos.Kernel.Output.v2;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Run;
 using LumosLIB.Tools;

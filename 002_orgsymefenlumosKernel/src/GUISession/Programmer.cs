@@ -579,7 +579,7 @@ namespace org.symefen.lumos.Kernel.GUISession {
 
             if (e == null) return null;
 
-            addAttachableToEntry(e, a, subProperty ?? e.DeviceProperty);
+            addAttachableToEntry(e, a, (IDevicePropertyBase)subProperty ?? e.DeviceProperty);
 
             playSceneEntry(e);
             OnSceneChanged(new SceneEntryChangedMessage(e.ID, propID, groupID, SceneEntryChangedMessage.EChangeType.Modified));

@@ -1,6 +1,4 @@
 using System;
-using input;
-using org.symefen.lumos.Core.Utility;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Input;

@@ -21,7 +21,7 @@ namespace org.symefen.lumos.Kernel.Master
     /// <summary>
     /// Manages the grand master, device group masters, speed masters and parameter masters
     /// </summary>
-    public sealed class MasterManager : AbstractManagerAndService, IMasterManager
+    public sealed class MasterManager : AbstractManagerAndService, IMasterManager, ILumosProjectManager, IMessageProducer
     {
         /// <summary>
         /// The instance is created eagerly when the type is first used. Its constructor subscribes

@@ -2,7 +2,6 @@ using System;
 
 using Lumos.GUI.UICustomization;
 
-using LumosLIB.Reflection;
 using LumosLIB.Kernel.Scene.Fanning.Parameter;
 
 namespace org.symefen.lumos.Kernel.Master
@@ -79,6 +78,13 @@ namespace org.symefen.lumos.Kernel.Master
 			// The trailing space is part of the returned name and must stay if callers append to
 			// it.
 			get { return "SpeedMaster "; }
+		}
+		
+		public EUiValueType[] SupportetValueTypes
+		{
+			get {
+				return new EUiValueType[]{ EUiValueType.NUMERICUPDOWN, EUiValueType.TRACKBAR, EUiValueType.UNSET};
+			}
 		}
 		
 		public Type ConvertetValueType

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LumosLIB.Kernel.Log;
-using LumosLIB.Reflection;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.PropertyValue;
 using org.symefen.lumos.Kernel.Scene;

@@ -1,6 +1,7 @@
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.HAL;
 using org.symefen.lumos.Kernel.Mixer.Register;
+using org.symefen.lumos.Kernel.Scene;
 using org.symefen.lumos.Kernel.Scene.Fade;
 
 namespace org.symefen.lumos.Kernel.Mixer

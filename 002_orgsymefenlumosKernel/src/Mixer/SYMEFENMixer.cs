@@ -1,12 +1,8 @@
-using LumosLIB.Exceptions;
 using LumosLIB.Kernel.Log;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.DeviceProperties.Base;
-using org.symefen.lumos.Kernel.DeviceProperties.ColorWheel;
-using org.symefen.lumos.Kernel.DeviceProperties.TrackingDimmer;
 using org.symefen.lumos.Kernel.Devices;
-using org.symefen.lumos.Kernel.DMX.Channel;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.HAL.Handler;
 using org.symefen.lumos.Kernel.Master;
@@ -15,8 +11,6 @@ using org.symefen.lumos.Kernel.Messaging.Message;
 using org.symefen.lumos.Kernel.Messaging.Producer;
 using org.symefen.lumos.Kernel.Monitoring;
 using org.symefen.lumos.Kernel.Mixer;
-using org.symefen.lumos.Kernel.Mixer.Device;
-using org.symefen.lumos.Kernel.Mixer.PropertyObjectMixer;
 using org.symefen.lumos.Kernel.Mixer.Register;
 using org.symefen.lumos.Kernel.Mixer.SubMixer;
 using org.symefen.lumos.Kernel.Naming;
@@ -28,7 +22,6 @@ using org.symefen.lumos.Kernel.Scene;
 using org.symefen.lumos.Kernel.Scene.Entry;
 using org.symefen.lumos.Kernel.Scene.Entry.Factory;
 using org.symefen.lumos.Kernel.Settings;
-using org.symefen.lumos.Kernel.Utils;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -165,7 +158,7 @@ namespace org.symefen.lumos.Kernel.Mixer
 			if(!IsInitialized) throw new InvalidOperationException("Mixer is not initialized!");
 			lock(activeMixables){
 				subMixerCreated.Increment();
-				ISubMixer newSubMixer = new SubMixer(name, user);
+				ISubMixer newSubMixer = new SubMixer.SubMixer(name, user);
 				log.Debug("Created ISubMixer: {0}", newSubMixer);
 				activeMixables.Add(newSubMixer);
 				Monitor.Pulse(activeMixables);

@@ -2,12 +2,9 @@ using System;
 using System.Linq;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Devices;
-using LumosLIB.Reflection;
 using LumosLIB.Kernel;
-using LumosLIB.Localizer;
 using System.Globalization;
 using org.symefen.lumos.Kernel.Resource;
-using org.symefen.lumos.Kernel.Messages;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.HAL;
 

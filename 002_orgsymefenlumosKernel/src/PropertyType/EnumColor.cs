@@ -52,9 +52,9 @@ namespace org.symefen.lumos.Kernel.PropertyType
 
         public string ImageFile => null;
 
-        public static explicit operator Color(EnumColor color)
+        public static implicit operator Color(EnumColor color)
         {
-            return color.ColorColor;
+            return color == null ? Color.Empty : color.ColorColor;
         }
 
         internal static string ColorToString(Color c)

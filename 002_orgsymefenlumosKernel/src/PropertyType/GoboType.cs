@@ -4,7 +4,6 @@ using LumosLIB.Tools.I18n;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.HAL;
-using org.symefen.lumos.Kernel.Messages;
 using org.symefen.lumos.Kernel.Resource;
 using System;
 using System.Collections.Generic;

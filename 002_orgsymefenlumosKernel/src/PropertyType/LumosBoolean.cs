@@ -37,7 +37,7 @@ namespace org.symefen.lumos.Kernel.PropertyType
             return value != null && value.Value;
         }
 
-        public static explicit operator LumosBoolean(bool value)
+        public static implicit operator LumosBoolean(bool value)
         {
             return new LumosBoolean(value);
         }

@@ -53,7 +53,7 @@ namespace org.symefen.lumos.Kernel.PropertyType
             return c;
         }
 
-        public static explicit operator LumosColor(Color color)
+        public static implicit operator LumosColor(Color color)
         {
             return FromColor(color);
         }

@@ -60,7 +60,7 @@ namespace org.symefen.lumos.Kernel.PropertyType
             return true;
         }
 
-        public static explicit operator LumosDouble(double value)
+        public static implicit operator LumosDouble(double value)
         {
             return new LumosDouble(value);
         }

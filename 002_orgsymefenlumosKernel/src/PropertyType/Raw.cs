@@ -17,7 +17,7 @@ namespace org.symefen.lumos.Kernel.PropertyType
 
         public EnumString Type { get; set; }
 
-        public static explicit operator Raw(double value)
+        public static implicit operator Raw(double value)
         {
             return new Raw { Value = value };
         }

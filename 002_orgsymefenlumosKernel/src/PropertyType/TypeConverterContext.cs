@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
-using org.symefen.lumos.Kernel.Attribute;
 using org.symefen.lumos.Kernel.Exceptions;
 using LumosLIB.Tools;
-using LumosColor = org.symefen.lumos.Kernel.Attribute.LumosColor;
 
 namespace org.symefen.lumos.Kernel.PropertyType {
     /// <summary>

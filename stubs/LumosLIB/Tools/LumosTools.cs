@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -409,6 +410,21 @@ namespace LumosLIB.Tools
             source.CopyTo(destination);
         }
 
+        /// <summary>
+        /// A copy of the image scaled to width x height.
+        /// </summary>
+        public static Image Resize(this Image image, int width, int height, InterpolationMode mode)
+        {
+            var result = new Bitmap(width, height);
+            using (Graphics g = Graphics.FromImage(result))
+            {
+                g.InterpolationMode = mode;
+                g.PixelOffsetMode = PixelOffsetMode.Half;
+                g.DrawImage(image, new Rectangle(0, 0, width, height));
+            }
+            return result;
+        }
+
         public static Color FromXnaColor(this Microsoft.Xna.Framework.Color color)
         {
             return Color.FromArgb(color.A, color.R, color.G, color.B);
@@ -520,7 +536,12 @@ namespace LumosLIB.Tools
         /// </summary>
         public static string FormatDecimal<T>(this T value) where T : IFormattable
         {
-            return value.ToString("#,0", CultureInfo.InvariantCulture);
+            return FormatDecimal(value, CultureInfo.InvariantCulture);
+        }
+
+        public static string FormatDecimal<T>(this T value, IFormatProvider provider) where T : IFormattable
+        {
+            return value.ToString("#,0", provider);
         }
 
         public static string FormatDouble2(this double value)
@@ -600,6 +621,14 @@ namespace LumosLIB.Tools
         }
 
         /// <summary>
+        /// The collection form, for callers that import LumosTools with using static.
+        /// </summary>
+        public static bool Empty<T>(ICollection<T> values)
+        {
+            return values == null || values.Count == 0;
+        }
+
+        /// <summary>
         /// The array form, for callers that import LumosTools with using static.
         /// </summary>
         public static bool NotEmpty<T>(T[] values)
@@ -607,9 +636,9 @@ namespace LumosLIB.Tools
             return values != null && values.Length > 0;
         }
 
-        public static bool Exactly<T>(this IEnumerable<T> values, int count)
+        public static bool Exactly<T>(this IEnumerable<T> values, int count, bool nullResult = false)
         {
-            return values != null && values.Take(count + 1).Count() == count;
+            return values == null ? nullResult : values.Take(count + 1).Count() == count;
         }
 
         public static bool MoreThen<T>(this IEnumerable<T> values, int count, bool nullResult = false)
@@ -794,6 +823,16 @@ namespace LumosLIB.Tools
         public static IEnumerable<T> Traverse<T>(this T item, Func<T, IEnumerable<T>> children)
         {
             return Traverse(new[] { item }, children);
+        }
+
+        /// <summary>
+        /// The chain of parents (parent(item), parent(parent(item)), ... until null), the item
+        /// itself first if includeSelf.
+        /// </summary>
+        public static IEnumerable<T> GetParents<T>(this T item, Func<T, T> parent, bool includeSelf = false) where T : class
+        {
+            for (T p = includeSelf ? item : (item == null ? null : parent(item)); p != null; p = parent(p))
+                yield return p;
         }
 
         /// <summary>

@@ -24,6 +24,13 @@ namespace org.symefen.lumos.Kernel.DMX.Register {
             get;
         }
 
+        /// <summary>
+        /// The addresses this register holds values for.
+        /// </summary>
+        IEnumerable<int> Addresses {
+            get;
+        }
+
         byte? getDMXValue(int address);
 
         byte? getDMXValue(int address, int port);
@@ -31,10 +38,10 @@ namespace org.symefen.lumos.Kernel.DMX.Register {
         bool setDMXValue(int address, byte value, IValueSource source);
 
         /// <summary>
-        /// Filters run by default; setOnFreeze controls whether the value is set while output is
-        /// frozen.
+        /// Filters run by default; executeOnFreeze controls whether the value is set while output
+        /// is frozen.
         /// </summary>
-        bool setDMXValue(int address, byte value, int port, IValueSource source, bool useFilter = true, bool setOnFreeze = false);
+        bool setDMXValue(int address, byte value, int port, IValueSource source, bool useFilter = true, bool executeOnFreeze = false);
 
         bool removeDMXValue(int address, int port);
 

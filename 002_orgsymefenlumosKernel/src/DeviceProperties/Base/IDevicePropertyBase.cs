@@ -4,7 +4,6 @@ using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.PropertyValue;
 using System;
 using System.Collections.Generic;
-using LumosLIB.Extension;
 using LumosLIB.Tools;
 using org.symefen.lumos.Kernel.DeviceProperties.SubProperties;
 using org.symefen.lumos.Kernel.PropertyType;

@@ -4,7 +4,6 @@ using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.Naming;
 using LumosLIB.Kernel;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable;
-using org.symefen.lumos.Kernel.Masker;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable.Adapter;
 
 namespace org.symefen.lumos.Kernel.DeviceProperties.SubProperties {

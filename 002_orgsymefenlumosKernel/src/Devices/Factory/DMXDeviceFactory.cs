@@ -48,7 +48,7 @@ namespace org.symefen.lumos.Kernel.Devices.Factory
                 throw ItemLoadException.UnableToLoad("ID", "DMXDevice");
 
             var d = new DMXDevice(devID, parent);
-            d.loadFromManagedTree(item, context);
+            ((ILumosSaveable)d).loadFromManagedTree(item, context);
 
             //DMXAddressCount erechnen
             try

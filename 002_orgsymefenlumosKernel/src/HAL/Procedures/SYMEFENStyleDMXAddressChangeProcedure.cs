@@ -119,16 +119,16 @@ namespace org.symefen.lumos.Kernel.HAL.Procedures
                     // The relative address is split into high and low bytes on the universe's last
                     // two channels. Example: 300 gives 1 and 44.
                     dev.DMXRegister.setDMXValue(universeBaseAddress + 510, (byte)(lowEnd >> 8), 2, context.Source,
-                                                setOnFreeze: context.ExecuteOnFreeze);
-                    dev.DMXRegister.setDMXValue(universeBaseAddress + 511, (byte)lowEnd, 2, context.Source, setOnFreeze: context.ExecuteOnFreeze);
+                                                executeOnFreeze: context.ExecuteOnFreeze);
+                    dev.DMXRegister.setDMXValue(universeBaseAddress + 511, (byte)lowEnd, 2, context.Source, executeOnFreeze: context.ExecuteOnFreeze);
 
                     // The value is held for a second before the three command bytes follow; the
                     // order and the pauses are part of the sequence sent to the fixture.
                     Thread.Sleep(1000);
 
-                    dev.DMXRegister.setDMXValue(universeBaseAddress + 507, (byte)'S', 2, context.Source, setOnFreeze: context.ExecuteOnFreeze);
-                    dev.DMXRegister.setDMXValue(universeBaseAddress + 508, (byte)'E', 2, context.Source, setOnFreeze: context.ExecuteOnFreeze);
-                    dev.DMXRegister.setDMXValue(universeBaseAddress + 509, (byte)'T', 2, context.Source, setOnFreeze: context.ExecuteOnFreeze);
+                    dev.DMXRegister.setDMXValue(universeBaseAddress + 507, (byte)'S', 2, context.Source, executeOnFreeze: context.ExecuteOnFreeze);
+                    dev.DMXRegister.setDMXValue(universeBaseAddress + 508, (byte)'E', 2, context.Source, executeOnFreeze: context.ExecuteOnFreeze);
+                    dev.DMXRegister.setDMXValue(universeBaseAddress + 509, (byte)'T', 2, context.Source, executeOnFreeze: context.ExecuteOnFreeze);
                     Thread.Sleep(2000);
                 }
                 finally

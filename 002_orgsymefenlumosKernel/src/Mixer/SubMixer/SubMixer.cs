@@ -1,6 +1,5 @@
 using org.symefen.lumos.Kernel.Mixer.Register;
 using LumosLIB.Kernel.Log;
-using LumosLIB.Reflection;
 using org.symefen.lumos.Kernel;
 using org.symefen.lumos.Kernel.PropertyValue;
 using org.symefen.lumos.Kernel.Scene;

@@ -1,5 +1,4 @@
 using org.symefen.lumos.Kernel.Exceptions;
-using org.symefen.lumos.Kernel.PropertyHandling;
 using System;
 using System.Linq;
 

@@ -1,9 +1,7 @@
 using Jace;
 using log4net;
-using LumosLIB.Cloney;
-using LumosLIB.Kernel.PropertyType;
+using org.symefen.lumos.Kernel.PropertyType;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.Attributes;
 using org.symefen.lumos.Kernel.AssemblyScan;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Naming;

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using org.symefen.lumos.Kernel.Attribute;
 using org.symefen.lumos.Kernel.Exceptions;
 using LumosLIB.Tools;
 

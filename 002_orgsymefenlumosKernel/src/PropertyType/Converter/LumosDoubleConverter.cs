@@ -1,4 +1,4 @@
-using LumosLIB.Kernel.PropertyType;
+using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.Exceptions;
 using System;
 

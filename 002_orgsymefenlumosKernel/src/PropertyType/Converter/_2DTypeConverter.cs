@@ -1,5 +1,4 @@
 using System;
-using org.symefen.lumos.Kernel.Attribute;
 using org.symefen.lumos.Kernel.Exceptions;
 
 namespace org.symefen.lumos.Kernel.PropertyType.Converter {

@@ -1,7 +1,6 @@
 using LumosLIB.Kernel;
 using LumosLIB.Kernel.Scene.Fanning;
 using LumosLIB.Tools;
-using org.symefen.lumos.Kernel.Parameter;
 using org.symefen.lumos.Kernel.PropertyValue;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable;
 using org.symefen.lumos.Kernel.PropertyValue.EffectVisalizationData;

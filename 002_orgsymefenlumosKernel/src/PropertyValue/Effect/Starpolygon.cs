@@ -3,7 +3,6 @@ using LumosLIB.Kernel.Log;
 using LumosLIB.Kernel.Scene.Fanning;
 using LumosLIB.Tools;
 using LumosLIB.Tools.XML;
-using org.symefen.lumos.Kernel.Parameter;
 using org.symefen.lumos.Kernel.PropertyValue.Attachable;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.Scene.Fanning;

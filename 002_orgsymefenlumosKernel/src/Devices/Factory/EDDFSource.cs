@@ -1,6 +1,0 @@
-namespace org.symefen.lumos.Kernel.Devices.Factory
-{
-    public enum EDDFSource
-    {
-    }
-}

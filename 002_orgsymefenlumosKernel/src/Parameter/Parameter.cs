@@ -1,6 +1,0 @@
-namespace org.symefen.lumos.Kernel.Parameter
-{
-    public class Parameter
-    {
-    }
-}
