@@ -16,7 +16,7 @@ namespace org.symefen.lumos.Kernel.GUISession
    /// Registers the user sessions (the kernel's own, GUIs, OSC), moves data between them and lets
    /// the GUI sessions take part in project load, save and close.
    /// </summary>
-   public sealed class SessionManager : AbstractManagerAndService, ISessionManager
+   public sealed class SessionManager : AbstractManagerAndService, ISessionManager, ILumosService
    {
       private static readonly SessionManager instance = new SessionManager();
 
@@ -115,7 +115,6 @@ namespace org.symefen.lumos.Kernel.GUISession
       void IManager.initialize()
       {
          initializeManager();
-         registerSession(Session.KERNEL_SESSION_NAME, new[] { "localhost" }, EConnectionType.LOCAL);
       }
 
       void IManager.shutdown()
@@ -134,10 +133,33 @@ namespace org.symefen.lumos.Kernel.GUISession
                typeof(MessageManager),
                typeof(CommandManager),
                typeof(SettingsManager),
-               typeof(SYMEFENMixer),
                typeof(ThreadManager)
             }.AsReadOnly();
          }
+      }
+
+      #endregion
+
+      #region IService
+
+      /// <summary>
+      /// The kernel's own session needs the mixer (its programmer's register), so it is made once
+      /// every manager is initialized.
+      /// </summary>
+      void IService.startService()
+      {
+         registerSession(Session.KERNEL_SESSION_NAME, new[] { "localhost" }, EConnectionType.LOCAL);
+         startService();
+      }
+
+      void IService.stopService()
+      {
+         stopService();
+      }
+
+      ReadOnlyCollection<Type> IService.ServiceDependencies
+      {
+         get { return new List<Type>().AsReadOnly(); }
       }
 
       #endregion

@@ -830,7 +830,8 @@ namespace org.symefen.lumos.Kernel.Project
                 return
                     new List<Type>
                     {
-                        typeof (ResourceManager)
+                        typeof (ResourceManager),
+                        typeof (SessionManager)
                     }.AsReadOnly();
             }
         }

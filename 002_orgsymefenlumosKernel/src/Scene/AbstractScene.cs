@@ -687,7 +687,7 @@ namespace org.symefen.lumos.Kernel.Scene
         //Virtual Methods
         public virtual void bypass(ESceneBypassedType bypassedType)
         {
-
+            OnSceneBypassed(new SceneBypassedEventArgs(ID, SceneIndex, bypassedType));
         }
         public virtual void play()
         {

@@ -57,7 +57,8 @@ namespace org.symefen.lumos.Kernel.Settings {
 
         /// <summary>
         /// The value of a registered setting: with projectOverrides a value in the project wins
-        /// over the application's; without a stored value the registered default is returned.
+        /// over the application's; without a stored value the registered default is returned, and
+        /// default(T) for a setting that is neither stored nor registered (yet).
         /// </summary>
         public T getSetting<T>(ESettingsType type, string path, bool projectOverrides) {
             object value;
@@ -69,7 +70,7 @@ namespace org.symefen.lumos.Kernel.Settings {
                 KeyValuePair<SettingsMetadata, object> entry;
                 if (registered.TryGetValue(path, out entry)) return convert<T>(entry.Value);
             }
-            throw new NotRegisteredException("Setting not registered: " + path);
+            return default(T);
         }
 
         public bool getSetting(ESettingsType type, string path, bool projectOverrides) {
@@ -77,8 +78,7 @@ namespace org.symefen.lumos.Kernel.Settings {
         }
 
         public bool setSetting<T>(ESettingsType type, string path, T value) {
-            if (!IsRegistered(path)) throw new NotRegisteredException("Setting not registered: " + path);
-            return setValue(type, path, value, true);
+            return setValue(type, path, value, IsRegistered(path));
         }
 
         /// <summary>

@@ -276,7 +276,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
             private void OnSubDevicesChanged(object sender, EventArgs e)
             {
                 DimmerProperty = Device.Properties.FirstOrDefault(c => c.PropertyType == EPropertyType.DIMMER);
-                ShutterProperty = Device.Properties.FirstOrDefault(c => c.PropertyType == EPropertyType.GOBO);
+                ShutterProperty = Device.Properties.FirstOrDefault(c => c.PropertyType == EPropertyType.SHUTTER);
                 ColorProperty = Device.Properties.FirstOrDefault(c => c.PropertyType == EPropertyType.COLOR);
                 MatrixProperty = Device.Properties.FirstOrDefault(c => c.PropertyType == EPropertyType.MATRIX);
 

@@ -265,7 +265,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler {
                     if (GoboIndexProperty == null) {
                         int[] windices = gobowheels.Where(c => c.GoboIndexDependencies != null).Select(c => c.WheelIndex).ToArray();
                         if (windices.Length > 0) {
-                            GoboIndexProperty = new DeviceProperties.ItemIndexProperty(ParentBeam, "Goboindex", "Gobo", DeviceProperties.EPropertyType.Gobo, windices);
+                            GoboIndexProperty = new DeviceProperties.ItemIndexProperty(ParentBeam, "Goboindex", "Gobo", DeviceProperties.EPropertyType.GoboIndex, windices);
                         }
                     }
                     if (GoboRotationProperty == null) {
