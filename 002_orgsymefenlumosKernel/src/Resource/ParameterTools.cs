@@ -79,7 +79,8 @@ namespace LumosLIB.Tools {
 
         /// <summary>
         /// Sets every parameter that has a value in the item; stored names and text values can be
-        /// converted first (e.g. from older files), values without parameter go to unknown.
+        /// converted first (e.g. from older files), values without parameter go to unknown, values
+        /// of another type than the parameter's are left to the caller.
         /// </summary>
         public static void LoadParameters<T>(this IParameterable<T> parameterable, ManagedTreeItem item, Func<string, string> convertName = null,
             Func<T, string, string> convertValue = null, Action<string, object> unknown = null) where T : ParameterBase {
@@ -93,6 +94,10 @@ namespace LumosLIB.Tools {
                     continue;
                 }
                 if (convertValue != null && value is string) value = convertValue(p, (string)value);
+                // A value of another type under a parameter's name (e.g. a fanned value the owner
+                // stores beside its parameters and reads back itself) is not the parameter's.
+                if (value != null && !(value is string) && p.ParameterType != null && !p.ParameterType.IsInstanceOfType(value)
+                    && !(value is IConvertible && typeof(IConvertible).IsAssignableFrom(p.ParameterType))) continue;
                 parameterable.setParameter(p, value);
             }
         }
