@@ -12,7 +12,7 @@ namespace org.symefen.lumos.Kernel.Resource {
         public static void Log(this IEnumerable<IOError> errors, ILumosLog log) {
             if (errors == null) return;
             foreach (IOError e in errors) {
-                if (e.Type >= EErrorType.ERROR) log.Error("{0}", e.Exception, e);
+                if (e.Type >= EErrorType.ERROR) log.Error("{0}", e, e.Exception);
                 else if (e.Type >= EErrorType.USER_FIXABLE) log.Warn("{0}", e);
                 else log.Info("{0}", e);
             }

@@ -94,6 +94,8 @@ namespace LumosLIB.Tools {
                     continue;
                 }
                 if (convertValue != null && value is string) value = convertValue(p, (string)value);
+                // Choices are stored by their ID (SaveParameters) and come back as their container.
+                if (value is string && p.ParameterType != null && p.ParameterType.IsEnum) value = ((Enum)Enum.Parse(p.ParameterType, (string)value, true)).GetValueContainer();
                 // A value of another type under a parameter's name (e.g. a fanned value the owner
                 // stores beside its parameters and reads back itself) is not the parameter's.
                 if (value != null && !(value is string) && p.ParameterType != null && !p.ParameterType.IsInstanceOfType(value)
