@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using LumosLIB.Kernel.Devices;
+using org.symefen.lumos.Kernel.Command;
+using org.symefen.lumos.Kernel.DeviceProperties;
+using org.symefen.lumos.Kernel.GUISession;
+using org.symefen.lumos.Kernel.Project;
+using org.symefen.lumos.Kernel.Scene.Fanning;
+using org.symefen.lumos.Kernel.Scene.Trigger;
+using org.symefen.lumos.Kernel.SceneList;
+using org.symefen.lumos.Kernel.Timecode;
+using org.symefen.lumos.Kernel.Timecode.Tracks;
+using Xunit;
+
+namespace Kernel.Tests
+{
+    [Collection("Kernel")]
+    public class SceneTests
+    {
+        private readonly KernelFixture kernel;
+
+        public SceneTests(KernelFixture kernel)
+        {
+            this.kernel = kernel;
+        }
+
+        /// <summary>A command of the "Kernel" factory, as a GUI session calls it.</summary>
+        internal static object Run(string command, params object[] args) =>
+            CommandManager.getInstance().getCommandInstance("Kernel", command).execute(args);
+
+        /// <summary>Patches a color bridge (a device without DDF) and selects it in the kernel session.</summary>
+        internal static string Patch(out string device, out IDeviceProperty dimmer)
+        {
+            device = (string)Run("createDevice", new DeviceMetadata("Generic", "Bridge", "", "ColorBridgeDevice", ""));
+            dimmer = DeviceManager.getInstance().GetDeviceByID(device).Properties.First(p => p.PropertyType == EPropertyType.INTENSITY);
+            return (string)Run("createSelectedDeviceGroup", Session.KERNEL_SESSION_NAME, new[] { device });
+        }
+
+        /// <summary>Sets the dimmer in the programmer and stores it as a scene of the list, with trigger and fade.</summary>
+        internal static void InsertScene(string group, string list, int index, double dim, string trigger, string value, int fade = 200)
+        {
+            var prop = DeviceManager.getInstance().GetDeviceGroupByID(group).PropertiesUnion.First(p => p.PropertyType == EPropertyType.INTENSITY);
+            Session.getSessionInstance(Session.KERNEL_SESSION_NAME).setProgrammerValue(group, prop.ID, dim, false);
+            Run("insertProgrammerSceneAt", Session.KERNEL_SESSION_NAME, list, index, null);
+            Run("clearProgrammer", Session.KERNEL_SESSION_NAME);
+            var scene = SceneListManager.getInstance().GetSceneListByID(list)[index];
+            scene.GUITriggerValue = new TriggerValue(trigger, value);
+            scene.Fade = new StaticFannedValue(fade);
+        }
+
+        internal static double Dim(IDeviceProperty dimmer) => Convert.ToDouble(dimmer.CurrentOutputValue);
+
+        internal static bool Until(Func<bool> condition, int ms = 5000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > ms) return false;
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        [Fact]
+        public void KernelAndPluginTriggersAreRegistered()
+        {
+            var names = SceneTriggerManager.getInstance().RegisteredExpressions.Select(t => t.Name);
+            Assert.Superset(new HashSet<string> { "manual", "wait", "follow", "beat", "rtc", "timecode", "one shoot", "timecode+" }, new HashSet<string>(names));
+        }
+
+        [Fact]
+        public void ScenelistRunsThroughItsTriggers()
+        {
+            string group = Patch(out _, out var dimmer);
+            string id = (string)Run("createScenelist");
+            InsertScene(group, id, 0, 20, "manual", "1");
+            InsertScene(group, id, 1, 40, "wait", "300ms");
+            InsertScene(group, id, 2, 60, "follow", "200ms");
+            InsertScene(group, id, 3, 80, "manual", "1");
+            var list = SceneListManager.getInstance().GetSceneListByID(id);
+
+            Run("goScenelist", id);
+            Assert.True(Until(() => list.Index == 2 && Dim(dimmer) == 60), "wait and follow advance");
+            Thread.Sleep(700);
+            Assert.Equal(2, list.Index);
+            Run("goScenelist", id);
+            Assert.True(Until(() => list.Index == 3 && Dim(dimmer) == 80), "manual goes on go");
+            Run("stopScenelist", id);
+            Assert.True(Until(() => list.State == ESceneListState.STOPPED && Dim(dimmer) == 0));
+        }
+
+        [Fact]
+        public void SceneFadesInOverItsFadeTime()
+        {
+            string group = Patch(out _, out var dimmer);
+            string id = (string)Run("createScenelist");
+            InsertScene(group, id, 0, 100, "manual", "1", 2000);
+            var samples = new List<double>();
+
+            Run("goScenelist", id);
+            Assert.True(Until(() => { samples.Add(Dim(dimmer)); return samples.Last() == 100; }, 8000));
+            Run("stopScenelist", id);
+            Assert.True(samples.First() < 50, samples.First().ToString());
+            Assert.Contains(samples, v => v > 10 && v < 90);
+            Assert.Equal(samples.OrderBy(v => v), samples);
+        }
+
+        [Fact]
+        public void ExecutorGoAndStopPlayItsScenelist()
+        {
+            string group = Patch(out _, out var dimmer);
+            string id = (string)Run("createScenelist");
+            InsertScene(group, id, 0, 50, "manual", "1");
+            string executor = (string)Run("createExecutor");
+            Run("addSceneListExecutor", executor, id);
+
+            Run("goExecutor", executor);
+            Assert.True(Until(() => Dim(dimmer) == 50));
+            Run("stopExecutor", executor);
+            Assert.True(Until(() => SceneListManager.getInstance().GetSceneListByID(id).State == ESceneListState.STOPPED && Dim(dimmer) == 0));
+        }
+
+        [Fact]
+        public void TimecodeMenuDrivesATimecode()
+        {
+            string id = (string)Run("createTimecode");
+            var timecodes = TimecodeManager.getInstance().Timecodes.ToList();
+            ITimecode timecode = timecodes.Single(t => t.ID == id);
+            string menu = Regex.Match(kernel.Type("menu", "TimecodeMenus"), @"(\d+):\s+Timecode").Groups[1].Value;
+            Func<string, string> type = c => { string r = kernel.Type("menu " + menu + " " + c, "TimecodeTest"); kernel.Type("exit", "TimecodeTest"); return r; };
+            int pos = timecodes.IndexOf(timecode);
+
+            foreach (var step in new[] {
+                Tuple.Create("record", ETimecodeState.Run), Tuple.Create("break", ETimecodeState.Paused), Tuple.Create("play", ETimecodeState.Run),
+                Tuple.Create("stop", ETimecodeState.Stopped), Tuple.Create("stop", ETimecodeState.None) })
+            {
+                Assert.Equal("", type(step.Item1 + " " + pos));
+                Assert.True(Until(() => timecode.State == step.Item2), step.Item1 + ": " + timecode.State);
+            }
+            Assert.Equal("No Timecode found", type("play " + timecodes.Count));
+        }
+    }
+}
