@@ -93,6 +93,30 @@ namespace Kernel.Tests
         }
 
         [Theory]
+        [InlineData("garbage", 0)]
+        [InlineData("newer", 0)]
+        [InlineData("saved", 1)]
+        public void NewProjectTakesTheUserTemplateOrFallsBackToTheEmbeddedOne(string kind, int lists)
+        {
+            string template = Path.Combine(FileDatasourceConstants.ProfilePath, "DefaultProject.zip");
+            Assert.True((bool)Run("newProject", "Kernel"));
+            Run("createScenelist");
+            string saved = TempFile((string)Run("saveProject", "Kernel"));
+            try
+            {
+                if (kind == "garbage") File.WriteAllBytes(template, new byte[] { 1, 2, 3 });
+                if (kind == "newer") WriteNewerProject(template);
+                if (kind == "saved") File.Copy(saved, template);
+                Assert.True((bool)Run("newProject", "Kernel"));
+                Assert.Equal(lists, SceneListManager.getInstance().SceneLists.Count());
+            }
+            finally
+            {
+                File.Delete(template);
+            }
+        }
+
+        [Theory]
         [InlineData(false, "Loading Projectfile", "Loaded 1 Items in Cue Lists")]
         [InlineData(true, "Error when loading Project from", "Loaded 0 Items in Cue Lists")]
         public void KernelLoadsTheProjectFileGivenOnTheCommandLine(bool newer, string first, string then)
