@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using org.symefen.lumos.Kernel.Audio;
+using org.symefen.lumos.Kernel.Command;
+using org.symefen.lumos.Kernel.Plugin;
+using org.symefen.lumos.Kernel.Project;
+using org.symefen.lumos.Kernel.Run;
+using org.symefen.lumos.Kernel.Scene.Fade;
+using org.symefen.lumos.Kernel.Scene.Trigger;
+using org.symefen.lumos.Kernel.SceneList;
+using Xunit;
+
+namespace Kernel.Tests
+{
+    /// <summary>The TimecodePlus plug-in (loaded from bin/Plugins) and its "timecode+" scene trigger.</summary>
+    [Collection("Kernel")]
+    public class PluginTests
+    {
+        private const string TimecodePlusID = "dbef7d1c-1348-11ed-861d-0242ac120002";
+        private static readonly KernelCommandFactory commands = new KernelCommandFactory();
+        private readonly KernelFixture kernel;
+
+        public PluginTests(KernelFixture kernel)
+        {
+            this.kernel = kernel;
+            Assert.True(kernel.Started);
+        }
+
+        /// <summary>A scene list with one Sum scene per timecode, each with a "timecode+" trigger.</summary>
+        private static ISceneList NewList(params string[] timecodes)
+        {
+            string id = commands.createScenelist();
+            ISceneList list = SceneListManager.getInstance().GetSceneListByID(id);
+            foreach (string tc in timecodes)
+            {
+                commands.addSumScene("Kernel", id);
+                list.setSceneTrigger(list[list.Scenes.Count - 1], "timecode+", tc);
+            }
+            return list;
+        }
+
+        [Fact]
+        public void PluginsMenuListsTimecodePlus()
+        {
+            string session = "PluginTests-" + Guid.NewGuid().ToString("N");
+            string line = kernel.Type("menu", session).Split('\n').First(l => l.Contains("Plugins"));
+            string status = kernel.Type(line.Split(':')[0].Trim() + " status", session);
+            Assert.Contains("TimecodePlus, KERNEL", status);
+        }
+
+        /// <summary>The built kernel, started with KernelPluginConfig.xml in its profile folder, starts the plug-in.</summary>
+        [Fact]
+        public void PluginConfigFileStartsTimecodePlusWithTheKernel()
+        {
+            string profile = Path.Combine(Path.GetTempPath(), "plugin-config-" + Guid.NewGuid().ToString("N"));
+            string config = Path.Combine(profile, "BrisaBex3", "Kernel", "Config");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "KernelPluginConfig.xml"), "<Item name=\"KernelPlugins\"><Item name=\"PluginEnabled\"><Value name=\""
+                + TimecodePlusID + "\" type=\"System.Boolean\">true</Value></Item></Item>");
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(KernelRunManager.StartupPath, "org.symefen.lumos.Kernel.exe") + "\"") {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["XDG_DATA_HOME"] = profile;
+            var output = new StringBuilder();
+            using (var started = new ManualResetEventSlim())
+            using (var p = new Process { StartInfo = info })
+            {
+                DataReceivedEventHandler read = (s, e) => { lock (output) output.AppendLine(e.Data); if (e.Data != null && e.Data.Contains("Run Level: RUNNING")) started.Set(); };
+                p.OutputDataReceived += read;
+                p.ErrorDataReceived += read;
+                p.Start();
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
+                started.Wait(120000);
+                Thread.Sleep(1000);
+                p.StandardInput.WriteLine("shutdown");
+                if (!p.WaitForExit(60000)) p.Kill();
+            }
+            try { Directory.Delete(profile, true); } catch (IOException) { }
+            Assert.Contains("Startup Plugin: TimecodePlus", output.ToString());
+        }
+
+        [Fact]
+        public void PlayedWaveTriggersTimecodePlusScenesAtTheirTimes()
+        {
+            PluginManager.getInstance().EnablePlugin(TimecodePlusID);
+            Assert.True(PluginManager.getInstance().IsPluginEnabled(TimecodePlusID));
+            ISceneList list = NewList("00:00:01.00", "00:00:02.00");
+            var played = new List<Tuple<int, long>>();
+            var waited = new List<Tuple<int, long>>();
+            var clock = new Stopwatch();
+            foreach (var scene in list.Scenes)
+            {
+                int index = scene.SceneIndex;
+                scene.ScenePlayed += (s, e) => { lock (played) played.Add(Tuple.Create(index, clock.ElapsedMilliseconds)); };
+                scene.SceneWaiting += (s, e) => { lock (played) waited.Add(Tuple.Create(index, clock.ElapsedMilliseconds)); };
+            }
+            string wave = AudioTests.SaveWave(2.6);
+            EventHandler<AudioManager.PlayerThreadEventArgs> init = (s, e) => clock.Start();
+            AudioManager.getInstance().PlayerInitialized += init;
+            try
+            {
+                Assert.True(list.play());
+                AudioManager.getInstance().Play(wave);
+                for (int i = 0; i < 60 && played.Count < 2; i++)
+                    Thread.Sleep(100);
+                lock (played)
+                {
+                    Assert.Equal(new[] { 0, 1 }, played.Select(p => p.Item1));
+                    Assert.InRange(played[0].Item2, 1000, 1800);
+                    Assert.InRange(played[1].Item2, 2000, 2800);
+                    Assert.Contains(waited, w => w.Item1 == 0 && w.Item2 < played[0].Item2);
+                    Assert.Contains(waited, w => w.Item1 == 1 && w.Item2 > played[0].Item2 && w.Item2 < played[1].Item2);
+                }
+            }
+            finally
+            {
+                AudioManager.getInstance().PlayerInitialized -= init;
+                AudioManager.getInstance().Stop(wave);
+                commands.deleteScenelist(list.ID);
+            }
+        }
+
+        [Theory]
+        [InlineData("00:00:50.15", 50600L)]
+        [InlineData("01:00:15.03", 3615120L)]
+        [InlineData("99:59:59.24", 359999960L)]
+        [InlineData("00:01:00", 60000L)]
+        [InlineData("00:60:00", null)]
+        [InlineData("00:00:00.25", null)]
+        [InlineData("0:00:01", null)]
+        [InlineData("00:00:01.5", null)]
+        public void TimecodePlusParsesHoursMinutesSecondsFrames(string timecode, long? ms)
+        {
+            ISceneList list = NewList(timecode);
+            try
+            {
+                TriggerValue value = list.getSceneTrigger(list[0]);
+                if (ms == null)
+                    Assert.NotEqual("timecode+", value.Trigger);
+                else
+                {
+                    Assert.Equal(new TriggerValue("timecode+", timecode.Length == 8 ? timecode + ".00" : timecode), value);
+                    Assert.Equal(ms.Value, ((AbstractSceneTrigger<long>)list[0].Trigger).GetTriggerValue(list[0]));
+                }
+            }
+            finally
+            {
+                commands.deleteScenelist(list.ID);
+            }
+        }
+
+        [Fact]
+        public void TimecodePlusTriggersOnForwardMovementOnly()
+        {
+            ISceneList list = NewList("00:00:02.00");
+            var waits = new List<WaitEventArgs>();
+            int played = 0;
+            list[0].SceneWaiting += (s, e) => { lock (waits) waits.Add(e); };
+            list[0].ScenePlayed += (s, e) => Interlocked.Increment(ref played);
+            ISceneTrigger trigger = list[0].Trigger;
+            Action<long> feed = ms => { trigger.GetType().GetProperty("Timecode").SetValue(trigger, ms); Thread.Sleep(300); };
+            try
+            {
+                feed(3000); // past the scene's time, but the list isn't playing: nothing waits
+                Assert.True(list.play());
+                feed(2500); // backwards
+                feed(2500); // standing still
+                Assert.Equal(0, played);
+                Assert.Empty(waits);
+                feed(1500); // backwards
+                feed(1600); // forward, before the scene's time: it waits
+                Assert.Equal(0, played);
+                WaitEventArgs wait = waits.Single();
+                Assert.Equal(400L, wait.MsToWait);
+                Assert.Equal(0.8, wait.PercentToWait.Value, 3);
+                feed(2000); // forward onto the scene's time
+                Assert.Equal(1, played);
+            }
+            finally
+            {
+                commands.deleteScenelist(list.ID);
+            }
+        }
+    }
+}
