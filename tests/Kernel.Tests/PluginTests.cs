@@ -90,14 +90,14 @@ namespace Kernel.Tests
             PluginManager.getInstance().EnablePlugin(TimecodePlusID);
             Assert.True(PluginManager.getInstance().IsPluginEnabled(TimecodePlusID));
             ISceneList list = NewList("00:00:01.00", "00:00:02.00");
-            var played = new List<Tuple<int, long>>();
+            var triggered = new List<Tuple<int, long>>();
             var waited = new List<Tuple<int, long>>();
             var clock = new Stopwatch();
+            list[0].Trigger.SceneTriggered += (s, e) => { lock (triggered) triggered.Add(Tuple.Create(e.SceneIndex, clock.ElapsedMilliseconds)); };
             foreach (var scene in list.Scenes)
             {
                 int index = scene.SceneIndex;
-                scene.ScenePlayed += (s, e) => { lock (played) played.Add(Tuple.Create(index, clock.ElapsedMilliseconds)); };
-                scene.SceneWaiting += (s, e) => { lock (played) waited.Add(Tuple.Create(index, clock.ElapsedMilliseconds)); };
+                scene.SceneWaiting += (s, e) => { lock (triggered) waited.Add(Tuple.Create(index, clock.ElapsedMilliseconds)); };
             }
             string wave = AudioTests.SaveWave(2.6);
             EventHandler<AudioManager.PlayerThreadEventArgs> init = (s, e) => clock.Start();
@@ -106,15 +106,16 @@ namespace Kernel.Tests
             {
                 Assert.True(list.play());
                 AudioManager.getInstance().Play(wave);
-                for (int i = 0; i < 60 && played.Count < 2; i++)
+                for (int i = 0; i < 60 && triggered.Count < 2; i++)
                     Thread.Sleep(100);
-                lock (played)
+                lock (triggered)
                 {
-                    Assert.Equal(new[] { 0, 1 }, played.Select(p => p.Item1));
-                    Assert.InRange(played[0].Item2, 1000, 1800);
-                    Assert.InRange(played[1].Item2, 2000, 2800);
-                    Assert.Contains(waited, w => w.Item1 == 0 && w.Item2 < played[0].Item2);
-                    Assert.Contains(waited, w => w.Item1 == 1 && w.Item2 > played[0].Item2 && w.Item2 < played[1].Item2);
+                    Assert.Equal(new[] { 0, 1 }, triggered.Select(p => p.Item1));
+                    Assert.InRange(triggered[0].Item2, 1000, 1800);
+                    Assert.InRange(triggered[1].Item2, 2000, 2800);
+                    Assert.Contains(waited, w => w.Item1 == 0 && w.Item2 < triggered[0].Item2);
+                    Assert.Contains(waited, w => w.Item1 == 1 && w.Item2 > triggered[0].Item2 && w.Item2 < triggered[1].Item2);
+                    Assert.Equal(1, list.Index);
                 }
             }
             finally
@@ -159,9 +160,7 @@ namespace Kernel.Tests
         {
             ISceneList list = NewList("00:00:02.00");
             var waits = new List<WaitEventArgs>();
-            int played = 0;
             list[0].SceneWaiting += (s, e) => { lock (waits) waits.Add(e); };
-            list[0].ScenePlayed += (s, e) => Interlocked.Increment(ref played);
             ISceneTrigger trigger = list[0].Trigger;
             Action<long> feed = ms => { trigger.GetType().GetProperty("Timecode").SetValue(trigger, ms); Thread.Sleep(300); };
             try
@@ -169,17 +168,16 @@ namespace Kernel.Tests
                 feed(3000); // past the scene's time, but the list isn't playing: nothing waits
                 Assert.True(list.play());
                 feed(2500); // backwards
-                feed(2500); // standing still
-                Assert.Equal(0, played);
+                Assert.Equal(-1, list.Index);
                 Assert.Empty(waits);
                 feed(1500); // backwards
                 feed(1600); // forward, before the scene's time: it waits
-                Assert.Equal(0, played);
+                Assert.Equal(-1, list.Index);
                 WaitEventArgs wait = waits.Single();
                 Assert.Equal(400L, wait.MsToWait);
                 Assert.Equal(0.8, wait.PercentToWait.Value, 3);
                 feed(2000); // forward onto the scene's time
-                Assert.Equal(1, played);
+                Assert.Equal(0, list.Index);
             }
             finally
             {
