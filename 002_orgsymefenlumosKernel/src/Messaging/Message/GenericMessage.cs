@@ -12,7 +12,7 @@ namespace org.symefen.lumos.Kernel.Messaging.Message {
         public GenericMessage(string uniqueID) : this(uniqueID, null) {
         }
 
-        public GenericMessage(string uniqueID, object messageData) {
+        public GenericMessage(string uniqueID, params object[] messageData) {
             this.uniqueID = uniqueID;
             MessageData = messageData;
         }

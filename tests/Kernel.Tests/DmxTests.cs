@@ -1,0 +1,196 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using org.symefen.lumos.Kernel.Command;
+using org.symefen.lumos.Kernel.Devices;
+using org.symefen.lumos.Kernel.DMX;
+using org.symefen.lumos.Kernel.DMX.Register;
+using org.symefen.lumos.Kernel.Master;
+using org.symefen.lumos.Kernel.Mixer;
+using org.symefen.lumos.Kernel.Mixer.Register;
+using org.symefen.lumos.Kernel.Naming;
+using org.symefen.lumos.Kernel.Plugin;
+using org.symefen.lumos.Kernel.Project;
+using org.symefen.lumos.Kernel.Run;
+using Xunit;
+
+namespace Kernel.Tests
+{
+    [Collection("Kernel")]
+    public class DmxTests
+    {
+        private const string LOOPBACK = "BrisaBex_1234:LoopBackInterface:Serial";
+        private readonly KernelFixture kernel;
+
+        public DmxTests(KernelFixture kernel)
+        {
+            this.kernel = kernel;
+        }
+
+        /// <summary>Opens the named menu in a new console session and types the commands there.</summary>
+        private string Menu(string name, params string[] commands)
+        {
+            string session = Guid.NewGuid().ToString("N");
+            string number = kernel.Type("menu", session).Split('\n').First(l => l.Contains(": " + name) || l.EndsWith(name.Trim())).Split(':')[0].Trim();
+            return kernel.Type(number + " " + commands[0], session) + string.Concat(commands.Skip(1).Select(c => kernel.Type(c, session)));
+        }
+
+        private static object Run(string command, params object[] args)
+        {
+            return CommandManager.getInstance().getCommandInstance("Kernel", command).execute(args);
+        }
+
+        private static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
+            return condition();
+        }
+
+        private static byte Out(int address) => DMXOutputUniverse.getInstance().getDMXValue(address);
+
+        [Fact]
+        public void DmxOutFromConsoleReachesOutputAndLoopsBackAsInput()
+        {
+            // The loopback is switched on as the GUI (lookup "KernelPluginManager") or a DMX-Interface node does it.
+            var plugins = (PluginManager)NamingManager.getInstance().lookup("KernelPluginManager");
+            plugins.SetEnabled(LOOPBACK, true);
+            string interfaces = Menu("DMX Command Line Control", "interfaces");
+            Assert.Contains("BrisaBex, LoopBackInterface", interfaces);
+            Assert.Contains("Used DMX Interfaces: 1", interfaces);
+
+            Assert.Contains("Address 1.44 added.", Menu("DMX Output", "setlog 44"));
+            Assert.Contains("DMX-Out Values Set", Menu("DMX Command Line Control", "dmxout 44 77 1.45 78"));
+            Assert.True(Eventually(() => Out(44) == 77 && Out(45) == 78));
+            Assert.Equal((byte)77, NamingManager.getInstance().lookup("DMXOutputUniverse/44"));
+            Assert.DoesNotContain("DMX-Values Set: 0", Menu("DMX Output", "status"));
+            // The loopback echoes what the output thread sent as DMX input on the same channels.
+            Assert.True(Eventually(() => plugins.FullInUniverse[43] == 77 && plugins.FullInUniverse[44] == 78));
+            Assert.True(Eventually(() => LogText().Contains("LOG: Setting DMX 44 = 77")));
+            Assert.Contains("* Port 0 sent", Menu("DMX Command Line Control", "interfaces"));
+
+            Assert.Contains("Invalid Format", Menu("DMX Command Line Control", "dmxout 46 256"));
+            Assert.Contains("Invalid Format", Menu("DMX Command Line Control", "dmxout x 1"));
+            Assert.Contains("DMX-In Values Set", Menu("DMX Command Line Control", "dmxin 2.1 9"));
+            Assert.Equal(9, ((byte[])NamingManager.getInstance().lookup("KernelPluginManager/DmxInUniverse"))[512]);
+            Assert.Contains("Cleared.", Menu("DMX Output", "removelog 44", "clearlog"));
+        }
+
+        private string LogText()
+        {
+            using (var s = new FileStream(Path.Combine(KernelRunManager.StartupPath, "kernel-tests.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return new StreamReader(s).ReadToEnd();
+        }
+
+        [Fact]
+        public void InputIsMappedToOutputAndRemoteChannelsAreSet()
+        {
+            Run("setDMXIn_2_OutMapping", new System.Collections.Generic.List<DMXIn_2_OutMapping> {
+                new DMXIn_2_OutMapping(DMXAddress.FromString("301"), DMXAddress.FromString("310-311")),
+                new DMXIn_2_OutMapping(DMXAddress.FromString("302-303"), DMXAddress.FromString("312-313")) });
+            try
+            {
+                Menu("DMX Command Line Control", "dmxin 301 9 302 20 303 21");
+                // One In to several Out feeds all of them; as many In as Out are paired in order.
+                Assert.True(Eventually(() => Out(310) == 9 && Out(311) == 9 && Out(312) == 20 && Out(313) == 21));
+                Assert.Equal(2, ((DMXIn_2_OutMapping[])NamingManager.getInstance().lookup("DMXOutputUniverse/in-2-out-mapping")).Length);
+            }
+            finally
+            {
+                Run("setDMXIn_2_OutMapping", new object[] { null });
+            }
+            Menu("DMX Command Line Control", "dmxin 301 50");
+            Thread.Sleep(300);
+            Assert.Equal(9, Out(310));
+
+            Run("setDMXChannel", new[] { 320, 321 }, 44, "TestUI");
+            Run("setDMXChannel", new[] { 322 }, 300, "TestUI");
+            Assert.True(Eventually(() => Out(320) == 44 && Out(321) == 44));
+            Assert.Equal("TestUI", ((org.symefen.lumos.Kernel.DMX.Filter.DMXSourceMetadata?)NamingManager.getInstance().lookup("DMXOutputUniverse/source/320")).Value.SourceName);
+            Assert.Equal(0, Out(322));
+        }
+
+        [Fact]
+        public void FreezeHoldsTheOutputUntilReleased()
+        {
+            Menu("DMX Command Line Control", "dmxout 330 10");
+            Assert.True(Eventually(() => Out(330) == 10));
+            ((DeviceManager)DeviceManager.getInstance()).Freeze = true;
+            try
+            {
+                Menu("DMX Command Line Control", "dmxout 330 20");
+                Thread.Sleep(300);
+                Assert.Equal(10, Out(330));
+            }
+            finally
+            {
+                ((DeviceManager)DeviceManager.getInstance()).Freeze = false;
+            }
+            Assert.True(Eventually(() => Out(330) == 20));
+        }
+
+        [Fact]
+        public void RegisterPortsDecideAndFreezePassesOnlyMarkedValues()
+        {
+            var reg = new DMXRegister("ports");
+            reg.setDMXValue(5, 50, KnownDMXRegisterPorts.DEFAULT, null, false);
+            reg.setDMXValue(5, 0, KnownDMXRegisterPorts.DEACTIVATED, null, false);
+            Assert.Equal((byte)0, reg.getDMXValue(5));
+            reg.removeDMXValue(5, KnownDMXRegisterPorts.DEACTIVATED);
+            Assert.Equal((byte)50, reg.getDMXValue(5));
+            reg.process(false);
+
+            reg.setDMXValue(6, 60, KnownDMXRegisterPorts.DEFAULT, null, false);
+            reg.setDMXValue(7, 70, KnownDMXRegisterPorts.DEFAULT, null, false, true);
+            Assert.Equal(new[] { 7 }, reg.process(true).Select(c => c.Key));
+            Assert.Equal(new[] { 6 }, reg.process(false).Select(c => c.Key));
+            reg.SuspendProcessing();
+            Assert.False(reg.QueryProcessing);
+            reg.ResumeProcessing();
+            Assert.True(reg.QueryProcessing);
+        }
+
+        [Fact]
+        public void GrandMasterScalesRegistersAndSpecialActionsOverrideIt()
+        {
+            IMixerRegister reg = SYMEFENMixer.getInstance().getRegister("GrandMasterTest", SYMEFENMixer.getInstance());
+            try
+            {
+                Run("setGrandMaster", 0.4);
+                Assert.Equal(0.4, (double)Run("getGrandMaster"), 3);
+                Assert.Equal(0.4, reg.Intensity, 3);
+                Run("executeSpecialMasterAction", "GRANDMASTER", "flash", true);
+                Assert.Equal(1.0, reg.Intensity, 3);
+                Run("executeSpecialMasterAction", "GRANDMASTER", "stomp", true);
+                Assert.Equal(0.0, reg.Intensity, 3);
+                Run("executeSpecialMasterAction", "GRANDMASTER", "stomp", false);
+                Run("executeSpecialMasterAction", "GRANDMASTER", "flash", false);
+                Assert.Equal(0.4, reg.Intensity, 3);
+                Run("executeSpecialMasterAction", "GRANDMASTER", "black", true);
+                Assert.Equal(0.0, MasterManager.getInstance().FaderValue, 3);
+                Run("executeSpecialMasterAction", "GRANDMASTER", "full", true);
+                Assert.Equal(1.0, reg.Intensity, 3);
+                Run("setGrandMaster", 1.7);
+                Assert.Equal(1.0, (double)Run("getGrandMaster"), 3);
+            }
+            finally
+            {
+                Run("setGrandMaster", 1.0);
+                reg.Dispose();
+            }
+        }
+
+        [Fact]
+        public void MixerAndElectricityMenusAnswer()
+        {
+            Assert.Contains("Registers Created:", Menu("Property Value Mixer", "status"));
+            var source = new org.symefen.lumos.Kernel.Electricity.PowerSource("test-ps") { Name = "TestSource", PossibleAmps = 16 };
+            Assert.True((bool)Run("AddOrUpdatePowerSource", source));
+            Assert.Contains("TestSource, 16:", Menu("Electricity", "sources"));
+            string id = org.symefen.lumos.Kernel.Electricity.ElectricityManager.getInstance().PowerSources.First(c => c.Name == "TestSource").ID;
+            Assert.True((bool)Run("DeletePowerSource", id));
+            Assert.DoesNotContain("TestSource", Menu("Electricity", "sources"));
+            Assert.Contains("consumers:", Menu("Electricity", "help"));
+        }
+    }
+}
