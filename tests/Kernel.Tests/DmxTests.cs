@@ -130,6 +130,36 @@ namespace Kernel.Tests
         }
 
         [Fact]
+        public void BlackoutOverridesTheMixerRegistersAndReleaseGivesThemBack()
+        {
+            // A one-channel dimmer from a user DDF, patched to 340.
+            string folder = Path.Combine(kernel.ProfileRoot, "BrisaBex3", "Kernel", "UserDDF");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "TestDimmer.xml"), "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\">"
+                + "<information><model>TestDimmer</model></information><functions><dimmer dmxchannel=\"0\"/></functions></device>");
+            var devices = (DeviceManager)DeviceManager.getInstance();
+            var device = (DMXDevice)devices.GetDeviceByID((string)Run("createDevice", devices.AvailableDevices.First(m => m.Model == "TestDimmer")));
+            device.setParameter(new DeviceParameter(DeviceParameter.PARA_DMX_START_ADDRESSES, typeof(DMXAddress)), "340");
+            IMixerRegister high = SYMEFENMixer.getInstance().getRegister("HighlightTest", SYMEFENMixer.getInstance());
+            try
+            {
+                high.Priority = (long)SYMEFENMixer.EMixerPriorityDefaults.HIGHLIGHT;
+                device.highlight(high);
+                Assert.True(Eventually(() => Out(340) == 255));
+                devices.Blackout = true;
+                Assert.True(Eventually(() => Out(340) == 0));
+                devices.Blackout = false;
+                Assert.True(Eventually(() => Out(340) == 255));
+            }
+            finally
+            {
+                devices.Blackout = false;
+                high.Dispose();
+            }
+            Assert.True(Eventually(() => Out(340) == 0));
+        }
+
+        [Fact]
         public void RegisterPortsDecideAndFreezePassesOnlyMarkedValues()
         {
             var reg = new DMXRegister("ports");
