@@ -129,17 +129,24 @@ namespace Kernel.Tests
             Assert.True(Eventually(() => Out(330) == 20));
         }
 
-        [Fact]
-        public void BlackoutOverridesTheMixerRegistersAndReleaseGivesThemBack()
+        /// <summary>A one-channel dimmer from a user DDF, patched to the address.</summary>
+        private DMXDevice Dimmer(int address)
         {
-            // A one-channel dimmer from a user DDF, patched to 340.
-            string folder = Path.Combine(kernel.ProfileRoot, "BrisaBex3", "Kernel", "UserDDF");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "TestDimmer.xml"), "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\">"
+            string file = Path.Combine(kernel.ProfileRoot, "BrisaBex3", "Kernel", "UserDDF", "TestDimmer.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            if (!File.Exists(file)) File.WriteAllText(file, "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\">"
                 + "<information><model>TestDimmer</model></information><functions><dimmer dmxchannel=\"0\"/></functions></device>");
             var devices = (DeviceManager)DeviceManager.getInstance();
             var device = (DMXDevice)devices.GetDeviceByID((string)Run("createDevice", devices.AvailableDevices.First(m => m.Model == "TestDimmer")));
-            device.setParameter(new DeviceParameter(DeviceParameter.PARA_DMX_START_ADDRESSES, typeof(DMXAddress)), "340");
+            device.setParameter(new DeviceParameter(DeviceParameter.PARA_DMX_START_ADDRESSES, typeof(DMXAddress)), address.ToString());
+            return device;
+        }
+
+        [Fact]
+        public void BlackoutOverridesTheMixerRegistersAndReleaseGivesThemBack()
+        {
+            var devices = (DeviceManager)DeviceManager.getInstance();
+            var device = Dimmer(340);
             IMixerRegister high = SYMEFENMixer.getInstance().getRegister("HighlightTest", SYMEFENMixer.getInstance());
             try
             {
@@ -189,6 +196,9 @@ namespace Kernel.Tests
                 Run("setGrandMaster", 0.4);
                 Assert.Equal(0.4, (double)Run("getGrandMaster"), 3);
                 Assert.Equal(0.4, reg.Intensity, 3);
+                reg.UseIntensity = true;
+                Dimmer(350).highlight(reg);
+                Assert.True(Eventually(() => Out(350) == 102));
                 Run("executeSpecialMasterAction", "GRANDMASTER", "flash", true);
                 Assert.Equal(1.0, reg.Intensity, 3);
                 Run("executeSpecialMasterAction", "GRANDMASTER", "stomp", true);

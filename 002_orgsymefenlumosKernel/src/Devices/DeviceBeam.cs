@@ -203,7 +203,10 @@ namespace org.symefen.lumos.Kernel.Devices
                 if (value == null) continue;
                 try
                 {
-                    targetRegister.setPropertyValue(prop.getValueInstance(value));
+                    // Set straight into the register, so fully faded in (as a scene's value at its end).
+                    IPropertyValue v = prop.getValueInstance(value);
+                    v.FadePercent = 1;
+                    targetRegister.setPropertyValue(v);
                 }
                 catch (Exception e)
                 {
