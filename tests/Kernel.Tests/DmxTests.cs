@@ -67,6 +67,12 @@ namespace Kernel.Tests
             // The loopback echoes what the output thread sent as DMX input on the same channels.
             Assert.True(Eventually(() => plugins.FullInUniverse[43] == 77 && plugins.FullInUniverse[44] == 78));
             Assert.True(Eventually(() => LogText().Contains("LOG: Setting DMX 44 = 77")));
+            // With RUN.CYCLIC_RESEND_UNIVERSE every 100th run of the output thread sends the whole universe.
+            var settings = org.symefen.lumos.Kernel.Settings.SettingsManager.getInstance();
+            settings.setSetting(org.symefen.lumos.Kernel.Settings.ESettingsType.APPLICATION, "RUN.CYCLIC_RESEND_UNIVERSE", true);
+            ulong sent = plugins.UsedInterfaces[0].PortUsage[0];
+            Assert.True(Eventually(() => plugins.UsedInterfaces[0].PortUsage[0] >= sent + 512));
+            settings.setSetting(org.symefen.lumos.Kernel.Settings.ESettingsType.APPLICATION, "RUN.CYCLIC_RESEND_UNIVERSE", false);
             Assert.Contains("* Port 0 sent", Menu("DMX Command Line Control", "interfaces"));
 
             Assert.Contains("Invalid Format", Menu("DMX Command Line Control", "dmxout 46 256"));
@@ -108,6 +114,21 @@ namespace Kernel.Tests
             Assert.True(Eventually(() => Out(320) == 44 && Out(321) == 44));
             Assert.Equal("TestUI", ((org.symefen.lumos.Kernel.DMX.Filter.DMXSourceMetadata?)NamingManager.getInstance().lookup("DMXOutputUniverse/source/320")).Value.SourceName);
             Assert.Equal(0, Out(322));
+        }
+
+        [Fact]
+        public void MappingAndPowerSourcesComeBackWithTheSavedProject()
+        {
+            Run("setDMXIn_2_OutMapping", new System.Collections.Generic.List<DMXIn_2_OutMapping> {
+                new DMXIn_2_OutMapping(DMXAddress.FromString("401"), DMXAddress.FromString("402")) { MappingMode = org.symefen.lumos.Kernel.DMX.Filter.EInMappingMode.OVERRIDE } });
+            Run("AddOrUpdatePowerSource", new org.symefen.lumos.Kernel.Electricity.PowerSource("saved-ps") { Name = "SavedSource", PossibleAmps = 32 });
+            string file = (string)Run("saveProject", "Kernel");
+            Run("setDMXIn_2_OutMapping", new object[] { null });
+            Assert.True((bool)Run("loadProject", "Kernel", file));
+            var mapping = DMXOutputUniverse.getInstance().In_2_Out_Mapping.Single();
+            Assert.Equal("1.401 => 1.402 (OVERRIDE)", mapping.ToString());
+            Assert.Contains("SavedSource, 32:", Menu("Electricity", "sources"));
+            Run("setDMXIn_2_OutMapping", new object[] { null });
         }
 
         [Fact]
@@ -230,7 +251,9 @@ namespace Kernel.Tests
             string id = org.symefen.lumos.Kernel.Electricity.ElectricityManager.getInstance().PowerSources.First(c => c.Name == "TestSource").ID;
             Assert.True((bool)Run("DeletePowerSource", id));
             Assert.DoesNotContain("TestSource", Menu("Electricity", "sources"));
-            Assert.Contains("consumers:", Menu("Electricity", "help"));
+            Dimmer(360);
+            Assert.Contains("new TestDimmer: ", Menu("Electricity", "consumers"));
+            Assert.Contains("No configured RDM Interface found!", Menu("RDM Command Line Control", "discovery"));
         }
     }
 }
