@@ -164,15 +164,15 @@ namespace Kernel.Tests
         }
 
         [Fact]
-        public void BlackoutOverridesTheMixerRegistersAndReleaseGivesThemBack()
+        public void BlackoutOverridesAHighlightAndReleaseGivesItBack()
         {
             var devices = (DeviceManager)DeviceManager.getInstance();
             var device = Dimmer(340);
-            IMixerRegister high = SYMEFENMixer.getInstance().getRegister("HighlightTest", SYMEFENMixer.getInstance());
+            // A session's highlight (a priority-1000 register) of the device.
+            var session = org.symefen.lumos.Kernel.GUISession.Session.GetAllSessions<org.symefen.lumos.Kernel.GUISession.Session>().First();
             try
             {
-                high.Priority = (long)SYMEFENMixer.EMixerPriorityDefaults.HIGHLIGHT;
-                device.highlight(high);
+                session.HighlightedFQN = device.FQN;
                 Assert.True(Eventually(() => Out(340) == 255));
                 devices.Blackout = true;
                 Assert.True(Eventually(() => Out(340) == 0));
@@ -182,7 +182,7 @@ namespace Kernel.Tests
             finally
             {
                 devices.Blackout = false;
-                high.Dispose();
+                session.HighlightedFQN = null;
             }
             Assert.True(Eventually(() => Out(340) == 0));
         }
