@@ -98,7 +98,7 @@ namespace LumosLIB.Tools {
                 if (value is string && p.ParameterType != null && p.ParameterType.IsEnum) value = ((Enum)Enum.Parse(p.ParameterType, (string)value, true)).GetValueContainer();
                 // A value of another type under a parameter's name (e.g. a fanned value the owner
                 // stores beside its parameters and reads back itself) is not the parameter's.
-                if (value != null && !(value is string) && p.ParameterType != null && !p.ParameterType.IsInstanceOfType(value)
+                if (value != null && !(value is string) && !(value is ParameterValueContainer) && p.ParameterType != null && !p.ParameterType.IsInstanceOfType(value)
                     && !(value is IConvertible && typeof(IConvertible).IsAssignableFrom(p.ParameterType))) continue;
                 parameterable.setParameter(p, value);
             }

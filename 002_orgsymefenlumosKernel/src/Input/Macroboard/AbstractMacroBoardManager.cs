@@ -223,13 +223,23 @@ namespace org.symefen.lumos.Kernel.Input.Macroboard
 
         void ILumosProjectManager.closeProject(LumosIOContext context)
         {
+            RemoveAllProfiles();
+        }
+
+        private void RemoveAllProfiles()
+        {
             List<MacroBoardProfile> profiles;
             lock (_profiles) profiles = _profiles.ToList();
             profiles.ForEach(RemoveProfile);
         }
 
+        /// <summary>
+        /// The project's profiles replace all others, also those made for boards before any
+        /// project was open.
+        /// </summary>
         void ILumosProjectManager.loadProject(LumosIOContext context, ELoadTime time)
         {
+            RemoveAllProfiles();
             if (ResourceManager.getInstance().existsResource(EResourceType.HIDDEN_LUMOS_DIR, PROFILES_FILE))
             {
                 var res = ResourceManager.getInstance().loadResource(EResourceAccess.READ, EResourceType.HIDDEN_LUMOS_DIR, PROFILES_FILE);
