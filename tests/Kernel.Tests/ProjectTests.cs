@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using org.symefen.lumos.Kernel.Exceptions;
+using org.symefen.lumos.Kernel.Mixer;
 using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Run;
@@ -64,6 +65,9 @@ namespace Kernel.Tests
             Assert.NotNull(DeviceManager.getInstance().GetDeviceByID(device));
             Assert.Same(loaded, ExecutorManager.getInstance().Executors.Single(e => e.ID == executor).SceneList);
             Assert.Contains(TimecodeManager.getInstance().Timecodes, t => t.ID == timecode);
+            // The next project replaces this one: its patch leaves nothing in the mixer.
+            Assert.True((bool)Run("newProject", "Kernel"));
+            Assert.Empty(SYMEFENMixer.getInstance().getSnapshot("Kernel").SceneEntrys);
         }
 
         [Theory]

@@ -295,7 +295,10 @@ namespace org.symefen.lumos.Kernel.Devices
             if (IsDisposed) return;
             IsDisposed = true;
             foreach (IDeviceProperty prop in Properties)
+            {
                 prop.PropertyChanged -= Property_PropertyChanged;
+                prop.Dispose();
+            }
             _registry.DevicePropertyCurrentValueChanged -= Registry_DevicePropertyCurrentValueChanged;
             _registry.Dispose();
             Disposed?.Invoke(this, EventArgs.Empty);
