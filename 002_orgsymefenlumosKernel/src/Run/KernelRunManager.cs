@@ -131,7 +131,8 @@ namespace org.symefen.lumos.Kernel.Run {
         public string executeTerminalCommand(string command, string sessionID) {
             string[] parts = (command ?? string.Empty).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0) return string.Empty;
-            lock (menuProvider) return menuProvider.executeTerminalCommand(parts, sessionID);
+            // A null reply: a word that is no menu number left the menu list, so it goes to the top level.
+            lock (menuProvider) return menuProvider.executeTerminalCommand(parts, sessionID) ?? menuProvider.executeTerminalCommand(parts, sessionID);
         }
 
         /// <summary>

@@ -182,7 +182,7 @@ namespace org.symefen.lumos
 						prjFile = new FileInfo (projectFile);
 						if (prjFile.Exists) {
 							log.Info ("Loading Projectfile {0}", prjFile.FullName);
-                            ProjectManager.getInstance().loadProject(projectFile, Session.KERNEL_SESSION_NAME);
+                            ProjectManager.getInstance().loadProject(prjFile.FullName, Session.KERNEL_SESSION_NAME);
 						} else
 							log.Info ("Projectfile provided with Parameter {0} doesn't exist!", prjFile.FullName);
 					}
