@@ -166,27 +166,35 @@ namespace Kernel.Tests
             }
         }
 
-        [Fact]
-        public void BuiltKernelRunsUnderMonoAndShutsDownFromTheConsole()
+        // The built kernel under Mono, as its users start it: a console run ended by typed lines, and the
+        // correlation-only run, which ends by itself and leaves the CPU correlations beside the program.
+        [Theory]
+        [InlineData("", "menu\nshutdown", "10: Timecode")]
+        [InlineData("-correlation cpu", "", "Done!")]
+        public void BuiltKernelRunsUnderMonoAndShutsDown(string args, string typed, string expected)
         {
+            string exe = typeof(org.symefen.lumos.Program).Assembly.Location;
+            string csv = Path.Combine(Path.GetDirectoryName(exe), "GoboCorrelations_CPU.csv");
+            File.Delete(csv);
             string profile = Path.Combine(Path.GetTempPath(), "kernel-child-" + Guid.NewGuid().ToString("N"));
-            var info = new ProcessStartInfo("mono", "\"" + typeof(org.symefen.lumos.Program).Assembly.Location + "\"") {
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             info.EnvironmentVariables["XDG_DATA_HOME"] = profile;
             using (Process p = Process.Start(info))
             {
                 var output = p.StandardOutput.ReadToEndAsync();
                 p.StandardError.ReadToEndAsync();
-                p.StandardInput.WriteLine("menu");
-                p.StandardInput.WriteLine("shutdown");
+                p.StandardInput.WriteLine(typed);
                 p.StandardInput.Close();
                 bool exited = p.WaitForExit(120000);
                 if (!exited) p.Kill();
                 Assert.True(exited, "kernel did not shut down");
-                Assert.Contains("10: Timecode", output.Result);
-                Assert.Contains("Kernel closing!", output.Result);
+                Assert.Contains(expected, output.Result);
                 Assert.Contains("Kernel closing!", File.ReadAllText(Path.Combine(profile, "BrisaBex3", "Kernel", "Logs", "Kernel.log")));
             }
+            // no gobo images on a clean machine: the file holds only the algorithm flag (CPU)
+            Assert.Equal(args.Length > 0, File.Exists(csv) && File.ReadAllLines(csv)[0].Trim('\uFEFF') == "False");
+            File.Delete(csv);
             try { Directory.Delete(profile, true); } catch (IOException) { }
         }
     }
