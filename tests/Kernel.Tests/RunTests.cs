@@ -74,6 +74,27 @@ namespace Kernel.Tests
         }
 
         [Fact]
+        public void TimecodeMenuPlaysTheTimecodeAtTheGivenPosition()
+        {
+            var manager = org.symefen.lumos.Kernel.Timecode.TimecodeManager.getInstance();
+            var timecode = manager.createNewTimecode();
+            try
+            {
+                string s = "Timecode-" + Guid.NewGuid();
+                int n = Array.IndexOf(Menus("List-" + Guid.NewGuid()), "Timecode") + 1;
+                int position = manager.Timecodes.ToList().IndexOf(timecode);
+                Assert.Equal(string.Empty, kernel.Type("menu " + n + " play " + position, s));
+                Assert.NotEqual(org.symefen.lumos.Kernel.Timecode.Tracks.ETimecodeState.None, ((org.symefen.lumos.Kernel.Timecode.Timecode)timecode).State);
+                Assert.Equal(string.Empty, kernel.Type("stop " + position, s));
+                kernel.Type("exit", s);
+            }
+            finally
+            {
+                manager.removeTimecode(timecode);
+            }
+        }
+
+        [Fact]
         public void ManagersStartAfterTheirDependencies()
         {
             var order = new List<ILumosManager>();
