@@ -188,7 +188,8 @@ namespace Kernel.Tests
         }
 
         // The built kernel under Mono, as its users start it: a console run ended by typed lines, and the
-        // correlation-only run, which ends by itself and leaves the CPU correlations beside the program.
+        // correlation-only run, which correlates the gobo images of the library on the CPU, ends by itself and
+        // leaves the correlations beside the program.
         [Theory]
         [InlineData("", "menu\nshutdown", "10: Timecode")]
         [InlineData("-correlation cpu", "", "Done!")]
@@ -198,6 +199,14 @@ namespace Kernel.Tests
             string csv = Path.Combine(Path.GetDirectoryName(exe), "GoboCorrelations_CPU.csv");
             File.Delete(csv);
             string profile = Path.Combine(Path.GetTempPath(), "kernel-child-" + Guid.NewGuid().ToString("N"));
+            string gobos = Directory.CreateDirectory(Path.Combine(profile, "BrisaBex3", "Kernel", "DDFLib", "Gobos")).FullName;
+            for (int i = 0; args.Length > 0 && i < 2; i++)
+                using (var image = new System.Drawing.Bitmap(32, 32))
+                using (var g = System.Drawing.Graphics.FromImage(image))
+                {
+                    g.FillEllipse(System.Drawing.Brushes.White, 4, 4, 12 + 12 * i, 20);
+                    image.Save(Path.Combine(gobos, "gobo" + i + ".png"), System.Drawing.Imaging.ImageFormat.Png);
+                }
             var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             info.EnvironmentVariables["XDG_DATA_HOME"] = profile;
@@ -213,8 +222,8 @@ namespace Kernel.Tests
                 Assert.Contains(expected, output.Result);
                 Assert.Contains("Kernel closing!", File.ReadAllText(Path.Combine(profile, "BrisaBex3", "Kernel", "Logs", "Kernel.log")));
             }
-            // no gobo images on a clean machine: the file holds only the algorithm flag (CPU)
-            Assert.Equal(args.Length > 0, File.Exists(csv) && File.ReadAllLines(csv)[0].Trim('\uFEFF') == "False");
+            // the CPU algorithm's flag, then per gobo its correlations (a normal run keeps them in the profile)
+            Assert.Equal(args.Length > 0, File.Exists(csv) && File.ReadAllLines(csv).Take(3).SequenceEqual(new[] { "False", "<gobo0.png>", "gobo0.png|100" }));
             File.Delete(csv);
             try { Directory.Delete(profile, true); } catch (IOException) { }
         }
