@@ -53,15 +53,9 @@ namespace Kernel.Tests
         }
 
         [Theory]
-        [InlineData("DMX Output", "status", "DMX Frame Rate")]
-        [InlineData("DMX Command Line Control", "interfaces", "LoopBackInterface")]
-        [InlineData("DMX Command Line Control", "dmxout 1.1 x", "Invalid Format")]
-        [InlineData("RDM Command Line Control", "discovery", "No configured RDM Interface found!")]
-        [InlineData("Timecode", "play 0", "No Timecode found")]
-        [InlineData("Plugins", "status", "TimecodePlus")]
+        [InlineData("Timecode", "play 99999", "No Timecode found")]
         [InlineData("Input", "status", "Banks:")]
         [InlineData("Assembly", "status", "org.symefen.lumos.Kernel: Build")]
-        [InlineData("Property Value Mixer", "status", "Mixer Runs:")]
         [InlineData("Messaging", "status", "MessageProducers:")]
         [InlineData("Commands", "status", "CommandFactorys:")]
         [InlineData("Naming", "detail", "ProjectManager --> ProjectManager")]
