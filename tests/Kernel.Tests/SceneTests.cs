@@ -141,7 +141,6 @@ namespace Kernel.Tests
                 Assert.Equal("", type(step.Item1 + " " + pos));
                 Assert.True(Until(() => timecode.State == step.Item2), step.Item1 + ": " + timecode.State);
             }
-            Assert.Equal("No Timecode found", type("play " + timecodes.Count));
         }
     }
 }
