@@ -1,0 +1,106 @@
+using System;
+using System.Linq;
+using System.Threading;
+using org.symefen.lumos.Kernel.Command;
+using org.symefen.lumos.Kernel.DMX;
+using org.symefen.lumos.Kernel.Input.Macroboard;
+using org.symefen.lumos.Kernel.Input.v2;
+using org.symefen.lumos.Kernel.Input.v2.Bank;
+using org.symefen.lumos.Kernel.Messaging.Message.Input.v2;
+using org.symefen.lumos.Kernel.Naming;
+using Xunit;
+
+namespace Kernel.Tests
+{
+    /// <summary>Input graphs built with the kernel's own commands, as the GUI builds them.</summary>
+    [Collection("Kernel")]
+    public class InputTests
+    {
+        private readonly KernelFixture kernel;
+
+        public InputTests(KernelFixture kernel)
+        {
+            this.kernel = kernel;
+        }
+
+        private static object Run(string command, params object[] args)
+        {
+            return CommandManager.getInstance().getCommandInstance("Kernel", command).execute(args);
+        }
+
+        private string Menu(string name, string command)
+        {
+            string session = Guid.NewGuid().ToString("N");
+            string number = kernel.Type("menu", session).Split('\n').First(l => l.Trim().EndsWith(" " + name)).Split(':')[0].Trim();
+            return kernel.Type(number + " " + command, session);
+        }
+
+        private static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
+            return condition();
+        }
+
+        private static byte Out(int address) => (byte)NamingManager.getInstance().lookup("DMXOutputUniverse/" + address);
+
+        /// <summary>A new bank with one empty connection set, as the GUI makes them; returns the graph.</summary>
+        internal static IGUIGraph NewGraph(out IBank bank)
+        {
+            string bankId = (string)Run("CreateBank");
+            Assert.True((bool)Run("CreateEmptyConnectionSet", bankId));
+            bank = (IBank)NamingManager.getInstance().lookup("Bank/" + bankId);
+            return (IGUIGraph)NamingManager.getInstance().lookup("Graph/" + bank.Graphs.Single().ID);
+        }
+
+        /// <summary>Adds a node by its type and sets its parameters by name, as the GUI's node editor does.</summary>
+        internal static GraphNodeID AddNode(IGUIGraph graph, string type, params object[] parameters)
+        {
+            var node = (GraphNodeID)Run("AddNewNode", graph.ID, type);
+            for (int i = 0; i < parameters.Length; i += 2)
+                Assert.True(SetParameter(graph, node, (string)parameters[i], parameters[i + 1]));
+            return node;
+        }
+
+        internal static bool SetParameter(IGUIGraph graph, GraphNodeID node, string name, object value)
+        {
+            var parameter = graph.GetNodeParameters(node).Single(p => p.Name == name);
+            if (value is Enum)
+                value = parameter.EnumValues.Single(c => Equals(((LumosLIB.Tools.ParameterValueContainer)c).Value, value));
+            return graph.setNodeParameter(node, parameter, value) == true;
+        }
+
+        private static GraphNodePortID Port(IGUIGraph graph, GraphNodeID node, string name, bool output = true)
+        {
+            var n = ((IGraph)graph).GetNode(node);
+            return (output ? n.Outputs.Cast<IGraphNodePort>() : n.Inputs).Single(p => p.Name == name).ID;
+        }
+
+        private static void Link(GraphNodePortID from, GraphNodePortID to) => Assert.True((bool)Run("AddEdge", from, to));
+
+        [Fact]
+        public void GraphBuiltByCommandsDrivesTheDmxOutput()
+        {
+            // A GUI fader registers as a source proxy; its values run through an Add node into DMX-OUT 2.10.
+            var manager = (IKernelInputManager)NamingManager.getInstance().lookup("InputManager");
+            string sourceId = "fader-" + Guid.NewGuid().ToString("N");
+            var fader = manager.RegisterSourceProxy(sourceId, "Fader", null, "TestSession");
+            IGUIGraph graph = NewGraph(out IBank bank);
+            var input = (GraphNodePortID)Run("CreateInput", sourceId, graph.ID);
+            var add = AddNode(graph, "__MATH", "Operator", org.symefen.lumos.Kernel.Input.v2.Worker.EMathOperator.Add, "1", 5.0);
+            var output = (GraphNodePortID)Run("CreateOutput", "DMX-OUT 2.10", graph.ID);
+            Link(input, Port(graph, add, "0", false));
+            Link(Port(graph, add, "0"), output);
+
+            fader.SetCurrentValue(10.0, "TestSession");
+            Assert.True(Eventually(() => Out(522) == 15));
+            fader.SetCurrentValue(100.0, "TestSession");
+            Assert.True(Eventually(() => Out(522) == 105));
+            Assert.Equal((byte)105, DMXOutputUniverse.getInstance().getDMXValue(522));
+
+            Assert.Contains("Banks: ", Menu("Input", "status"));
+            Assert.Contains(graph.Name + " in Bank " + bank.Name + ", ", Menu("Input", "graphs"));
+            Assert.True((bool)Run("DeleteBank", bank.ID));
+            manager.UnRegisterSourceProxy(sourceId, "TestSession");
+        }
+    }
+}
