@@ -6,6 +6,8 @@ using org.symefen.lumos.Kernel.DMX;
 using org.symefen.lumos.Kernel.Input.Macroboard;
 using org.symefen.lumos.Kernel.Input.v2;
 using org.symefen.lumos.Kernel.Input.v2.Bank;
+using org.symefen.lumos.Kernel.Input.v2.Worker;
+using org.symefen.lumos.Kernel.Input.v2.Worker.FF;
 using org.symefen.lumos.Kernel.Messaging.Message.Input.v2;
 using org.symefen.lumos.Kernel.Naming;
 using Xunit;
@@ -64,7 +66,7 @@ namespace Kernel.Tests
         internal static bool SetParameter(IGUIGraph graph, GraphNodeID node, string name, object value)
         {
             var parameter = graph.GetNodeParameters(node).Single(p => p.Name == name);
-            if (value is Enum)
+            if (value is Enum && parameter.EnumValues.Length > 0)
                 value = parameter.EnumValues.Single(c => Equals(((LumosLIB.Tools.ParameterValueContainer)c).Value, value));
             return graph.setNodeParameter(node, parameter, value) == true;
         }
@@ -86,7 +88,7 @@ namespace Kernel.Tests
             var fader = manager.RegisterSourceProxy(sourceId, "Fader", null, "TestSession");
             IGUIGraph graph = NewGraph(out IBank bank);
             var input = (GraphNodePortID)Run("CreateInput", sourceId, graph.ID);
-            var add = AddNode(graph, "__MATH", "Operator", org.symefen.lumos.Kernel.Input.v2.Worker.EMathOperator.Add, "1", 5.0);
+            var add = AddNode(graph, "__MATH", "Operator", EMathOperator.Add, "1", 5.0);
             var output = (GraphNodePortID)Run("CreateOutput", "DMX-OUT 2.10", graph.ID);
             Link(input, Port(graph, add, "0", false));
             Link(Port(graph, add, "0"), output);
@@ -101,6 +103,62 @@ namespace Kernel.Tests
             Assert.Contains(graph.Name + " in Bank " + bank.Name + ", ", Menu("Input", "graphs"));
             Assert.True((bool)Run("DeleteBank", bank.ID));
             manager.UnRegisterSourceProxy(sourceId, "TestSession");
+        }
+
+        [Fact]
+        public void GraphsAndBanksComeBackWithTheSavedProject()
+        {
+            var manager = (IKernelInputManager)NamingManager.getInstance().lookup("InputManager");
+            string sourceId = "fader-" + Guid.NewGuid().ToString("N");
+            var fader = manager.RegisterSourceProxy(sourceId, "Fader", null, "TestSession");
+            IGUIGraph graph = NewGraph(out IBank bank);
+            bank.Name = "Saved bank " + sourceId;
+            var input = (GraphNodePortID)Run("CreateInput", sourceId, graph.ID);
+            var mul = AddNode(graph, "__MATH", "Operator", EMathOperator.Mul, "Input Count", 3, "1", 2.0, "2", 3.0);
+            var flipFlop = AddNode(graph, "__D_FF", "Clock Type", TriggerTyp.RisingEdge, "Name", "Saved D");
+            var output = (GraphNodePortID)Run("CreateOutput", "DMX-OUT 2.11", graph.ID);
+            Link(input, Port(graph, mul, "0", false));
+            Link(Port(graph, mul, "0"), output);
+
+            string file = (string)Run("saveProject", "Kernel");
+            Assert.True((bool)Run("DeleteBank", bank.ID));
+            Assert.True((bool)Run("loadProject", "Kernel", file));
+
+            graph = (IGUIGraph)NamingManager.getInstance().lookup("Graph/" + graph.ID);
+            Assert.Equal(bank.Name, ((IGraph)graph).ParentBank.Name);
+            Assert.Equal(EMathOperator.Mul, ((LumosLIB.Tools.ParameterValueContainer)Parameter(graph, mul, "Operator")).Value);
+            Assert.Equal(3, Parameter(graph, mul, "Input Count"));
+            Assert.Equal(TriggerTyp.RisingEdge, Parameter(graph, flipFlop, "Clock Type"));
+            Assert.Equal("Saved D", Parameter(graph, flipFlop, "Name"));
+            fader.SetCurrentValue(7.0, "TestSession");
+            Assert.True(Eventually(() => Out(523) == 42));
+            manager.UnRegisterSourceProxy(sourceId, "TestSession");
+        }
+
+        private static object Parameter(IGUIGraph graph, GraphNodeID node, string name)
+        {
+            return graph.getNodeParameter(node, graph.GetNodeParameters(node).Single(p => p.Name == name));
+        }
+
+        [Fact]
+        public void KeyPressOnTheBoardRunsAGraph()
+        {
+            // The key-panel stand-in's board gets a profile of its size; its buttons are graph sources.
+            var board = (OpenMacroBoard.SDK.VirtualBoard)OpenMacroBoard.SDK.DeviceContext.KnownDevices.Single(c => c.GetSerialNumber() == "VirtualBoard-1");
+            Assert.Contains(MacroBoardManager.getInstance().Boards, c => c.ID == "VirtualBoard-1");
+            var profile = MacroBoardManager.getInstance().Profiles.Cast<IGUIMacroBoardProfile>().First(c => c.Width == 5 && c.Height == 3);
+            IGUIGraph graph = NewGraph(out IBank bank);
+            var input = (GraphNodePortID)Run("CreateInput", "1.2-source-profile[" + profile.ID + "]", graph.ID);
+            var switcher = AddNode(graph, "__BinarySwitcher", "On Value", new MultiTypeValue(200), "Off Value", new MultiTypeValue(9));
+            var output = (GraphNodePortID)Run("CreateOutput", "DMX-OUT 2.12", graph.ID);
+            Link(input, Port(graph, switcher, "Input", false));
+            Link(Port(graph, switcher, "Output"), output);
+
+            board.PressKey(1, true);
+            Assert.True(Eventually(() => Out(524) == 200));
+            board.PressKey(1, false);
+            Assert.True(Eventually(() => Out(524) == 9));
+            Assert.True((bool)Run("DeleteBank", bank.ID));
         }
     }
 }
