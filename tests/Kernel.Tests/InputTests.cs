@@ -25,7 +25,7 @@ namespace Kernel.Tests
             this.kernel = kernel;
         }
 
-        private static object Run(string command, params object[] args)
+        internal static object Run(string command, params object[] args)
         {
             return CommandManager.getInstance().getCommandInstance("Kernel", command).execute(args);
         }
@@ -153,11 +153,17 @@ namespace Kernel.Tests
             var output = (GraphNodePortID)Run("CreateOutput", "DMX-OUT 2.12", graph.ID);
             Link(input, Port(graph, switcher, "Input", false));
             Link(Port(graph, switcher, "Output"), output);
+            // The graph also lights the key: a colour into the button's image sink.
+            var light = AddNode(graph, "__BinarySwitcher", "On Value", new MultiTypeValue(System.Drawing.Color.Red), "Off Value", new MultiTypeValue(System.Drawing.Color.Blue));
+            Link(input, Port(graph, light, "Input", false));
+            Link(Port(graph, light, "Output"), (GraphNodePortID)Run("CreateOutput", "1.2-sink-profile[" + profile.ID + "]", graph.ID));
 
             board.PressKey(1, true);
             Assert.True(Eventually(() => Out(524) == 200));
+            Assert.True(Eventually(() => board.GetKeyBitmap(1).GetPixel(0, 0).ToArgb() == System.Drawing.Color.Red.ToArgb()));
             board.PressKey(1, false);
             Assert.True(Eventually(() => Out(524) == 9));
+            Assert.True(Eventually(() => board.GetKeyBitmap(1).GetPixel(0, 0).ToArgb() == System.Drawing.Color.Blue.ToArgb()));
             Assert.True((bool)Run("DeleteBank", bank.ID));
         }
     }

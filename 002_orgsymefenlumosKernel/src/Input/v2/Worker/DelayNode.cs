@@ -21,7 +21,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             Name = NAME;
             // The interval starts at 1000 ms and is only a default until the Delay parameter is
             // set.
-            _timer = new Timer(1000);
+            _timer = new Timer(1000) { AutoReset = false };
             _timer.Elapsed += _timer_Elapsed;
         }
 
