@@ -116,9 +116,11 @@ namespace Kernel.Tests
             var input = (GraphNodePortID)Run("CreateInput", sourceId, graph.ID);
             var mul = AddNode(graph, "__MATH", "Operator", EMathOperator.Mul, "Input Count", 3, "1", 2.0, "2", 3.0);
             var flipFlop = AddNode(graph, "__D_FF", "Clock Type", TriggerTyp.RisingEdge, "Name", "Saved D");
+            var expression = AddNode(graph, "__EXPRESSION", "Variables", "a; b", "f(x)=", "a+b", "b", 3.0);
             var output = (GraphNodePortID)Run("CreateOutput", "DMX-OUT 2.11", graph.ID);
             Link(input, Port(graph, mul, "0", false));
-            Link(Port(graph, mul, "0"), output);
+            Link(Port(graph, mul, "0"), Port(graph, expression, "a", false));
+            Link(Port(graph, expression, "f(x)="), output);
 
             string file = (string)Run("saveProject", "Kernel");
             Assert.True((bool)Run("DeleteBank", bank.ID));
@@ -131,7 +133,7 @@ namespace Kernel.Tests
             Assert.Equal(TriggerTyp.RisingEdge, Parameter(graph, flipFlop, "Clock Type"));
             Assert.Equal("Saved D", Parameter(graph, flipFlop, "Name"));
             fader.SetCurrentValue(7.0, "TestSession");
-            Assert.True(Eventually(() => Out(523) == 42));
+            Assert.True(Eventually(() => Out(523) == 45));
             manager.UnRegisterSourceProxy(sourceId, "TestSession");
         }
 

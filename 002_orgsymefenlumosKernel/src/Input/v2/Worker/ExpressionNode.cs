@@ -58,7 +58,11 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             inputF_x_.Value = inputF_x_.Value ?? "y+x^2";
             // Assigned here, after the formula input exists, because rebuilding the ports compares
             // against its name.
-            Variables = new[] { "x", "y" };
+            // A loaded node keeps the variables of its saved ports (typed like new ones), so their
+            // edges and values load back.
+            var saved = Inputs.Where(c => c != inputF_x_).ToList();
+            saved.ForEach(c => c.DefaultParameterType = typeof(double));
+            Variables = saved.Count > 0 ? saved.Select(c => c.Name).ToArray() : new[] { "x", "y" };
             output_F_x_ = Outputs.SingleOrDefault(c => c.Name == "f(x)=") ?? AddOutputPort("f(x)=");
             output_F_x_.ShortName = "f(x)=";
         }
