@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using org.symefen.lumos.Kernel.Command;
-using org.symefen.lumos.Kernel.DMX;
 using org.symefen.lumos.Kernel.Input.Macroboard;
 using org.symefen.lumos.Kernel.Input.v2;
 using org.symefen.lumos.Kernel.Input.v2.Bank;
@@ -97,10 +97,10 @@ namespace Kernel.Tests
             Assert.True(Eventually(() => Out(522) == 15));
             fader.SetCurrentValue(100.0, "TestSession");
             Assert.True(Eventually(() => Out(522) == 105));
-            Assert.Equal((byte)105, DMXOutputUniverse.getInstance().getDMXValue(522));
 
-            Assert.Contains("Banks: ", Menu("Input", "status"));
-            Assert.Contains(graph.Name + " in Bank " + bank.Name + ", ", Menu("Input", "graphs"));
+            var inputs = (InputManager)InputManager.getInstance();
+            Assert.Contains("Graphs: " + inputs.Graphs.Count() + Environment.NewLine + "Banks: " + inputs.RegisteredBanks.Count(), Menu("Input", "status"));
+            Assert.Matches(Regex.Escape(graph.Name + " in Bank " + bank.Name) + @", [1-9]\d* times processed", Menu("Input", "graphs"));
             Assert.True((bool)Run("DeleteBank", bank.ID));
             manager.UnRegisterSourceProxy(sourceId, "TestSession");
         }

@@ -34,7 +34,7 @@ namespace Kernel.Tests
             return ((IGraph)graph).GetNode(InputTests.AddNode(graph, type, parameters));
         }
 
-        /// <summary>Sets the inputs named in "Name=value,Name=value" and processes the node once.</summary>
+        /// <summary>Sets the named inputs (name, value, name, value ...) and processes the node once.</summary>
         private static object Process(IGraphNode node, params object[] namesAndValues)
         {
             for (int i = 0; i < namesAndValues.Length; i += 2)
