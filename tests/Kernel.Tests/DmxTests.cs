@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using org.symefen.lumos.Kernel.Command;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.DMX;
 using org.symefen.lumos.Kernel.DMX.Register;
@@ -14,6 +13,7 @@ using org.symefen.lumos.Kernel.Plugin;
 using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.Run;
 using Xunit;
+using static Kernel.Tests.KernelFixture;
 
 namespace Kernel.Tests
 {
@@ -28,25 +28,6 @@ namespace Kernel.Tests
             this.kernel = kernel;
         }
 
-        /// <summary>Opens the named menu in a new console session and types the commands there.</summary>
-        private string Menu(string name, params string[] commands)
-        {
-            string session = Guid.NewGuid().ToString("N");
-            string number = kernel.Type("menu", session).Split('\n').First(l => l.Contains(": " + name) || l.EndsWith(name.Trim())).Split(':')[0].Trim();
-            return kernel.Type(number + " " + commands[0], session) + string.Concat(commands.Skip(1).Select(c => kernel.Type(c, session)));
-        }
-
-        private static object Run(string command, params object[] args)
-        {
-            return CommandManager.getInstance().getCommandInstance("Kernel", command).execute(args);
-        }
-
-        private static bool Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
-            return condition();
-        }
-
         private static byte Out(int address) => DMXOutputUniverse.getInstance().getDMXValue(address);
 
         [Fact]
@@ -55,15 +36,15 @@ namespace Kernel.Tests
             // The loopback is switched on as the GUI (lookup "KernelPluginManager") or a DMX-Interface node does it.
             var plugins = (PluginManager)NamingManager.getInstance().lookup("KernelPluginManager");
             plugins.SetEnabled(LOOPBACK, true);
-            string interfaces = Menu("DMX Command Line Control", "interfaces");
+            string interfaces = kernel.Menu("DMX Command Line Control", "interfaces");
             Assert.Contains("BrisaBex, LoopBackInterface", interfaces);
             Assert.Contains("Used DMX Interfaces: 1", interfaces);
 
-            Assert.Contains("Address 1.44 added.", Menu("DMX Output", "setlog 44"));
-            Assert.Contains("DMX-Out Values Set", Menu("DMX Command Line Control", "dmxout 44 77 1.45 78"));
+            Assert.Contains("Address 1.44 added.", kernel.Menu("DMX Output", "setlog 44"));
+            Assert.Contains("DMX-Out Values Set", kernel.Menu("DMX Command Line Control", "dmxout 44 77 1.45 78"));
             Assert.True(Eventually(() => Out(44) == 77 && Out(45) == 78));
             Assert.Equal((byte)77, NamingManager.getInstance().lookup("DMXOutputUniverse/44"));
-            Assert.DoesNotContain("DMX-Values Set: 0", Menu("DMX Output", "status"));
+            Assert.DoesNotContain("DMX-Values Set: 0", kernel.Menu("DMX Output", "status"));
             // The loopback echoes what the output thread sent as DMX input on the same channels.
             Assert.True(Eventually(() => plugins.FullInUniverse[43] == 77 && plugins.FullInUniverse[44] == 78));
             Assert.True(Eventually(() => LogText().Contains("LOG: Setting DMX 44 = 77")));
@@ -73,13 +54,13 @@ namespace Kernel.Tests
             ulong sent = plugins.UsedInterfaces[0].PortUsage[0];
             Assert.True(Eventually(() => plugins.UsedInterfaces[0].PortUsage[0] >= sent + 512));
             settings.setSetting(org.symefen.lumos.Kernel.Settings.ESettingsType.APPLICATION, "RUN.CYCLIC_RESEND_UNIVERSE", false);
-            Assert.Contains("* Port 0 sent", Menu("DMX Command Line Control", "interfaces"));
+            Assert.Contains("* Port 0 sent", kernel.Menu("DMX Command Line Control", "interfaces"));
 
-            Assert.Contains("Invalid Format", Menu("DMX Command Line Control", "dmxout 46 256"));
-            Assert.Contains("Invalid Format", Menu("DMX Command Line Control", "dmxout x 1"));
-            Assert.Contains("DMX-In Values Set", Menu("DMX Command Line Control", "dmxin 2.1 9"));
+            Assert.Contains("Invalid Format", kernel.Menu("DMX Command Line Control", "dmxout 46 256"));
+            Assert.Contains("Invalid Format", kernel.Menu("DMX Command Line Control", "dmxout x 1"));
+            Assert.Contains("DMX-In Values Set", kernel.Menu("DMX Command Line Control", "dmxin 2.1 9"));
             Assert.Equal(9, ((byte[])NamingManager.getInstance().lookup("KernelPluginManager/DmxInUniverse"))[512]);
-            Assert.Contains("Cleared.", Menu("DMX Output", "removelog 44", "clearlog"));
+            Assert.Contains("Cleared.", kernel.Menu("DMX Output", "removelog 44", "clearlog"));
         }
 
         private string LogText()
@@ -96,7 +77,7 @@ namespace Kernel.Tests
                 new DMXIn_2_OutMapping(DMXAddress.FromString("302-303"), DMXAddress.FromString("312-313")) });
             try
             {
-                Menu("DMX Command Line Control", "dmxin 301 9 302 20 303 21");
+                kernel.Menu("DMX Command Line Control", "dmxin 301 9 302 20 303 21");
                 // One In to several Out feeds all of them; as many In as Out are paired in order.
                 Assert.True(Eventually(() => Out(310) == 9 && Out(311) == 9 && Out(312) == 20 && Out(313) == 21));
                 Assert.Equal(2, ((DMXIn_2_OutMapping[])NamingManager.getInstance().lookup("DMXOutputUniverse/in-2-out-mapping")).Length);
@@ -105,7 +86,7 @@ namespace Kernel.Tests
             {
                 Run("setDMXIn_2_OutMapping", new object[] { null });
             }
-            Menu("DMX Command Line Control", "dmxin 301 50");
+            kernel.Menu("DMX Command Line Control", "dmxin 301 50");
             Thread.Sleep(300);
             Assert.Equal(9, Out(310));
 
@@ -127,19 +108,19 @@ namespace Kernel.Tests
             Assert.True((bool)Run("loadProject", "Kernel", file));
             var mapping = DMXOutputUniverse.getInstance().In_2_Out_Mapping.Single();
             Assert.Equal("1.401 => 1.402 (OVERRIDE)", mapping.ToString());
-            Assert.Contains("SavedSource, 32:", Menu("Electricity", "sources"));
+            Assert.Contains("SavedSource, 32:", kernel.Menu("Electricity", "sources"));
             Run("setDMXIn_2_OutMapping", new object[] { null });
         }
 
         [Fact]
         public void FreezeHoldsTheOutputUntilReleased()
         {
-            Menu("DMX Command Line Control", "dmxout 330 10");
+            kernel.Menu("DMX Command Line Control", "dmxout 330 10");
             Assert.True(Eventually(() => Out(330) == 10));
             ((DeviceManager)DeviceManager.getInstance()).Freeze = true;
             try
             {
-                Menu("DMX Command Line Control", "dmxout 330 20");
+                kernel.Menu("DMX Command Line Control", "dmxout 330 20");
                 Thread.Sleep(300);
                 Assert.Equal(10, Out(330));
             }
@@ -244,16 +225,16 @@ namespace Kernel.Tests
         [Fact]
         public void MixerAndElectricityMenusAnswer()
         {
-            Assert.Contains("Registers Created:", Menu("Property Value Mixer", "status"));
+            Assert.Contains("Registers Created:", kernel.Menu("Property Value Mixer", "status"));
             var source = new org.symefen.lumos.Kernel.Electricity.PowerSource("test-ps") { Name = "TestSource", PossibleAmps = 16 };
             Assert.True((bool)Run("AddOrUpdatePowerSource", source));
-            Assert.Contains("TestSource, 16:", Menu("Electricity", "sources"));
+            Assert.Contains("TestSource, 16:", kernel.Menu("Electricity", "sources"));
             string id = org.symefen.lumos.Kernel.Electricity.ElectricityManager.getInstance().PowerSources.First(c => c.Name == "TestSource").ID;
             Assert.True((bool)Run("DeletePowerSource", id));
-            Assert.DoesNotContain("TestSource", Menu("Electricity", "sources"));
+            Assert.DoesNotContain("TestSource", kernel.Menu("Electricity", "sources"));
             Dimmer(360);
-            Assert.Contains("new TestDimmer: ", Menu("Electricity", "consumers"));
-            Assert.Contains("No configured RDM Interface found!", Menu("RDM Command Line Control", "discovery"));
+            Assert.Contains("new TestDimmer: ", kernel.Menu("Electricity", "consumers"));
+            Assert.Contains("No configured RDM Interface found!", kernel.Menu("RDM Command Line Control", "discovery"));
         }
     }
 }

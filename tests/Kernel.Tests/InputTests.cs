@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
-using org.symefen.lumos.Kernel.Command;
 using org.symefen.lumos.Kernel.Input.Macroboard;
 using org.symefen.lumos.Kernel.Input.v2;
 using org.symefen.lumos.Kernel.Input.v2.Bank;
@@ -11,6 +9,7 @@ using org.symefen.lumos.Kernel.Input.v2.Worker.FF;
 using org.symefen.lumos.Kernel.Messaging.Message.Input.v2;
 using org.symefen.lumos.Kernel.Naming;
 using Xunit;
+using static Kernel.Tests.KernelFixture;
 
 namespace Kernel.Tests
 {
@@ -23,24 +22,6 @@ namespace Kernel.Tests
         public InputTests(KernelFixture kernel)
         {
             this.kernel = kernel;
-        }
-
-        internal static object Run(string command, params object[] args)
-        {
-            return CommandManager.getInstance().getCommandInstance("Kernel", command).execute(args);
-        }
-
-        private string Menu(string name, string command)
-        {
-            string session = Guid.NewGuid().ToString("N");
-            string number = kernel.Type("menu", session).Split('\n').First(l => l.Trim().EndsWith(" " + name)).Split(':')[0].Trim();
-            return kernel.Type(number + " " + command, session);
-        }
-
-        private static bool Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
-            return condition();
         }
 
         private static byte Out(int address) => (byte)NamingManager.getInstance().lookup("DMXOutputUniverse/" + address);
@@ -99,8 +80,8 @@ namespace Kernel.Tests
             Assert.True(Eventually(() => Out(522) == 105));
 
             var inputs = (InputManager)InputManager.getInstance();
-            Assert.Contains("Graphs: " + inputs.Graphs.Count() + Environment.NewLine + "Banks: " + inputs.RegisteredBanks.Count(), Menu("Input", "status"));
-            Assert.Matches(Regex.Escape(graph.Name + " in Bank " + bank.Name) + @", [1-9]\d* times processed", Menu("Input", "graphs"));
+            Assert.Contains("Graphs: " + inputs.Graphs.Count() + Environment.NewLine + "Banks: " + inputs.RegisteredBanks.Count(), kernel.Menu("Input", "status"));
+            Assert.Matches(Regex.Escape(graph.Name + " in Bank " + bank.Name) + @", [1-9]\d* times processed", kernel.Menu("Input", "graphs"));
             Assert.True((bool)Run("DeleteBank", bank.ID));
             manager.UnRegisterSourceProxy(sourceId, "TestSession");
         }

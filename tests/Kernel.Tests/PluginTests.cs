@@ -3,17 +3,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using org.symefen.lumos.Kernel.Audio;
-using org.symefen.lumos.Kernel.Command;
 using org.symefen.lumos.Kernel.Plugin;
 using org.symefen.lumos.Kernel.Project;
-using org.symefen.lumos.Kernel.Run;
 using org.symefen.lumos.Kernel.Scene.Fade;
 using org.symefen.lumos.Kernel.Scene.Trigger;
 using org.symefen.lumos.Kernel.SceneList;
 using Xunit;
+using static Kernel.Tests.KernelFixture;
 
 namespace Kernel.Tests
 {
@@ -22,7 +20,6 @@ namespace Kernel.Tests
     public class PluginTests
     {
         private const string TimecodePlusID = "dbef7d1c-1348-11ed-861d-0242ac120002";
-        private static readonly KernelCommandFactory commands = new KernelCommandFactory();
         private readonly KernelFixture kernel;
 
         public PluginTests(KernelFixture kernel)
@@ -34,11 +31,11 @@ namespace Kernel.Tests
         /// <summary>A scene list with one Sum scene per timecode, each with a "timecode+" trigger.</summary>
         private static ISceneList NewList(params string[] timecodes)
         {
-            string id = commands.createScenelist();
+            string id = (string)Run("createScenelist");
             ISceneList list = SceneListManager.getInstance().GetSceneListByID(id);
             foreach (string tc in timecodes)
             {
-                commands.addSumScene("Kernel", id);
+                Run("addSumScene", "Kernel", id);
                 list.setSceneTrigger(list[list.Scenes.Count - 1], "timecode+", tc);
             }
             return list;
@@ -47,10 +44,7 @@ namespace Kernel.Tests
         [Fact]
         public void PluginsMenuListsTimecodePlus()
         {
-            string session = "PluginTests-" + Guid.NewGuid().ToString("N");
-            string line = kernel.Type("menu", session).Split('\n').First(l => l.Contains("Plugins"));
-            string status = kernel.Type(line.Split(':')[0].Trim() + " status", session);
-            Assert.Contains("TimecodePlus, KERNEL", status);
+            Assert.Contains("TimecodePlus, KERNEL", kernel.Menu("Plugins", "status"));
         }
 
         /// <summary>The built kernel, started with KernelPluginConfig.xml in its profile folder, starts the plug-in.</summary>
@@ -62,26 +56,9 @@ namespace Kernel.Tests
             Directory.CreateDirectory(config);
             File.WriteAllText(Path.Combine(config, "KernelPluginConfig.xml"), "<Item name=\"KernelPlugins\"><Item name=\"PluginEnabled\"><Value name=\""
                 + TimecodePlusID + "\" type=\"System.Boolean\">true</Value></Item></Item>");
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(KernelRunManager.StartupPath, "org.symefen.lumos.Kernel.exe") + "\"") {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            info.EnvironmentVariables["XDG_DATA_HOME"] = profile;
-            var output = new StringBuilder();
-            using (var started = new ManualResetEventSlim())
-            using (var p = new Process { StartInfo = info })
-            {
-                DataReceivedEventHandler read = (s, e) => { lock (output) output.AppendLine(e.Data); if (e.Data != null && e.Data.Contains("Run Level: RUNNING")) started.Set(); };
-                p.OutputDataReceived += read;
-                p.ErrorDataReceived += read;
-                p.Start();
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-                started.Wait(120000);
-                Thread.Sleep(1000);
-                p.StandardInput.WriteLine("shutdown");
-                if (!p.WaitForExit(60000)) p.Kill();
-            }
+            string output = RunBuiltKernel("", profile, text => text.Contains("Run Level: RUNNING"), out _);
             try { Directory.Delete(profile, true); } catch (IOException) { }
-            Assert.Contains("Startup Plugin: TimecodePlus", output.ToString());
+            Assert.Contains("Startup Plugin: TimecodePlus", output);
         }
 
         [Fact]
@@ -122,7 +99,7 @@ namespace Kernel.Tests
             {
                 AudioManager.getInstance().PlayerInitialized -= init;
                 AudioManager.getInstance().Stop(wave);
-                commands.deleteScenelist(list.ID);
+                Run("deleteScenelist", list.ID);
             }
         }
 
@@ -151,7 +128,7 @@ namespace Kernel.Tests
             }
             finally
             {
-                commands.deleteScenelist(list.ID);
+                Run("deleteScenelist", list.ID);
             }
         }
 
@@ -181,7 +158,7 @@ namespace Kernel.Tests
             }
             finally
             {
-                commands.deleteScenelist(list.ID);
+                Run("deleteScenelist", list.ID);
             }
         }
     }

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Mixer;
 using org.symefen.lumos.Kernel.Project;
@@ -14,6 +12,7 @@ using org.symefen.lumos.Kernel.SceneList;
 using org.symefen.lumos.Kernel.Timecode;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
+using static Kernel.Tests.KernelFixture;
 using static Kernel.Tests.SceneTests;
 
 namespace Kernel.Tests
@@ -134,33 +133,13 @@ namespace Kernel.Tests
                 Run("createScenelist");
                 File.Copy(TempFile((string)Run("saveProject", "Kernel")), file);
             }
-            var start = new ProcessStartInfo("mono", "\"" + typeof(KernelRunManager).Assembly.Location + "\" \"" + file + "\"")
+            Func<string, bool> seen = text =>
             {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
+                int at = text.IndexOf(first, StringComparison.Ordinal);
+                return at >= 0 && text.IndexOf(then, at, StringComparison.Ordinal) > at;
             };
-            start.EnvironmentVariables["XDG_DATA_HOME"] = profile;
-            var output = new StringBuilder();
-            var seen = new ManualResetEventSlim();
-            using (var kernel = Process.Start(start))
-            {
-                kernel.OutputDataReceived += (s, e) =>
-                {
-                    lock (output)
-                    {
-                        output.AppendLine(e.Data);
-                        string text = output.ToString();
-                        int at = text.IndexOf(first, StringComparison.Ordinal);
-                        if (at >= 0 && text.IndexOf(then, at, StringComparison.Ordinal) > at) seen.Set();
-                    }
-                };
-                kernel.ErrorDataReceived += (s, e) => { };
-                kernel.BeginOutputReadLine();
-                kernel.BeginErrorReadLine();
-                bool ok = seen.Wait(TimeSpan.FromMinutes(3));
-                kernel.StandardInput.WriteLine("shutdown");
-                if (!kernel.WaitForExit(60000)) kernel.Kill();
-                lock (output) Assert.True(ok, output.ToString());
-            }
+            string output = RunBuiltKernel("\"" + file + "\"", profile, seen, out _);
+            Assert.True(seen(output), output);
             try { Directory.Delete(profile, true); File.Delete(file); } catch (IOException) { }
         }
     }

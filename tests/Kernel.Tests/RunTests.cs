@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using LumosLIB.Kernel.Log;
@@ -61,10 +60,7 @@ namespace Kernel.Tests
         [InlineData("Naming", "detail", "ProjectManager --> ProjectManager")]
         public void EachMenuAnswersItsCommands(string descriptor, string command, string expected)
         {
-            string s = "Menu-" + Guid.NewGuid();
-            int n = Array.IndexOf(Menus("List-" + Guid.NewGuid()), descriptor) + 1;
-            Assert.Contains(expected, kernel.Type("menu " + n + " " + command, s));
-            kernel.Type("exit", s);
+            Assert.Contains(expected, kernel.Menu(descriptor, command));
         }
 
         [Fact]
@@ -185,12 +181,11 @@ namespace Kernel.Tests
         // correlation-only run, which correlates the gobo images of the library on the CPU, ends by itself and
         // leaves the correlations beside the program.
         [Theory]
-        [InlineData("", "menu\nshutdown", "10: Timecode")]
+        [InlineData("", "menu", "10: Timecode")]
         [InlineData("-correlation cpu", "", "Done!")]
         public void BuiltKernelRunsUnderMonoAndShutsDown(string args, string typed, string expected)
         {
-            string exe = typeof(org.symefen.lumos.Program).Assembly.Location;
-            string csv = Path.Combine(Path.GetDirectoryName(exe), "GoboCorrelations_CPU.csv");
+            string csv = Path.Combine(Path.GetDirectoryName(typeof(org.symefen.lumos.Program).Assembly.Location), "GoboCorrelations_CPU.csv");
             File.Delete(csv);
             string profile = Path.Combine(Path.GetTempPath(), "kernel-child-" + Guid.NewGuid().ToString("N"));
             string gobos = Directory.CreateDirectory(Path.Combine(profile, "BrisaBex3", "Kernel", "DDFLib", "Gobos")).FullName;
@@ -201,21 +196,11 @@ namespace Kernel.Tests
                     g.FillEllipse(System.Drawing.Brushes.White, 4, 4, 12 + 12 * i, 20);
                     image.Save(Path.Combine(gobos, "gobo" + i + ".png"), System.Drawing.Imaging.ImageFormat.Png);
                 }
-            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            info.EnvironmentVariables["XDG_DATA_HOME"] = profile;
-            using (Process p = Process.Start(info))
-            {
-                var output = p.StandardOutput.ReadToEndAsync();
-                p.StandardError.ReadToEndAsync();
-                p.StandardInput.WriteLine(typed);
-                p.StandardInput.Close();
-                bool exited = p.WaitForExit(120000);
-                if (!exited) p.Kill();
-                Assert.True(exited, "kernel did not shut down");
-                Assert.Contains(expected, output.Result);
-                Assert.Contains("Kernel closing!", File.ReadAllText(Path.Combine(profile, "BrisaBex3", "Kernel", "Logs", "Kernel.log")));
-            }
+            // The console run gets its lines at once; the correlation run is left to end by itself.
+            string output = KernelFixture.RunBuiltKernel(args, profile, text => typed.Length > 0, out bool exited, typed);
+            Assert.True(exited, "kernel did not shut down");
+            Assert.Contains(expected, output);
+            Assert.Contains("Kernel closing!", File.ReadAllText(Path.Combine(profile, "BrisaBex3", "Kernel", "Logs", "Kernel.log")));
             // the CPU algorithm's flag, then per gobo its correlations (a normal run keeps them in the profile)
             Assert.Equal(args.Length > 0, File.Exists(csv) && File.ReadAllLines(csv).Take(3).SequenceEqual(new[] { "False", "<gobo0.png>", "gobo0.png|100" }));
             File.Delete(csv);

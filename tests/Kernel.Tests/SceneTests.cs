@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
 using LumosLIB.Kernel.Devices;
-using org.symefen.lumos.Kernel.Command;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.GUISession;
 using org.symefen.lumos.Kernel.Project;
@@ -15,6 +13,7 @@ using org.symefen.lumos.Kernel.SceneList;
 using org.symefen.lumos.Kernel.Timecode;
 using org.symefen.lumos.Kernel.Timecode.Tracks;
 using Xunit;
+using static Kernel.Tests.KernelFixture;
 
 namespace Kernel.Tests
 {
@@ -27,10 +26,6 @@ namespace Kernel.Tests
         {
             this.kernel = kernel;
         }
-
-        /// <summary>A command of the "Kernel" factory, as a GUI session calls it.</summary>
-        internal static object Run(string command, params object[] args) =>
-            CommandManager.getInstance().getCommandInstance("Kernel", command).execute(args);
 
         /// <summary>Patches a color bridge (a device without DDF) and selects it in the kernel session.</summary>
         internal static string Patch(out string device, out IDeviceProperty dimmer)
@@ -130,15 +125,13 @@ namespace Kernel.Tests
             string id = (string)Run("createTimecode");
             var timecodes = TimecodeManager.getInstance().Timecodes.ToList();
             ITimecode timecode = timecodes.Single(t => t.ID == id);
-            string menu = Regex.Match(kernel.Type("menu", "TimecodeMenus"), @"(\d+):\s+Timecode").Groups[1].Value;
-            Func<string, string> type = c => { string r = kernel.Type("menu " + menu + " " + c, "TimecodeTest"); kernel.Type("exit", "TimecodeTest"); return r; };
             int pos = timecodes.IndexOf(timecode);
 
             foreach (var step in new[] {
                 Tuple.Create("record", ETimecodeState.Run), Tuple.Create("break", ETimecodeState.Paused), Tuple.Create("play", ETimecodeState.Run),
                 Tuple.Create("stop", ETimecodeState.Stopped), Tuple.Create("stop", ETimecodeState.None) })
             {
-                Assert.Equal("", type(step.Item1 + " " + pos));
+                Assert.Equal("", kernel.Menu("Timecode", step.Item1 + " " + pos));
                 Assert.True(Until(() => timecode.State == step.Item2), step.Item1 + ": " + timecode.State);
             }
         }

@@ -27,7 +27,7 @@ namespace Kernel.Tests
             graph.Active = false;
         }
 
-        public void Dispose() => InputTests.Run("DeleteBank", bank.ID);
+        public void Dispose() => KernelFixture.Run("DeleteBank", bank.ID);
 
         private IGraphNode Node(string type, params object[] parameters)
         {
