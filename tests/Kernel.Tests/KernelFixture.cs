@@ -28,7 +28,7 @@ namespace Kernel.Tests
                 Layout = new log4net.Layout.PatternLayout("%date %-5level [%thread] %logger - %message%newline%exception") };
             appender.ActivateOptions();
             log4net.Config.BasicConfigurator.Configure(appender);
-            KernelRunManager.getInstance().ParseRunParameters(new[] { "-debug" });
+            KernelRunManager.getInstance().ParseRunParameters(new[] { "-debug", "-nonetwork" });
             Started = KernelRunManager.getInstance().startupKernel();
         }
 

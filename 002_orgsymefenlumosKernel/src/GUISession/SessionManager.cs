@@ -1,11 +1,17 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Serialization.Formatters;
 using org.symefen.lumos.Kernel.Command;
 using org.symefen.lumos.Kernel.Exceptions;
 using org.symefen.lumos.Kernel.Messaging;
 using org.symefen.lumos.Kernel.Mixer;
+using org.symefen.lumos.Kernel.Net;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Run;
 using org.symefen.lumos.Kernel.Settings;
@@ -19,6 +25,13 @@ namespace org.symefen.lumos.Kernel.GUISession
    public sealed class SessionManager : AbstractManagerAndService, ISessionManager, ILumosService
    {
       private static readonly SessionManager instance = new SessionManager();
+
+      /// <summary>
+      /// Name a GUI gets the session manager under: tcp://host:SESSIONMANAGER_LISTEN_PORT/SessionManager.
+      /// </summary>
+      public const string REMOTING_URI = "SessionManager";
+
+      private TcpChannel channel;
 
       private SessionManager() { }
 
@@ -144,16 +157,33 @@ namespace org.symefen.lumos.Kernel.GUISession
 
       /// <summary>
       /// The kernel's own session needs the mixer (its programmer's register), so it is made once
-      /// every manager is initialized.
+      /// every manager is initialized. A normal run (not -nonetwork, no correlation-only run) opens
+      /// the GUIs' channel; TypeFilterLevel.Full lets a GUI pass its own remote objects (listeners,
+      /// its ConnectionManager).
       /// </summary>
       void IService.startService()
       {
          registerSession(Session.KERNEL_SESSION_NAME, new[] { "localhost" }, EConnectionType.LOCAL);
+         IKernelRunManager run = KernelRunManager.getInstance();
+         if (!run.NoNetwork && (run.CorrelationMode & ECorrelationMode.CPU_GPU) == 0)
+         {
+            channel = new TcpChannel(new Hashtable { { "port", NetConstants.SESSIONMANAGER_LISTEN_PORT } }, null,
+               new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full });
+            ChannelServices.RegisterChannel(channel, false);
+            RemotingServices.Marshal(this, REMOTING_URI, typeof(IGUISessionManager));
+            log.Info("GUIs connect on tcp port {0}, URI {1}.", NetConstants.SESSIONMANAGER_LISTEN_PORT, REMOTING_URI);
+         }
          startService();
       }
 
       void IService.stopService()
       {
+         if (channel != null)
+         {
+            RemotingServices.Disconnect(this);
+            ChannelServices.UnregisterChannel(channel);
+            channel = null;
+         }
          stopService();
       }
 

@@ -14,5 +14,10 @@ namespace org.symefen.lumos.Kernel.Net
         /// TCP port a GUI serves its ConnectionManager on (tcp://host:port/ConnectionManager).
         /// </summary>
         public const int CONNECTIONMANAGER_LISTEN_PORT = 9191;
+
+        /// <summary>
+        /// TCP port the kernel serves its SessionManager on (tcp://host:port/SessionManager).
+        /// </summary>
+        public const int SESSIONMANAGER_LISTEN_PORT = 9192;
     }
 }

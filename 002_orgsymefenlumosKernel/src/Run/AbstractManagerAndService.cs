@@ -1,11 +1,12 @@
+using System;
 using LumosLIB.Kernel.Log;
 
 namespace org.symefen.lumos.Kernel.Run {
     /// <summary>
     /// Common state of a kernel manager that is also a service: initialized and started flags,
-    /// names and the logger of the concrete type.
+    /// names and the logger of the concrete type. A GUI reaches it by remoting for as long as the kernel runs.
     /// </summary>
-    public abstract class AbstractManagerAndService {
+    public abstract class AbstractManagerAndService : MarshalByRefObject {
         protected readonly ILumosLog log;
         private volatile bool initialized;
         private volatile bool started;
@@ -58,6 +59,10 @@ namespace org.symefen.lumos.Kernel.Run {
         protected void stopService() {
             started = false;
             log.Debug("Service {0} stopped.", ServiceName);
+        }
+
+        public override object InitializeLifetimeService() {
+            return null;
         }
 
         /// <summary>
