@@ -13,7 +13,7 @@ namespace org.symefen.lumos.Kernel.Net
     /// <summary>
     /// Base of the kernel's UDP services. It listens on ports of this machine (127.0.0.1) and
     /// hands every datagram to the listeners registered for that port; the send service
-    /// announces SystemInfo on the kernel discovery port once a second.
+    /// announces SystemInfo to the broadcast address on the kernel discovery port once a second.
     /// </summary>
     public abstract class AbstractNetManager : AbstractManagerAndService
     {
@@ -139,9 +139,9 @@ namespace org.symefen.lumos.Kernel.Net
 
         private void send()
         {
-            using (UdpClient client = new UdpClient())
+            using (UdpClient client = new UdpClient() { EnableBroadcast = true })
             {
-                IPEndPoint target = new IPEndPoint(IPAddress.Loopback, NetConstants.NETMANAGER_KERNEL_UDP_LISTEN_PORT);
+                IPEndPoint target = new IPEndPoint(IPAddress.Broadcast, NetConstants.NETMANAGER_KERNEL_UDP_LISTEN_PORT);
                 while (sending)
                 {
                     try

@@ -42,12 +42,16 @@ namespace org.symefen.lumos.Kernel.Net
 
         #endregion
 
+        /// <summary>
+        /// With -nonetwork the UDP services stay closed.
+        /// </summary>
         void IService.startService()
         {
-            startUdpListenService( NetConstants.NETMANAGER_KERNEL_UDP_LISTEN_PORT, false );
+            bool network = !KernelRunManager.getInstance().NoNetwork;
+            if ( network ) startUdpListenService( NetConstants.NETMANAGER_KERNEL_UDP_LISTEN_PORT, false );
             SettingsManager.getInstance().registerSetting( new SettingsMetadata( ESettingsRegisterType.DONT_OVERWRITE_SAVED_DEFAULT, "Settings:General", new[] { DummyT._( "Network" ) }, DummyT._( "Kernel send Broadcast" ), KERNEL_UDP_BROADCAST, String.Empty ), true );
             bool sendBroadcast = SettingsManager.getInstance().getSetting( ESettingsType.BY_USER, KERNEL_UDP_BROADCAST, true );
-            if ( sendBroadcast ) startUdpSendService();
+            if ( sendBroadcast && network ) startUdpSendService();
             startService();
             registerForOSCMessages();
         }
