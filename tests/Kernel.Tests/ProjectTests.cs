@@ -2,13 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using org.symefen.lumos.Kernel.Exceptions;
+using org.symefen.lumos.Kernel.GUISession;
 using org.symefen.lumos.Kernel.Mixer;
 using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.Run;
 using org.symefen.lumos.Kernel.SceneList;
+using org.symefen.lumos.Kernel.Settings;
 using org.symefen.lumos.Kernel.Timecode;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
@@ -67,6 +71,78 @@ namespace Kernel.Tests
             // The next project replaces this one: its patch leaves nothing in the mixer.
             Assert.True((bool)Run("newProject", "Kernel"));
             Assert.Empty(SYMEFENMixer.getInstance().getSnapshot("Kernel").SceneEntrys);
+        }
+
+        /// <summary>A new project with a device of a one-channel dimmer DDF (without device colour) in the UserDDF folder, saved.</summary>
+        private static string SaveDimmerProject(string model, out string device)
+        {
+            string ddf = Path.Combine(FileDatasourceConstants.ProfilePath, FileDatasourceConstants.USER_DDF_FOLDER, model + ".xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(ddf));
+            File.WriteAllText(ddf, "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\"><information><model>" + model
+                + "</model><vendor>V</vendor></information><functions><dimmer dmxchannel=\"0\"/></functions></device>");
+            Assert.True((bool)Run("newProject", "Kernel"));
+            device = (string)Run("createDevice", ((DeviceManager)DeviceManager.getInstance()).AvailableDevices.First(m => m.Model == model));
+            return (string)Run("saveProject", "Kernel");
+        }
+
+        [Fact]
+        public void SavedDeviceWithoutColourLoadsBack()
+        {
+            string saved = SaveDimmerProject("NoColour", out string device);
+            Assert.True((bool)Run("loadProject", "Kernel", saved));
+            Assert.NotNull(DeviceManager.getInstance().GetDeviceByID(device));
+        }
+
+        [Fact]
+        public void ProjectLoadErrorIsLoggedWithItsException()
+        {
+            // The device's DDF is gone from the profile and from the project file.
+            string saved = SaveDimmerProject("Vanishing", out _);
+            File.Delete(Path.Combine(FileDatasourceConstants.ProfilePath, FileDatasourceConstants.USER_DDF_FOLDER, "Vanishing.xml"));
+            using (var zip = new ZipFile(TempFile(saved)))
+            {
+                zip.BeginUpdate();
+                zip.Delete("UserDDF/Vanishing.xml");
+                zip.CommitUpdate();
+            }
+            Assert.Throws<ProjectLoadException>(() => Run("loadProject", "Kernel", saved));
+            using (var log = new StreamReader(new FileStream(Path.Combine(KernelRunManager.StartupPath, "kernel-tests.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Assert.Contains("FileNotFoundException: The DDF File couldn't be found: Vanishing.xml", log.ReadToEnd());
+        }
+
+        [Fact]
+        public void AutosaveKeepsTheSetNumberOfOlderFilesBesideTheNewOne()
+        {
+            Assert.True((bool)Run("newProject", "Kernel"));
+            var manager = (ProjectManager)ProjectManager.getInstance();
+            string folder = Path.Combine(FileDatasourceConstants.ProfilePath, "Autosave");
+            Directory.CreateDirectory(folder);
+            string[] older = Enumerable.Range(1, 3).Select(i => Path.Combine(folder, manager.ProjectData.ProjectName + "_old" + i + ".zip")).ToArray();
+            for (int i = 0; i < older.Length; i++)
+            {
+                File.WriteAllBytes(older[i], new byte[] { 1 });
+                File.SetLastWriteTime(older[i], DateTime.Now.AddHours(i - 3));
+            }
+            var settings = SettingsManager.getInstance();
+            settings.setSetting(ESettingsType.APPLICATION, ProjectSettings.PROJECT_AUTO_SAVE_ENABLED, true);
+            settings.setSetting(ESettingsType.APPLICATION, ProjectSettings.PROJECT_AUTO_SAVE_KEEP_FILES, 2);
+            // The program's autosave runnable, run once on a thread of the test: it saves, prunes, then sleeps a minute.
+            var autosave = (ILumosRunable)typeof(ProjectManager).GetField("_projectAutoSaveThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+            var run = new Thread(() => { try { autosave.Invoke(); } catch (ThreadInterruptedException) { } });
+            run.Start();
+            try
+            {
+                Assert.True(Eventually(() => !File.Exists(older[0])));
+            }
+            finally
+            {
+                settings.setSetting(ESettingsType.APPLICATION, ProjectSettings.PROJECT_AUTO_SAVE_ENABLED, false);
+                run.Interrupt();
+                run.Join();
+            }
+            string[] files = Directory.GetFiles(folder);
+            Assert.Equal(older.Skip(1), files.Intersect(older).OrderBy(f => f));
+            Assert.Single(files.Except(older));
         }
 
         [Theory]

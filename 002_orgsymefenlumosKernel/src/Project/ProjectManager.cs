@@ -883,7 +883,7 @@ namespace org.symefen.lumos.Kernel.Project
                     // Time to AutoSave!
                     string pn = ProjectData.ProjectName;
                     var filename = FileDatasourceConstants.getAutosaveProjectFilename(pn);
-                    var success = saveProject(filename,
+                    var success = saveProject(FileDatasourceConstants.getRelativePath(EResourceType.PROJECT_AUTOSAVE, filename, false),
                         Session.KERNEL_SESSION_NAME);
 
                     if (!success)

@@ -108,13 +108,13 @@ namespace org.symefen.lumos.Kernel.Resource {
         }
 
         /// <summary>
-        /// A new file name for an autosave of the project, relative to the profile folder.
+        /// A new file name for an autosave of the project, as the PROJECT_AUTOSAVE resources are named
+        /// (without the folder).
         /// </summary>
         public static string getAutosaveProjectFilename(string projectName) {
             string name = projectName ?? "Project";
             foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
-            return getRelativePath(EResourceType.PROJECT_AUTOSAVE,
-                name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + ".zip", false);
+            return name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + ".zip";
         }
 
         /// <summary>

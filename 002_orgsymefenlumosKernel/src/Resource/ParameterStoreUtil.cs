@@ -32,11 +32,12 @@ namespace LumosLIB.Tools.Saving {
         }
 
         /// <summary>
-        /// Calls setValue with name and value of every "Parameter" item; other items are skipped.
+        /// Calls setValue with name and value of every "Parameter" item; other items and parameters
+        /// saved without a value (null, e.g. a device without device colour) are skipped.
         /// </summary>
         public static void LoadParameters(this IEnumerable<ManagedTreeItem> items, Action<string, object> setValue) {
             foreach (ManagedTreeItem item in items) {
-                if (item.Name != PARAMETER || !item.hasValue<string>(NAME)) continue;
+                if (item.Name != PARAMETER || !item.hasValue<string>(NAME) || item.getValue(VALUE) == null) continue;
                 setValue(item.getValue<string>(NAME), item.getValue<object>(VALUE));
             }
         }
