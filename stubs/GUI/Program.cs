@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting;
@@ -122,9 +123,12 @@ namespace GUI
             return value;
         }
 
+        /// <summary>What a GUI sees of a kernel object first: its IGUI... interfaces, then the type and its other interfaces.</summary>
         private static IEnumerable<T> members<T>(Type type, Func<Type, IEnumerable<T>> get)
         {
-            return get(type).Concat(type.GetInterfaces().SelectMany(get));
+            Type[] interfaces = type.GetInterfaces();
+            return interfaces.Where(i => i.Name.StartsWith("IGUI")).Concat(new[] { type })
+                .Concat(interfaces.Where(i => !i.Name.StartsWith("IGUI"))).SelectMany(get);
         }
 
         /// <summary>Calls a method (by name and argument count), or gets a property or field (no argument) or sets it (one).</summary>
@@ -176,7 +180,7 @@ namespace GUI
         }
 
         /// <summary>
-        /// A word as a value of the type: a reference, null, a comma list (array or list), or what the
+        /// A word as a value of the type: a reference, null, @file for bytes (the file's content), a comma list (array or list), or what the
         /// type's converter makes of the text (numbers, true/false, enum names, ...). Without a type:
         /// a number, true/false or the text.
         /// </summary>
@@ -189,6 +193,8 @@ namespace GUI
             }
             if (word == "null")
                 return null;
+            if (type == typeof(byte[]) && word.StartsWith("@"))
+                return File.ReadAllBytes(word.Substring(1));
             if (type == null || type == typeof(object))
                 return int.TryParse(word, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i
                     : double.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d
@@ -222,7 +228,7 @@ namespace GUI
                 Print(label + " = " + describe(value));
         }
 
-        /// <summary>A remote object by its ID and name, a value without its own text by its properties.</summary>
+        /// <summary>A remote object by its ID and name, a value without its own text by its properties and fields.</summary>
         private static string describe(object value)
         {
             if (value == null)
@@ -233,7 +239,9 @@ namespace GUI
                 return value.ToString();
             var properties = members(type, t => t.GetProperties()).Where(p => p.GetIndexParameters().Length == 0 && p.CanRead
                 && (!remote || p.Name == "ID" || p.Name == "Name")).GroupBy(p => p.Name).Select(g => g.First());
-            return type.Name + string.Concat(properties.Select(p => " " + p.Name + "=" + valueOf(p, value)));
+            var fields = remote ? new FieldInfo[0] : type.GetFields();
+            return type.Name + string.Concat(properties.Select(p => " " + p.Name + "=" + valueOf(p, value)))
+                + string.Concat(fields.Select(f => " " + f.Name + "=" + f.GetValue(value)));
         }
 
         private static object valueOf(PropertyInfo property, object target)

@@ -27,7 +27,7 @@ namespace Kernel.Tests
         private static string TempFile(string name) => Path.Combine(FileDatasourceConstants.ProfilePath, "Temp", name);
 
         /// <summary>A project file whose Project.xml names a newer software version.</summary>
-        private static void WriteNewerProject(string path)
+        internal static void WriteNewerProject(string path)
         {
             byte[] xml = Encoding.UTF8.GetBytes("<Item name=\"Project\"><Value name=\"SoftwareVersion\" type=\"System.String\">99.0.0.0</Value></Item>");
             using (var zip = new ZipOutputStream(File.Create(path)))

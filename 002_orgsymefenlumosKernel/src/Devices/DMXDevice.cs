@@ -261,7 +261,7 @@ namespace org.symefen.lumos.Kernel.Devices
 				result = true;
 				DeviceColor dcolor = value as DeviceColor;
 				if (dcolor != null) DeviceColor = dcolor;
-				else DeviceColor = (Color) value;
+				else if (value != null) DeviceColor = (Color) value;
 			}
 			else result = base.setParameterInternal(parameter, value, out valueToSend);
 			return result;

@@ -14,5 +14,8 @@ namespace org.symefen.lumos.Kernel.Exceptions {
 
         public CommandExecutionException(string message, Exception innerException) : base(message, innerException) {
         }
+
+        protected CommandExecutionException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) {
+        }
     }
 }

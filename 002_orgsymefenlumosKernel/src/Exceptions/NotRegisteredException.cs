@@ -14,5 +14,8 @@ namespace org.symefen.lumos.Kernel.Exceptions {
 
         public NotRegisteredException(string message, Exception innerException) : base(message, innerException) {
         }
+
+        protected NotRegisteredException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) {
+        }
     }
 }

@@ -14,6 +14,9 @@ namespace org.symefen.lumos.Kernel.Exceptions {
             IOErrors = new IOError[0];
         }
 
+        protected ProjectLoadException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) {
+        }
+
         public EErrorType Error { get; set; }
 
         public IEnumerable<IOError> IOErrors { get; set; }
