@@ -186,10 +186,15 @@ namespace GUI
         /// </summary>
         private static object convert(string word, Type type)
         {
+            Type element = type == null ? null : type.IsArray ? type.GetElementType()
+                : type.IsGenericType && type.IsAssignableFrom(typeof(List<>).MakeGenericType(type.GetGenericArguments()[0])) ? type.GetGenericArguments()[0] : null;
             if (isReference(word))
             {
                 object value = resolve(word);
-                return type == null || value == null || type.IsInstanceOfType(value) ? value : convert(value.ToString(), type);
+                if (type == null || value == null || type.IsInstanceOfType(value))
+                    return value;
+                if (element == null)
+                    return convert(value.ToString(), type);
             }
             if (word == "null")
                 return null;
@@ -199,8 +204,6 @@ namespace GUI
                 return int.TryParse(word, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i
                     : double.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d
                     : bool.TryParse(word, out bool b) ? b : (object)word;
-            Type element = type.IsArray ? type.GetElementType()
-                : type.IsGenericType && type.IsAssignableFrom(typeof(List<>).MakeGenericType(type.GetGenericArguments()[0])) ? type.GetGenericArguments()[0] : null;
             if (element != null)
             {
                 object[] items = word.Length == 0 ? new object[0] : word.Split(',').Select(w => convert(w, element)).ToArray();
