@@ -31,6 +31,7 @@ namespace Kernel.Tests
         public sealed class ConnectionManager : MarshalByRefObject, IGUIConnectionManager
         {
             public int Loads, Closes;
+            public string AskedBy;
             public override object InitializeLifetimeService() => null;
             public string sendPing(string ping) => ping;
             public void onMessage(IMessage message) { }
@@ -38,7 +39,7 @@ namespace Kernel.Tests
             public bool Dirty => false;
             public bool beforeLoadProject() => true;
             public IEnumerable<IOError> loadProject() { Interlocked.Increment(ref Loads); return new IOError[0]; }
-            public bool askCloseProject(string sessionName) => true;
+            public bool askCloseProject(string sessionName) { AskedBy = sessionName; return true; }
             public IEnumerable<IOError> closeProject() { Interlocked.Increment(ref Closes); return new IOError[0]; }
             public IEnumerable<IOError> saveProject() => new IOError[0];
             public void transportData(byte[] data, string sourceSession) { }
@@ -106,7 +107,8 @@ namespace Kernel.Tests
             string device = (string)gui.Run("createDevice", devices.AvailableDevices.First(m => m.Model == "GuiDimmer"));
             string list = (string)gui.Run("createScenelist");
             string saved = (string)gui.Run("saveProject", "GUI");
-            Assert.True((bool)gui.Run("newProject", "GUI"));
+            Assert.True((bool)gui.Run("newProject", "Kernel"));
+            Assert.Equal("Kernel", gui.Gui.AskedBy);
             Assert.Empty((IEnumerable)gui.Run("lookup", "Device"));
             int loads = gui.Gui.Loads, closes = gui.Gui.Closes;
 

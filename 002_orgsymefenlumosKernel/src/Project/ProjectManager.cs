@@ -190,7 +190,7 @@ namespace org.symefen.lumos.Kernel.Project
                                new
                                {
                                    SessionName = c.Name,
-                                   Task = Task.Run(() => c.askCloseProject(c.Name))
+                                   Task = Task.Run(() => c.askCloseProject(sessionName))
                                })
                             .ToList();
 
