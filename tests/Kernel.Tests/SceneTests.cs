@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using LumosLIB.Kernel.Devices;
 using org.symefen.lumos.Kernel.DeviceProperties;
+using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.GUISession;
+using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.Scene.Fanning;
 using org.symefen.lumos.Kernel.Scene.Trigger;
@@ -102,6 +105,33 @@ namespace Kernel.Tests
             Assert.True(samples.First() < 50, samples.First().ToString());
             Assert.Contains(samples, v => v > 10 && v < 90);
             Assert.Equal(samples.OrderBy(v => v), samples);
+        }
+
+        [Fact]
+        public void CrossfadeBlendsFromTheSceneBefore()
+        {
+            // A one-channel dimmer from a user DDF at DMX 370, as DmxTests patches it.
+            string file = Path.Combine(kernel.ProfileRoot, "BrisaBex3", "Kernel", "UserDDF", "TestDimmer.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            if (!File.Exists(file)) File.WriteAllText(file, "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\">"
+                + "<information><model>TestDimmer</model></information><functions><dimmer dmxchannel=\"0\"/></functions></device>");
+            var devices = (DeviceManager)DeviceManager.getInstance();
+            string device = (string)Run("createDevice", devices.AvailableDevices.First(m => m.Model == "TestDimmer"));
+            devices.GetDeviceByID(device).setParameter(new DeviceParameter(DeviceParameter.PARA_DMX_START_ADDRESSES, typeof(DMXAddress)), "370");
+            string group = (string)Run("createSelectedDeviceGroup", Session.KERNEL_SESSION_NAME, new[] { device });
+            string id = (string)Run("createScenelist");
+            InsertScene(group, id, 0, 40, "manual", "1");
+            InsertScene(group, id, 1, 80, "manual", "1", 2000);
+            Func<byte> dmx = () => (byte)NamingManager.getInstance().lookup("DMXOutputUniverse/370");
+
+            Run("goScenelist", id);
+            Assert.True(Until(() => dmx() == 102));
+            Run("goScenelist", id);
+            Thread.Sleep(1000);
+            byte middle = dmx();
+            Assert.True(Until(() => dmx() == 204));
+            Run("stopScenelist", id);
+            Assert.InRange(middle, 120, 186);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using LumosLIB.Kernel.Log;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.PropertyValue;
 using org.symefen.lumos.Kernel.PropertyValue.Dimm;
+using org.symefen.lumos.Kernel.PropertyValue.Fade;
 using org.symefen.lumos.Kernel.Scene.Fade;
 
 namespace org.symefen.lumos.Kernel.Mixer.Register
@@ -15,14 +16,16 @@ namespace org.symefen.lumos.Kernel.Mixer.Register
     /// the values set since its last run (or, without UseHasValues, all of them on every run).
     /// With UseIntensity the values of intensity properties are scaled by the product of the
     /// intensity callbacks (grand master, scene list master...) and the device's intensity (group
-    /// masters). Its Priority decides against other registers: the higher one wins.
+    /// masters). Its Priority decides against other registers: the higher one wins. A property
+    /// keeps every value set under its own value ID (a scene list's older scene and the next one
+    /// fading in), the newer faded over the older as the mixer does between registers.
     /// </summary>
     public class MixerRegister : AbstractMixable, IMixerRegister
     {
         private static readonly ILumosLog log = LumosLogger.getInstance(typeof(MixerRegister));
 
         private readonly object _lock = new object();
-        private readonly Dictionary<DevicePropertyID, IPropertyValue> _values = new Dictionary<DevicePropertyID, IPropertyValue>();
+        private readonly Dictionary<DevicePropertyID, RegisterMixerObject> _values = new Dictionary<DevicePropertyID, RegisterMixerObject>();
         /// <summary>
         /// Which processable set each property, to remove its values with it.
         /// </summary>
@@ -32,6 +35,7 @@ namespace org.symefen.lumos.Kernel.Mixer.Register
         private readonly List<IProcessable> _processables = new List<IProcessable>();
         private readonly Dictionary<string, Func<double>> _intensityCallbacks = new Dictionary<string, Func<double>>();
         private readonly Dictionary<Type, IPropertyValueDimmer> _dimmers = new Dictionary<Type, IPropertyValueDimmer>();
+        private readonly Dictionary<Type, IPropertyValueFader> _faders = new Dictionary<Type, IPropertyValueFader>();
 
         public MixerRegister(string name, IMixerUser user) : base(name, user)
         {
@@ -92,7 +96,7 @@ namespace org.symefen.lumos.Kernel.Mixer.Register
             lock (_lock)
             {
                 IEnumerable<DevicePropertyID> ids = UseHasValues ? _pending : (IEnumerable<DevicePropertyID>)_values.Keys;
-                result = ids.Where(_values.ContainsKey).Select(c => _values[c]).ToList();
+                result = ids.Where(_values.ContainsKey).Select(c => Mix(_values[c])).ToList();
                 _pending.Clear();
             }
             if (!UseIntensity) return result;
@@ -107,6 +111,43 @@ namespace org.symefen.lumos.Kernel.Mixer.Register
                 if (dimmer != null) result[i] = dimmer.Dimm(v, factor);
             }
             return result;
+        }
+
+        /// <summary>
+        /// From the oldest value up, each value still fading in is faded over the mix below it, as
+        /// AbstractMixerObject does (RegisterMixerObject.getMixedValue would also scale
+        /// intensities, which getMixedPropertyValues does only under UseIntensity).
+        /// </summary>
+        private IPropertyValue Mix(RegisterMixerObject values)
+        {
+            IPropertyValue mixed = null;
+            double mixedFade = 0;
+            foreach (IPropertyValue v in values.getActiveValues().Reverse())
+            {
+                IPropertyValueFader fader = mixed == null || v.FadePercent >= 1 ? null : FaderFor(v.Value);
+                if (fader == null)
+                {
+                    mixed = v;
+                    mixedFade = v.FadePercent.Value;
+                    continue;
+                }
+                mixed = fader.fade(mixed, v, mixedFade, v.FadePercent.Value);
+                if (!mixed.FadePercent.HasValue) mixed.FadePercent = 1.0;
+                mixedFade = 1.0;
+            }
+            return mixed;
+        }
+
+        private IPropertyValueFader FaderFor(object value)
+        {
+            if (value == null) return null;
+            lock (_faders)
+            {
+                IPropertyValueFader f;
+                if (!_faders.TryGetValue(value.GetType(), out f))
+                    _faders[value.GetType()] = f = FaderFactory.CreateFader(value.GetType());
+                return f;
+            }
         }
 
         private IPropertyValueDimmer DimmerFor(object value)
@@ -168,10 +209,16 @@ namespace org.symefen.lumos.Kernel.Mixer.Register
         {
             lock (_lock)
             {
-                IPropertyValue v;
-                if (!_values.TryGetValue(id, out v) || v.ID != valueId) return false;
+                RegisterMixerObject v;
+                if (!_values.TryGetValue(id, out v) || !v.getActiveValues().Any(c => c.ID == valueId)) return false;
                 IProcessable owner;
                 if (_owners.TryGetValue(id, out owner) && !ReferenceEquals(owner, source)) return false;
+                v.removePropertyValue(this, valueId);
+                if (v.HasActiveValues())
+                {
+                    _pending.Add(id);
+                    return true;
+                }
             }
             return RemoveValue(id);
         }
@@ -205,7 +252,9 @@ namespace org.symefen.lumos.Kernel.Mixer.Register
             DevicePropertyID id = value.Property.getDevicePropertyID();
             lock (_lock)
             {
-                _values[id] = value;
+                RegisterMixerObject values;
+                if (!_values.TryGetValue(id, out values)) _values[id] = values = new RegisterMixerObject(value.Property);
+                values.pushPropertyValue(value, this);
                 _pending.Add(id);
                 _setIDs.Add(id);
             }
@@ -213,7 +262,7 @@ namespace org.symefen.lumos.Kernel.Mixer.Register
 
         public IEnumerable<IPropertyValue> ActiveValues
         {
-            get { lock (_lock) return _values.Values.ToList(); }
+            get { lock (_lock) return _values.Values.SelectMany(c => c.getActiveValues()).ToList(); }
         }
 
         public IEnumerable<DevicePropertyID> SetIDs
