@@ -131,24 +131,11 @@ namespace Kernel.Tests
             Assert.True(Eventually(() => Out(330) == 20));
         }
 
-        /// <summary>A one-channel dimmer from a user DDF, patched to the address.</summary>
-        private DMXDevice Dimmer(int address)
-        {
-            string file = Path.Combine(kernel.ProfileRoot, "BrisaBex3", "Kernel", "UserDDF", "TestDimmer.xml");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            if (!File.Exists(file)) File.WriteAllText(file, "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\">"
-                + "<information><model>TestDimmer</model></information><functions><dimmer dmxchannel=\"0\"/></functions></device>");
-            var devices = (DeviceManager)DeviceManager.getInstance();
-            var device = (DMXDevice)devices.GetDeviceByID((string)Run("createDevice", devices.AvailableDevices.First(m => m.Model == "TestDimmer")));
-            device.setParameter(new DeviceParameter(DeviceParameter.PARA_DMX_START_ADDRESSES, typeof(DMXAddress)), address.ToString());
-            return device;
-        }
-
         [Fact]
         public void BlackoutOverridesAHighlightAndReleaseGivesItBack()
         {
             var devices = (DeviceManager)DeviceManager.getInstance();
-            var device = Dimmer(340);
+            var device = kernel.Dimmer(340);
             // A session's highlight (a priority-1000 register) of the device.
             var session = org.symefen.lumos.Kernel.GUISession.Session.GetAllSessions<org.symefen.lumos.Kernel.GUISession.Session>().First();
             try
@@ -199,7 +186,7 @@ namespace Kernel.Tests
                 Assert.Equal(0.4, (double)Run("getGrandMaster"), 3);
                 Assert.Equal(0.4, reg.Intensity, 3);
                 reg.UseIntensity = true;
-                Dimmer(350).highlight(reg);
+                kernel.Dimmer(350).highlight(reg);
                 Assert.True(Eventually(() => Out(350) == 102));
                 Run("executeSpecialMasterAction", "GRANDMASTER", "flash", true);
                 Assert.Equal(1.0, reg.Intensity, 3);
@@ -232,7 +219,7 @@ namespace Kernel.Tests
             string id = org.symefen.lumos.Kernel.Electricity.ElectricityManager.getInstance().PowerSources.First(c => c.Name == "TestSource").ID;
             Assert.True((bool)Run("DeletePowerSource", id));
             Assert.DoesNotContain("TestSource", kernel.Menu("Electricity", "sources"));
-            Dimmer(360);
+            kernel.Dimmer(360);
             Assert.Contains("new TestDimmer: ", kernel.Menu("Electricity", "consumers"));
             Assert.Contains("No configured RDM Interface found!", kernel.Menu("RDM Command Line Control", "discovery"));
         }

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using org.symefen.lumos.Kernel.Command;
+using org.symefen.lumos.Kernel.Devices;
+using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.Run;
 using Xunit;
 
@@ -54,6 +56,19 @@ namespace Kernel.Tests
         /// <summary>A command of the "Kernel" factory, as a GUI session calls it.</summary>
         public static object Run(string command, params object[] args) =>
             CommandManager.getInstance().getCommandInstance("Kernel", command).execute(args);
+
+        /// <summary>A one-channel dimmer from a user DDF, patched to the address.</summary>
+        public DMXDevice Dimmer(int address)
+        {
+            string file = System.IO.Path.Combine(ProfileRoot, "BrisaBex3", "Kernel", "UserDDF", "TestDimmer.xml");
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+            if (!File.Exists(file)) File.WriteAllText(file, "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\">"
+                + "<information><model>TestDimmer</model></information><functions><dimmer dmxchannel=\"0\"/></functions></device>");
+            var devices = (DeviceManager)DeviceManager.getInstance();
+            var device = (DMXDevice)devices.GetDeviceByID((string)Run("createDevice", devices.AvailableDevices.First(m => m.Model == "TestDimmer")));
+            device.setParameter(new DeviceParameter(DeviceParameter.PARA_DMX_START_ADDRESSES, typeof(DMXAddress)), address.ToString());
+            return device;
+        }
 
         /// <summary>Waits about 5 s for the condition; returns whether it holds.</summary>
         public static bool Eventually(Func<bool> condition)

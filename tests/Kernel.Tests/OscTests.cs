@@ -48,19 +48,6 @@ namespace Kernel.Tests
             return packet.ToArray();
         }
 
-        /// <summary>A one-channel dimmer from a user DDF, patched to the address.</summary>
-        private DMXDevice Dimmer(int address)
-        {
-            string file = Path.Combine(kernel.ProfileRoot, "BrisaBex3", "Kernel", "UserDDF", "TestDimmer.xml");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            if (!File.Exists(file)) File.WriteAllText(file, "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\">"
-                + "<information><model>TestDimmer</model></information><functions><dimmer dmxchannel=\"0\"/></functions></device>");
-            var devices = (DeviceManager)DeviceManager.getInstance();
-            var device = (DMXDevice)devices.GetDeviceByID((string)Run("createDevice", devices.AvailableDevices.First(m => m.Model == "TestDimmer")));
-            device.setParameter(new DeviceParameter(DeviceParameter.PARA_DMX_START_ADDRESSES, typeof(DMXAddress)), address.ToString());
-            return device;
-        }
-
         private static UdpClient Client() => new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)) { Client = { ReceiveTimeout = 5000 } };
 
         private static void Send(UdpClient client, string address, params object[] args)
@@ -78,7 +65,7 @@ namespace Kernel.Tests
         [Fact]
         public void FixtureAndGroupAddressesSetTheOutput()
         {
-            var device = Dimmer(380);
+            var device = kernel.Dimmer(380);
             string group = (string)Run("createDeviceGroup");
             Run("addDeviceToDeviceGroup", group, new[] { device.ID });
             try
@@ -102,7 +89,7 @@ namespace Kernel.Tests
         [Fact]
         public void DeviceListIsAnsweredAndUnhandledAddressesAreLogged()
         {
-            var device = Dimmer(390);
+            var device = kernel.Dimmer(390);
             try
             {
                 using (var client = Client())

@@ -110,14 +110,7 @@ namespace Kernel.Tests
         [Fact]
         public void CrossfadeBlendsFromTheSceneBefore()
         {
-            // A one-channel dimmer from a user DDF at DMX 370, as DmxTests patches it.
-            string file = Path.Combine(kernel.ProfileRoot, "BrisaBex3", "Kernel", "UserDDF", "TestDimmer.xml");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            if (!File.Exists(file)) File.WriteAllText(file, "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\">"
-                + "<information><model>TestDimmer</model></information><functions><dimmer dmxchannel=\"0\"/></functions></device>");
-            var devices = (DeviceManager)DeviceManager.getInstance();
-            string device = (string)Run("createDevice", devices.AvailableDevices.First(m => m.Model == "TestDimmer"));
-            devices.GetDeviceByID(device).setParameter(new DeviceParameter(DeviceParameter.PARA_DMX_START_ADDRESSES, typeof(DMXAddress)), "370");
+            string device = kernel.Dimmer(370).ID;
             string group = (string)Run("createSelectedDeviceGroup", Session.KERNEL_SESSION_NAME, new[] { device });
             string id = (string)Run("createScenelist");
             InsertScene(group, id, 0, 40, "manual", "1");
