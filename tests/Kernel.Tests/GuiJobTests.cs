@@ -30,12 +30,13 @@ namespace Kernel.Tests
         /// <summary>The GUI's side: counts what the kernel asks of it.</summary>
         public sealed class ConnectionManager : MarshalByRefObject, IGUIConnectionManager
         {
+            public readonly List<IMessage> Messages = new List<IMessage>();
             public int Loads, Closes;
             public string AskedBy;
             public override object InitializeLifetimeService() => null;
             public string sendPing(string ping) => ping;
-            public void onMessage(IMessage message) { }
-            public void onMessage(IMessage[] messages) { }
+            public void onMessage(IMessage message) { lock (Messages) Messages.Add(message); }
+            public void onMessage(IMessage[] messages) { lock (Messages) Messages.AddRange(messages); }
             public bool Dirty => false;
             public bool beforeLoadProject() => true;
             public IEnumerable<IOError> loadProject() { Interlocked.Increment(ref Loads); return new IOError[0]; }
@@ -68,7 +69,7 @@ namespace Kernel.Tests
             if (!running.Wait(TimeSpan.FromMinutes(3)))
                 throw new TimeoutException("The kernel didn't start.");
             var manager = (IGUISessionManager)Activator.GetObject(typeof(IGUISessionManager),
-                "tcp://127.0.0.1:" + NetConstants.SESSIONMANAGER_LISTEN_PORT + "/SessionManager");
+                "tcp://127.0.0.1:" + NetConstants.SESSIONMANAGER_LISTEN_PORT + "/" + SessionManager.REMOTING_URI);
             Session = manager.registerSession("GUI", new[] { "127.0.0.1" }, EConnectionType.NETWORK);
         }
 
@@ -98,6 +99,22 @@ namespace Kernel.Tests
         public GuiJobTests(GuiFixture gui)
         {
             this.gui = gui;
+        }
+
+        /// <summary>
+        /// Over TCP: the NETWORK session (the kernel pinged 127.0.0.1 and calls back on 9191) runs Kernel commands,
+        /// hands back remote objects, and the kernel's message reaches the GUI.
+        /// </summary>
+        [Fact]
+        public void NetworkSessionRunsKernelCommandsAndGetsMessages()
+        {
+            gui.Session.registerMessageListener(null, "SceneListManager", "SceneListChanged");
+            string id = (string)gui.Run("createScenelist");
+            object lists = gui.Run("lookup", "SceneListManager");
+
+            Assert.True(RemotingServices.IsTransparentProxy(gui.Session) && RemotingServices.IsTransparentProxy(lists));
+            Assert.Contains(id, ((IGUISceneListManager)lists).GUISceneLists.Select(l => l.ID));
+            Assert.True(KernelFixture.Eventually(() => { lock (gui.Gui.Messages) return gui.Gui.Messages.OfType<ScenelistChangedMessage>().Any(m => m.ScenelistID == id); }));
         }
 
         [Fact]
