@@ -42,7 +42,7 @@ namespace GUI
             var properties = new Hashtable { ["port"] = NetConstants.CONNECTIONMANAGER_LISTEN_PORT };
             ChannelServices.RegisterChannel(new TcpChannel(properties, new BinaryClientFormatterSinkProvider(), server), false);
             RemotingServices.Marshal(new ConnectionManager(), "ConnectionManager");
-            var manager = (IGUISessionManager)Activator.GetObject(typeof(IGUISessionManager), "tcp://" + host + ":" + NetConstants.SESSIONMANAGER_LISTEN_PORT + "/SessionManager");
+            var manager = (IGUISessionManager)Activator.GetObject(typeof(IGUISessionManager), "tcp://" + host + ":" + NetConstants.SESSIONMANAGER_LISTEN_PORT + "/" + SessionManager.REMOTING_URI);
             session = manager.registerSession(name, new[] { "127.0.0.1" }, EConnectionType.NETWORK);
             foreach (string producer in session.MessageProducers)
                 foreach (string message in session.getProducersMessages(producer))
