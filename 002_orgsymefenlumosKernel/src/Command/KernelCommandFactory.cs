@@ -1445,9 +1445,15 @@ namespace org.symefen.lumos.Kernel.Command
                 // together; ResumeProcessing must be reached after every SuspendProcessing, or the
                 // register stays suspended.
                 register.SuspendProcessing();
-                foreach(int channel in channels)
-                    register.setDMXValue(channel, (byte) value, source);
-                register.ResumeProcessing();
+                try
+                {
+                    foreach(int channel in channels)
+                        register.setDMXValue(channel, (byte) value, source);
+                }
+                finally
+                {
+                    register.ResumeProcessing();
+                }
             }
         }
 
@@ -1617,11 +1623,10 @@ namespace org.symefen.lumos.Kernel.Command
 
                 insertProgrammerSceneAt(sessionName, exec.SceneList.ID, index, predicate);
 
-                if (exec.ExecutorType == EExecutorType.QuickCue)
+                if (exec.ExecutorType == EExecutorType.QuickCue && exec.SceneList.Scenes.Any())
                 {
                     // Index 0 holds the stored scene, because the list was emptied before the
-                    // insert above. If the insert added nothing, this index is not backed by a
-                    // scene.
+                    // insert above. If the insert added nothing, the empty list is left alone.
                     var scene = exec.SceneList[0];
                     scene.GUITriggerValue = new TriggerValue("manual", "1");
                     scene.GUIFade = NumericFannedValue.FromInt(0);
@@ -2451,12 +2456,15 @@ namespace org.symefen.lumos.Kernel.Command
             if (graphMetdata == null)
                 return null;
 
-            var newGraphMetdata = InputManager.getInstance().CreateAdapterGraph();
-            newGraphMetdata.Active = false;
-            newGraphMetdata.Name = "Copy of " + graphMetdata.Name;
             // When targetBank is null this uses the source graph's ParentBank, which can itself be
             // null for a graph that belongs to no bank.
             IBank parentBank = targetBank ?? graphMetdata.ParentBank;
+            if (parentBank == null)
+                return null;
+
+            var newGraphMetdata = InputManager.getInstance().CreateAdapterGraph();
+            newGraphMetdata.Active = false;
+            newGraphMetdata.Name = "Copy of " + graphMetdata.Name;
 			parentBank.AddGraph(newGraphMetdata);
 
 			// Maps each source node ID to the ID of its clone. Edges are rebuilt only when both of
