@@ -44,9 +44,14 @@ namespace org.symefen.lumos.Kernel.Command
         public sealed override ICommand getCommandInstance(string commandName)
         {
             Command command = null;
-            if (commands.ContainsKey(commandName))
+            CommandPropertyBag bag;
+            bool found;
+            lock (commands)
             {
-                CommandPropertyBag bag = commands[commandName];
+                found = commands.TryGetValue(commandName, out bag);
+            }
+            if (found)
+            {
                 command = new Command(commandName, new LumosCommand(bag.Invoke), bag.SecurityLevel, bag.TimeoutInMs);
                 command.IsVoid = bag.IsVoid;
 
