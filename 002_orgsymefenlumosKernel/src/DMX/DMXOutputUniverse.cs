@@ -359,8 +359,10 @@ namespace org.symefen.lumos.Kernel.DMX {
 
                 bool changed = dmxUniverse.setDMXValue(address, val, source, true);
                 if (changed) {
-                    if (_logOutputAddresses.Count > 0 && _logOutputAddresses.Contains(address)) {
-                        log.Info("LOG: Setting DMX {0} = {1}", address, val);
+                    lock (_logOutputAddresses) {
+                        if (_logOutputAddresses.Count > 0 && _logOutputAddresses.Contains(address)) {
+                            log.Info("LOG: Setting DMX {0} = {1}", address, val);
+                        }
                     }
                 }
 
@@ -478,6 +480,7 @@ namespace org.symefen.lumos.Kernel.DMX {
 
         void ILumosProjectManager.closeProject(LumosIOContext context) {
             in_2_out_mapping.Clear();
+            CreateFlattenedInOutMapping();
         }
 
         /// <summary>
@@ -755,19 +758,22 @@ namespace org.symefen.lumos.Kernel.DMX {
                     if (DMXAddress.TryFromString(inputParts.ElementAtOrDefault(1), out addSet)) {
                         // Logging is checked in ProcessValues for each changed address, so the
                         // output thread picks up the new set on its next run.
-                        _logOutputAddresses.AddRange(addSet.Adresses);
+                        lock (_logOutputAddresses)
+                            _logOutputAddresses.AddRange(addSet.Adresses);
                         return "Address " + addSet + " added." + Environment.NewLine + Environment.NewLine;
                     }
                     break;
                 case "removelog":
                     DMXAddress addUnset;
                     if (DMXAddress.TryFromString(inputParts.ElementAtOrDefault(1), out addUnset)) {
-                        _logOutputAddresses.ExceptWith(addUnset.Adresses);
+                        lock (_logOutputAddresses)
+                            _logOutputAddresses.ExceptWith(addUnset.Adresses);
                         return "Address " + addUnset + " removed." + Environment.NewLine + Environment.NewLine;
                     }
                     break;
                 case "clearlog":
-                    _logOutputAddresses.Clear();
+                    lock (_logOutputAddresses)
+                        _logOutputAddresses.Clear();
                     return "Cleared." + Environment.NewLine + Environment.NewLine;
                 case "help":
                     break;
