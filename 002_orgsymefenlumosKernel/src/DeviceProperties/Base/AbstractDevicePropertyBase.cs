@@ -468,7 +468,7 @@ namespace org.symefen.lumos.Kernel.DeviceProperties.Base
         protected override void DisposeHook(bool disposing)
         {
             base.DisposeHook(disposing);
-            _parentDeviceBackupNameForObjectDisposedException = ParentDevice != null ? ParentDevice.Name : "Unknown"; //Fix when we don't have a parent.
+            _parentDeviceBackupNameForObjectDisposedException = ParentBeam != null && ParentDevice != null ? ParentDevice.Name : "Unknown"; //Fix when we don't have a parent.
         }
     }
 }
