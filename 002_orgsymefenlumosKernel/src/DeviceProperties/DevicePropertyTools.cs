@@ -73,9 +73,9 @@ namespace org.symefen.lumos.Kernel.DeviceProperties
             if ((relations & EIDRelations.CHILDREN) == EIDRelations.CHILDREN)
             {
                 var newRels = EIDRelations.SELF;
-                // The walk stops below grandchildren: a child given CHILDREN_CHILDREN is handed
-                // ALL_CHILDREN, but its own children get SELF alone.
-                if ((relations & EIDRelations.CHILDREN_CHILDREN) == EIDRelations.CHILDREN_CHILDREN) newRels |= EIDRelations.ALL_CHILDREN;
+                // The walk stops below grandchildren: with CHILDREN_CHILDREN each child is handed
+                // CHILDREN, so its own children get SELF alone.
+                if ((relations & EIDRelations.CHILDREN_CHILDREN) == EIDRelations.CHILDREN_CHILDREN) newRels |= EIDRelations.CHILDREN;
 
                 // Children already in the set are skipped, which also prevents going back down
                 // into the branch we came up from.
