@@ -122,8 +122,9 @@ namespace org.symefen.lumos.Kernel.Devices
 				String schemaFile = "symefen3-ddf.xsd";
 				if (File.Exists(schemaFile))
 				{
-					XmlTextReader reader = new XmlTextReader(schemaFile);
-					XmlSchema schema = XmlSchema.Read(reader, SchemaValidationHandler);
+					XmlSchema schema;
+					using (XmlTextReader reader = new XmlTextReader(schemaFile))
+						schema = XmlSchema.Read(reader, SchemaValidationHandler);
 					ddf.Schemas.Add(schema);
 					ddf.Load(ddfFileStream);
 
