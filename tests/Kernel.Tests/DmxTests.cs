@@ -103,12 +103,15 @@ namespace Kernel.Tests
             Run("setDMXIn_2_OutMapping", new System.Collections.Generic.List<DMXIn_2_OutMapping> {
                 new DMXIn_2_OutMapping(DMXAddress.FromString("401"), DMXAddress.FromString("402")) { MappingMode = org.symefen.lumos.Kernel.DMX.Filter.EInMappingMode.OVERRIDE } });
             Run("AddOrUpdatePowerSource", new org.symefen.lumos.Kernel.Electricity.PowerSource("saved-ps") { Name = "SavedSource", PossibleAmps = 32 });
+            var electricity = org.symefen.lumos.Kernel.Electricity.ElectricityManager.getInstance();
+            uint number = electricity.PowerSources.Last(c => c.Name == "SavedSource").Number;
             string file = (string)Run("saveProject", "Kernel");
             Run("setDMXIn_2_OutMapping", new object[] { null });
             Assert.True((bool)Run("loadProject", "Kernel", file));
             var mapping = DMXOutputUniverse.getInstance().In_2_Out_Mapping.Single();
             Assert.Equal("1.401 => 1.402 (OVERRIDE)", mapping.ToString());
             Assert.Contains("SavedSource, 32:", kernel.Menu("Electricity", "sources"));
+            Assert.Equal("SavedSource", electricity.GetPowerSourceByNumber(number)?.Name);
             Run("setDMXIn_2_OutMapping", new object[] { null });
         }
 

@@ -62,7 +62,8 @@ namespace org.symefen.lumos.Kernel.Electricity {
 
     void ILumosProjectManager.closeProject(LumosIOContext context)
     {
-      _powerSourcesFlatList.Clear();
+      lock (_powerSourcesFlatList)
+        _powerSourcesFlatList.Clear();
     }
 
     void ILumosProjectManager.loadProject(LumosIOContext context, org.symefen.lumos.Kernel.Run.ELoadTime time)
@@ -76,7 +77,8 @@ namespace org.symefen.lumos.Kernel.Electricity {
           PowerSource rootPowerSource = LoadPowerSourceFromManagedTree(m);
           // The flat list holds every source in the tree, not only the roots. Each loaded root is
           // flattened together with all of its descendants.
-          _powerSourcesFlatList.AddRange(rootPowerSource.Traverse(c => c.SubSources));
+          lock (_powerSourcesFlatList)
+            _powerSourcesFlatList.AddRange(rootPowerSource.Traverse(c => c.SubSources));
         }
       }
     }
@@ -107,6 +109,8 @@ namespace org.symefen.lumos.Kernel.Electricity {
       source.Name = m.getValue<string>("Name");
       source.Displayed = m.getValueOrDefault("Displayed", true);
       source.PossibleAmps = m.getValue<uint>("PossibleAmps");
+      if (m.hasValue<uint>("Number"))
+        source.Number = m.getValue<uint>("Number");
 
       // Consumer entries are read as Consumer_0, Consumer_1 and so on. Reading stops at the first
       // missing index, so the indices must stay contiguous, which SavePowerSourceToManagedTree
@@ -140,6 +144,7 @@ namespace org.symefen.lumos.Kernel.Electricity {
       item.setValue("ID", s.ID);
       item.setValue("Displayed", s.Displayed);
       item.setValue("PossibleAmps", s.PossibleAmps);
+      item.setValue("Number", s.Number);
 
       var i = 0;
       foreach (string id in s.Consumers)
@@ -223,7 +228,8 @@ namespace org.symefen.lumos.Kernel.Electricity {
       else
         newSource.Number = 1;
 
-      _powerSourcesFlatList.Add(newSource);
+      lock (_powerSourcesFlatList)
+        _powerSourcesFlatList.Add(newSource);
 
       if (!string.IsNullOrEmpty(parentId))
       {
@@ -237,7 +243,7 @@ namespace org.symefen.lumos.Kernel.Electricity {
 
     public bool IsPowerSourcesNumberUnique(uint number)
     {
-      return _powerSourcesFlatList.Any(c => c.Number == number);
+      return !_powerSourcesFlatList.Any(c => c.Number == number);
     }
 
     public HashSet<uint> UsedPowerSourcesNumbers()
@@ -252,7 +258,9 @@ namespace org.symefen.lumos.Kernel.Electricity {
       {
         // Children are removed recursively after their parent, so a whole subtree leaves the flat
         // list. A change message goes out for each source removed.
-        bool b = _powerSourcesFlatList.Remove(powerSource);
+        bool b;
+        lock (_powerSourcesFlatList)
+          b = _powerSourcesFlatList.Remove(powerSource);
 
         if (powerSource.Parent != null)
           powerSource.Parent.RemoveSubSource(powerSource);
@@ -406,7 +414,9 @@ namespace org.symefen.lumos.Kernel.Electricity {
           if (!_updateValueQueue.TryRemove(key, out c))
             continue;
 
-          var source = _powerSourcesFlatList.FirstOrDefault(e => e.HasConsumer(c.ID));
+          PowerSource source;
+          lock (_powerSourcesFlatList)
+            source = _powerSourcesFlatList.FirstOrDefault(e => e.HasConsumer(c.ID));
           if (source == null)
           {
             continue;
@@ -424,7 +434,8 @@ namespace org.symefen.lumos.Kernel.Electricity {
       }
 
       // Average values are reset on every pass, even when nothing was queued.
-      _powerSourcesFlatList.ForEach(c => c.ResetAvgValues());
+      lock (_powerSourcesFlatList)
+        _powerSourcesFlatList.ForEach(c => c.ResetAvgValues());
 
       if (toUpdate.NotEmpty())
       {
@@ -456,7 +467,8 @@ namespace org.symefen.lumos.Kernel.Electricity {
 
         // The overload flag is only recomputed in passes where some consumer changed. A change to
         // PossibleAmps alone does not update it until the next consumption change.
-        ElectricityOverloadInputSource.Instance.Overload = _powerSourcesFlatList.Any(c => c.SumUsageAmps > c.PossibleAmps);
+        lock (_powerSourcesFlatList)
+          ElectricityOverloadInputSource.Instance.Overload = _powerSourcesFlatList.Any(c => c.SumUsageAmps > c.PossibleAmps);
       }
       return KernelRunManager.getInstance().KernelStartupOrRunning;
     }
