@@ -280,7 +280,7 @@ namespace org.symefen.lumos.Kernel.Executor
             {
                 // The flag is set before the list is told. A failure in the list is logged, and
                 // the flag stays set.
-                _stompActive = active;
+                StompActive = active;
 
                 try
                 {
@@ -422,9 +422,8 @@ namespace org.symefen.lumos.Kernel.Executor
                 case EExecutorFaderType.LINEAR:
                     return value;
                 case EExecutorFaderType.LOGARITHMIC:
-                    // Log10 of 0 is negative infinity. The FaderValue setter clamps that result to
-                    // 0.
-                    return Math.Log10(value);
+                    // The tenth root undoes the tenth power applied in getActualValue.
+                    return Math.Pow(value, 0.1);
             }
             return 0;
         }
@@ -442,9 +441,8 @@ namespace org.symefen.lumos.Kernel.Executor
                     return value;
                 case EExecutorFaderType.LOGARITHMIC:
                     // Raises the value to the tenth power. For example, 0.5 gives about 0.00098,
-                    // and 1 stays 1. This is not the inverse of Log10 in getFaderValue, so a fader
-                    // value read back from the list and mapped again does not return the original
-                    // intensity.
+                    // and 1 stays 1. getFaderValue takes the tenth root, so a fader value read back
+                    // from the list and mapped again returns the original intensity.
                     return Math.Pow(value, 10);
             }
             return 0;
@@ -1235,6 +1233,12 @@ namespace org.symefen.lumos.Kernel.Executor
             base.DisposeHook(disposing);
 
             ((SceneListManager)SceneListManager.getInstance()).SceneListChanged -= SceneListManager_SceneListChanged;
+
+            if (_sceneList != null)
+            {
+                _sceneList.ScenelistChanged -= _sceneListChanged;
+                _sceneList.PropertyChanged -= SceneList_PropertyChanged;
+            }
 
             if (_configuration != null)
                 _configuration.PropertyChanged -= _configuration_PropertyChanged;
