@@ -46,6 +46,7 @@ namespace org.symefen.lumos.Kernel.Executor
 
 		public ExecutorPage(String Id, IEnumerable<IExecutor> executors) : this(Id)
 		{
+			addExecutor(executors);
 		}
 
 		private void OnExecutorsChanged(ChangeEventList<IExecutor> source, CollectionPropertyChangedEventArgs args)
@@ -145,7 +146,10 @@ namespace org.symefen.lumos.Kernel.Executor
 		{
 			get
 			{
-				return _executorList.Where(e => e.ID.Equals(executorID)).FirstOrDefault();
+				lock (_executorList)
+				{
+					return _executorList.Where(e => e.ID.Equals(executorID)).FirstOrDefault();
+				}
 			}
 		}
 
