@@ -36,6 +36,7 @@ namespace org.symefen.lumos.Kernel.Executor
             if (!_down && _value >= EndValue || _down && _value <= EndValue)
             {
                 _timer.Dispose();
+                _timerDisposed = true;
                 _value = EndValue;
             }
             if (ValueSetter != null) ValueSetter(_value);
