@@ -1129,7 +1129,10 @@ namespace org.symefen.lumos.Kernel.GUISession {
                 foreach (IPropertyValueFilter filter in parentSceneEntry.PropertyValue.ValueFilter) {
                     // Direct filters are matched by ID. Adapters are searched inside.
                     // parentAdapter stays null for a direct match.
-                    if (filter.ID.Equals(attachableID)) return filter;
+                    if (filter.ID.Equals(attachableID)) {
+                        parentAdapter = null;
+                        return filter;
+                    }
                     if (filter is IPropertyValueFilterAdapter) {
                         parentAdapter = filter as IPropertyValueFilterAdapter;
                         IPropertyAttachable a = parentAdapter.SingleOrDefault(c => c.ID.Equals(attachableID));
@@ -1714,6 +1717,8 @@ namespace org.symefen.lumos.Kernel.GUISession {
         /// </summary>
         /// <param name="disposing">true if called by Dispose, false if called by Finalizer</param>
         protected override void DisposeHook(bool disposing) {
+            SettingsManager.getInstance().SettingChanged -= SettingsManager_SettingChanged;
+            MessageManager.getInstance().deregisterMessageListener(this, "DeviceManager", "SelectedDeviceGroupChanged");
             // Clearing withdraws all output and disposes the content source before the base
             // disposal runs.
             clear(false, false);
