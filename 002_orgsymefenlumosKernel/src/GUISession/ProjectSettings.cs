@@ -44,12 +44,12 @@ namespace org.symefen.lumos.Kernel.GUISession
                 var strAutoSave = DummyT._("Project Autosave").ToEnumerable();                
 		        yield return Pair.Create(new SettingsMetadata(ESettingsRegisterType.BOOL, "Settings:General", strAutoSave, DummyT._("Enabled"), PROJECT_AUTO_SAVE_ENABLED, "", null), (object)false);
 		        // Interval is limited to 5..300 with a default of 15.
-		        yield return Pair.Create(new SettingsMetadata(ESettingsRegisterType.BOOL, "Settings:General", strAutoSave, DummyT._("Interval"), PROJECT_AUTO_SAVE_INTERVAL, "", null) { Min = 5.0, Max = 300.0 }, (object)15);
+		        yield return Pair.Create(new SettingsMetadata(ESettingsRegisterType.INT, "Settings:General", strAutoSave, DummyT._("Interval"), PROJECT_AUTO_SAVE_INTERVAL, "", null) { Min = 5.0, Max = 300.0 }, (object)15);
                 yield return Pair.Create(new SettingsMetadata(ESettingsRegisterType.BOOL, "Settings:General", strAutoSave, DummyT._("Suspend on activity"), PROJECT_AUTO_SAVE_SUSPEND_ON_ACTIVITY, "", null), (object)false);
 		        // Keep Files and Maximum MB accept 0 up to int.MaxValue; defaults are 5 files and
 		        // 500 MB.
-		        yield return Pair.Create(new SettingsMetadata(ESettingsRegisterType.BOOL, "Settings:General", strAutoSave, DummyT._("Keep Files"), PROJECT_AUTO_SAVE_KEEP_FILES, "", null) { Min = 0.0, Max = (double)int.MaxValue }, (object)5);
-                yield return Pair.Create(new SettingsMetadata(ESettingsRegisterType.BOOL, "Settings:General", strAutoSave, DummyT._("Maximum MB"), PROJECT_AUTO_SAVE_MAX_MB, "", null) { Min = 0.0, Max = (double)int.MaxValue }, (object)500);
+		        yield return Pair.Create(new SettingsMetadata(ESettingsRegisterType.INT, "Settings:General", strAutoSave, DummyT._("Keep Files"), PROJECT_AUTO_SAVE_KEEP_FILES, "", null) { Min = 0.0, Max = (double)int.MaxValue }, (object)5);
+                yield return Pair.Create(new SettingsMetadata(ESettingsRegisterType.INT, "Settings:General", strAutoSave, DummyT._("Maximum MB"), PROJECT_AUTO_SAVE_MAX_MB, "", null) { Min = 0.0, Max = (double)int.MaxValue }, (object)500);
             }
         }
 
