@@ -159,6 +159,19 @@ namespace Kernel.Tests
         }
 
         [Fact]
+        public void AHighlightEndsWithItsSession()
+        {
+            var device = kernel.Dimmer(345);
+            var session = (org.symefen.lumos.Kernel.GUISession.Session)org.symefen.lumos.Kernel.GUISession.Session.getSessionInstance("HighlightSession",
+                org.symefen.lumos.Kernel.Command.CommandManager.getInstance(), org.symefen.lumos.Kernel.Messaging.MessageManager.getInstance(), out _);
+            session.Highlight = true;
+            session.HighlightedFQN = device.FQN;
+            Assert.True(Eventually(() => Out(345) == 255));
+            org.symefen.lumos.Kernel.GUISession.Session.removeSessionInstance("HighlightSession");
+            Assert.True(Eventually(() => Out(345) == 0));
+        }
+
+        [Fact]
         public void RegisterPortsDecideAndFreezePassesOnlyMarkedValues()
         {
             var reg = new DMXRegister("ports");

@@ -241,7 +241,7 @@ namespace org.symefen.lumos.Kernel.GUISession
 		private void Session_SelectedDeviceGroupChanged(IMessage message)
 		{
 			if (highlight)
-				HighlightedFQN = SelectedDeviceGroup?.FQN;
+				HighlightedFQN = DeviceManager.getInstance().getSelectedDeviceGroup(Name)?.FQN;
 		}
 
 		public string HighlightedFQN
@@ -1030,6 +1030,8 @@ namespace org.symefen.lumos.Kernel.GUISession
 		{
 			if (log != null)
 				log.Info("Session {0} disposing!", Name);
+			
+			Highlight = false;
 			
 			base.DisposeHook(disposing);
 			
