@@ -161,12 +161,18 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
 
             if (parts[pointer].EqualsIgnoreCase("AffinityList", true) && parts.Length > pointer + 1)
             {
-                if (affineLists.ContainsKey(parts[pointer + 1]))
-                    return affineLists[parts[pointer + 1]].AffineObjects;
+                lock (affineLists)
+                {
+                    if (affineLists.ContainsKey(parts[pointer + 1]))
+                        return affineLists[parts[pointer + 1]].AffineObjects;
+                }
             }
             else if (parts[pointer].EqualsIgnoreCase("ReferenceList", true))
             {
-                return affineLists.Values.Select(c => c.ReferenceObject).ToList().AsReadOnly();
+                lock (affineLists)
+                {
+                    return affineLists.Values.Select(c => c.ReferenceObject).ToList().AsReadOnly();
+                }
 
             }
             return null;
@@ -180,12 +186,15 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
         {
             // Each list is written as an "AffinityList" child tagged with its reference ID, which
             // loadFromManagedTree uses to find it again.
-            foreach (IAffinityList<T> list in affineLists.Values)
+            lock (affineLists)
             {
-                ManagedTreeItem child = new ManagedTreeItem("AffinityList");
-                child.setValue("ID", list.ReferenceObject.ID);
-                list.saveToManagedTree(child, context);
-                item.AddChild(child);
+                foreach (IAffinityList<T> list in affineLists.Values)
+                {
+                    ManagedTreeItem child = new ManagedTreeItem("AffinityList");
+                    child.setValue("ID", list.ReferenceObject.ID);
+                    list.saveToManagedTree(child, context);
+                    item.AddChild(child);
+                }
             }
 
             // Dirty is cleared only when the context asks for it, so a save that doesn't reset
