@@ -1,7 +1,7 @@
 // Stand-in for the XNA renderer's render states (Microsoft.Xna.Framework.Graphics): sampler, blend, depth-stencil and rasterizer state.
 namespace Microsoft.Xna.Framework.Graphics
 {
-    public class SamplerState
+    public class SamplerState : System.IDisposable
     {
         public static readonly SamplerState PointClamp = new SamplerState
         {
@@ -20,6 +20,11 @@ namespace Microsoft.Xna.Framework.Graphics
         public TextureFilter Filter { get; set; }
         public TextureAddressMode AddressU { get; set; }
         public TextureAddressMode AddressV { get; set; }
+
+        /// <summary>The stand-in holds no device resource.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>Only Opaque exists here: the source replaces the target pixel.</summary>

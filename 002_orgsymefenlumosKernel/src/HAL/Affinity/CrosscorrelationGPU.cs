@@ -45,6 +45,7 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
         private GraphicsDeviceService deviceService;
         private SpriteBatch spriteBatch;
         private Effect shader;
+        private SamplerState correlationSampler;
 
         private readonly List<RenderTarget2D> targetsWide = new List<RenderTarget2D>();
         private readonly List<RenderTarget2D> targetsSmall = new List<RenderTarget2D>();
@@ -110,7 +111,12 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
             foreach (var gobo in loadedGobos)
             {
                 // Non-Bitmap images are copied into a Bitmap first so they can be saved as PNG.
-                this.gobos[gobo.Key] = this.BitmapToTexture((gobo.Value as System.Drawing.Bitmap) ?? new System.Drawing.Bitmap(gobo.Value));
+                var bitmap = gobo.Value as System.Drawing.Bitmap;
+                if (bitmap != null)
+                    this.gobos[gobo.Key] = this.BitmapToTexture(bitmap);
+                else
+                    using (var copy = new System.Drawing.Bitmap(gobo.Value))
+                        this.gobos[gobo.Key] = this.BitmapToTexture(copy);
             }
         }
 
@@ -147,7 +153,7 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
 
             // a is the number of rotation/scale cells per pair; e.g. scale 5 and rotation 10 give
             // 8 * 36 = 288.
-            int a = (40 / ScaleDelta) * (360 / RotationDelta);
+            int a = ((40 + ScaleDelta - 1) / ScaleDelta) * ((360 + RotationDelta - 1) / RotationDelta);
             // The grid is near square: for a = 288, x = 17 and 17 * 16 = 272 < 288, so y stays 17,
             // giving 289 cells.
             int x = (int)Math.Ceiling(Math.Sqrt(a));
@@ -177,12 +183,14 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
             }
 
             int num = 0;
-            var sampler = new SamplerState()
-            {
-                Filter = TextureFilter.Linear,
-                AddressU = TextureAddressMode.Clamp,
-                AddressV = TextureAddressMode.Clamp
-            };
+            if (this.correlationSampler == null)
+                this.correlationSampler = new SamplerState()
+                {
+                    Filter = TextureFilter.Linear,
+                    AddressU = TextureAddressMode.Clamp,
+                    AddressV = TextureAddressMode.Clamp
+                };
+            var sampler = this.correlationSampler;
 
             const int NUMBER_RENDER_TARGETS = 5;
 
@@ -393,6 +401,8 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
                 this.shader = null;
                 this.spriteBatch?.Dispose();
                 this.spriteBatch = null;
+                this.correlationSampler?.Dispose();
+                this.correlationSampler = null;
             }
             base.Dispose(disposing);
         }
