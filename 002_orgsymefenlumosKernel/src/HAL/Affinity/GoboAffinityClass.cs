@@ -175,6 +175,7 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
                 log.Error("Unable to start correlation due to Crosscorrelation being null!");
                 return false;
             }
+            Timer correlationTimer = null;
             try
             {
 
@@ -243,7 +244,7 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
                          ECorrelationMode.CPU_GPU) != 0
                 };
 
-                var correlationTimer = new Timer();
+                correlationTimer = new Timer();
                 correlationTimer.Interval = 10000;
                 var lastSaveTime = DateTime.UtcNow;
                 correlationTimer.Elapsed += (s, args) =>
@@ -365,6 +366,7 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
 				// Clearing correlationThread releases the waiting loaders and allows a new run.
 				correlationThreadFinished = true;
 				(crosscorrelation as IDisposable)?.Dispose();
+				correlationTimer?.Dispose();
 				correlationThread = null;
             }
         }
