@@ -160,7 +160,7 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
                         if (newPosition != i)
                         {
                             affineObjects.RemoveAt(i);
-                            affineObjects.Insert(newPosition, listItem);
+                            affineObjects.Insert(Math.Min(newPosition, affineObjects.Count), listItem);
                         }
                         break;
                     }
