@@ -102,7 +102,11 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
                     // A fixture that a subclass rejects is removed from the patching as well, not
                     // just left out of the list.
                     if (!UsePatchedDevice(bag))
+                    {
                         removeList.Add(device.ID);
+                        device.Disposed -= OnPatchedDeviceDisposed;
+                        bag.Dispose();
+                    }
                     else
                         _flatedList.Add(bag);
                 }
