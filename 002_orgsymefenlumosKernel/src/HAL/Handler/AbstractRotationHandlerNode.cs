@@ -265,7 +265,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
 
 		protected override PropertyHandlerWorker getPropertyWorker(IDeviceProperty prop)
 		{
-			return new PropertyHandlerWorker(handleNumericValue);
+			return new PropertyHandlerWorker(handleRotationValue);
 		}
 
 		protected override List<PropertyDependencyBag> PropHandleProperties => new List<PropertyDependencyBag>();
