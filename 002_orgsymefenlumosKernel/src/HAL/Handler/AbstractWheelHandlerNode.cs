@@ -316,7 +316,8 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
             {
                 if (list.ID.Equals(_userValueListId))
                 {
-                    SetValueList(list.Items.OfType<TItem>());
+                    if (SetValueList(list.Items.OfType<TItem>()))
+                        OnPossibleValuesChanged();
                 }
                 else
                 {
