@@ -217,6 +217,11 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Beam
             if (LumosTools.NotEmpty(AngleNodes) && LumosTools.NotEmpty(AdvancedNodes))
                 throw new XmlParseException(Translatable._("Strange Blade DDF, Angles and 2 Trust Nodes???"), new XmlNode[] { ddfnode });
 
+            // Every defined side needs a second-position node once any side has one, so the
+            // first- and second-position sequences pair up blade by blade.
+            if (LumosTools.NotEmpty(AdvancedNodes) && AdvancedNodes.Count() != SimpleNodes.Count())
+                throw XmlParseExceptionFactory.NotAllNodesDefined("Blades", ddfnode);
+
             if (LumosTools.NotEmpty(AngleNodes))
             {
                 // Every defined side needs exactly one angle node, so the counts must match and
