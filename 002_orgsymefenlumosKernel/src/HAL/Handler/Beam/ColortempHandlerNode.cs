@@ -209,7 +209,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Beam
             // untouched.
             foreach (var val in result) _customColorNodes[idx++].handlePropertyValue(val * DimmerValue * 255, ctx);
 
-            return targetUsed.IsNull ? (Kelvin)(string)null : targetUsed;
+            return targetUsed.IsNull ? (Kelvin?)null : targetUsed;
         }
 
         protected override double? convertValueToDouble(HALHandleContext ctx)
