@@ -44,9 +44,9 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Beam
             if (possible.Count == 1)
             {
                 // With one emitter the requested target is reported as used, even when it lies far
-                // enough off that the weight drops to zero or below.
+                // enough off that the weight drops to zero.
                 used = target;
-                return calculateSingle(possible[0], target).ToEnumerable();
+                return Math.Max(0d, calculateSingle(possible[0], target)).ToEnumerable();
             }
 
             // Targets at or beyond either end clamp to the outermost emitter at full weight and
