@@ -83,9 +83,8 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Color
 
         public WheelRotationSubProperty getWheelRotationProperty(int colorwheelIndex)
         {
-            // Indexed by position in Wheels, not by WheelIndex; a position past the end yields
-            // null.
-            if (WheelRotationProperty != null) return WheelRotationProperty.Wheels.ElementAtOrDefault(colorwheelIndex);
+            // Looked up by WheelIndex; a wheel without a rotation sub-property yields null.
+            if (WheelRotationProperty != null) return WheelRotationProperty.Wheels.FirstOrDefault(w => w.WheelIndex == colorwheelIndex);
             return null;
         }
 
