@@ -21,6 +21,8 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Color
         #region member variables
         private ColorwheelHandlerNode() { }
 
+        private DMXRangeWithDiscreteValue lastEnabledValue;
+
         /// <summary>
         /// The logger to write logs to log files, windows etc
         /// <list type="bullet">
@@ -173,13 +175,13 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Color
             enableXValue(ctx, EnableMatrixValue);
         }
         /// <summary>
-        /// Writes a fixed enable value and marks the wheel with index -2, so a second call while
-        /// still enabled sends nothing.
+        /// Writes a fixed enable value and marks the wheel with index -2, so a second call with the
+        /// same value while still enabled sends nothing.
         /// </summary>
         private void enableXValue(HALHandleContext ctx, DMXRangeWithDiscreteValue value)
         {
             if (value == null) return;
-            if (CurrentValueIndex == -2) return;
+            if (CurrentValueIndex == -2 && value == lastEnabledValue) return;
 
             DMXValueBag bag = new DMXValueBag();
             object tmp = value.getValue(null, NestedHandlerNames);
@@ -195,6 +197,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Color
             }
 
             CurrentValueIndex = -2;
+            lastEnabledValue = value;
         }
 
         protected override IDevicePropertyBase GetPropertyForNestedValueChangedEvent()
