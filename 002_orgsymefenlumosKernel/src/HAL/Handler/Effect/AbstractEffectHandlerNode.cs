@@ -223,6 +223,8 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Effect {
             DeviceEffect dev = ctx.Value as DeviceEffect;
             if (dev != null) {
                 dev = handlePropValue(dev, ctx, prop, false);
+                if (dev == null)
+                    return false;
                 ctx.AddHandleBag(CreateOneItem(ctx.Property, dev));
                 return true;
             } else {
