@@ -171,6 +171,8 @@ namespace org.symefen.lumos.Kernel.HAL.Handler {
         }
 
         private void BuildRegistry() {
+            property2Dependency.Clear();
+            property2Handler.Clear();
             // get complete handlerNode list including sub device beam handler nodes
             List<IPropertyHandlerNode> completeHandlerNodes =
                 (_handlerNodes.Concat(_subDeviceHandlerNodes.Values.SelectMany(c => c))).ToList();
