@@ -51,12 +51,12 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Helper
             }
             set
             {
-                _parentBeamForOutput = value;
                 if (value != null)
                 {
                     //Check Device Type
                     if (!value.ParentDevice.Type.Equals(DMXDevice.DMX_DEVICE_TYPE_NAME)) throw new ArgumentException("This DMXOutputBuffer needs to be assigned to a " + DMXDevice.DMX_DEVICE_TYPE_NAME);
                 }
+                _parentBeamForOutput = value;
             }
         }
 
@@ -133,8 +133,9 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Helper
                 }
                 return null;
             }
-            catch
+            catch (Exception e)
             {
+                log.Error("Setting buffered value at DMXOffset {0} failed: {1}", dmxOffset, e);
                 return null;
             }
         }
