@@ -119,12 +119,14 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Helper
 
         private void OnStrobeOn(EventArgs args)
         {
-            if (StrobeOn != null) StrobeOn(this, args);
+            EventHandler handler = StrobeOn;
+            if (handler != null) handler(this, args);
         }
 
         private void OnStrobeOff(EventArgs args)
         {
-            if (StrobeOff != null) StrobeOff(this, args);
+            EventHandler handler = StrobeOff;
+            if (handler != null) handler(this, args);
         }
 
         public void Dispose()
