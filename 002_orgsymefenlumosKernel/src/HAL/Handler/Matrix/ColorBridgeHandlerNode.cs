@@ -242,7 +242,9 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Matrix
                         }
                         else
                         { //black, grayscale, etc. color
-                            _noColorSpots[bag.Device.ID] = Pair.Create(propColor.Value, hsv.V);
+                            noColorSpot = Pair.Create(propColor.Value, hsv.V);
+                            _noColorSpots[bag.Device.ID] = noColorSpot;
+                            spot = null;
                             _colorSpots.Remove(bag.Device.ID);
                         }
                     }
