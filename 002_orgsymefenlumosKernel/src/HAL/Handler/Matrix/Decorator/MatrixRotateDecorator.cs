@@ -42,7 +42,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Matrix.Decorator
                     // Rows and Columns here are already the rotated dimensions, so the formulas
                     // index back into the member's own layout.
                     case 3:
-                        effectiveCol = Columns - 1 - row;
+                        effectiveCol = _member.Columns - 1 - row;
                         effectiveRow = col;
                         break;
                     case 2:
@@ -51,7 +51,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Matrix.Decorator
                         break;
                     case 1:
                         effectiveCol = row;
-                        effectiveRow = Rows - 1 - col;
+                        effectiveRow = _member.Rows - 1 - col;
                         break;
                 }
 
