@@ -571,14 +571,14 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Matrix
                 {
                     case PARA_ROWS:
                         // Setting the current value again returns false, meaning nothing changed.
-                        if (value is int && (int)value != this.Rows)
+                        if (value is int && (int)value >= 1 && (int)value != this.Rows)
                         {
                             this.Rows = (int)value;
                             return true;
                         }
                         return false;
                     case PARA_COLUMNS:
-                        if (value is int && (int)value != this.Columns)
+                        if (value is int && (int)value >= 1 && (int)value != this.Columns)
                         {
                             this.Columns = (int)value;
                             return true;
