@@ -41,7 +41,9 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Misc
 				// the ID-change subscription and initial ID always come from a desk lamp device.
 				if (value != null && ((IGUIDevice)(value.ParentDevice)).Type.Equals(DeskLampDevice.DESKLAMP_DEVICE_TYPE_NAME))
 				{
+					var oldDevice = base.ParentBeam != null ? base.ParentBeam.ParentDevice as DeskLampDevice : null;
 					base.ParentBeam = value;
+					if (oldDevice != null) oldDevice.DeskLampIDChanged -= DesklampIntensityHandlerNode_DeskLampIDChanged;
                     ((DeskLampDevice)value.ParentDevice).DeskLampIDChanged += DesklampIntensityHandlerNode_DeskLampIDChanged;
                     _instance.ID = ((DeskLampDevice)value.ParentDevice).DesklampID;
 				}
@@ -122,6 +124,8 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Misc
 
 		protected override void DisposeHook()
 		{
+			var device = ParentBeam != null ? ParentBeam.ParentDevice as DeskLampDevice : null;
+			if (device != null) device.DeskLampIDChanged -= DesklampIntensityHandlerNode_DeskLampIDChanged;
 			base.DisposeHook();
             // The lamp instance is disposed after the base dispose hook has run.
             _instance.Dispose();
