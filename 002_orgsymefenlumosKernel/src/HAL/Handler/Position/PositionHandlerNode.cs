@@ -43,7 +43,14 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Position
         public bool InvertPan
         {
             get { return this.panNode.Invert; }
-            private set { this.panNode.Invert = value; }
+            private set
+            {
+                if (value != this.panNode.Invert)
+                {
+                    this.panNode.Invert = value;
+                    this.ReprocessNode();
+                }
+            }
         }
 
         private PanTiltHandlerNode tiltNode = null;
@@ -51,7 +58,14 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Position
         public bool InvertTilt
         {
             get { return this.tiltNode.Invert; }
-            private set { this.tiltNode.Invert = value; }
+            private set
+            {
+                if (value != this.tiltNode.Invert)
+                {
+                    this.tiltNode.Invert = value;
+                    this.ReprocessNode();
+                }
+            }
         }
 
         /// <summary>
