@@ -25,6 +25,23 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
             return Equals(obj as PropertyValueHandleBag);
         }
 
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + Hash(Property.ID);
+                hash = hash * 31 + Hash(Value);
+                hash = hash * 31 + Hash(HandlerName);
+                return hash;
+            }
+        }
+
+        private static int Hash(object o)
+        {
+            return o == null ? 0 : o.GetHashCode();
+        }
+
         public bool Equals(PropertyValueHandleBag other)
         {
             if (other == null)
