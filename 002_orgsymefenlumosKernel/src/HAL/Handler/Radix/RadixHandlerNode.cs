@@ -473,7 +473,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Radix
                 int dmxOffsetR = item.Value;
                 int dmxOffsetG = item.Value + 1;
                 int dmxOffsetB = item.Value + 2;
-                int dmxOffsetW = item.Value + 3;
+                int dmxOffsetW = item.Value + WhiteOffset;
 
 
                 aquireDependencyBlock(dmxOffsetR.ToString(), EDependencyBlockType.BY_TIMESTAMP, ctx);
