@@ -118,10 +118,10 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
                 throw new XmlParseException(Translatable._("There are \"{0}\" range / step values with Value != 0 specified in the Node \"{1}\"", OPEN_TYPE, ddfnode.Name), invalidRawValues.Select(c => c.BaseNode).Prepend(ddfnode).ToArray());
             }
 
-            var rawTypes = possibleValues.Select(c => c.Type).NotNullOrEmpty().Select(c => c.ToLowerInvariant());
+            var rawTypes = possibleValues.Select(c => c.Type).NotNullOrEmpty().Select(c => c.ToLowerInvariant()).Distinct();
 
             // The type list is rebuilt on every parse, so parsing again never leaves stale types;
-            // duplicate type names are kept as they appear.
+            // each type name is kept once, in the order it first appears.
             _hasValuesRawTypes.Clear();
             _hasValuesRawTypes.AddRange(rawTypes);
 
