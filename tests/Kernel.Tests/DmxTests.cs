@@ -5,6 +5,7 @@ using System.Threading;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.DMX;
 using org.symefen.lumos.Kernel.DMX.Register;
+using org.symefen.lumos.Kernel.HAL.Lists;
 using org.symefen.lumos.Kernel.Master;
 using org.symefen.lumos.Kernel.Mixer;
 using org.symefen.lumos.Kernel.Mixer.Register;
@@ -222,6 +223,24 @@ namespace Kernel.Tests
             {
                 Run("setGrandMaster", 1.0);
                 reg.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ItemListItemMovedPastTheEndGoesLast()
+        {
+            var lists = ItemListManager.getInstance();
+            string id = (string)Run("copyItemList", lists.GetOrCreateDefaultItemList("Colorlist").ID);
+            try
+            {
+                var list = lists.GetItemListByID(id);
+                var items = list.Items.ToList();
+                list.moveObject(0, 99);
+                Assert.Equal(items.Skip(1).Concat(items.Take(1)), list.Items);
+            }
+            finally
+            {
+                Run("deleteItemList", id);
             }
         }
 
