@@ -227,6 +227,19 @@ namespace Kernel.Tests
         }
 
         [Fact]
+        public void DeviceWithBothSpellingsOfAResetProcedureIsCreated()
+        {
+            string file = Path.Combine(kernel.ProfileRoot, "BrisaBex3", "Kernel", "UserDDF", "TestResetAliases.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\">"
+                + "<information><model>TestResetAliases</model></information><functions><dimmer dmxchannel=\"0\"/></functions>"
+                + "<procedures><reset_gobo/><reset_gobowheel/></procedures></device>");
+            var devices = (DeviceManager)DeviceManager.getInstance();
+            var device = (DMXDevice)devices.GetDeviceByID((string)Run("createDevice", devices.AvailableDevices.First(m => m.Model == "TestResetAliases")));
+            Assert.Equal(new[] { "Reset Gobo" }, device.Procedures.Select(p => p.Name));
+        }
+
+        [Fact]
         public void ItemListItemMovedPastTheEndGoesLast()
         {
             var lists = ItemListManager.getInstance();

@@ -39,9 +39,16 @@ namespace org.symefen.lumos.Kernel.HAL.Procedures
         {
             lock (procedures)
             {
-                // A second procedure with the same name throws rather than replacing the first.
+                // A second procedure with the same name throws rather than replacing the first;
+                // a known alias of it (another element name, same display name) is skipped.
                 if (procedures.ContainsKey(procedure.Name))
-                    throw new AlreadyRegisteredException("A Procedure with this name already exists: " + procedure.Name);
+                {
+                    var existing = procedures[procedure.Name];
+                    if (existing.ID == procedure.ID || !existing.Metadata.IsKnownProcedure || !procedure.Metadata.IsKnownProcedure)
+                        throw new AlreadyRegisteredException("A Procedure with this name already exists: " + procedure.Name);
+                    log.Info("A Procedure with this name already exists in Device {0}: {1}", parentDevice.Name, procedure.Name);
+                    return;
+                }
                 procedures[procedure.Name] = procedure;
             }
         }
