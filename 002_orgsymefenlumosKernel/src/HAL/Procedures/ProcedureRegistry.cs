@@ -73,7 +73,7 @@ namespace org.symefen.lumos.Kernel.HAL.Procedures
 
                     // The check and the queueing both happen under the lock, but Executing is only
                     // set once the pool thread starts, so two quick calls may both queue; execute
-                    // then throws on the second.
+                    // then logs and skips the second.
                     if (!procedure.Executing)
                     {
                         var ctx = new ProcedureExecutionContext(source, executeOnFreeze);

@@ -17,6 +17,7 @@ namespace org.symefen.lumos.Kernel.HAL.Procedures
     internal class SYMEFENStyleDMXAddressChangeProcedure : IHalProcedure
     {
         private static readonly ILumosLog log = LumosLogger.getInstance(typeof(SYMEFENStyleDMXAddressChangeProcedure));
+        private readonly object executeLock = new object();
 
 
         public SYMEFENStyleDMXAddressChangeProcedure(string id, XmlNode node, IDevice parent)
@@ -59,10 +60,17 @@ namespace org.symefen.lumos.Kernel.HAL.Procedures
         public void execute(ProcedureExecutionContext context)
         {
             // Rejects re-entry on the same instance; the registry normally catches this first.
-            if (Executing) throw new InvalidOperationException("This Procedure is currently executing");
+            lock (executeLock)
+            {
+                if (Executing)
+                {
+                    log.Warn("Unable to execute {0} Procedure: This Procedure is currently executing", Name);
+                    return;
+                }
+                Executing = true;
+            }
             try
             {
-                Executing = true;
 
                 var dev = ParentDevice as DMXDevice;
                 if (dev == null)
