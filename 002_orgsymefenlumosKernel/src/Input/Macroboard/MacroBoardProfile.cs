@@ -159,9 +159,9 @@ namespace org.symefen.lumos.Kernel.Input.Macroboard
 
         private void creteBackgroundTiles()
         {
-            // lock on backgroundImage throws ArgumentNullException when it is null, so the null
-            // branch below is never reached through this method.
-            lock (backgroundImage)
+            // With no background image a fresh object is locked, so the null branch below clears
+            // the tiles.
+            lock (backgroundImage ?? new object())
             {
                 lock (backgroundTiles)
                 {
@@ -186,6 +186,7 @@ namespace org.symefen.lumos.Kernel.Input.Macroboard
                                 backgroundTiles[x, y] = SubBitmap(_tmp, new RectangleF(_x, _y, _w, _h));
                             }
                         }
+                        _tmp.Dispose();
                     }
                 }
             }
