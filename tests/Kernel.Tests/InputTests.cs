@@ -73,6 +73,8 @@ namespace Kernel.Tests
             var output = (GraphNodePortID)Run("CreateOutput", "DMX-OUT 2.10", graph.ID);
             Link(input, Port(graph, add, "0", false));
             Link(Port(graph, add, "0"), output);
+            // Its input and its output are both bound within the graph.
+            Assert.Equal(EGraphState.ExternalInputProvidedFully | EGraphState.ExternalOutputConsumedFully, ((Graph)graph).State);
 
             fader.SetCurrentValue(10.0, "TestSession");
             Assert.True(Eventually(() => Out(522) == 15));

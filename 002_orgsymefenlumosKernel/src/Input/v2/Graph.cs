@@ -100,11 +100,10 @@ namespace org.symefen.lumos.Kernel.Input.v2
                 {
                     inputAvaiable = true;
                     if (edgeOutputs.Intersect(node.Outputs.Select(c => c.ID)).Empty()) // Missing provider on output
+                    {
                         // Empty? -> Target port of edge is not within outputs of input node
                         // Not empty! -> edge target is within outputs, so it is provided within this graph
                         state |= EGraphState.MissingExternalBindings;
-                    else
-                    {
                         full = false;
                     }
                 }
@@ -118,10 +117,9 @@ namespace org.symefen.lumos.Kernel.Input.v2
                 {
                     inputAvaiable = true;
                     if (edgeInputs.Intersect(node.Inputs.Select(c => c.ID)).Empty()) // Missing consumer on target
+                    {
                         // If, for example, only one OutputNode provides a value, but another one doesn't.
                         state |= EGraphState.MissingExternalConsumer;
-                    else
-                    {
                         full = false;
                     }
                 }
@@ -701,9 +699,9 @@ namespace org.symefen.lumos.Kernel.Input.v2
 
                 // Reset graphchanged
                 GraphChanged = false;
-            }
 
-            _processCounter++;
+                _processCounter++;
+            }
 
             OnProcessDone(args);
         }
