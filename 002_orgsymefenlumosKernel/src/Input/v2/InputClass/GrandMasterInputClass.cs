@@ -68,7 +68,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.InputClass {
 		}
 
 		private void GroupMasterInputClass_MasterChanged(IMessage message) {
-			if (message is MasterChangedMessage msg && msg.MasterType == MasterChangedMessage.EMasterChangeType.GRANDMASTER && msg.Type != AbstractChangedMessage.EChangeType.CHANGED) {
+			if (message is MasterChangedMessage msg && msg.MasterType != MasterChangedMessage.EMasterChangeType.GRANDMASTER && msg.MasterType != MasterChangedMessage.EMasterChangeType.SPEED && msg.MasterType != MasterChangedMessage.EMasterChangeType.PARAMETER && msg.Type != AbstractChangedMessage.EChangeType.CHANGED) {
 				OnClassChanged();
 			}
 		}
