@@ -91,9 +91,8 @@ namespace org.symefen.lumos.Kernel.Input.v2.InputClass {
 						case "LOAD":
 							// The scene index ports are bounded by the scene count, e.g. a list of
 							// 24 scenes gives 24. When the node is not a scene list node or has no
-							// list, the limit is 10. This returns an int while the factors return
-							// a double.
-							return (node as ScenelistNode)?.Scenelist?.Scenes.Count ?? 10;
+							// list, the limit is 10. This returns a double, like the factors.
+							return (double)((node as ScenelistNode)?.Scenelist?.Scenes.Count ?? 10);
 						default:
 							return 10.0;
 					}
