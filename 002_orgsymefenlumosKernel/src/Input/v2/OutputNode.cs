@@ -24,7 +24,11 @@ namespace org.symefen.lumos.Kernel.Input.v2 {
 		/// id.
 		/// </summary>
 		public OutputNode(GraphNodeID id, GraphNodePortID? pid, GraphNodePortID? upid, string lastSinkId) : this(id, pid, lastSinkId) {
-			AddInputPort(upid, "Update");
+			var up = AddInputPort(upid, "Update");
+			up.InputValueChanged += (o, e) => {
+				var b = ConvertToBoolResult(e);
+				if (b.HasValue && b.Value) Sink?.UpdateValue(port.Value);
+			};
 		}
 
 		public override void AddDefaultPorts() {
@@ -74,7 +78,7 @@ namespace org.symefen.lumos.Kernel.Input.v2 {
 							var b = ConvertToBoolResult(e);
 							// Only a true result pushes the value; false or an unconvertible input
 							// does nothing.
-							if (b.HasValue && b.Value) Sink.UpdateValue(this.port.Value);
+							if (b.HasValue && b.Value) Sink?.UpdateValue(this.port.Value);
 						};
 					}
 				}
