@@ -23,6 +23,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 		private IGraphNodeOutputPort i;
 		private double iVal = 0;
 		private double? valVal;
+		private readonly object _lock = new object();
 
 		public Absolute2Incremental(GraphNodeID nodeId)
 			: base(nodeId, ABS2INC_TYPE, KnownCategories.CONVERTER)
@@ -45,15 +46,18 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 			if (!LumosTools.TryConvertToDouble(a?.Value, out double raw)) return;
 			// A zero or non-numeric rate does nothing, so the output holds its last value.
 			if (raw == 0) return;
-			double old = iVal;
-			iVal += raw;
-			// Clamping is applied after the step; with Max 1, the value 0.95 plus 0.1 gives 1.
-			if (iVal > OutputMax) iVal = OutputMax;
-			else if (iVal < OutputMin) iVal = OutputMin;
-			// Stopping at a limit leaves the value unchanged, so no further output or processing
-			// is triggered.
-			if (iVal == old) return;
-			i.Value = iVal;
+			lock (_lock)
+			{
+				double old = iVal;
+				iVal += raw;
+				// Clamping is applied after the step; with Max 1, the value 0.95 plus 0.1 gives 1.
+				if (iVal > OutputMax) iVal = OutputMax;
+				else if (iVal < OutputMin) iVal = OutputMin;
+				// Stopping at a limit leaves the value unchanged, so no further output or processing
+				// is triggered.
+				if (iVal == old) return;
+				i.Value = iVal;
+			}
 			OnProcessRequested();
 		}
 
@@ -100,10 +104,13 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 			else if (val2 < OutputMin) val2 = OutputMin;
 			// Only a change to the direct input overrides the value; later processing with the
 			// same input leaves the timer-accumulated value in place.
-			if ((valVal.HasValue && valVal.Value == val2)) return;
-			// Resets the running value so later increments continue from the value that was set
-			// directly.
-			i.Value = valVal = iVal = val2;
+			lock (_lock)
+			{
+				if ((valVal.HasValue && valVal.Value == val2)) return;
+				// Resets the running value so later increments continue from the value that was set
+				// directly.
+				i.Value = valVal = iVal = val2;
+			}
 		}
 
 		public double OutputMin { get; set; }
