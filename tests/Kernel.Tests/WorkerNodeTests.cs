@@ -6,6 +6,8 @@ using org.symefen.lumos.Kernel.Input.v2;
 using org.symefen.lumos.Kernel.Input.v2.Bank;
 using org.symefen.lumos.Kernel.Input.v2.Worker;
 using org.symefen.lumos.Kernel.Input.v2.Worker.FF;
+using org.symefen.lumos.Kernel.Project;
+using org.symefen.lumos.Kernel.SceneList;
 using Xunit;
 
 namespace Kernel.Tests
@@ -167,6 +169,25 @@ namespace Kernel.Tests
             // A formula that can't be parsed leaves the last result.
             Assert.Equal(14.0, Process(node, "f(x)=", "a*(b+"));
             Assert.Equal("At least one variable is not defined.", Process(node, "f(x)=", "a+c"));
+        }
+
+        [Fact]
+        public void AllCuelistsStopsThemOnTrueOnly()
+        {
+            var stop = Node(AllScenelistsNode.ALLSCENELISTS_TYPE).Inputs.Single(p => p.Name == "STOP");
+            graph.Active = true;
+            string group = SceneTests.Patch(out _, out var dimmer);
+            string id = (string)KernelFixture.Run("createScenelist");
+            SceneTests.InsertScene(group, id, 0, 30, "manual", "1");
+            var list = SceneListManager.getInstance().GetSceneListByID(id);
+            KernelFixture.Run("goScenelist", id);
+            Assert.True(SceneTests.Until(() => SceneTests.Dim(dimmer) == 30));
+            // STOP going false, as a released key sends it, leaves the cue lists running.
+            stop.Value = false;
+            Thread.Sleep(500);
+            Assert.Equal(ESceneListState.PLAYING, list.State);
+            stop.Value = true;
+            Assert.True(SceneTests.Until(() => list.State == ESceneListState.STOPPED && SceneTests.Dim(dimmer) == 0));
         }
     }
 }

@@ -169,15 +169,17 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker {
 
         private void setInputStopAll() {
             var pm = SceneListManager.getInstance();
-            // Any value that converts to a bool triggers the stop, false as well as true, because
-            // only HasValue is checked and not the value itself.
-            if( ConvertToBoolResult( inputStopAll.Value ).HasValue)
+            // Only a value that converts to true triggers the stop; false and unconvertible values
+            // are ignored.
+            var stop = ConvertToBoolResult( inputStopAll.Value );
+            if( stop.HasValue && stop.Value )
                 pm.StopAllCuelists(false);
         }
 
         private void setInputStopAllImmidiate() {
             var pm = SceneListManager.getInstance();
-            if( ConvertToBoolResult( inputStopAllImmidiate.Value ).HasValue)
+            var stop = ConvertToBoolResult( inputStopAllImmidiate.Value );
+            if( stop.HasValue && stop.Value )
                 pm.StopAllCuelists(true);
         }
 
