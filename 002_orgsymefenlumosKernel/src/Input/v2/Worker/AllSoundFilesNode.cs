@@ -267,6 +267,12 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             audioManager.PlayerInitialized -= AudioManager_PlayerInitialized;
             audioManager.PlayerDisposed -= AudioManager_PlayerDisposed;
 
+            foreach (AudioManager.PlayerThreadObject p in audioManager.Player)
+            {
+                p.Tick -= PlayerThreadObject_Tick;
+                if (register) p.Tick += PlayerThreadObject_Tick;
+            }
+
             if (register)
             {
                 audioManager.AudioMetadataUpdated += AudioManager_AudioMetadataUpdated;
@@ -290,7 +296,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 
         /// <summary>
         /// Each new player is watched through its Tick event; players that existed before this node
-        /// was added get no tick handler here and are only picked up by metadata updates.
+        /// was added get their tick handler when the node's events are assigned.
         /// </summary>
         private void AudioManager_PlayerInitialized(object sender, AudioManager.PlayerThreadEventArgs e)
         {
