@@ -73,9 +73,9 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker {
 
             switch (parameter.Name) {
                 case P_SWITCHBOARDER:
-                    // Throws if value is numeric but not a boxed double, such as an int;
-                    // testParameterInternal only checks IsNumeric.
-                    SwitchBoarder = (double)value;
+                    // Converts any numeric value, such as an int or a number text, to double the way
+                    // IsNumeric in testParameterInternal reads it.
+                    SwitchBoarder = (double)value.TryConvertToDouble();
                     return true;
                 case P_ONVALUE:
                     OnValue = value;
