@@ -162,6 +162,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker {
                         port.DisplayName = value as string;
                         ReplaceNames();
                     }
+                    return true;
                 }
             }
             switch (parameter.Name) {
