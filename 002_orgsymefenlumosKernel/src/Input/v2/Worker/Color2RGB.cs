@@ -43,7 +43,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             b.ShortName = "B";
 
             string tmp;
-            r.ShortDescription = tmp = g.ShortDescription = b.Description = DummyT._("A DMX Value between 0 - 255");
+            r.ShortDescription = tmp = g.ShortDescription = b.ShortDescription = DummyT._("A DMX Value between 0 - 255");
         }
 
         protected override void processInternal(NodeProcessContext context)
