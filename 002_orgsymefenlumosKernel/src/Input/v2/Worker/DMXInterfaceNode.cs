@@ -272,6 +272,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         {
             base.OnRemovedFromGraph();
             AssignEvents(register: false);
+            DMXInterface = null;
         }
 
         public override void InitAfterLoadOrCreate(bool load)
@@ -338,6 +339,15 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             outputEnabled = Outputs.SingleOrDefault(c => c.Name == "Enabled") ?? AddOutputPort(null, "Enabled");
             outputEnabled.ShortName = DummyT._("Enabled");
 
+            outputAvailable = Outputs.SingleOrDefault(c => c.Name == "Available") ?? AddOutputPort(null, "Available");
+            outputAvailable.ShortName = DummyT._("Available");
+
+            outputHeartbeat = Outputs.SingleOrDefault(c => c.Name == "Heartbeat") ?? AddOutputPort(null, "Heartbeat");
+            outputHeartbeat.ShortName = DummyT._("Heartbeat");
+
+            outputHeartbeatRestarts = Outputs.SingleOrDefault(c => c.Name == "HeartbeatRestarts") ?? AddOutputPort(null, "HeartbeatRestarts");
+            outputHeartbeatRestarts.ShortName = DummyT._("HeartbeatRestarts");
+
             outputOutputPorts = Outputs.SingleOrDefault(c => c.Name == "OutputPorts") ?? AddOutputPort(null, "OutputPorts");
             outputOutputPorts.ShortName = DummyT._("OutputPorts");
 
@@ -370,6 +380,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 
         protected override void DisposeHook()
         {
+            DMXInterface = null;
             base.DisposeHook();
 
             AssignEvents(register: false);
