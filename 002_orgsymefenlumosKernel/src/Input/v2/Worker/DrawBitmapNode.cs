@@ -101,18 +101,24 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                     if (bitmap != null) g.DrawImage(bitmap, new Rectangle(Point.Empty, map.Size), new Rectangle(Point.Empty, bitmap.Size), GraphicsUnit.Pixel);
                     if (!string.IsNullOrWhiteSpace(text))
                     {
-                        GraphicsPath path = new GraphicsPath();
+                        using (GraphicsPath path = new GraphicsPath())
+                        {
                         path.AddString(text, Font.FontFamily, (int) Font.Style, Font.Size, new Rectangle(Point.Empty, map.Size), Format.StringFormat);
                         // The outline is drawn first and the fill covers its inner half, leaving
                         // about one pixel of outline outside the glyphs. A fully transparent text
                         // colour gets a zero-width pen.
-                        if (DrawOutlines) g.DrawPath(new Pen(cOutline, cText.A == 0 ? 0 : 2), path);
-                        g.FillPath(new SolidBrush(cText), path);
+                        if (DrawOutlines)
+                            using (Pen pen = new Pen(cOutline, cText.A == 0 ? 0 : 2))
+                                g.DrawPath(pen, path);
+                        using (SolidBrush brush = new SolidBrush(cText))
+                            g.FillPath(brush, path);
+                        }
                     }
                 }
             }
             // Without grayscale the same image object drawn above becomes the output value.
             var bmp = gray ? (SerializableBitmap) ImageTools.ConvertToGreyScale(map) : (SerializableBitmap) map;
+            if (gray) map.Dispose();
             bmp.Name = name;
             output.Value = bmp;
         }
