@@ -227,7 +227,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             var dVal = inputFaderValue.Value.TryConvertToDouble();
             if (Executor == null) return;
             if (!dVal.HasValue) return;
-            ((IGUIExecutor)Executor).FaderValue = dVal.Value;
+            if (Executor is IGUIExecutor guiExecutor) guiExecutor.FaderValue = dVal.Value;
         }
 
         private void select()
