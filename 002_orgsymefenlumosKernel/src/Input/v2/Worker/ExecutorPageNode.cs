@@ -139,6 +139,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             // when this page's ID equals the page selected for the session.
             if (ExecutorPage == null)
             {
+                if (outputSelected.Value == null) return false;
                 outputSelected.Value = null;
             }
             else if (session != null)
@@ -149,6 +150,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 
                 outputSelected.Value = eq;
             }
+            else return false;
 
             return true;
         }
@@ -233,6 +235,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                     if (setOutputNumber()) OnProcessRequested();
                     break;
                 case "ColCount":
+                case "ColumnCount":
                 case "Column Count":
                     if (setOutputColumnCount()) OnProcessRequested();
                     break;
@@ -254,7 +257,8 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             // Only a value that converts to true selects the page. False, null or values that
             // cannot be converted leave the selection alone.
             bool? select = ConvertToBoolResult(inputSelect?.Value);
-            if (select == true) ExecutorManager.getInstance().setSelectedExecutorPage(SessionToUse.Name, ExecutorPage, true);
+            var session = SessionToUse;
+            if (select == true && session != null) ExecutorManager.getInstance().setSelectedExecutorPage(session.Name, ExecutorPage, true);
         }
         public override void InitAfterLoadOrCreate(bool load)
         {
