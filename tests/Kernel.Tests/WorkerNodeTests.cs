@@ -166,8 +166,8 @@ namespace Kernel.Tests
             // A variable that is not a number clears the result.
             Assert.Null(Process(node, "a", "three"));
             Assert.Equal(14.0, Process(node, "a", 1.5));
-            // A formula that can't be parsed leaves the last result.
-            Assert.Equal(14.0, Process(node, "f(x)=", "a*(b+"));
+            // A formula that can't be parsed clears the result.
+            Assert.Null(Process(node, "f(x)=", "a*(b+"));
             Assert.Equal("At least one variable is not defined.", Process(node, "f(x)=", "a+c"));
         }
 

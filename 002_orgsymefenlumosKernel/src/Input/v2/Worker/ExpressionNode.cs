@@ -117,12 +117,12 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                     {
                         continue;
                     }
-                    variablesDictionary.Add(variable, variableValue);
+                    variablesDictionary[variable] = variableValue;
                 }
             }
             // If any variable port is missing or not numeric, the result is cleared rather than
             // computed with some variables absent.
-            if (variablesDictionary.Count != Variables.Length)
+            if (variablesDictionary.Count != Variables.Distinct().Count())
             {
                 output_F_x_.Value = null;
                 return;
@@ -142,8 +142,9 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             }
             catch (Exception e)
             {
-                // Other errors are only logged, and the output keeps its previous value.
+                // Other errors are logged, and the output is cleared.
                 log.Error(string.Empty, e);
+                output_F_x_ .Value = null;
             }
         }
 
