@@ -37,7 +37,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             // If there is no session, the comparison is against null, so the output is left alone
             // only while it is already null.
             if (Equals(outputEnabled.Value, SessionToUse?.Highlight)) return false;
-            outputEnabled.Value = SessionToUse.Highlight;
+            outputEnabled.Value = SessionToUse?.Highlight;
             return true;
         }
 
@@ -46,7 +46,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             // A value is applied only when it converts to a boolean. Unconvertible input leaves
             // the session's highlight unchanged.
             bool? value = ConvertToBoolResult(inputEnabled.Value);
-            if (value != null) SessionToUse.Highlight = value.Value;
+            if (value != null && SessionToUse != null) SessionToUse.Highlight = value.Value;
         }
 
         /// <summary>
