@@ -199,11 +199,13 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             manager.ProfileAdded -= ProfileAdded;
             manager.ProfileRemoved -= ProfileRemoved;
             manager.ProfileChanged -= ProfileChanged;
+            if (profile != null) ((ILookupable)profile).PropertyChanged -= PropertyChanged;
             if (register)
             {
                 manager.ProfileAdded += ProfileAdded;
                 manager.ProfileRemoved += ProfileRemoved;
                 manager.ProfileChanged += ProfileChanged;
+                if (profile != null) ((ILookupable)profile).PropertyChanged += PropertyChanged;
             }
         }
 
