@@ -337,7 +337,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             // Only load changes for the selected source are forwarded. With no source selected,
             // the ID comparison is against null.
             if (message.UniqueID == PowerSource?.ID)
-                if (setOutputSumUsageAmps() && setOutputSumUsageWatts())
+                if (setOutputSumUsageAmps() | setOutputSumUsageWatts())
                     OnProcessRequested();
         }
 
@@ -353,6 +353,8 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                 PowerSource = newVal;
                 OnProcessRequested();
             }
+            else if (setOutputName() | setOutputNumber() | setOutputVoltage() | setOutputPossibleAmps() | setOutputPossibleWatts())
+                OnProcessRequested();
         }
 
         #endregion External event
