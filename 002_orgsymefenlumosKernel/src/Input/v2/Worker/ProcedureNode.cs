@@ -199,10 +199,10 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 
         private void run()
         {
-            // The lookup matches the procedure name against procedureID ignoring case, while the
-            // outputs match p.ID exactly, so the outputs and the run target can disagree for the
-            // same procedureID.
-            var proc = ((IGUIDeviceOrGroup)deviceOrGroup)?.Procedures.FirstOrDefault(p => p.Name.ToLowerInvariant().Equals(procedureID.ToLowerInvariant()));
+            // The lookup matches p.ID exactly, as the outputs do, and falls back to matching the
+            // procedure name against procedureID ignoring case.
+            var procs = ((IGUIDeviceOrGroup)deviceOrGroup)?.Procedures;
+            var proc = procs?.FirstOrDefault(p => p.ID.Equals(procedureID)) ?? procs?.FirstOrDefault(p => p.Name.ToLowerInvariant().Equals(procedureID.ToLowerInvariant()));
             if (proc != null) deviceOrGroup?.executeProcedure(proc, new ProcedureNodeWrapper(SessionToUse.Name), executeOnFreeze);
         }
 
