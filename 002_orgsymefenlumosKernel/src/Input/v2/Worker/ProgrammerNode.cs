@@ -361,7 +361,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                 programmer.setOutputMode((EOutputMode)outputModeFromInt);
                 return;
             }
-            if(Enum.TryParse(value, true, out EOutputMode result))
+            if(Enum.TryParse(value, true, out EOutputMode result) && Enum.IsDefined(typeof(EOutputMode), result))
             {
                 programmer.setOutputMode(result);
             }
@@ -1008,7 +1008,6 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                 AddInputPort(null, "OutputMode");
             inputOutputMode.ShortName = DummyT._("Output Mode");
             inputOutputMode.DefaultParameterType = typeof(EOutputMode);
-            inputOutputMode.Value = inputDeviceOrGroup.Value;
             inputOutputMode.ShowAsParameter = false;
             inputOutputMode.InputValueChanged += (sender, value) => { setInputOutputMode(); };
 
