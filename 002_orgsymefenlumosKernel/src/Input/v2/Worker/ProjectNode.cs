@@ -338,7 +338,9 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 
         private void AssignEvents(bool register)
         {
-
+            if (project == null) return;
+            project.PropertyChanged -= Project_PropertyChanged;
+            if (register) project.PropertyChanged += Project_PropertyChanged;
         }
 
         /// <summary>
