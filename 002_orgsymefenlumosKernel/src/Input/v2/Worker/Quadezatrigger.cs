@@ -141,6 +141,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 
             // Input i drives output i; surplus ports on either side are ignored.
             int max = Math.Min(inputs.Count, outputs.Count);
+            bool firstPass = lastOutput == null;
 
             for (int i = 0; i < max; i++)
             {
@@ -151,7 +152,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                     continue;
                 // lastOutput holds the on/off state per port index; it is what gives the switch
                 // its memory.
-                if (lastOutput != null)
+                if (!firstPass)
                 {
                     // The port count can change between passes; the array is resized keeping
                     // states of indices that still exist, and new ports start off.
@@ -180,7 +181,8 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                 {
                     // First pass only: there is no previous state, so the output is written either
                     // way by comparing against the high threshold alone.
-                    lastOutput = new bool[max];
+                    if (lastOutput == null)
+                        lastOutput = new bool[max];
                     // A value exactly at the high threshold counts as on; likewise exactly at the
                     // low threshold counts as off.
                     if (d >= HighThreshold)
