@@ -117,6 +117,17 @@ namespace Kernel.Tests
             }
         }
 
+        [Fact]
+        public void RandomDrawsWithinItsRangeToItsDecimalPoints()
+        {
+            var node = Node(RandomNode.RANDOM_TYPE, RandomNode.P_DECIMALPOINTS, 1, "High", 2.0, "Low", 1.0);
+            graph.Active = true;
+            node.Inputs.Single(p => p.Name == "TRIGGER").Value = true;
+            double value = (double)node.Outputs.Single().Value;
+            Assert.InRange(value, 1.0, 2.0);
+            Assert.Equal(Math.Round(value, 1), value);
+        }
+
         [Theory]
         [InlineData("__D_FF", TriggerTyp.High, "Data=1:0 Clock=1:1 Data=0:0 Clock=0:0 Data=1:0")]
         [InlineData("__D_FF", TriggerTyp.RisingEdge, "Data=1:0 Clock=1:1 Data=0:1 Clock=0:1 Clock=1:0")]

@@ -114,7 +114,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
       switch (parameter.Name)
       {
         case P_DECIMALPOINTS:
-          DecimalPoints = (byte)value;
+          DecimalPoints = Convert.ToByte(value);
           return true;
         default:
           return base.setParameterInternal(parameter, value);
