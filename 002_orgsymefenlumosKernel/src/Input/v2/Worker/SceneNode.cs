@@ -420,6 +420,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                 // Any lookup failure is logged and swallowed, leaving the previous list in place,
                 // so a bad input value cannot break the graph event that triggered it.
                 Scenelist = GetSceneListByValue(this.inputScenelist?.Value);
+                setSceneInternal();
             } catch(Exception ex) {
                 log.Error(string.Empty, ex);
             }
