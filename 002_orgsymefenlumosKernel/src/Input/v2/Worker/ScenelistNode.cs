@@ -283,6 +283,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                         _scenelist.PropertyChanged -= Scenelist_PropertyChanged;
                         _scenelist.SceneChanged -= Scenelist_SceneChanged;
                         _scenelist.ScenelistChanged -= Scenelist_ScenelistChanged;
+                        _scenelist.FadeChanged -= Scenelist_FadeChanged;
                     }
 
                     // set new
@@ -294,6 +295,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                         _scenelist.PropertyChanged += Scenelist_PropertyChanged;
                         _scenelist.SceneChanged += Scenelist_SceneChanged;
                         _scenelist.ScenelistChanged += Scenelist_ScenelistChanged;
+                        _scenelist.FadeChanged += Scenelist_FadeChanged;
                     }
 
                     // Every output is refreshed after a switch, including to null, so no port
@@ -344,6 +346,13 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 
         private void Scenelist_SceneChanged(IMessage message)
         {
+        }
+
+        private void Scenelist_FadeChanged(IMessage message)
+        {
+            // IsReleasing raises no change of its own; a release fade reports through FadeChanged.
+            if (setOutputIsReleasing())
+                OnProcessRequested();
         }
 
         // output ports handling
@@ -511,7 +520,8 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         #region Port management
         void Scenelist_PropertyChanged(object sender, PropertyChangedEventArgs args)
         {
-            // Properties not listed here, such as IsReleasing, are not refreshed by this handler.
+            // Properties not listed here are not refreshed by this handler. IsReleasing is
+            // refreshed with State, which changes when a release ends.
             switch (args.PropertyName)
             {
                 case nameof(Scenelist.Name):
@@ -535,7 +545,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                         OnProcessRequested();
                     break;
                 case nameof(Scenelist.State):
-                    if (setOutputState())
+                    if (setOutputState() | setOutputIsReleasing())
                         OnProcessRequested();
                     break;
                 case nameof(Scenelist.Index):
@@ -916,8 +926,8 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                 return;
 
             // These change types do not request processing here. IsReleasing and Intensity reach
-            // the outputs through other paths, but only Intensity is forwarded by the
-            // PropertyChanged switch.
+            // the outputs through other paths: Intensity through the PropertyChanged switch,
+            // IsReleasing through the list's fade changes and State.
             if (smess.Type == ScenelistChangedMessage.EChangeType.Mute ||
                 smess.Type == ScenelistChangedMessage.EChangeType.IsReleasing ||
                 smess.Type == ScenelistChangedMessage.EChangeType.Intensity)
