@@ -34,6 +34,9 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         private IGraphNodeInputPort inputSelectDeviceGroup;
         private IGraphNodeInputPort inputSelectionClear;
 
+        private uint? lastSelectedDeviceNumber;
+        private uint? lastSelectedGroupNumber;
+
         private IDeviceGroup deviceGroup;
         /// <summary>
         /// The handler is moved from the old group to the new one before the outputs are refreshed.
@@ -89,7 +92,12 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         {
             if (outputName == null) return false;
 
-            if (isEmpty) outputName.Value = null;
+            if (isEmpty)
+            {
+                if (outputName.Value == null) return false;
+                outputName.Value = null;
+                return true;
+            }
 
             string newValue;
             if (deviceGroup?.Devices?.Count == 1)
@@ -127,7 +135,12 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         {
             if (outputDeviceCount == null) return false;
 
-            if (isEmpty) outputDeviceCount.Value = null;
+            if (isEmpty)
+            {
+                if (outputDeviceCount.Value == null) return false;
+                outputDeviceCount.Value = null;
+                return true;
+            }
 
             int? newValue;
             // A temporary selection reports its number of direct members, counting devices and
@@ -289,14 +302,23 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             inputSelectDevice.ShortName = I18n.DummyT._("S. Device");
             inputSelectDevice.InputValueChanged += (o, e) =>
             {
-                SelectDevice(e, this.SessionToUse);
+                if (SelectDevice(e, this.SessionToUse, lastSelectedDeviceNumber))
+                {
+                    IDeviceGroup selected = DeviceManager.getInstance().getSelectedDeviceGroup(this.SessionToUse?.Name);
+                    if (selected?.Devices?.Count == 1) lastSelectedDeviceNumber = selected.Devices.Single().Number;
+                }
             };
             
             this.inputSelectDeviceGroup = this.Inputs.SingleOrDefault(c => c.Name == "Select DeviceGroup") ?? this.AddInputPort(null, "Select DeviceGroup");
             inputSelectDeviceGroup.ShortName = I18n.DummyT._("S. Device Group");
             inputSelectDeviceGroup.InputValueChanged += (o, e) =>
             {
-                SelectDeviceGroup(e, this.SessionToUse);
+                if (SelectDeviceGroup(e, this.SessionToUse, lastSelectedGroupNumber))
+                {
+                    IDeviceGroup selected = DeviceManager.getInstance().getSelectedDeviceGroup(this.SessionToUse?.Name);
+                    if (selected != null && !(((IGUIDeviceGroup)selected)?.Temporary ?? false))
+                        lastSelectedGroupNumber = ((IDeviceOrGroup)selected).Number;
+                }
             };
 
             this.inputSelectionClear = this.Inputs.SingleOrDefault(c => c.Name == "Clear") ?? this.AddInputPort(null, "Clear");
