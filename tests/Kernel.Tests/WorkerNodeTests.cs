@@ -128,6 +128,15 @@ namespace Kernel.Tests
             Assert.Equal(Math.Round(value, 1), value);
         }
 
+        [Fact]
+        public void SoundFileShowsItsVolumeInputWhileNothingPlays()
+        {
+            var node = Node(SoundFileNode.SOUNDFILE_TYPE);
+            graph.Active = true;
+            node.Inputs.Single(p => p.Name == "Volume").Value = 0.5;
+            Assert.Equal(0.5, node.Outputs.Single(p => p.Name == "Volume").Value);
+        }
+
         [Theory]
         [InlineData("__D_FF", TriggerTyp.High, "Data=1:0 Clock=1:1 Data=0:0 Clock=0:0 Data=1:0")]
         [InlineData("__D_FF", TriggerTyp.RisingEdge, "Data=1:0 Clock=1:1 Data=0:1 Clock=0:1 Clock=1:0")]

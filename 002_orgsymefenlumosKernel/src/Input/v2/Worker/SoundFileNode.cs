@@ -59,6 +59,12 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 						// when switching files.
 						AudioManager.getInstance().PlayerInitialized -= AudioManager_PlayerInitialized;
 						AudioManager.getInstance().PlayerDisposed -= AudioManager_PlayerDisposed;
+						if (this.playerThread != null)
+						{
+							this.playerThread.Tick -= PlayerThreadObject_Tick;
+							this.playerThread.VolumeChanged -= PlayerThreadObject_VolumeChanged;
+							this.playerThread = null;
+						}
 					}
 					audioFile = value;
 					if (audioFile != null)
@@ -97,6 +103,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 			// Drops the static manager's reference to this node so a disposed node no longer
 			// receives updates.
 			AssignEvents(false);
+			AudioFile = null;
 		}
 
 		#endregion
@@ -125,6 +132,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 			base.OnRemovedFromGraph();
 
 			AssignEvents(false);
+			AudioFile = null;
 		}
 		#endregion
 
@@ -207,7 +215,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 
 			if (object.Equals(outputVolume.Value, volumePlaerThreadOrVolume)) return false;
 
-			outputVolume.Value = playerThread?.Volume;
+			outputVolume.Value = volumePlaerThreadOrVolume;
 			return true;
 		}
 
