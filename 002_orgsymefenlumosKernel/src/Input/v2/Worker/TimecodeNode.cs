@@ -53,6 +53,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker {
         protected override void OnRemovedFromGraph() {
             base.OnRemovedFromGraph();
             this.AssignEvents(false);
+            this.Timecode = null;
         }
 
         private void setInputClear() {
@@ -186,6 +187,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker {
         protected override void DisposeHook() {
             base.DisposeHook();
             this.AssignEvents(false);
+            this.Timecode = null;
         }
 
         private void AssignEvents(bool register) {
