@@ -23,6 +23,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 		private IGraphNodeInputPort input;
 		private IGraphNodeOutputPort output;
 		private bool turnOff = false;
+		private readonly object _pulseLock = new object();
 		public ValueChangedToBool(GraphNodeID id) : base(id, VALUECHANGEDTOBOOL, KnownCategories.CONVERTER)
 		{
 			Name = NAME;
@@ -58,9 +59,12 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 			previousInputValue = v;
 			// The interval is set on every change so that edits to OnTime apply to the next pulse.
 			// Restarting the timer while it runs extends the true phase.
-			_timer.Interval = LumosTools.Limit(OnTime, 1u, 3000u);
-			_timer.Start();
-			Outputs[0].Value = true;
+			lock (_pulseLock)
+			{
+				_timer.Interval = LumosTools.Limit(OnTime, 1u, 3000u);
+				_timer.Start();
+				Outputs[0].Value = true;
+			}
 		}
 		
 
@@ -70,8 +74,14 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 		/// </summary>
 		private void _timer_Elapsed(object sender, ElapsedEventArgs e)
 		{
-			_timer.Stop();
-			Outputs[0].Value = false;
+			lock (_pulseLock)
+			{
+				// A change restarted the pulse after this callback was queued.
+				if (_timer.Enabled)
+					return;
+				_timer.Stop();
+				Outputs[0].Value = false;
+			}
 			OnProcessRequested();
 		}
 
