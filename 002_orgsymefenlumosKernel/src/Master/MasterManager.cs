@@ -155,6 +155,7 @@ namespace org.symefen.lumos.Kernel.Master
                 // the dictionary.
                 IDeviceGroup gui = DeviceManager.getInstance().DeviceGroups.SingleOrDefault(g => g.ID.Equals(m.DeviceGroupID));
                 if (gui == null) return;
+                lock (_groupIntensityMasters)
                 //Group added
                 if (m.Type.Equals(AbstractChangedMessage.EChangeType.ADDED) && !_groupIntensityMasters.ContainsKey(gui.ID))
                 {
