@@ -170,7 +170,7 @@ namespace org.symefen.lumos.Kernel.Messaging {
 
             lock (this._queuedMessages) {
                 if (ctx.BlockAllowed) {
-                    while (this._queuedMessages.Count == 0) Monitor.Wait(this._queuedMessages);
+                    while (this._queuedMessages.Count == 0 && ThreadDelegatePredicate) Monitor.Wait(this._queuedMessages, THREAD_INTERVAL);
                 }
                 SendQueuedMessages();
             }
