@@ -359,17 +359,18 @@ namespace org.symefen.lumos.Kernel.Messaging
 		}
 		
 		/// <summary>
-		/// Reads handledMessages without messageLocker, so counts may be momentarily inconsistent
-		/// with concurrent registration; self-handled producers are not counted.
+		/// Reads handledMessages under messageLocker; self-handled producers are not counted.
 		/// </summary>
 		private string printStatus()
 		{
 			StringBuilder builder = new StringBuilder().AppendLine();
-			builder.Append("MessageProducers: ").Append(handledMessages.Count).AppendLine();
-			int anz = 0;
-			foreach (Dictionary<string, MessageHandle> p in handledMessages.Values)
-				anz += p.Count;
-			builder.Append("Messages: ").Append(anz).AppendLine();
+			lock(messageLocker) {
+				builder.Append("MessageProducers: ").Append(handledMessages.Count).AppendLine();
+				int anz = 0;
+				foreach (Dictionary<string, MessageHandle> p in handledMessages.Values)
+					anz += p.Count;
+				builder.Append("Messages: ").Append(anz).AppendLine();
+			}
 			return builder.AppendLine().ToString();
 		}
 		#endregion
