@@ -231,6 +231,8 @@ namespace org.symefen.lumos.Kernel.Mixer
                             result = valueStack[0].PairValue;
                             for (int i = 1; i < valueStack.Count; i++)
                             {
+                                if (valueStack[i].Register.Priority < valueStack[0].Register.Priority)
+                                    break; //we do not want to make the result of the stack dependent on lower prio'ed values
                                 Pair<IPropertyValue, IMixable> current = valueStack[i].PairValue;
                                 int test = current.Left.CompareTo(result.Left);
                                 if (mode == EMixerMode.HTP && test > 0)
