@@ -23,7 +23,7 @@ namespace org.symefen.lumos.Kernel.Mixer
 
         public override Pair<IPropertyValue, IMixable> getMixedValue(EMixerMode mode = EMixerMode.NONE)
         {
-            var res = base.getMixedValue();
+            var res = base.getMixedValue(mode);
             
             if (res != null && dimmer != null)
             {
