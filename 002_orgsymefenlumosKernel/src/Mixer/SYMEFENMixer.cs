@@ -469,13 +469,14 @@ namespace org.symefen.lumos.Kernel.Mixer
 			propertyValuesSet.Increment();
 			propertyValuesSetPerSecond.Increment();
 			DevicePropertyID id = value.Property.getDevicePropertyID();
+			MixerObject changedMo;
 			lock(mixedDevicePropertys){
 				// A MixerObject is created lazily on the first value for a property.
 				// Sub-properties and disposed properties never get one, and their value is
 				// dropped.
 				if(!mixedDevicePropertys.ContainsKey(id)) if(!createNewMixerObject(value.Property)) return retMessages;
+				if(!mixedDevicePropertys.TryGetValue(id, out changedMo)) return retMessages;
 			}
-			MixerObject changedMo = mixedDevicePropertys[id];
 			lock (changedMo) {
 				// The new value is pushed onto the object's stack with the mode for its source.
 				// Then the winning value under the stack's resulting mode is what may reach the
@@ -505,6 +506,7 @@ namespace org.symefen.lumos.Kernel.Mixer
 			}
 			// The Disposed handler is attached before the sub-property check, so sub-properties
 			// are also subscribed even though they get no MixerObject.
+			prop.Disposed -= DeviceProperty_Disposed;
 			prop.Disposed += DeviceProperty_Disposed;
 			if(prop.IsSubProperty) {
 				return false;
@@ -679,6 +681,7 @@ namespace org.symefen.lumos.Kernel.Mixer
 			get{
 				// Pre-sizes the builder at about 384 characters per mixer object plus one.
 				StringBuilder sb = new StringBuilder("MixerDump: {", (mixedDevicePropertys.Count + 1)*24*16).AppendLine();
+				lock(mixedDevicePropertys){
 				foreach(KeyValuePair<DevicePropertyID, MixerObject> pair in mixedDevicePropertys){
 					sb.AppendLine(" {");
 					sb.Append("  DevicePropertyID: ").Append(pair.Key).AppendLine();
@@ -688,6 +691,7 @@ namespace org.symefen.lumos.Kernel.Mixer
 					sb.Append(moDump);
 					sb.AppendLine();
 					sb.AppendLine(" }");
+				}
 				}
 				sb.Append("}");
 				return sb;
