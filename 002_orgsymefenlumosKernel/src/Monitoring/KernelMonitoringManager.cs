@@ -312,7 +312,7 @@ namespace org.symefen.lumos.Kernel.Monitoring
             // Header width is the longest user name rounded up to a multiple of 10, but at least
             // 40. Longest 23 gives 30, so 40 is used; longest 47 gives 50. Every header line is
             // then 3 + width characters long.
-            int maxuser = (int) Math.Max(Math.Ceiling(users.Max(c => c.Length) / 10.0) * 10 , 40);
+            int maxuser = (int) Math.Max(Math.Ceiling(users.Select(c => c.Length).DefaultIfEmpty(0).Max() / 10.0) * 10 , 40);
             foreach (var user in users)
             {
                 builder.Append("---").Append(user);
