@@ -244,9 +244,9 @@ namespace org.symefen.lumos.Kernel.Naming
             {
                 foreach (KeyValuePair<String, LumosNamingLookup> entry in namingMappings)
                 {
-                    // The handler's target type is what gets printed, so a static method with no
-                    // target cannot be listed here.
-                    sb.Append(entry.Key).Append(" --> ").AppendLine(entry.Value.Target.GetType().Name);
+                    // The handler's target type is what gets printed; a static method with no
+                    // target is listed by its declaring type.
+                    sb.Append(entry.Key).Append(" --> ").AppendLine((entry.Value.Target != null ? entry.Value.Target.GetType() : entry.Value.Method.DeclaringType).Name);
                 }                
             }
             sb.AppendLine();
