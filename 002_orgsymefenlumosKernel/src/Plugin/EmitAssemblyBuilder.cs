@@ -48,9 +48,11 @@ namespace org.symefen.lumos.Kernel.Plugin
             // than one path.
             if (mapping.ContainsKey(t))
                 return;
-            // Every copy is named from the assembly name and the short type name, so two originals
-            // with the same Name in different namespaces would get the same type name.
+            // Every copy is named from the assembly name and the short type name; a second original
+            // with the same Name in another namespace gets its full name instead.
             string typename = name + "." + t.Name;
+            if (modBuilder.GetType(typename) != null)
+                typename = name + "." + t.FullName;
             if (t.IsEnum)
             {
                 Type underType = Enum.GetUnderlyingType(t);
@@ -74,12 +76,13 @@ namespace org.symefen.lumos.Kernel.Plugin
             else
             {
                 TypeBuilder typebuilder = modBuilder.DefineType(typename, TypeAttributes.Public);
+                mapping.Add(t, typebuilder);
                 foreach (var field in t.GetFields())
                 {
                     Type resultField = field.FieldType;
                     // Non-compatible field types are emitted first so the copy's field refers to
-                    // the copied type. A type that refers back to itself would recurse here before
-                    // its mapping entry is added.
+                    // the copied type. A type that refers back to itself finds its own builder
+                    // already in the mapping.
                     if (!CompatibleType(resultField))
                     {
                         if (!mapping.ContainsKey(resultField))
@@ -123,7 +126,7 @@ namespace org.symefen.lumos.Kernel.Plugin
                     propBuilder.SetSetMethod(setter);
                 }
                 Type resultt = typebuilder.CreateType();
-                mapping.Add(t, resultt);
+                mapping[t] = resultt;
             }
         }
 
@@ -147,15 +150,15 @@ namespace org.symefen.lumos.Kernel.Plugin
                     else
                     {
                         Object o = t.GetValue(dest);
-                        // A null destination member is created only when its type has a
-                        // parameterless constructor. Otherwise the member is left null and its
-                        // content is not copied.
-                        if (o == null && ReflectionTools.hasEmptyConstructor(t.FieldType))
+                        // A null destination member is created only when the source member is set
+                        // and its type has a parameterless constructor. Otherwise the member is left
+                        // null and its content is not copied.
+                        if (o == null && field.GetValue(source) != null && ReflectionTools.hasEmptyConstructor(t.FieldType))
                         {
                             o = Activator.CreateInstance(t.FieldType);
                             t.SetValue(dest, o);
                         }
-                        if (o != null)
+                        if (o != null && field.GetValue(source) != null)
                             CopyContent(field.GetValue(source), o);
                     }
                 }
@@ -175,12 +178,12 @@ namespace org.symefen.lumos.Kernel.Plugin
                         else
                         {
                             Object o = t.GetValue(dest, Type.EmptyTypes);
-                            if (o == null && ReflectionTools.hasEmptyConstructor(t.PropertyType))
+                            if (o == null && prop.GetValue(source, Type.EmptyTypes) != null && ReflectionTools.hasEmptyConstructor(t.PropertyType))
                             {
                                 o = Activator.CreateInstance(t.PropertyType);
                                 t.SetValue(dest, o, Type.EmptyTypes);
                             }
-                            if (o != null)
+                            if (o != null && prop.GetValue(source, Type.EmptyTypes) != null)
                                 CopyContent(prop.GetValue(source, Type.EmptyTypes), o);
                         }
 
@@ -191,9 +194,9 @@ namespace org.symefen.lumos.Kernel.Plugin
 
         private static bool CompatibleType(Type t)
         {
-            // Namespace is null for types in the global namespace, so StartsWith would throw for
-            // them.
-            return (t.IsPrimitive || t.Equals(typeof(string))) || t.Namespace.StartsWith("System");
+            // Namespace is null for types in the global namespace, so it is checked before
+            // StartsWith.
+            return (t.IsPrimitive || t.Equals(typeof(string))) || (t.Namespace != null && t.Namespace.StartsWith("System"));
         }
 
         public static object MapObjectToGUI(object value, Dictionary<Type, Type> mapping)
