@@ -92,6 +92,7 @@ namespace org.symefen.lumos.Kernel.Plugin
         public void Dispose()
         {
             Dispose(true);
+            GC.SuppressFinalize(this);
         }
 
         private void Dispose(bool disposing)
