@@ -790,11 +790,21 @@ namespace org.symefen.lumos.Kernel.Plugin
 			base.StartupFinished();
 
 			//set all Plugins online
-			foreach (IKernelPlugin plugin in kernelPlugins.Values)
+			lock (this.kernelPlugins)
 			{
-				if (this.IsPluginEnabled(plugin.ID))
+				foreach (IKernelPlugin plugin in kernelPlugins.Values)
 				{
-					plugin.startPlugin();
+					if (this.IsPluginEnabled(plugin.ID))
+					{
+						try
+						{
+							plugin.startPlugin();
+						}
+						catch (Exception e)
+						{
+							log.Error("Error when starting Plugin {0}: {1}", e, plugin.Name, e.Message);
+						}
+					}
 				}
 			}
 		}
