@@ -544,7 +544,7 @@ namespace org.symefen.lumos.Kernel.Project {
 		private void OnSubDeviceRemoved(IDevice d) {
 			OnDMXDeviceRemoved(d as DMXDevice);
 			d.shutdown();
-			OnDeviceChanged(new SubDeviceChangedMessage(d.ID, d.ParentDevice.ID, AbstractChangedMessage.EChangeType.REMOVED));
+			OnSubDeviceChanged(new SubDeviceChangedMessage(d.ID, d.ParentDevice.ID, AbstractChangedMessage.EChangeType.REMOVED));
 		}
 
 		private void OnDMXDeviceRemoved(DMXDevice d) {
