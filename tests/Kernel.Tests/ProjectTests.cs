@@ -126,17 +126,20 @@ namespace Kernel.Tests
             var settings = SettingsManager.getInstance();
             settings.setSetting(ESettingsType.APPLICATION, ProjectSettings.PROJECT_AUTO_SAVE_ENABLED, true);
             settings.setSetting(ESettingsType.APPLICATION, ProjectSettings.PROJECT_AUTO_SAVE_KEEP_FILES, 2);
+            // 4096 MB is far more than the files hold, so the space limit empties none of them.
+            settings.setSetting(ESettingsType.APPLICATION, ProjectSettings.PROJECT_AUTO_SAVE_MAX_MB, 4096);
             // The program's autosave runnable, run once on a thread of the test: it saves, prunes, then sleeps a minute.
             var autosave = (ILumosRunable)typeof(ProjectManager).GetField("_projectAutoSaveThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
             var run = new Thread(() => { try { autosave.Invoke(); } catch (ThreadInterruptedException) { } });
             run.Start();
             try
             {
-                Assert.True(Eventually(() => !File.Exists(older[0])));
+                Assert.True(Eventually(() => !File.Exists(older[0]) && run.ThreadState == ThreadState.WaitSleepJoin));
             }
             finally
             {
                 settings.setSetting(ESettingsType.APPLICATION, ProjectSettings.PROJECT_AUTO_SAVE_ENABLED, false);
+                settings.setSetting(ESettingsType.APPLICATION, ProjectSettings.PROJECT_AUTO_SAVE_MAX_MB, 500);
                 run.Interrupt();
                 run.Join();
             }

@@ -157,9 +157,12 @@ namespace org.symefen.lumos.Kernel.Project
                 // usable during teardown.
                 IsProjectLoaded = false;
 
-                foreach (IProjectResource projectResource in projectResources)
+                lock (projectResources)
                 {
-                    projectResource.RemoveProjectContainer(Project.ID, true);
+                    foreach (IProjectResource projectResource in projectResources)
+                    {
+                        projectResource.RemoveProjectContainer(Project.ID, true);
+                    }
                 }
 
 
@@ -462,13 +465,13 @@ namespace org.symefen.lumos.Kernel.Project
                         Project.saveProject(context);
 
                         IProjectResourceManager resMgr = ResourceManager.getInstance();
-                        // The result of the resource save is not checked, so only an exception
+                        // The result of the resource save is returned, and an exception also
                         // makes this method return false.
                         bool success = resMgr.saveProject(name, context);
                         // save successfull
                         context.ActualMessage = @"Project successfully saved. Data is transported to GUI";
                         context.Picture = "FileCopy.gif";
-                        return true;
+                        return success;
                     }
                     catch (Exception e)
                     {
@@ -927,9 +930,9 @@ namespace org.symefen.lumos.Kernel.Project
                                     .allResources(EResourceType.PROJECT_AUTOSAVE)
                                     .Where(c => !c.Name.Equals(filename))
                                     .OrderByDescending(c => c.FileSize).ThenBy(c => c.ChangeDate).ToList();
-                            // The setting is in megabytes and is converted to bytes here. The int
-                            // multiplication overflows for values above 2047.
-                            int maxsize = iMaxSpace*1024*1024;
+                            // The setting is in megabytes and is converted to bytes here, using
+                            // long arithmetic.
+                            long maxsize = iMaxSpace*1024L*1024L;
                             // Each leftover autosave file is overwritten with zero bytes rather
                             // than deleted, so its size drops out of the sum. The loop stops once
                             // the remaining total fits, or when the list is empty, because an
