@@ -38,7 +38,7 @@ namespace org.symefen.lumos.Kernel.Project {
     private ProjectContainer<T> this[String projectId] {
       get {
         lock (projectContainers) {
-          if (projectContainers.ContainsKey(projectId)) return projectContainers[projectId];
+          if (projectId != null && projectContainers.ContainsKey(projectId)) return projectContainers[projectId];
         }
         return null;
       }
@@ -198,8 +198,10 @@ namespace org.symefen.lumos.Kernel.Project {
     public Func<T, int> SaveLoadOrderCallback {
       get { return _callback; }
       set {
-        _callback = value;
-        projectContainers.Values.ForEach(p => p.SaveLoadOrderCallback = value);
+        lock (projectContainers) {
+          _callback = value;
+          projectContainers.Values.ForEach(p => p.SaveLoadOrderCallback = value);
+        }
       }
     }
 
