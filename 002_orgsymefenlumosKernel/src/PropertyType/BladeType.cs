@@ -34,12 +34,19 @@ namespace org.symefen.lumos.Kernel.PropertyType
 		}
 
 		/// <summary>
-		/// This constructor leaves _min and _max unset, so a clone reports null bounds.
+		/// This constructor leaves _min and _max unset.
 		/// </summary>
 		private BladeType(EBladeType type, object value)
 		{
 			_type = type;
 			Value = value;
+		}
+
+		private BladeType(EBladeType type, object value, Blades min, Blades max)
+			: this(type, value)
+		{
+			_min = min;
+			_max = max;
 		}
 
 		public override object Value
@@ -77,7 +84,7 @@ namespace org.symefen.lumos.Kernel.PropertyType
 
 		public override IPropertyType clone()
 		{
-			return new BladeType(_type, BladeValue);
+			return new BladeType(_type, BladeValue, _min, _max);
 		}
 
 		public override void mergeTypes(IPropertyType propType, bool sameDevice)
