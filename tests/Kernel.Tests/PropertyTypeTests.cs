@@ -118,6 +118,14 @@ namespace Kernel.Tests
         }
 
         [Fact]
+        public void KelvinRelativeDescriptorIsBoundedBothWays()
+        {
+            var descriptor = new KelvinType(new Kelvin(2000), new Kelvin(10000)).getTypeDescriptor(true);
+            Assert.Equal(new Kelvin(8000), descriptor.UpperBound);
+            Assert.Equal(new Kelvin(-8000), descriptor.LowerBound);
+        }
+
+        [Fact]
         public void PositionAndLumosDoubleKeepTheirPartsApart()
         {
             var pan = new Position(10, null);

@@ -110,8 +110,8 @@ namespace org.symefen.lumos.Kernel.PropertyType
 
 		public object RelativeLowerBound
 		{
-			// This is null until makeRelativeValue has run.
-			get { return isRelative ? new Kelvin(-((int)MAX - (int)MIN)) : null; }
+			// The negative of the relative span, mirroring RelativeUpperBound.
+			get { return new Kelvin(-((int)MAX - (int)MIN)); }
 		}
 
 		public Kelvin MIN
@@ -300,6 +300,7 @@ namespace org.symefen.lumos.Kernel.PropertyType
 			// KelvinValue is set after MIN and MAX, so it is clamped against the copied bounds.
 			clone.KelvinValue = KelvinValue;
 			clone.isRelative = isRelative;
+			clone.canBeEmpty = canBeEmpty;
 		}
 
 		public static bool IsNullOrEmpty(KelvinType kelvinType)
