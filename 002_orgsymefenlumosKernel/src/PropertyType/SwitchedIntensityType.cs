@@ -25,8 +25,8 @@ namespace org.symefen.lumos.Kernel.PropertyType
         public SwitchedIntensityType(double min, double max,
             double value) : base(min, max)
         {
-            Value = value;
             isNumeric = true;
+            Value = value;
         }
 
         public SwitchedIntensityType(string trueText, string falseText) : base(0, 100)
@@ -637,7 +637,7 @@ namespace org.symefen.lumos.Kernel.PropertyType
             if (value.TryConvertToLumosColor(out var col))
                 return col;
 
-            if (value is System.Collections.IEnumerable enumerable)
+            if (value is System.Collections.IEnumerable enumerable && !(value is string))
             {
                 // The first three elements are used only if all three are numeric. They are then
                 // read as one colour.
