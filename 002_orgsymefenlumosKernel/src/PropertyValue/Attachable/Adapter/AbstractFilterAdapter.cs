@@ -95,16 +95,19 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Attachable.Adapter
             if(casted == null)
                 return null;
             SubPropertyContext ctx;
-            if(!this._subPropertyContext.TryGetValue(casted, out ctx))
-                return null;
+            lock(this.adaptered) {
+                if(!this._subPropertyContext.TryGetValue(casted, out ctx))
+                    return null;
+            }
             return ctx;
         }
 
         //- - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - 
         public IEnumerator<IPropertyAttachable> GetEnumerator() {
-            // This enumerator works on the live list without the lock, so a change during
-            // iteration makes it throw.
-            return this.adaptered.Cast<IPropertyAttachable>().GetEnumerator();
+            // This enumerator works on a copy of the list taken under the lock, so a change during
+            // iteration does not affect it.
+            lock(this.adaptered)
+                return this.adaptered.Cast<IPropertyAttachable>().ToList().GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
@@ -116,10 +119,11 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Attachable.Adapter
         }
 
         void System.Collections.Generic.ICollection<IPropertyAttachable>.Clear() {
-            lock(this.adaptered)
+            lock(this.adaptered) {
                 this.adaptered.Clear();
-            // Clear leaves the _subPropertyContext entries in place; only RemoveAdaptable removes
-            // them.
+                this._subPropertyContext.Clear();
+            }
+            // Clear also removes the _subPropertyContext entries.
             this.Dirty = true;
         }
 
@@ -268,8 +272,12 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Attachable.Adapter
             foreach(T cAdapterd in this) {
                 ManagedTreeItem tIt = new ManagedTreeItem("Adaptered");
                 cAdapterd.saveToManagedTree(tIt, context);
-                if(this._subPropertyContext.ContainsKey(cAdapterd))
-                    tIt.setValue<SubPropertyContext>("AdapteredContext", this._subPropertyContext[cAdapterd]);
+                SubPropertyContext cCtx;
+                Boolean hasCtx;
+                lock(this.adaptered)
+                    hasCtx = this._subPropertyContext.TryGetValue(cAdapterd, out cCtx);
+                if(hasCtx)
+                    tIt.setValue<SubPropertyContext>("AdapteredContext", cCtx);
                 item.AddChild(tIt);
             }
             ManagedTreeItem hock = new ManagedTreeItem("HockedItem");
