@@ -98,8 +98,13 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Attachable {
                 // Stored parameters are applied only for presets still in the saved list; a
                 // parameter the new instance rejects is logged and skipped, and the instance is
                 // still returned.
-                if(savedData != null && savedMetadata.ContainsKey(savedData)) {
-                    AttachableParameterBag bag = savedMetadata[savedData];
+                AttachableParameterBag bag = null;
+                if(savedData != null) {
+                    lock(savedMetadata) {
+                        savedMetadata.TryGetValue(savedData, out bag);
+                    }
+                }
+                if(bag != null) {
                     foreach (string param in bag.Parameters) {
                         var parameter = bag.GetParameter(param);
                         if(parameter != null && !ret.setPresetParameter(param, parameter))
@@ -241,16 +246,21 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Attachable {
 
         public IPropertyAttachable getAttachablePrototype(string id) {
             IPropertyAttachable att;
-            // The prototype cache is read and written outside any lock, unlike the preset list. An
+            // The prototype cache is read and written under the preset list's lock. An
             // ID whose preset has no provider leaves att null and is not cached, so each later
             // call tries again.
-            if(_prototypes.TryGetValue(id, out att))
-                return att;
+            lock(savedMetadata) {
+                if(_prototypes.TryGetValue(id, out att))
+                    return att;
+            }
             var bag = getAttachablePreset(id);
             if (bag != null)
                 att = createNewInstance(bag.Source);
-            if(att != null)
-                _prototypes[id] = att;
+            if(att != null) {
+                lock(savedMetadata) {
+                    _prototypes[id] = att;
+                }
+            }
             return att;
         }
 
