@@ -149,7 +149,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
                     if (EffectIsSymetrical
                         && amplitudeLower < 0
                         && amplitudeUpper > 0
-                        && amplitudeLower + amplitudeUpper < 0.0001)
+                        && Math.Abs(amplitudeLower.Value + amplitudeUpper.Value) < 0.0001)
                     {
                         setUsingTypeParameter(AMPLITUDE_NEGATIVE, true);
                         setUsingTypeParameter(AMPLITUDE, (amplitudeUpper - amplitudeLower) / 2);
