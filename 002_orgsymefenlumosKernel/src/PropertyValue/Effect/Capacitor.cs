@@ -164,7 +164,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
             catch (Exception e)
             {
                 // Any failure, such as a Tau that cannot be converted, is logged and yields 0.
-                log.Error("Effect " + Name + " exepeted getNormedEffectValue: " + Value + " Tau: " + FannedValueManager.ToDouble(Tau, "Hz"), e, this);
+                log.Error("Effect " + Name + " exepeted getNormedEffectValue: " + Value + " Tau: " + Tau, e, this);
             }
 
             return 0;
