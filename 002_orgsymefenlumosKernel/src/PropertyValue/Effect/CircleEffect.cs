@@ -84,8 +84,9 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
             for (int i = 0; i < dataCount; i++)
             {
                 var xy = GetXY(i, dataCount);
-                pictureData[0, i] = xy[0];
-                pictureData[1, i] = xy[1];
+                // The preview takes Y in row 0 and X in row 1, as the other 2D effects do.
+                pictureData[0, i] = xy[1];
+                pictureData[1, i] = xy[0];
             }
 
             return pictureData;
@@ -122,8 +123,8 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
             {
                 log.Error("", ex);
             }
-            // The order is sine first, then cosine, so index 0 is the sine.
-            return new double[] { y, x };
+            // The order is cosine first, then sine, so index 0 is the cosine.
+            return new double[] { x, y };
         }
 
         protected override IEnumerable<AttachableParameter> ParametersInternal
