@@ -68,8 +68,8 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
         public Object Corners
         {
             get { return _corners; }
-            // Every set rebuilds the unit-circle corner table, so reading the table never needs a
-            // recount.
+            // Every set rebuilds the unit-circle corner table; readers rebuild it again when the
+            // current count differs from the table length.
             set
             {
                 // Null and fewer than two corners are rejected by throwing; a fractional count is
@@ -148,6 +148,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
             // The minimum of 2 mirrors the setter, because Corners may hold a fanned value whose
             // current value differs.
             int n = Math.Max(2, (int)FannedValueManager.ToDouble(Corners, "Hz"));
+            EnsureCornerPoints(n);
 
             // msDelta accumulates time scaled by frequency, so a lap is 1000 units of intTime
             // regardless of Hz.
@@ -179,6 +180,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
             // frequency and phase.
             double sin = -FannedValueManager.ToDouble(Index, "Hz") * 2 * Math.PI / 360;
             int n = Math.Max(2, (int)FannedValueManager.ToDouble(Corners, "Hz"));
+            EnsureCornerPoints(n);
             double[,] ret = new double[2, dataCount];
             for (int i = 0; i < dataCount; i++)
             {
@@ -224,6 +226,18 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
             // On failure, for example when the corner table is shorter than corners, the origin
             // (0, 0) is returned.
             return new double[2];
+        }
+
+        private void EnsureCornerPoints(int n)
+        {
+            if (_cornerPoints != null && _cornerPoints.Length == n) return;
+            var points = new PointF[n];
+            for (var i = 0; i < n; i++)
+            {
+                double a = (n % 2 == 0 ? 2 * i + 1 : 2 * i) * Math.PI / n;
+                points[i] = new PointF((float)Math.Cos(a), (float)Math.Sin(a));
+            }
+            _cornerPoints = points;
         }
 
         #region ICloneable-Implementierung
