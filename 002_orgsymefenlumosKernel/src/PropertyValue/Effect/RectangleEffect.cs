@@ -64,6 +64,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
                 // Keeps the cycle position in [0,1); phase is in degrees, so 360 equals one full
                 // cycle.
                 x = x % 1;
+                if (x < 0) x += 1;
                 if (x < pulse)
                 {
                     return 0;
