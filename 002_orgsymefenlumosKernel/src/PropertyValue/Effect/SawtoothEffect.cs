@@ -34,9 +34,11 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
         protected override double getNormedEffectValue(double timeInMsRelative)
         {
             var x = timeInMsRelative / 1000.0 + FannedValueManager.ToDouble(Phase, "Hz") / 360d;
-            // A negative time or phase can leave x negative after the modulo; the Limit then
-            // clamps it to 0.
+            // A negative time or phase can leave x negative after the modulo; it is then
+            // wrapped back into the cycle.
             x = x % 1;
+            if (x < 0)
+                x += 1;
             return LumosTools.Limit(x, 0, 1);
         }
 
