@@ -49,7 +49,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
         {            
             double val = 0;
             x = timeInMsRelative / 1000.0 + FannedValueManager.ToDouble(Phase, "Hz") / 360d;
-            x = x % 1;
+            x = ((x % 1) + 1) % 1;
             // The negative factor sets how narrow the bell is; at x = 0 or 1 the exponent is about
             // -5.5, giving roughly 0.004.
             var arg = -21.991148575128552 * Math.Pow(x - 0.5, 2);
