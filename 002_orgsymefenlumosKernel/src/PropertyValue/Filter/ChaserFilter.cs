@@ -566,6 +566,8 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                 g.FillEllipse(pthGrBrush, x, y, squareSize, squareSize);
                 g.FillEllipse(pthGrBrush, x, y, squareSize, squareSize);
                 g.FillEllipse(pthGrBrush, x, y, squareSize, squareSize);
+                pthGrBrush.Dispose();
+                gp.Dispose();
             }
             return result;
         }
