@@ -80,16 +80,16 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
 			// and null is returned.
 			int onTime = LumosTools.Limit(FannedValueManager.ToInt(Duration, "Hz"), 0, Int32.MaxValue);
 			int fadeTime = LumosTools.Limit(FannedValueManager.ToInt(Fadetime, "Hz"), 0, Int32.MaxValue);
-			int percentage;
+			double percentage;
 			Bitmap bmp;
-			long correctedTime;
+			double correctedTime;
             IList<Color> colorList;
 			int pointer2;
 			Color c;
 			if ((onTime != 0) || (fadeTime != 0)) {
-				percentage = onTime / (onTime + fadeTime);
+				percentage = (double)onTime / (onTime + fadeTime);
 				bmp = new Bitmap(iconSize, iconSize);
-				correctedTime = timeInMs / (onTime + fadeTime);
+				correctedTime = (double)timeInMs / (onTime + fadeTime);
 				// A configured list with fewer than two colours is replaced by the default colours
 				// so the preview still shows a change.
 				colorList = ColorItemList.DefaultColors;
@@ -101,11 +101,11 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
 				// step 2, which with 4 colours selects index 2.
 				pointer2 = (int)Math.Abs(correctedTime % (colorList.Count));
 				c = colorList.ElementAtOrDefault(pointer2);
-				long timeDIV = correctedTime % 1;
+				double timeDIV = correctedTime % 1;
 				// The next colour is blended in only in the fade part of a step; the colour wraps
 				// to the first after the last.
 				if (percentage < timeDIV) { //Fade time
-					long pos = (timeDIV - percentage) / (1 - percentage);
+					double pos = (timeDIV - percentage) / (1 - percentage);
 					c = (Color)fader.fade(c, colorList.ElementAtOrDefault((pointer2 + 1) % colorList.Count), pos);
 				}
 
