@@ -90,10 +90,13 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
             {
                 using (Graphics g = Graphics.FromImage(result))
                 {
-                    var img = Image.FromStream(data.ToMS());
-                    // Draws one pixel past each edge to hide a border on scaled images; a missing
-                    // resource leaves the icon blank.
-                    g.DrawImage(img, new Rectangle(-1, -1, iconSize + 1, iconSize + 1));
+                    using (var ms = data.ToMS())
+                    using (var img = Image.FromStream(ms))
+                    {
+                        // Draws one pixel past each edge to hide a border on scaled images; a missing
+                        // resource leaves the icon blank.
+                        g.DrawImage(img, new Rectangle(-1, -1, iconSize + 1, iconSize + 1));
+                    }
                 }
             }
             return result;
