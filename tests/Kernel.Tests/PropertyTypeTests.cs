@@ -5,6 +5,8 @@ using System.Linq;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.PropertyType;
 using org.symefen.lumos.Kernel.PropertyType.Converter;
+using org.symefen.lumos.Kernel.Project;
+using org.symefen.lumos.Kernel.Resource;
 using Xunit;
 
 namespace Kernel.Tests
@@ -144,6 +146,29 @@ namespace Kernel.Tests
             Assert.True(d.CompareTo(new LumosDouble(4)) < 0);
             Assert.Equal(8, (d + 3).GetValueFor(0));
             Assert.Equal(6, (d * 2).GetValueFor(1));
+        }
+
+        [Fact]
+        public void ListSwitchFilterOfACopiedValueStillSwitches()
+        {
+            string ddf = System.IO.Path.Combine(FileDatasourceConstants.ProfilePath, FileDatasourceConstants.USER_DDF_FOLDER, "GoboSwitch.xml");
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(ddf));
+            System.IO.File.WriteAllText(ddf, "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\"><information><model>GoboSwitch</model><vendor>V</vendor></information>"
+                + "<functions><gobowheel dmxchannel=\"0\"><step type=\"open\" caption=\"Open\" mindmx=\"0\" maxdmx=\"63\"/><step type=\"gobo\" caption=\"A\" mindmx=\"64\" maxdmx=\"127\"/>"
+                + "<step type=\"gobo\" caption=\"B\" mindmx=\"128\" maxdmx=\"191\"/></gobowheel></functions></device>");
+            var devices = (DeviceManager)DeviceManager.getInstance();
+            var device = devices.GetDeviceByID((string)KernelFixture.Run("createDevice", devices.AvailableDevices.First(m => m.Model == "GoboSwitch")));
+            var prop = device.Properties.First(p => p.FilterContext != null && p.FilterContext.HasEnumValues);
+            var gobos = prop.FilterContext.EnumValues;
+            var value = prop.getValueInstance();
+            var timestamp = new org.symefen.lumos.Kernel.Scene.RealtimeTimestamp();
+            timestamp.initialize();
+            var filter = new org.symefen.lumos.Kernel.PropertyValue.Filter.ListSwitchFilter { Timestamp = timestamp };
+            value.addValueFilter(filter);
+            filter.Start = gobos[1];
+            // Storing a value into a scene copies it with its filters; the copy switches from Start on.
+            var copy = value.deepClone();
+            Assert.Equal(gobos[1], copy.getPropertyValue(0).Value);
         }
 
         [Theory]

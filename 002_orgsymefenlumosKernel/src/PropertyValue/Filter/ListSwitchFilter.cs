@@ -109,6 +109,8 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                 // A null EnumValues array becomes an empty list, so later code can rely on
                 // enumObjects being non-null once a context is set.
                 this.enumObjects = enumValues.NullToEmpty().ToList().AsReadOnly();
+                Start = start;
+                End = end;
             }
             else
             {
