@@ -166,7 +166,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter {
                 // When the row count is a multiple of Alternate, every column would start at the
                 // same phase and the lit pixels would form solid rows; skipping Alternate - 1
                 // indexes offsets each column by one step.
-                if (result.Columns % Alternate == 0)
+                if (result.Rows % Alternate == 0)
                     count += (uint)(Alternate - 1);
             }
             }
