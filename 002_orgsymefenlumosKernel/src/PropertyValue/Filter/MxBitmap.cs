@@ -490,9 +490,9 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                {
                    IResourceManager rMan = ResourceManager.getInstance();
                    ReadOnlyCollection<LumosDataMetadata> tmp = rMan.allResources(EResourceDataType.Image);
-                   // The list is rebuilt only when the number of image resources differs from the
-                   // cached count.
-                   if(_fileCollection==null||!(_fileCollection.Count == tmp.Count))
+                   // The list is rebuilt only when the image resource names differ from the
+                   // cached names.
+                   if(_fileCollection==null||!_fileCollection.SequenceEqual(tmp.Select(c => c.Name)))
                     _fileCollection = tmp.Select(c => c.Name).ToList();
                }
 
@@ -527,7 +527,13 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                 {
                     // Image.FromStream needs its stream to stay open for the image's lifetime. The
                     // copy is made before the using block disposes the MemoryStream.
-                    Bitmap = ObjectCopier.Clone((Bitmap)System.Drawing.Image.FromStream(ms));
+                    Bitmap oldBitmap = Bitmap;
+                    using (System.Drawing.Image decoded = System.Drawing.Image.FromStream(ms))
+                    {
+                        Bitmap = ObjectCopier.Clone((Bitmap)decoded);
+                    }
+                    if (oldBitmap != null && !ReferenceEquals(oldBitmap, Bitmap))
+                        oldBitmap.Dispose();
 
                     if(Bitmap.Width==1 && Bitmap.Height==1)
                     {
