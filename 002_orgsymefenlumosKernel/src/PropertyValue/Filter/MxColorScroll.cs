@@ -112,11 +112,13 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter {
             // With no list chosen, four built-in colours are used. Clearing scrollColors forces
             // processMatrix to rebuild the frame from them.
             if (ColorList.Equals(IDWrapper.Empty)) {
-                colorlist.Clear();
-                colorlist.Add(Color.Red);
-                colorlist.Add(Color.Green);
-                colorlist.Add(Color.Blue);
-                colorlist.Add(Color.Yellow);
+                lock (colorlist) {
+                    colorlist.Clear();
+                    colorlist.Add(Color.Red);
+                    colorlist.Add(Color.Green);
+                    colorlist.Add(Color.Blue);
+                    colorlist.Add(Color.Yellow);
+                }
 
                 lock (scrollColors) {
                     scrollColors.Clear();
@@ -236,9 +238,9 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter {
 
                 case EMatrixScrollDirection.HORICENTER_OUT:
                 case EMatrixScrollDirection.HORICENTER_IN:
-                    // Half the column count plus two further steps are run. This is enough to
+                    // Half the row count plus two further steps are run. This is enough to
                     // reach the centre from the edges.
-                    half_r = m.Columns / 2;
+                    half_r = m.Rows / 2;
                     for (int i = 0; i <= half_r; i++) {
                         createScroll(m);
                     }
@@ -246,7 +248,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter {
 
                 case EMatrixScrollDirection.VERTICENTER_OUT:
                 case EMatrixScrollDirection.VERTICENTER_IN:
-                    half_r = m.Rows / 2;
+                    half_r = m.Columns / 2;
                     for (int i = 0; i <= half_r; i++) {
                         createScroll(m);
                     }
