@@ -144,16 +144,32 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
         }
 
         /// <summary>
-        /// The clone gets the same effect and fanned-value objects, because the constructor only
-        /// assigns the references. Changing an effect's Phase on the clone therefore changes it on
-        /// this instance as well.
+        /// The clone gets the same fanned-value objects, because the constructor only assigns the
+        /// references. The wave effects are copied, so Phase and Frequency stay per instance.
         /// </summary>
         protected override AbstractMxEffect cloneAbstractMxEffect()
         {
-            return new MxConverter(Speed, RowIntensity, RowIntensityPhase, RowIntensityAmplitude,
-                                   RowColor, RowColorPhase, RowColorAmplitude,
-                                   ColumnIntensity, ColumnIntensityPhase, ColumnIntensityAmplitude,
-                                   ColumnColor, ColumnColorPhase, ColumnColorAmplitude);
+            return new MxConverter(Speed, copyEffect(RowIntensity), RowIntensityPhase, RowIntensityAmplitude,
+                                   copyEffect(RowColor), RowColorPhase, RowColorAmplitude,
+                                   copyEffect(ColumnIntensity), ColumnIntensityPhase, ColumnIntensityAmplitude,
+                                   copyEffect(ColumnColor), ColumnColorPhase, ColumnColorAmplitude);
+        }
+
+        private AbstractFrequentFunctionEffect copyEffect(AbstractFrequentFunctionEffect source)
+        {
+            if (source == null)
+            {
+                return null;
+            }
+            AbstractFrequentFunctionEffect copy = getInstanceOrInternalEffects(source.Name);
+            if (copy == null)
+            {
+                return source;
+            }
+            copy.Amplitude = source.Amplitude;
+            copy.Frequency = source.Frequency;
+            copy.Phase = source.Phase;
+            return copy;
         }
 
         protected override ILumosLog Log
