@@ -111,9 +111,9 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
 					colorArray[i*cliCount + k] = color;
 				}
 			}
-			// The loop runs rest plus one times, so with three colours it overwrites indices 127,
-			// 126 and 125, including the final gradient entry.
-			for (int i = 0; i <= cliRest; i++)
+			// The loop runs rest times, so with three colours it fills indices 127 and 126, after
+			// the final gradient entry.
+			for (int i = 0; i < cliRest; i++)
 			{
 				colorArray[127 - i] = colorList[0];
 			}
@@ -138,8 +138,8 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
 			//start to write
 			_plasma[0, 0] = c1;
 			_plasma[_plasma.GetLength(0) - 1, 0] = c2;
-			_plasma[0, _plasma.GetLength(1) - 1] = c3;
-			_plasma[_plasma.GetLength(0) - 1, _plasma.GetLength(1) - 1] = c4;
+			_plasma[0, _plasma.GetLength(1) - 1] = c4;
+			_plasma[_plasma.GetLength(0) - 1, _plasma.GetLength(1) - 1] = c3;
 
 			// Fills the square by recursive midpoint subdivision, a diamond-square style fractal.
 			calculateGrid(0, 0, _plasma.GetLength(0) - 1, _plasma.GetLength(1) - 1, c1, c2, c3, c4);
