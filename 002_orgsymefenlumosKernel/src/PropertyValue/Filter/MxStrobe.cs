@@ -256,9 +256,9 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                     }
 
                     // Extra step for an even count keeps neighbouring lines offset so a
-                    // checkerboard results rather than stripes. The inner loop walks Rows, yet
-                    // this test uses Columns.
-                    if (Strobed.Columns % 2 == 0) switcher += 1;
+                    // checkerboard results rather than stripes. The inner loop walks Rows, so
+                    // this test uses Rows.
+                    if (Strobed.Rows % 2 == 0) switcher += 1;
                 }
             }
 
