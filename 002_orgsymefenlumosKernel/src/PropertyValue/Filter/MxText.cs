@@ -81,8 +81,13 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                     {
                         // If the font name is rejected, the old font and name are kept and only a
                         // warning is logged.
+                        Font oldFont = _font;
                         _font = new Font(value, TextSize);
                         _fontStyle = value;
+                        if (oldFont != null)
+                        {
+                            oldFont.Dispose();
+                        }
 
                         if (!String.IsNullOrEmpty(Text))
                         {
@@ -113,6 +118,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                 {
                     _mainColor = value;
                     bool foo = true;
+                    Brush oldBrush = _brush;
 
                     // A fan with two values becomes a gradient across the measured text width.
                     // Operator "<" or ">" picks the direction, and a two-character operator makes
@@ -131,7 +137,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                             if (fan.Operator.Length == 0)
                                 foo = true;
                             else if (fan.Operator.Length == 1)
-                                gradient = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.PointF(0.0f, 0.0f), new System.Drawing.PointF(_stringSize.Width, 0.0f),
+                                gradient = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.PointF(0.0f, 0.0f), new System.Drawing.PointF(Math.Max(_stringSize.Width, 1.0f), 0.0f),
                                     FannedValueManager.ToColor(fan.FanningValues[(fan.Operator.Equals("<") ? 1 : 0)]),
                                     FannedValueManager.ToColor(fan.FanningValues[(fan.Operator.Equals(">") ? 1 : 0)]));
                             else if (fan.Operator.Length == 2)
@@ -139,7 +145,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                                 // The gradient spans the text size measured at the moment the
                                 // colour is set. Later changes to text, size or font do not
                                 // rebuild it, so MainColor may need setting again afterwards.
-                                gradient = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.RectangleF(0.0f, 0.0f, _stringSize.Width, _stringSize.Height),
+                                gradient = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.RectangleF(0.0f, 0.0f, Math.Max(_stringSize.Width, 1.0f), Math.Max(_stringSize.Height, 1.0f)),
                                     Color.Black, Color.Black, System.Drawing.Drawing2D.LinearGradientMode.Horizontal);
 
                                 System.Drawing.Drawing2D.ColorBlend blend = new System.Drawing.Drawing2D.ColorBlend();
@@ -162,6 +168,10 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                     if(foo)
                     {
                         _brush = new SolidBrush(FannedValueManager.ToColor(_mainColor));
+                    }
+                    if (oldBrush != null && oldBrush != _brush)
+                    {
+                        oldBrush.Dispose();
                     }
                     Bitmap = GetBitmapFromText();
                 }
@@ -189,24 +199,34 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                 // known.
                 if (value > 0 && (value != _textSize))
                 {
+                    Font font = _font;
                     try
                     {
                         if (!String.IsNullOrEmpty(FontStyle))
                         {
-                            _font = new Font(FontStyle, value);
+                            font = new Font(FontStyle, value);
                         }
 
-                        _textSize = value;
-
-                        if (!String.IsNullOrEmpty(Text) && _font != null)
+                        if (!String.IsNullOrEmpty(Text) && font != null)
                         {
-                            _stringSize = MeasureStringSize(Text, _font);
+                            _stringSize = MeasureStringSize(Text, font);
                         }
+
+                        if (_font != null && _font != font)
+                        {
+                            _font.Dispose();
+                        }
+                        _font = font;
+                        _textSize = value;
 
                         Bitmap = GetBitmapFromText();
                     }
                     catch (Exception e)
                     {
+                        if (font != null && font != _font)
+                        {
+                            font.Dispose();
+                        }
                         log.Warn("Exception when setting TextSize: {0}", e, e.Message);
                     }
                 }
@@ -309,6 +329,8 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                 if (family.IsStyleAvailable(System.Drawing.FontStyle.Regular))
                     res.Add(family.Name);
             }
+
+            collection.Dispose();
 
             return res.ToArray();
         }
