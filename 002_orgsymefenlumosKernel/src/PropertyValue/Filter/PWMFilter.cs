@@ -595,9 +595,10 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                             break;
                     }
 
-                    gfx.FillRectangle(new SolidBrush(Color.FromArgb(255, (int)(value.Value * 255), (int)(value.Value * 255), (int)(value.Value * 255))),
-                        i * iconSize / (float)12, 0,
-                        iconSize / (float)12, iconSize);
+                    using(var brush = new SolidBrush(Color.FromArgb(255, (int)(value.Value * 255), (int)(value.Value * 255), (int)(value.Value * 255))))
+                        gfx.FillRectangle(brush,
+                            i * iconSize / (float)12, 0,
+                            iconSize / (float)12, iconSize);
                 }
             }
 
