@@ -197,6 +197,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                         if (modulo < lastModulo)
                         {
                             timeBackup = timeInMs;
+                            modulo = 0;
                             // On the very first draw there is no previous target, so the fade
                             // starts from the incoming value.
                             valueBackup = valueNext == null ? input.Value : valueNext;
