@@ -98,7 +98,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
 			{
 				// This wraps past the last ring. For example, with 5 rings, size 2, offset 1 and
 				// position 3, rings 4 and 0 are lit.
-				var ring = ( i + offset + this.position ) % work.Rings;
+				var ring = ( i + offset + this.position ).Mod( work.Rings );
 				// The colour index depends only on position, so every ring in the band gets the
 				// same colour within one frame.
 				var curcol = ( this.position + startPos ) % colors.Length;
@@ -360,13 +360,16 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
 			// forces processRadix to rebuild on the next frame.
 			if( ColorList.Equals( IDWrapper.Empty ) )
 			{
-				colorlist.Clear();
-				colorlist.Add( Color.Red );
-				colorlist.Add( Color.Green );
-				colorlist.Add( Color.Blue );
-				colorlist.Add( Color.Yellow );
-				lock( this.scrollColors )
-					this.scrollColors.Clear();
+				lock( this.colorlist )
+				{
+					colorlist.Clear();
+					colorlist.Add( Color.Red );
+					colorlist.Add( Color.Green );
+					colorlist.Add( Color.Blue );
+					colorlist.Add( Color.Yellow );
+					lock( this.scrollColors )
+						this.scrollColors.Clear();
+				}
 			}
 			else
 			{
@@ -614,7 +617,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
 
 						// The newly entering points at the end of the list all receive the current
 						// colour.
-						for( int i = 0; i < size; i++ )
+						for( int i = 0; i < Math.Min( size, pointlist.Count ); i++ )
 						{
 							var curnumber = ( this.position + startPos ).Mod( this.scrollColors.Count );
 							this._workRadix[pointlist[pointlist.Count - 1 - i]] = this.scrollColors[curnumber];
