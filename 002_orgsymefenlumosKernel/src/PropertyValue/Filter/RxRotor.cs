@@ -94,6 +94,11 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
 			// One colour per ring from the fanned value. Non-colour entries are dropped, so colors
 			// may be shorter than Rings.
 			Color[] colors = RotorColor.FillObjectArrays(input.Rings).Select(c => c.TryConvertToColor(true)).NotNull().ToArray();
+			if (colors.Length == 0)
+			{
+				output = input;
+				return true;
+			}
 
 			int innerSegments = input[1];
 			double innerAngle = 360d / innerSegments;
