@@ -233,9 +233,10 @@ namespace org.symefen.lumos.Kernel.PropertyValue
 
 	    IOutputValue IOutputValue.clone()
 		{
-			// Unlike the other copies, this clone is returned unwrapped and so reports the
-			// member's own property.
-			return ((IOutputValue)member).clone();
+			// Like the other copies, this clone is wrapped again so it keeps reporting the
+			// group property and group.
+			IOutputValue c = ((IOutputValue)member).clone();
+			return c is IPropertyValue v ? new GroupPropertyValueWrapper(v, ParentGroup, property) : c;
 		}
 
 	    /// <summary>
