@@ -106,9 +106,11 @@ namespace org.symefen.lumos.Kernel.PropertyValue
                              || value is IFannedValueContainer)
                             && FannedValueManager.getInstance().canConvertToValueInstance(value))
                         {
-                            // On this path parameterValue and fannedParameterValue are left as
-                            // they were. Since the getter checks fannedValue first, it wins.
+                            // On this path parameterValue and fannedParameterValue are cleared,
+                            // so fannedValue is the active source.
                             fannedValue = FannedValueManager.getInstance().convertToValueInstance(value);
+                            parameterValue = null;
+                            fannedParameterValue = null;
                             return;
                         }
                         var v = value as string;
@@ -118,6 +120,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue
                             // type value unchanged underneath.
                             parameterValue = v;
                             fannedValue = null;
+                            fannedParameterValue = null;
                             return;
                         }
                         if (value is FannedParameter)
