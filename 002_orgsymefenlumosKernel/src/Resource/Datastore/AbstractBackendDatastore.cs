@@ -157,6 +157,10 @@ namespace org.symefen.lumos.Kernel.Resource.Datastore {
           var remove = projectResources[relativePath];
           lock (remove) {
             projectResources.Remove(relativePath);
+            if (remove.Handle != null) {
+              remove.Handle.Dispose();
+              remove.Handle = null;
+            }
             // Saving an empty reference under a path is how a resource's stored bytes and its temp
             // file are let go.
             saveResource(EResourceType.REFERENCE, new LumosResource(relativePath, new byte[0]));
