@@ -56,8 +56,20 @@ namespace Kernel.Tests
 
             string saved = (string)Run("saveProject", "Kernel");
             using (var zip = new ZipFile(TempFile(saved)))
+            {
                 Assert.Superset(new HashSet<string> { "Project.xml", "checksum.sfv", "SceneLists.xml", "Devices.xml", "Executors.xml", "Timecodes.xml", "Graphs.xml" },
                     new HashSet<string>(zip.Cast<ZipEntry>().Select(e => e.Name)));
+                // The stored checksum covers exactly the bytes of the file.
+                var crc = new ICSharpCode.SharpZipLib.Checksum.Crc32();
+                crc.Update(0xDEAD);
+                using (var xml = new MemoryStream())
+                {
+                    zip.GetInputStream(zip.GetEntry("Project.xml")).CopyTo(xml);
+                    crc.Update(xml.ToArray());
+                }
+                Assert.Contains("Project.xml " + crc.Value.ToString("X") + Environment.NewLine,
+                    new StreamReader(zip.GetInputStream(zip.GetEntry("checksum.sfv"))).ReadToEnd());
+            }
             Assert.True((bool)Run("newProject", "Kernel"));
             Assert.Null(SceneListManager.getInstance().GetSceneListByID(list));
             Assert.True((bool)Run("loadProject", "Kernel", saved));

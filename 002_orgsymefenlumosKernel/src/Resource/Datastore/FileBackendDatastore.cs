@@ -170,9 +170,10 @@ namespace org.symefen.lumos.Kernel.Resource.Datastore {
                 foreach (LumosDataMetadata r in result) {
                     LumosResourceMetadata n = null;
                     bool isManagedTree;
-                    if (!_isManagedTreeCache.TryGetValue(relativePath, out isManagedTree)) {
-                        isManagedTree = fau.IsManagedTree(Path.Combine(relativePath, r.Name));
-                        _isManagedTreeCache[relativePath] = isManagedTree;
+                    string resourcePath = Path.Combine(relativePath, r.Name);
+                    if (!_isManagedTreeCache.TryGetValue(resourcePath, out isManagedTree)) {
+                        isManagedTree = fau.IsManagedTree(resourcePath);
+                        _isManagedTreeCache[resourcePath] = isManagedTree;
                     }
                     if (isManagedTree) n = new LumosResourceMetadata(r.Name, ELumosResourceType.MANAGED_TREE);
                     else n = new LumosResourceMetadata(r.Name, ELumosResourceType.GENERIC_BYTE_ARRAY);
@@ -507,6 +508,7 @@ namespace org.symefen.lumos.Kernel.Resource.Datastore {
             tmppath = Path.Combine(localAppData, tmppath);
 
             FileStream tmpFileStream = System.IO.File.Open(tmppath, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite);
+            try {
             var projStream = new ZipOutputStream(tmpFileStream) {
                 IsStreamOwner = false,
             };
@@ -598,6 +600,10 @@ namespace org.symefen.lumos.Kernel.Resource.Datastore {
             tmpFileStream.Position = 0;
 
             return tmpFileStream;
+            } catch {
+                tmpFileStream.Dispose();
+                throw;
+            }
         }
 
         private long CopyStreamToZipStream(string relativePath, Stream r, ZipOutputStream s, LumosIOContext context) {
@@ -613,7 +619,7 @@ namespace org.symefen.lumos.Kernel.Resource.Datastore {
                     int val = (int)(r.Position * 100 / r.Length);
                     context.ActualProgress = val + "%";
                     s.Write(buffer, 0, size);
-                    checksum.Update(buffer);
+                    checksum.Update(new ArraySegment<byte>(buffer, 0, size));
                 } while ((size = r.Read(buffer, 0, buffer.Length)) > 0);
             }
             return checksum.Value;
@@ -666,7 +672,7 @@ namespace org.symefen.lumos.Kernel.Resource.Datastore {
                         context.ActualMessage = "Extracting " + Path.GetFileName(newName);
                         while ((size = input.Read(data, 0, data.Length)) > 0) {
                             output.Write(data, 0, size);
-                            curChecksum.Update(data);
+                            curChecksum.Update(new ArraySegment<byte>(data, 0, size));
                             int val = (int)(output.Position * 100 / e.Size);
                             context.ActualProgress = val + "%";
                         }
