@@ -62,9 +62,9 @@ namespace org.symefen.lumos.Kernel.Resource.Filter {
           string vendor = DDFTools.ReadDDFVendorFromDDF(strData);
           string model = DDFTools.ReadDDFModelFromDDF(strData);
           string mode = DDFTools.ReadDDFModeFromDDF(strData);
-          // Even when all three parts are missing the key is "##", which is not whitespace, so
-          // such files are all grouped together as one.
-          currHash = vendor + "#" + model + "#" + mode;
+          // When all three parts are missing no key is made, so such files stay in the list.
+          if (!(string.IsNullOrWhiteSpace(vendor) && string.IsNullOrWhiteSpace(model) && string.IsNullOrWhiteSpace(mode)))
+            currHash = vendor + "#" + model + "#" + mode;
         } catch (Exception ex) {
           log.Debug("Can't read DDF", ex);
         }
