@@ -200,12 +200,12 @@ namespace org.symefen.lumos.Kernel.Resource
         {
             // Checks only the flat list. Errors still nested in a root that has not been popped
             // are not counted.
-            get { return Errors.Any(c => c.HasErrorsWithType(EErrorType.ERROR)); }
+            get { lock (ioErrors) { return Errors.Any(c => c.HasErrorsWithType(EErrorType.ERROR)); } }
         }
 
         public bool HasWarnings
         {
-            get { return Errors.Any(c => c.HasErrorsWithType(EErrorType.WARNING)); }
+            get { lock (ioErrors) { return Errors.Any(c => c.HasErrorsWithType(EErrorType.WARNING)); } }
         }
 
         public void AddTodo(ProjectToDo todo)
@@ -314,15 +314,18 @@ namespace org.symefen.lumos.Kernel.Resource
 
         public void SetMessageAndProgress(String message, String progress)
         {
-            bool br = setMessage(message);
-            // The non-short-circuit |= makes sure the progress is always applied. Example: the
-            // message changes and the progress stays "". setMessage returns true and setProgress
-            // returns false, so both events still fire.
-            br |= setProgress(progress);
-            if (br)
+            lock (this)
             {
-                OnContextChanged("ActualMessage", ActualMessage);
-                OnContextChanged("ActualProgress", ActualProgress);
+                bool br = setMessage(message);
+                // The non-short-circuit |= makes sure the progress is always applied. Example: the
+                // message changes and the progress stays "". setMessage returns true and setProgress
+                // returns false, so both events still fire.
+                br |= setProgress(progress);
+                if (br)
+                {
+                    OnContextChanged("ActualMessage", ActualMessage);
+                    OnContextChanged("ActualProgress", ActualProgress);
+                }
             }
         }
 
