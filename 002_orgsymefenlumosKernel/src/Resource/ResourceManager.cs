@@ -378,10 +378,11 @@ namespace org.symefen.lumos.Kernel.Resource
         void IManager.shutdown()
         {
             // Shutdown runs roughly in reverse of initialize: the datastore first, then the naming
-            // mappings, then the base manager.
+            // mappings and the assembly listener, then the base manager.
             LocalDatastore.shutdown();
             NamingManager.getInstance().deregisterMapping("Resource");
             NamingManager.getInstance().deregisterMapping("ResourceManager");
+            AssemblyManager.getInstance().deregisterAssemblyListener(this);
             shutdownManager();
         }
 
