@@ -39,6 +39,7 @@ namespace org.symefen.lumos.Kernel.Run {
         {
             if (!menuProviders.Contains(provider))
             {
+                var chosen = actualMenuIndex.Where(e => e.Value >= 0).ToDictionary(e => e.Key, e => menuProviders[e.Value]);
                 menuProviders.Add(provider);
                 // Sorts by SortIndex descending, then by MenuDescriptor ordinal, so the numbers
                 // shown in the menu follow this order and shift when a provider is added.
@@ -50,6 +51,7 @@ namespace org.symefen.lumos.Kernel.Run {
                             : string.Compare(c.MenuDescriptor, d.MenuDescriptor, StringComparison.Ordinal);
                     }
                 );
+                foreach (var e in chosen) actualMenuIndex[e.Key] = menuProviders.IndexOf(e.Value);
             }
         }
         /// <summary>
@@ -58,7 +60,9 @@ namespace org.symefen.lumos.Kernel.Run {
         /// <param name="provider"></param>
         public void deregisterConsoleMenuProvider(IConsoleMenuProvider provider)
         {
+            var chosen = actualMenuIndex.Where(e => e.Value >= 0).ToDictionary(e => e.Key, e => menuProviders[e.Value]);
             menuProviders.Remove(provider);
+            foreach (var e in chosen) actualMenuIndex[e.Key] = menuProviders.IndexOf(e.Value);
         }
 
         /// <summary>
@@ -143,8 +147,8 @@ namespace org.symefen.lumos.Kernel.Run {
             if (actualMenuIndex.ContainsKey(sessionID))
             {
                 int idx = actualMenuIndex[sessionID];
-                // Reads the provider by the stored index, which can point to a different or
-                // missing provider after one is deregistered.
+                // Reads the provider by the stored index, which is kept in step with the list
+                // when providers are registered or deregistered.
                 if (idx > -1) return menuProviders[idx].getPwd(sessionID);
             }
             return string.Empty;
