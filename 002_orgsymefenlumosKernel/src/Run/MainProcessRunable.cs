@@ -172,7 +172,7 @@ namespace org.symefen.lumos.Kernel.Run
         /// Process all actions. Actions are processed by their priorities in dereasing sequence.
         /// Remove all actions which return false from queue.
         /// </summary>
-        /// <returns>Returns true as long as at least one action remains in the queue.</returns>
+        /// <returns>Returns true as long as at least one action remains in the queue or the kernel starts or runs.</returns>
         private bool processActions(RunContext ctx)
         {
             // Retried every cycle until the settings manager is initialized.
@@ -242,7 +242,9 @@ namespace org.symefen.lumos.Kernel.Run
                 if (timeOut > 2)
                     System.Threading.Thread.Sleep(timeOut);
 
-                return this.actions.Count > 0;
+                // The thread can't be started a second time, so while the kernel starts or runs it
+                // stays alive with no action, for actions registered later.
+                return this.actions.Count > 0 || KernelRunManager.getInstance().KernelStartupOrRunning;
             }
         }
 
