@@ -356,6 +356,8 @@ namespace org.symefen.lumos.Kernel.Scene
                     entry.EntryContainer = this;
 
                 assignEntryIndexes();
+                OnEntryContainerChanged();
+                OnPropertyChanged(new PropertyChangedEventArgs("GUISceneEntrys"));
                 return true;
             }
         }
@@ -520,6 +522,8 @@ namespace org.symefen.lumos.Kernel.Scene
             if (!item.hasValue<string>("Name")) throw ItemLoadException.UnableToLoad("Name", "AbstractEntryContainer");
 
             SuspendEntryChangedEvent();
+            try
+            {
 
             Name = item.getValue<string>("Name");
 
@@ -533,6 +537,8 @@ namespace org.symefen.lumos.Kernel.Scene
                 List<ISceneEntry> entries = new List<ISceneEntry>();
                 IOError entriesError = null;
                 context.PushContext(this);
+                try
+                {
                 foreach (var entryItem in item.GetChildren("Entry"))
                 {
                     if (!entryItem.hasValue<string>("ID")) throw ItemLoadException.UnableToLoadIn("ID", "Entry", "AbstractEntryContainer");
@@ -561,13 +567,21 @@ namespace org.symefen.lumos.Kernel.Scene
                         }
                     }
                 }
-                context.PopContext();
+                }
+                finally
+                {
+                    context.PopContext();
+                }
 
                 addSceneEntrys(entries);
                 if (entriesError != null) context.PushIOError(entriesError);
             }
 
-            ResumeEntryChangedEvent();
+            }
+            finally
+            {
+                ResumeEntryChangedEvent();
+            }
             if (context.ResetDirty) Dirty = false;
         }
 
