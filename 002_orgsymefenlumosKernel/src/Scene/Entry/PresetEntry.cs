@@ -193,7 +193,10 @@ namespace org.symefen.lumos.Kernel.Scene.Entry
             // The restriction list is copied separately, since setting DeviceGroup above overwrote
             // it with the group's IDs.
             clone.deviceIDs.Clear();
-            clone.deviceIDs.AddRange(this.deviceIDs);
+            lock (this.deviceIDs)
+            {
+                clone.deviceIDs.AddRange(this.deviceIDs);
+            }
             return clone;
         }
 
