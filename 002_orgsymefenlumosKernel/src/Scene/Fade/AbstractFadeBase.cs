@@ -301,6 +301,7 @@ namespace org.symefen.lumos.Kernel.Scene.Fade
             FadeChanged = null;
             FadeFinished = null;
             FadeStarted = null;
+            FadeAborted = null;
         }
     }
 }
