@@ -97,13 +97,12 @@ namespace org.symefen.lumos.Kernel.Scene.Fade
             {
                 lock (this.outputValueList)
                 {
-                    // Only a fade in rebuilds the active list; a fade out restarts the outputs but
-                    // keeps the list it already has.
-                    if (this.FadeIn) this.outputValueList.Clear();
+                    // Every start rebuilds the active list, so all restarted outputs are driven.
+                    this.outputValueList.Clear();
                     foreach (var pair in this.outputValueDict)
                     {
                         IOutputValue v = pair.Value;
-                        if (this.FadeIn) this.outputValueList.Add(v);
+                        this.outputValueList.Add(v);
                         v.start(this.Context, this.Register.Timestamp, (ulong)this.SceneOffset);
                     }
                 }
@@ -225,9 +224,11 @@ namespace org.symefen.lumos.Kernel.Scene.Fade
         /// <param name="fadeDown">The fade down.</param>
         public override void updateFadeDown(long fadeDown)
         {
-            // Unlike the other updates this loop takes no lock on the dictionary.
-            foreach (KeyValuePair<DevicePropertyID, IOutputValue> pair in this.outputValueDict)
-                pair.Value.FadeDownTime = fadeDown;
+            lock (this.outputValueDict)
+            {
+                foreach (KeyValuePair<DevicePropertyID, IOutputValue> pair in this.outputValueDict)
+                    pair.Value.FadeDownTime = fadeDown;
+            }
         }
 
         /// <summary>
