@@ -58,7 +58,7 @@ namespace org.symefen.lumos.Kernel.Scene.Fade
 
         protected override AbstractFadeDecorator cloneInternal()
         {
-            return new StompFade();
+            return new StompFade() { Stomping = this.Stomping };
         }
 
         protected override double triggerFade(out bool deregister)
