@@ -108,8 +108,8 @@ namespace org.symefen.lumos.Kernel.Scene.Fanning
         }
 
         public override int GetHashCode() {
-            // The hash combines the operators and the values, in line with the checks in Equals.
-            return LumosTools.CalculateHash(LumosTools.Implode(Operators), ToObjectArray());
+            // The hash combines the operators and the number of values, in line with the checks in Equals.
+            return LumosTools.Implode(Operators).GetHashCode() * 31 + ToObjectArray().Length;
         }
 
     }
