@@ -156,14 +156,15 @@ namespace org.symefen.lumos.Kernel.Scene.Fanning.Parameter
             // cache key, e.g. handler "Foo" and input "foo1" give "Foo1".
             name = $"{parameterName}{name.Remove(0, parameterName.Length)}";
             IParameter instance;
+            lock (this.registeredParameterInstance)
+            {
             if (registeredParameterInstance.TryGetValue(name, out instance)) return instance;
 
             if (!create) return null;
-            // The handler is looked up a second time by dictionary key, which must be a
-            // case-insensitive prefix of the parameter name found above.
+            // The handler is looked up a second time, by the parameter name found above.
             KeyValuePair<string, IParameterHandler> handler =
                 registeredParameterHandler.FirstOrDefault(
-                    p => parameterName.StartsWith(p.Key, StringComparison.InvariantCultureIgnoreCase));
+                    p => string.Equals(p.Value.ParameterName, parameterName, StringComparison.InvariantCultureIgnoreCase));
             // FirstOrDefault yields a default pair when nothing matches, so comparing against the
             // default detects the miss.
             if (!handler.Equals(default(KeyValuePair<string, IParameterHandler>)))
@@ -174,6 +175,7 @@ namespace org.symefen.lumos.Kernel.Scene.Fanning.Parameter
             }
 
             return null;
+            }
         }
 
         /// <summary>
