@@ -82,17 +82,21 @@ namespace org.symefen.lumos.Kernel.Scene
                 case EBeatTriggerStyle.Static:
                     break;
                 case EBeatTriggerStyle.Hold:
-                    _beatTimestampDelta += (long)(1e+7 * RealTimestampFactor);
+                    Interlocked.Add(ref _beatTimestampDelta, (long)(1e+7 * RealTimestampFactor));
                     break;
                 case EBeatTriggerStyle.Fade:
-                    if (_beatTask == null || _beatTask.IsCompleted)
+                    lock (_beatLock)
                     {
-                        _taskToDoTime = 1000;
-                        _beatTask = Task.Factory.StartNew(FadeBeatDelta);
-                    }
-                    else
-                    {
-                        _taskToDoTime += 1000;
+                        if (!_beatRunning)
+                        {
+                            _taskToDoTime = 1000;
+                            _beatRunning = true;
+                            _beatTask = Task.Factory.StartNew(FadeBeatDelta);
+                        }
+                        else
+                        {
+                            _taskToDoTime += 1000;
+                        }
                     }
                     break;
             }
@@ -101,13 +105,19 @@ namespace org.symefen.lumos.Kernel.Scene
         Task _beatTask;
         int _taskToDoTime;
         long _beatTimestampDelta;
+        readonly object _beatLock = new object();
+        bool _beatRunning;
 
         private void FadeBeatDelta()
         {
-            while (_taskToDoTime > 0)
+            while (true)
             {
+                lock (_beatLock)
+                {
+                    if (_taskToDoTime <= 0) { _beatRunning = false; break; }
+                    _taskToDoTime -= 50;
+                }
                 Interlocked.Add(ref _beatTimestampDelta, (long)(500000d * RealTimestampFactor));
-                _taskToDoTime -= 50;
                 Thread.Sleep(10);
             }
         }
@@ -204,13 +214,13 @@ namespace org.symefen.lumos.Kernel.Scene
         {
             get
             {
-                return _beatTimestampDelta;
+                return Interlocked.Read(ref _beatTimestampDelta) / 10000;
             }
         }
 
         public RealtimeTimestamp @add(long delta)
         {
-            return new RealtimeTimestamp(timestamp + delta);
+            return new RealtimeTimestamp(Timestamp100Nanoseconds + delta);
         }
 
         public bool Stopped
