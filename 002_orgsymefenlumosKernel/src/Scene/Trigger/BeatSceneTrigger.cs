@@ -41,6 +41,7 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger
             {
                 // The base Parent is set before the listener is wired, because setupBeatListener
                 // reads Parent to find the beat source.
+                if (base.Parent != null) base.Parent.PropertyChanged -= Parent_PropertyChanged;
                 base.Parent = value;
                 setupBeatListener();
             }
