@@ -92,6 +92,26 @@ namespace Kernel.Tests
         }
 
         [Fact]
+        public void DeletingTheNextSceneKeepsTheCurrentOne()
+        {
+            string group = Patch(out _, out var dimmer);
+            string id = (string)Run("createScenelist");
+            InsertScene(group, id, 0, 20, "manual", "1");
+            InsertScene(group, id, 1, 40, "manual", "1");
+            InsertScene(group, id, 2, 60, "manual", "1");
+            var list = SceneListManager.getInstance().GetSceneListByID(id);
+
+            Run("goScenelist", id);
+            Assert.True(Until(() => list.Index == 0 && Dim(dimmer) == 20));
+            Run("deleteSceneFromScenelist", id, list[1].ID);
+            Assert.Equal(0, list.Index);
+            Assert.Equal(1, list.NextIndex);
+            Run("goScenelist", id);
+            Assert.True(Until(() => list.Index == 1 && Dim(dimmer) == 60), "go plays the scene after the deleted one");
+            Run("stopScenelist", id);
+        }
+
+        [Fact]
         public void SceneFadesInOverItsFadeTime()
         {
             string group = Patch(out _, out var dimmer);

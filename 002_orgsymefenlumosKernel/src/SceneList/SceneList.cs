@@ -666,7 +666,8 @@ namespace org.symefen.lumos.Kernel.SceneList
                     }
                     else if (NextIndex == i)
                     {
-                        setNewIndex(i);
+                        int next = getNextIndex(Index);
+                        setNextIndex(next, next >= 0 ? ESceneListIndexState.VALID : ESceneListIndexState.FINISHED);
                     }
 
                     assignSceneIndexes();
@@ -1489,9 +1490,10 @@ namespace org.symefen.lumos.Kernel.SceneList
 
         private void register_FadeChanged(object sender, SceneFadeArgs e)
         {
-            if (releaseFadeable != null)
+            MixerFadeDecorator fadeable = releaseFadeable;
+            if (fadeable != null)
             {
-                long time = releaseFadeable.FadeTime;
+                long time = fadeable.FadeTime;
                 time = (long)(time / FadeFactor * (1 - (e.Percent / 100)));
                 FadeChangedMessage msg = new FadeChangedMessage(e.Percent, time, 0, time, ID, Int32.MinValue);
                 msg.Type = EFadeType.RELEASE;
@@ -2497,7 +2499,7 @@ namespace org.symefen.lumos.Kernel.SceneList
             if (parameter.Name.EqualsIgnoreCase(SceneListParameter.PARA_SCENELIST_NUMBER, true))
             {
                 uint? v = value.TryConvertToUInt32();
-                if (v != null)
+                if (v != null && testParameter(parameter, v.Value))
                 {
                     Number = v.Value;
                     return true;
