@@ -230,7 +230,12 @@ namespace org.symefen.lumos.Kernel.SceneList
 
         public IFannedValue DefaultFadeDownTime
         {
-            get { return _defaultFadeDownTime; }
+            get
+            {
+                if (_defaultFadeDownTime == null && _defaultFadeDownTimeInternal != null)
+                    _defaultFadeDownTime = FannedValueManager.getInstance().getValueInstance(_defaultFadeDownTimeInternal.Operator, _defaultFadeDownTimeInternal.FanningValues);
+                return _defaultFadeDownTime;
+            }
             private set
             {
                 _defaultFadeDownTime = value;
@@ -300,7 +305,12 @@ namespace org.symefen.lumos.Kernel.SceneList
 
         public IFannedValue DefaultDelayDownTime
         {
-            get { return _defaultDelayDownTime; }
+            get
+            {
+                if (_defaultDelayDownTime == null && _defaultDelayDownTimeInternal != null)
+                    _defaultDelayDownTime = FannedValueManager.getInstance().getValueInstance(_defaultDelayDownTimeInternal.Operator, _defaultDelayDownTimeInternal.FanningValues);
+                return _defaultDelayDownTime;
+            }
             private set
             {
                 _defaultDelayDownTime = value;
@@ -661,7 +671,7 @@ namespace org.symefen.lumos.Kernel.SceneList
                 parameters.AddRange(defaultWithSource("DefaultFadeTime", SceneListParameter.SCENE_FADE_TIME, typeof(NumericFannedValue), defaultCategory, EGenericParameterOptions.Writable, false, null));
                 parameters.AddRange(defaultWithSource("DefaultFadeDownTime", SceneListParameter.SCENE_FADE_DOWN_TIME,typeof(NumericFannedValue), defaultCategory, EGenericParameterOptions.Writable, true, null));
                 parameters.AddRange(defaultWithSource("DefaultName", SceneListParameter.SCENE_NAME, typeof(string), defaultCategory));
-                parameters.AddRange(defaultWithSource("DefaultTakeFades", SceneListParameter.SCENE_TAKE_FADES, typeof(string), defaultCategory));
+                parameters.AddRange(defaultWithSource("DefaultTakeFades", SceneListParameter.SCENE_TAKE_FADES, typeof(bool), defaultCategory));
                 parameters.AddRange(defaultWithSource("DefaultTrigger", SceneListParameter.SCENE_TRIGGER, typeof(string), defaultCategory, EGenericParameterOptions.Element | EGenericParameterOptions.Writable, false, SceneTriggerManager.getInstance().RegisteredExpressions.Select(c => c.Name).ToArray()));
                 parameters.Add(new SceneListParameter("DefaultTriggerValue", SceneListParameter.SCENE_TRIGGER_VALUE,typeof (string), defaultCategory));
 
