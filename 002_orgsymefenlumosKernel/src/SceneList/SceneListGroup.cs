@@ -207,7 +207,7 @@ namespace org.symefen.lumos.Kernel.SceneList
             else if (smessage.Type == ScenelistChangedMessage.EChangeType.CUELIST_REMOVED)
             {
                 ISceneList scenelist = sm.GetSceneListByID(smessage.ScenelistID);
-                if (!scenelistMeetsRequirements(scenelist))
+                if (scenelist != null && !scenelistMeetsRequirements(scenelist))
                     removeSceneList(scenelist);
             }
         }
@@ -877,6 +877,13 @@ namespace org.symefen.lumos.Kernel.SceneList
         protected override void DisposeHook(bool disposing)
         {
             base.DisposeHook(disposing);
+            if (_intelligentSettings.Type != ESceneListIntelligent.NO)
+            {
+                sm.SceneListAdded -= SM_SceneListAdded;
+                sm.SceneListRemoved -= SM_SceneListRemoved;
+                sm.SceneLists.ForEach(scene => scene.PropertyChanged -= SceneList_PropertyChanged, false);
+                sm.SceneLists.ForEach(scene => scene.ScenelistChanged -= SceneList_ScenelistChanged, false);
+            }
             // Unhook from every member before clearing so disposed groups never react to lists
             // that live on.
             SceneLists.ForEach(c => AssignEvents(c, false), false);
