@@ -80,7 +80,7 @@ namespace org.symefen.lumos.Kernel.SceneList.ValuesStack
                         if (!old & value)
                             goToNontracking(Index, -1, false, EGotoOptions.NONE, TimeIn100NsFade, null, null);
                         else if (old & !value)
-                            goToForward(Index - 1, -1, EGotoOptions.NONE, TimeIn100NsFade, null, null);
+                            goToForward(Index, -1, EGotoOptions.NONE, TimeIn100NsFade, null, null);
                     }
                 }
             }
@@ -116,10 +116,13 @@ namespace org.symefen.lumos.Kernel.SceneList.ValuesStack
         }
         public void setTriggerMetadataForAutoprepare(Int32 index, TriggerMetadata? meta)
         {
-            if (!meta.HasValue)
-                _triggerMetadatas.Remove(index);
-            else
-                _triggerMetadatas[index] = meta.Value;
+            lock (locker)
+            {
+                if (!meta.HasValue)
+                    _triggerMetadatas.Remove(index);
+                else
+                    _triggerMetadatas[index] = meta.Value;
+            }
         }
         #region Fade
 
