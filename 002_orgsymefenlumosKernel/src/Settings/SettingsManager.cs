@@ -440,8 +440,8 @@ namespace org.symefen.lumos.Kernel.Settings {
         #region DefaultConfigurations
         public IEnumerable<IDefaultConfiguration> ApplicationDefaultConfigurations {
             // Snapshots are returned, so callers can enumerate while configs are being added. This
-            // application snapshot is taken without the dictionary lock.
-            get { return _applicationDefaultConfigurations.Values.ToList().AsReadOnly(); }
+            // application snapshot is taken under the dictionary lock.
+            get { lock (_applicationDefaultConfigurations) { return _applicationDefaultConfigurations.Values.ToList().AsReadOnly(); } }
         }
         public IEnumerable<IDefaultConfiguration> ProjectDefaultConfigurations {
             get { return _projectDefaultConfigurations.ToList().AsReadOnly(); }
