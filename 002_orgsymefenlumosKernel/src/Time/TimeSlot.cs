@@ -56,7 +56,10 @@ namespace org.symefen.lumos.Kernel.Time
         /// </summary>
         public void initialize()
         {
-            this.incTimestamp = null;
+            lock (incTimestampLocker)
+            {
+                this.incTimestamp = null;
+            }
         }
 
         private void incrementTimestamp() 
