@@ -88,8 +88,8 @@ namespace org.symefen.lumos.Kernel.Timecode
 
         public override void processStart()
         {
-            // Throws when no cue list is set.
-            SceneList.go();
+            // Does nothing when no cue list is set.
+            SceneList?.go();
         }
 
         public override void proccessNextFrame(Int64 tick)
@@ -100,7 +100,7 @@ namespace org.symefen.lumos.Kernel.Timecode
         public override void processStop()
         {
             // The argument is passed through to the cue list's stop.
-            SceneList.stop(true);
+            SceneList?.stop(true);
         }
 
         public override void saveToManagedTree(ManagedTreeItem item, LumosIOContext context)
