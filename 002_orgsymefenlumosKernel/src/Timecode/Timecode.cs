@@ -56,7 +56,7 @@ namespace org.symefen.lumos.Kernel.Timecode
         public long Duration
         {
             get { return _duration; }
-            private set { if (_duration != value) { _duration = value; OnPropertyChanged(new PropertyChangedEventArgs("Duration", TimeElapsed)); } }
+            private set { if (_duration != value) { _duration = value; OnPropertyChanged(new PropertyChangedEventArgs("Duration", value)); } }
         }
         public bool IsRecording
         {
@@ -118,6 +118,7 @@ namespace org.symefen.lumos.Kernel.Timecode
         public Timecode(String Id, IEnumerable<ITrack> track)
             : this(Id, (uint)0)
         {
+            addTrack(track);
         }
 
         private void OnTracksChanged(ChangeEventList<ITrack> source, CollectionPropertyChangedEventArgs args)
@@ -611,10 +612,6 @@ namespace org.symefen.lumos.Kernel.Timecode
             //load _ITimecodeConfiguration
             _configuration.loadFromManagedTree(item, context);
 
-            //set dirty to false, if required.
-            if (context.ResetDirty)
-                Dirty = false;
-
             foreach (ManagedTreeItem trackItem in item.GetChildren("Track"))
             {
                 if (!trackItem.hasValue<String>("ID"))
@@ -628,6 +625,10 @@ namespace org.symefen.lumos.Kernel.Timecode
 
                 addTrack(track);
             }
+
+            //set dirty to false, if required.
+            if (context.ResetDirty)
+                Dirty = false;
         }
 
         #region LumosRemoteObject
@@ -675,7 +676,8 @@ namespace org.symefen.lumos.Kernel.Timecode
                 // then force resume
                 State |= ETimecodeState.Play;
             }
-            else
+            // a running timecode gets no second run thread
+            else if (_runThread == null || !_runThread.IsAlive)
             {
                 // we have an audio track so put the local timer to track, so we can resume playing the audio track from the current position if we break the tc
                 if (Tracks.OfType<AudioTrack>().Count() != 0)
