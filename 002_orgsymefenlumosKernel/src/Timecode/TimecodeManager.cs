@@ -77,7 +77,8 @@ namespace org.symefen.lumos.Kernel.Timecode
 			lock (this._timecodes)
 			{
                 bool result = this._timecodes.Remove(timecode);
-                OnTimecodeRemoved(timecode);
+                if (result)
+                    OnTimecodeRemoved(timecode);
                 return result;
 			}
 		}
@@ -162,9 +163,8 @@ namespace org.symefen.lumos.Kernel.Timecode
 			catch (NotRegisteredException)
 			{
 			}
-            NamingManager.getInstance().deregisterMapping("Track");
+            NamingManager.getInstance().deregisterMapping("TimecodeManager");
             NamingManager.getInstance().deregisterMapping("Timecode");
-            NamingManager.getInstance().deregisterMapping("TrackManager");
 		}
 
 		bool IManager.IsInitialized
