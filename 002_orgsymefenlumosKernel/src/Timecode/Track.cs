@@ -519,8 +519,8 @@ namespace org.symefen.lumos.Kernel.Timecode
         {
             get
             {
-                // The configuration parameters are added here and added again through the default
-                // AbstractParameters, so without an override the list holds them twice.
+                // The configuration parameters are added here; the default AbstractParameters adds
+                // none of its own.
                 List<TrackParameter> param = _configuration.Parameters.Cast<TrackParameter>().ToList();
 
                 // create parameter descriptions
@@ -536,7 +536,7 @@ namespace org.symefen.lumos.Kernel.Timecode
         {
             get 
             {
-                List<TrackParameter> param = _configuration.Parameters.Cast<TrackParameter>().ToList();
+                List<TrackParameter> param = new List<TrackParameter>();
                 return param;
             }
         }
