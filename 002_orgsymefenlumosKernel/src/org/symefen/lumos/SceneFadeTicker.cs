@@ -171,7 +171,7 @@ namespace org.symefen.lumos
 			
 			// Zero timeout: if the ticker holds the lock, the value is queued for the next tick
 			// instead of blocking the caller.
-			if (Monitor.TryEnter(runningValues, 0))
+			if (!tickTimerThread.ThreadEquals(Thread.CurrentThread) && Monitor.TryEnter(runningValues, 0))
 			{
 				try
 				{
@@ -285,7 +285,7 @@ namespace org.symefen.lumos
 				}
 
 				// Spin over all value providers starting the ones to process
-				foreach(var item in runningValues.Values)
+				foreach(var item in runningValues.Values.ToList())
 				{
 					if (allowParallel)
 					{
