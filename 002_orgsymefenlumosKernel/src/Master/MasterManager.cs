@@ -183,6 +183,7 @@ namespace org.symefen.lumos.Kernel.Master
                 if (args.PropertyName.Equals("GroupMaster"))
                 {
                     bool isMaster = (bool)args.NewValue;
+                    lock (_groupIntensityMasters)
                     if (isMaster && !_groupIntensityMasters.ContainsKey(gui.ID)) this.createDeviceGroupIntensityMaster(gui);
                     else if (!isMaster && _groupIntensityMasters.ContainsKey(gui.ID))
                     {
