@@ -19,6 +19,7 @@ namespace org.symefen.lumos.Kernel.HAL.Procedures
         private readonly List<IProcedureAction> actions = new List<IProcedureAction>();
         private readonly ProcedureMetadata metadata;
         private readonly IDevice parentDevice;
+        private readonly object executeLock = new object();
 
         public HalProcedure(XmlNode node, IDevice parent)
             : this(getName(node).ToLowerInvariant(), node, parent, getName(node), getIcon(node))
@@ -109,10 +110,17 @@ namespace org.symefen.lumos.Kernel.HAL.Procedures
 
         public void execute(ProcedureExecutionContext context)
         {
-            if (Executing) throw new InvalidOperationException("This Procedure is currently executing");
+            lock (executeLock)
+            {
+                if (Executing)
+                {
+                    log.Warn("Unable to execute {0} Procedure: This Procedure is currently executing", Name);
+                    return;
+                }
+                Executing = true;
+            }
             try
             {
-                Executing = true;
                 // Three passes: every action's beforeExecute runs before any execute, and every
                 // execute before any afterExecute.
                 foreach (IProcedureAction action in actions) action.beforeExecute(context);
