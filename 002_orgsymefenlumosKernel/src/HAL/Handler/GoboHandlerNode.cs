@@ -34,20 +34,20 @@ namespace org.symefen.lumos.Kernel.HAL.Handler {
         }
 
         public DeviceProperties.WheelRotationSubProperty getWheelRotationProperty(int gobowheelIndex) {
-            // Returns null when the property was never created or has no entry at that position.
-            return WheelRotationProperty?.Wheels.ElementAtOrDefault(gobowheelIndex);
+            // Returns null when the property was never created or has no entry for that wheel.
+            return WheelRotationProperty?.Wheels.FirstOrDefault(w => w.WheelIndex == gobowheelIndex);
         }
 
         public DeviceProperties.ItemIndexSubProperty getGoboIndexProperty(int gobowheelIndex) {
-            return GoboIndexProperty?.Wheels.ElementAtOrDefault(gobowheelIndex);
+            return GoboIndexProperty?.Wheels.FirstOrDefault(w => w.WheelIndex == gobowheelIndex);
         }
 
         public DeviceProperties.ItemRotationSubProperty getGoboRotationProperty(int gobowheelIndex) {
-            return GoboRotationProperty?.Wheels.ElementAtOrDefault(gobowheelIndex);
+            return GoboRotationProperty?.Wheels.FirstOrDefault(w => w.WheelIndex == gobowheelIndex);
         }
 
         public DeviceProperties.ItemShakeSubProperty getGoboShakeProperty(int gobowheelIndex) {
-            return GoboShakeProperty?.Wheels.ElementAtOrDefault(gobowheelIndex);
+            return GoboShakeProperty?.Wheels.FirstOrDefault(w => w.WheelIndex == gobowheelIndex);
         }
 
         public override bool AddNestedHandler(IPropertyHandlerNode nestedHandler) {
