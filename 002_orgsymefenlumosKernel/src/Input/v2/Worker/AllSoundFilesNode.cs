@@ -130,6 +130,8 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 
         private void setInputBreakAll()
         {
+            // Only a value that converts to true acts; false and unconvertible values are ignored.
+            if (ConvertToBoolResult(inputBreakAll?.Value) != true) return;
             // Only players currently playing are paused; paused and stopped players are left as
             // they are.
             IEnumerable<AudioManager.PlayerThreadObject> playing = audioManager.Player.Where(p => p.PlaybackState == PlaybackState.Playing);
@@ -138,6 +140,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
 
         private void setInputStopAll()
         {
+            if (ConvertToBoolResult(inputStopAll?.Value) != true) return;
             // Stops every player that is playing or paused, so paused sounds are stopped too,
             // unlike BREAK which only touches playing ones.
             IEnumerable<AudioManager.PlayerThreadObject> playing = audioManager.Player.Where(p => p.PlaybackState != PlaybackState.Stopped);
@@ -177,8 +180,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             inputBreakAll.ShortName = DummyT._("BREAK");
             inputBreakAll.ShowAsParameter = false;
             inputBreakAll.DefaultParameterType = typeof(bool);
-            // Fires on any change of the input value, not just a rising edge, so switching BREAK
-            // from true back to false pauses again.
+            // Fires on any change of the input value; only a true value pauses.
             inputBreakAll.InputValueChanged += (sender, value) =>
             {
                 setInputBreakAll();
@@ -193,8 +195,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             inputStopAll.ShortName = DummyT._("STOP");
             inputStopAll.ShowAsParameter = false;
             inputStopAll.DefaultParameterType = typeof(bool);
-            // Fires on any change of the input value, so both switching on and switching off STOP
-            // stop all players.
+            // Fires on any change of the input value; only a true value stops all players.
             inputStopAll.InputValueChanged += (sender, value) =>
             {
                 setInputStopAll();
