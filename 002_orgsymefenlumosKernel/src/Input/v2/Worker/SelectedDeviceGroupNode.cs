@@ -117,7 +117,12 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         {
             if (outputNumber == null) return false;
 
-            if (isEmpty) outputNumber.Value = null;
+            if (isEmpty)
+            {
+                if (outputNumber.Value == null) return false;
+                outputNumber.Value = null;
+                return true;
+            }
 
             uint? newValue;
             if (deviceGroup?.Devices?.Count == 1)
@@ -160,7 +165,12 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         {
             if (outputImage == null) return false;
 
-            if (isEmpty) outputImage.Value = null;
+            if (isEmpty)
+            {
+                if (outputImage.Value == null) return false;
+                outputImage.Value = null;
+                return true;
+            }
 
             // The image resource key is compared before the bitmap is loaded, so an unchanged
             // image is not reloaded from the resource manager.
@@ -183,14 +193,18 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         {
             if (outputChildIDs == null) return false;
 
-            if (isEmpty) outputChildIDs.Value = null;
+            if (isEmpty)
+            {
+                if (outputChildIDs.Value == null) return false;
+                outputChildIDs.Value = null;
+                return true;
+            }
 
             if (((IGUIDeviceGroup)deviceGroup)?.Temporary ?? false)
             {
                 StringBuilder sb = new StringBuilder();
                 bool first = true;
-                // Child IDs are the direct members' IDs joined with ';', for example "a;b". No
-                // members gives an empty string.
+                // Child IDs are the direct members' IDs joined with ';', for example "a;b".
                 foreach (string s in deviceGroup.DevicesAndGroups.NullToEmpty().Select(d => d.ID))
                 {
                     if (!first) sb.Append(';');
@@ -216,7 +230,12 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         {
             if (outputGroupMaster == null) return false;
 
-            if (isEmpty) outputGroupMaster.Value = null;
+            if (isEmpty)
+            {
+                if (outputGroupMaster.Value == null) return false;
+                outputGroupMaster.Value = null;
+                return true;
+            }
 
             if (Object.Equals(outputGroupMaster.Value, ((IGUIDeviceGroup)deviceGroup)?.GroupMaster)) return false;
 
