@@ -53,6 +53,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
             // 1000, so it is measured in seconds.
             double relTime = timeInMsRelative / 1000 + FannedValueManager.ToDouble(Phase, "Hz") / 360.0d;
             relTime = relTime % 1;
+            if (relTime < 0) relTime += 1;
 
             // An upside-down parabola, 1 - (2t - 1)^2: 0 at t = 0, 1 at t = 0.5, and back toward 0
             // as t nears 1.
