@@ -181,6 +181,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
             // If all four parts are 0, rangesSum is 0 and the modulo yields NaN; every comparison
             // then fails and the value stays 0.
             relativeTimeInMs = relativeTimeInMs % rangesSum;
+            if (relativeTimeInMs < 0) relativeTimeInMs += rangesSum;
             // The "> 0" checks skip a zero-length fade rather than dividing by zero. Any time left
             // over after fade down falls into the bottom pause, where the value stays 0.
             if (relativeTimeInMs < rangeUp && rangeUp > 0)
