@@ -91,6 +91,11 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
 			// One colour entry is produced per ring, and any entry that cannot be turned into a
 			// colour is dropped.
 			var colors = AttachableTools.FillObjectArrays( this.BoomColor, input.Rings ).Select( c => c.TryConvertToColor( true ) ).NotNull().ToArray();
+			if( colors.Length == 0 )
+			{
+				output = input;
+				return true;
+			}
 
 			var work = Radix.FromRings( input.RingSegments );
 
@@ -206,6 +211,11 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
 			var offset = FannedValueManager.ToInt( this.Offset );
 
 			var colors = AttachableTools.FillObjectArrays( this.SnakeColor, secondsize ).Select( c => c.TryConvertToColor( true ) ).NotNull().ToArray();
+			if( colors.Length == 0 )
+			{
+				output = input;
+				return true;
+			}
 
 			// A negative offset runs the snake backwards over the reversed point list. It is
 			// shifted down by one so that -1 maps to 0 and -3 maps to 2.
