@@ -257,7 +257,8 @@ namespace org.symefen.lumos.Kernel.Master
             this._speedMasters.Add(speedMaster);
             // Registration is keyed by the current name. The name is not re-registered when it
             // changes later, and the entry is not removed in removeSpeedMaster.
-            ParameterManager.getInstance().registeredParameterInstance[speedMaster.Name] = speedMaster;
+            lock (ParameterManager.getInstance().registeredParameterInstance)
+                ParameterManager.getInstance().registeredParameterInstance[speedMaster.Name] = speedMaster;
             MasterChanged?.Invoke(new MasterChangedMessage(((ISpeedMaster)speedMaster).ID, MasterChangedMessage.EMasterChangeType.SPEED, AbstractChangedMessage.EChangeType.ADDED));
             return true;
         }
@@ -372,7 +373,8 @@ namespace org.symefen.lumos.Kernel.Master
             }
 
             this._parameterMasters.Add(parameterMaster);
-            ParameterManager.getInstance().registeredParameterInstance[parameterMaster.Name] = parameterMaster;
+            lock (ParameterManager.getInstance().registeredParameterInstance)
+                ParameterManager.getInstance().registeredParameterInstance[parameterMaster.Name] = parameterMaster;
             MasterChanged?.Invoke(new MasterChangedMessage(((IParameterMaster)parameterMaster).ID, MasterChangedMessage.EMasterChangeType.PARAMETER, AbstractChangedMessage.EChangeType.ADDED));
             return true;
         }
