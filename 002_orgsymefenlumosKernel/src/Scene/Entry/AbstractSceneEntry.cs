@@ -647,7 +647,7 @@ namespace org.symefen.lumos.Kernel.Scene.Entry
             if (delayTimes == null) throw new KernelPanicException();
             if (delayDownTimes == null) throw new KernelPanicException();
 
-            long mt = 0, mmft = 0, mmdt = 0, fsmt = long.MaxValue;
+            long longestTime = 0, longestDelay = 0, longestFade = 0, earliestFadeStart = long.MaxValue;
 
             // All four maps come from the same property enumeration, so their keys must match. A
             // mismatch means the device group changed between calls.
@@ -670,31 +670,29 @@ namespace org.symefen.lumos.Kernel.Scene.Entry
                 }
 
                 // Example: fade 500 and delay 200 give 700; fade-down 300 and delay-down 600 give
-                // 900, so mt is 900.
-                mt = Math.Max(mt, fade.Value + delayTimes[fade.Key]);
-                mt = Math.Max(mt, fadeDownTimes[fade.Key] + delayDownTimes[fade.Key]);
-                // The names are crossed: mmft collects delays and feeds maxDelay, while mmdt
-                // collects fades and feeds maxFade.
-                mmft = Math.Max(mmft, delayTimes[fade.Key]);
-                mmft = Math.Max(mmft, delayDownTimes[fade.Key]);
-                mmdt = Math.Max(mmdt, fadeTimes[fade.Key]);
-                mmdt = Math.Max(mmdt, fadeDownTimes[fade.Key]);
+                // 900, so longestTime is 900.
+                longestTime = Math.Max(longestTime, fade.Value + delayTimes[fade.Key]);
+                longestTime = Math.Max(longestTime, fadeDownTimes[fade.Key] + delayDownTimes[fade.Key]);
+                longestDelay = Math.Max(longestDelay, delayTimes[fade.Key]);
+                longestDelay = Math.Max(longestDelay, delayDownTimes[fade.Key]);
+                longestFade = Math.Max(longestFade, fadeTimes[fade.Key]);
+                longestFade = Math.Max(longestFade, fadeDownTimes[fade.Key]);
                 // Only properties that actually fade count toward the earliest fade start, so
                 // zero-fade properties with a short delay do not pull fadeStart forward.
                 if (fade.Value > 0)
-                    fsmt = Math.Min(fsmt, delayTimes[fade.Key]);
+                    earliestFadeStart = Math.Min(earliestFadeStart, delayTimes[fade.Key]);
                 if (fadeDownTimes[fade.Key] > 0)
-                    fsmt = Math.Min(fsmt, delayDownTimes[fade.Key]);
+                    earliestFadeStart = Math.Min(earliestFadeStart, delayDownTimes[fade.Key]);
             }
 
-            maxTime = mt;
-            maxDelay = mmft;
-            maxFade = mmdt;
+            maxTime = longestTime;
+            maxDelay = longestDelay;
+            maxFade = longestFade;
 
             // No property had a fade, so fadeStart is reported as 0 instead of long.MaxValue.
-            if (fsmt == long.MaxValue)
-                fsmt = 0;
-            fadeStart = fsmt;
+            if (earliestFadeStart == long.MaxValue)
+                earliestFadeStart = 0;
+            fadeStart = earliestFadeStart;
         }
 
         public long getSumTime(bool includeDisabledDevices = false)
