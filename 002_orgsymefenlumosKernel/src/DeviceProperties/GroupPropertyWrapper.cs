@@ -98,9 +98,9 @@ namespace org.symefen.lumos.Kernel.DeviceProperties
             }
             else
             {
-                IDeviceProperty howdVyerCompilerMakeHimHappy =
+                IDeviceProperty highestPriorityProperty =
                     GroupProperties.Cast<IDeviceProperty>().OrderByDescending(c => c.TypePriority).FirstOrDefault();
-                IPropertyType ret = howdVyerCompilerMakeHimHappy.getTypeInstance();
+                IPropertyType ret = highestPriorityProperty.getTypeInstance();
                 return ret;
             }
         }
@@ -119,9 +119,9 @@ namespace org.symefen.lumos.Kernel.DeviceProperties
             }
             else
             {
-                IDeviceProperty howdVyerCompilerMakeHimHappy =
+                IDeviceProperty highestPriorityProperty =
                     GroupProperties.Cast<IDeviceProperty>().OrderByDescending(c => c.TypePriority).FirstOrDefault();
-                IPropertyValue ret = howdVyerCompilerMakeHimHappy.getValueInstance();
+                IPropertyValue ret = highestPriorityProperty.getValueInstance();
                 return new GroupPropertyValueWrapper(ret, ParentGroup, this);
             }
         }
@@ -135,9 +135,9 @@ namespace org.symefen.lumos.Kernel.DeviceProperties
             }
             else
             {
-                IDeviceProperty howdVyerCompilerMakeHimHappy =
+                IDeviceProperty highestPriorityProperty =
                     GroupProperties.Cast<IDeviceProperty>().OrderByDescending(c => c.TypePriority).FirstOrDefault();
-                IPropertyValue ret = howdVyerCompilerMakeHimHappy.getValueInstance(value);
+                IPropertyValue ret = highestPriorityProperty.getValueInstance(value);
                 return new GroupPropertyValueWrapper(ret, ParentGroup, this);
             }
         }

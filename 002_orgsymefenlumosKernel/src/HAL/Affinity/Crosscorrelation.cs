@@ -478,7 +478,7 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
 
                 // The untransformed image stays locked for the whole search and is unlocked only
                 // after the last comparison.
-                var RavasData = small.LockBits(new Rectangle(0, 0, b1.Width, b1.Height),
+                var smallData = small.LockBits(new Rectangle(0, 0, b1.Width, b1.Height),
      ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
 
                 using (Graphics graphics = Graphics.FromImage(target))
@@ -503,19 +503,19 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
                             // Flush makes the drawing reach the bitmap before its bits are locked
                             // and read.
                             graphics.Flush();
-                            var DataMuseum = target.LockBits(new Rectangle(0, 0, b2.Width, b2.Height),
+                            var targetData = target.LockBits(new Rectangle(0, 0, b2.Width, b2.Height),
                 ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
 
 
-                            minDiff = Math.Min(minDiff, ssd(RavasData, DataMuseum));
+                            minDiff = Math.Min(minDiff, ssd(smallData, targetData));
                             // The target is unlocked each time so that the next transform can draw
                             // into it.
-                            target.UnlockBits(DataMuseum);
+                            target.UnlockBits(targetData);
 
                         }
                     }
                 }
-                small.UnlockBits(RavasData);
+                small.UnlockBits(smallData);
             }
             return minDiff;
         }

@@ -303,7 +303,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
                 {
                     // A value counts only if its Min or its Max falls outside the checked range. A
                     // missing bound is treated as NONE, not as a violation.
-                    var evil = allVals.Select(c => new
+                    var worstViolation = allVals.Select(c => new
                                                        {
                                                            MaxSeveraty = c.Max != null ? range.IsSupported((double)c.Max) : SupportedRanges.ESeveraty.NONE,
                                                            MinSeveraty = c.Min != null ? range.IsSupported((double)c.Min) : SupportedRanges.ESeveraty.NONE,
@@ -318,38 +318,38 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
                                       .OrderByDescending(c => Math.Max((int)c.MaxSeveraty, (int)c.MinSeveraty))
                                       .FirstOrDefault();
 
-                    if (evil != null)
+                    if (worstViolation != null)
                     {
-                        var worstCase = evil.MaxSeveraty;
+                        var worstCase = worstViolation.MaxSeveraty;
 
-                        if (evil.MinSeveraty > worstCase) worstCase = evil.MinSeveraty;
+                        if (worstViolation.MinSeveraty > worstCase) worstCase = worstViolation.MinSeveraty;
 
                         switch (worstCase)
                         {
                             case SupportedRanges.ESeveraty.DEBUG:
-                                log.Debug("Strange range value. Min={0} ({3}), Max={1} ({4}) in {2}", evil.Min,
-                                          evil.Max, evil.Node.GetSelfAndParentsString(), evil.AllowedMin,
-                                          evil.AllowedMax);
+                                log.Debug("Strange range value. Min={0} ({3}), Max={1} ({4}) in {2}", worstViolation.Min,
+                                          worstViolation.Max, worstViolation.Node.GetSelfAndParentsString(), worstViolation.AllowedMin,
+                                          worstViolation.AllowedMax);
                                 break;
                             case SupportedRanges.ESeveraty.INFO:
-                                log.Info("Strange range value. Min={0} ({3}), Max={1} ({4}) in {2}", evil.Min,
-                                         evil.Max, evil.Node.GetSelfAndParentsString(), evil.AllowedMin,
-                                         evil.AllowedMax);
+                                log.Info("Strange range value. Min={0} ({3}), Max={1} ({4}) in {2}", worstViolation.Min,
+                                         worstViolation.Max, worstViolation.Node.GetSelfAndParentsString(), worstViolation.AllowedMin,
+                                         worstViolation.AllowedMax);
                                 break;
                             case SupportedRanges.ESeveraty.WARN:
-                                log.Warn("Unusual range value. Min={0} ({3}), Max={1} ({4}) in {2}", evil.Min,
-                                         evil.Max, evil.Node.GetSelfAndParentsString(), evil.AllowedMin,
-                                         evil.AllowedMax);
+                                log.Warn("Unusual range value. Min={0} ({3}), Max={1} ({4}) in {2}", worstViolation.Min,
+                                         worstViolation.Max, worstViolation.Node.GetSelfAndParentsString(), worstViolation.AllowedMin,
+                                         worstViolation.AllowedMax);
                                 break;
                             case SupportedRanges.ESeveraty.ERROR:
                                 // When the allowed bounds are known, the message includes them;
                                 // otherwise a generic invalid-range error is raised.
-                                if (evil.AllowedMax != null || evil.AllowedMin != null)
-                                    throw XmlParseExceptionFactory.InvalidRangeStepMinMax(evil.Node, evil.StringValue,
-                                                                               LumosTools.ObjectToString(evil.AllowedMin),
-                                                                               LumosTools.ObjectToString(evil.AllowedMax));
+                                if (worstViolation.AllowedMax != null || worstViolation.AllowedMin != null)
+                                    throw XmlParseExceptionFactory.InvalidRangeStepMinMax(worstViolation.Node, worstViolation.StringValue,
+                                                                               LumosTools.ObjectToString(worstViolation.AllowedMin),
+                                                                               LumosTools.ObjectToString(worstViolation.AllowedMax));
 
-                                throw XmlParseExceptionFactory.InvalidRangeStep(evil.Node, evil.StringValue);
+                                throw XmlParseExceptionFactory.InvalidRangeStep(worstViolation.Node, worstViolation.StringValue);
                         }
                     }
                 }
@@ -619,11 +619,11 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
                     // may still need output, for example to re-take a freed channel.
                     if (experimentalRangeChange == EValueChangeType.NONE)
                     {
-                        var evil = getDMXDependencies().Select(c => holdsBlock(c));
-                        foreach (var horror in evil)
+                        var blockStates = getDMXDependencies().Select(c => holdsBlock(c));
+                        foreach (var blockState in blockStates)
                         {
-                            experimentalFree |= horror == null;
-                            experimentalBlocked |= horror == true;
+                            experimentalFree |= blockState == null;
+                            experimentalBlocked |= blockState == true;
                             // Both flags are already known, so the remaining dependencies cannot
                             // change the outcome.
                             if (experimentalFree && experimentalBlocked)

@@ -370,28 +370,28 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
 				try
 				{
 					var values = effect.GetPictureData(iconSize);
-					var fars = values.ArrayExtract(1, 0).Select(c => (float) c).ToArray();
+					var firstSeries = values.ArrayExtract(1, 0).Select(c => (float) c).ToArray();
 					if (values.GetLength(0) > 1)
 					{
-						var ears = values.ArrayExtract(1, 1).Select(c => (float) c).ToArray();
-						var maxValsFars = createPointsArray(fars, iconSize, true);
-						var maxValsEars = createPointsArray(ears, iconSize, false);
+						var secondSeries = values.ArrayExtract(1, 1).Select(c => (float) c).ToArray();
+						var firstPoints = createPointsArray(firstSeries, iconSize, true);
+						var secondPoints = createPointsArray(secondSeries, iconSize, false);
 						// Both curves must use the larger units-per-pixel of the two so they share
 						// one scale; otherwise the shape in the icon would be distorted.
-						if (maxValsFars.Item2 > maxValsEars.Item2)
-							maxValsEars = createPointsArray(ears, iconSize, false, maxValsFars.Item2);
-						else if (maxValsFars.Item2 < maxValsEars.Item2)
-							maxValsFars = createPointsArray(fars, iconSize, true, maxValsEars.Item2);
+						if (firstPoints.Item2 > secondPoints.Item2)
+							secondPoints = createPointsArray(secondSeries, iconSize, false, firstPoints.Item2);
+						else if (firstPoints.Item2 < secondPoints.Item2)
+							firstPoints = createPointsArray(firstSeries, iconSize, true, secondPoints.Item2);
 						// Pairs the curves point by point: the second series supplies X and the
 						// first supplies Y, drawing one curve against the other. Points beyond the
 						// shorter array keep their own X.
-						for (var i = 0; i < maxValsFars.Item1.Length && i < maxValsEars.Item1.Length; i++)
-							maxValsFars.Item1[i].X = maxValsEars.Item1[i].Y;
-						convertedPoints = maxValsFars.Item1;
+						for (var i = 0; i < firstPoints.Item1.Length && i < secondPoints.Item1.Length; i++)
+							firstPoints.Item1[i].X = secondPoints.Item1[i].Y;
+						convertedPoints = firstPoints.Item1;
 					}
 					else
 					{
-						var vals = createPointsArray(fars, iconSize, true);
+						var vals = createPointsArray(firstSeries, iconSize, true);
 						convertedPoints = vals.Item1;
 					}
 				}
