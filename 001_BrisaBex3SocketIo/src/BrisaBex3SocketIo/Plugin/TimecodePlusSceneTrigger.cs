@@ -143,24 +143,24 @@ public class TimecodePlusSceneTrigger : AbstractSceneTrigger<long> {
 			long msLeft = t.TriggerValue - newTC;
 			// This is the fraction of the wait already elapsed, measured from zero; at 30000 ms
 			// toward a 40000 ms trigger it gives 0.75.
-			double percentLeft = newTC / (double)t.TriggerValue;
-			InformWaitScene(t, msLeft, percentLeft);
+			double elapsedFraction = newTC / (double)t.TriggerValue;
+			InformWaitScene(t, msLeft, elapsedFraction);
 		}
 		else
         	triggerScene(t, true);
     }
 
-    private void InformWaitScene(TimecodeSceneBag b, long msLeft, double percentLeft) {
-        OnSceneWaiting(new WaitEventArgs(msLeft, percentLeft, true, b.Scene.ID,
+    private void InformWaitScene(TimecodeSceneBag b, long msLeft, double elapsedFraction) {
+        OnSceneWaiting(new WaitEventArgs(msLeft, elapsedFraction, true, b.Scene.ID,
 			b.Scene.SceneIndex));
     }
 
 	protected override TriggerEventArgs CreateTriggerArgs(SceneBag<long> bag) {
 		// The millisecond trigger value is scaled to ticks, 10000 per millisecond, before being
 		// passed to the start arguments.
-		long millis = (bag).TriggerValue * TimeSpan.TicksPerMillisecond;
+		long ticks = (bag).TriggerValue * TimeSpan.TicksPerMillisecond;
 		var startOptions = TriggerEventArgs.EOffsetOptions.ABSOLUTE;
-		return new TriggerEventArgs(bag.Scene.ID, bag.Scene.SceneIndex, millis, startOptions);
+		return new TriggerEventArgs(bag.Scene.ID, bag.Scene.SceneIndex, ticks, startOptions);
 	}
 
     /// <summary>

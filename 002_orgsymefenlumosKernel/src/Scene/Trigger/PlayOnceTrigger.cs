@@ -244,20 +244,20 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger
             long msLeft = psb.WaitTime - msInTrigger;
             // When WaitTime is 0, this line is never reached, because the check above has already
             // fired.
-            double percentLeft = (double)msInTrigger / psb.WaitTime;
+            double elapsedFraction = (double)msInTrigger / psb.WaitTime;
             // Tag keeps the last reported ms value, so listeners only get an event when the
             // whole-ms count changes.
             if (!msLeft.Equals(psb.Tag))
             {
                 psb.Tag = msLeft;
 
-                informWaitScene(psb, msLeft, percentLeft);
+                informWaitScene(psb, msLeft, elapsedFraction);
             }
         }
 
-        private void informWaitScene(PlayOnceSceneBag b, long msLeft, double percentLeft)
+        private void informWaitScene(PlayOnceSceneBag b, long msLeft, double elapsedFraction)
         {
-            OnSceneWaiting(new WaitEventArgs(msLeft, percentLeft, false, b.Scene.ID, b.Scene.SceneIndex));
+            OnSceneWaiting(new WaitEventArgs(msLeft, elapsedFraction, false, b.Scene.ID, b.Scene.SceneIndex));
         }
 
         protected override TriggerEventArgs CreateTriggerArgs(SceneBag<long> bag)

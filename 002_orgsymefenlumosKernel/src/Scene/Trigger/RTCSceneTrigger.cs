@@ -209,8 +209,7 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger
 
             public override string ToString()
             {
-                String hour = TriggerValue.ToString();
-                return hour;
+                return TriggerValue.ToString();
             }
         }
     }

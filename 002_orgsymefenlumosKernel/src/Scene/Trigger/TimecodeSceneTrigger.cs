@@ -224,15 +224,14 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger
             }
 
             long msLeft = bag.TriggerValue - newTC;
-            // This ratio is elapsed timecode over target, not the share left. For example, newTC
-            // 30000 and target 60000 give 0.5.
-            double percentLeft = (double)newTC / bag.TriggerValue;
-            informWaitScene(bag, msLeft, percentLeft);
+            // For example, newTC 30000 and target 60000 give 0.5.
+            double elapsedFraction = (double)newTC / bag.TriggerValue;
+            informWaitScene(bag, msLeft, elapsedFraction);
         }
 
-        private void informWaitScene(TimecodeSceneBag b, long msLeft, double percentLeft)
+        private void informWaitScene(TimecodeSceneBag b, long msLeft, double elapsedFraction)
         {
-            OnSceneWaiting(new WaitEventArgs(msLeft, percentLeft, true, b.Scene.ID, b.Scene.SceneIndex));
+            OnSceneWaiting(new WaitEventArgs(msLeft, elapsedFraction, true, b.Scene.ID, b.Scene.SceneIndex));
         }
 
         protected override TriggerEventArgs CreateTriggerArgs(SceneBag<long> bag)
