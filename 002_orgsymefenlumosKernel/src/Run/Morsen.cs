@@ -119,15 +119,15 @@ namespace org.symefen.lumos.Kernel.Run
 
             foreach (char _character in _upperText)
             {
-                ESignal[] _byteArray;
+                ESignal[] _signals;
 
-                if (_alphabet.TryGetValue(_character, out _byteArray))
+                if (_alphabet.TryGetValue(_character, out _signals))
                 {
-                    for (int _byteIndex = 0; _byteIndex < _byteArray.Length; _byteIndex++)
+                    for (int _signalIndex = 0; _signalIndex < _signals.Length; _signalIndex++)
                     {
                         sendValue(true);
 
-                        switch (_byteArray[_byteIndex])
+                        switch (_signals[_signalIndex])
                         {
                             case ESignal.LONG:
                                 {
@@ -145,7 +145,7 @@ namespace org.symefen.lumos.Kernel.Run
 
                         // The gap between signals is only added inside a character; the longer gap
                         // after the character follows the loop.
-                        if (_byteIndex < _byteArray.Length - 1)
+                        if (_signalIndex < _signals.Length - 1)
                             System.Threading.Thread.Sleep(DIT);
                     }
                     

@@ -44,9 +44,9 @@ namespace org.symefen.lumos.Kernel.Scene.Fanning
   public override object[] getFannedValues(int count) {
 	  if (count <= 0) throw new ValueOutOfRangeException("Count is lower or equal to 0.", count);
 	
-	  var oo = FannedValues;
+	  var values = FannedValues;
 	  // The type of the first value decides the converter used for every value.
-	  Type t = oo[0].GetType();
+	  Type t = values[0].GetType();
   	if (!ConverterManager.getInstance().SupportedTypes.Contains(t)) throw new UnsupportedConvertionException("Fanning not possible for that Type: " + t);
 
 	  object[] vv = new object[count];
@@ -54,31 +54,31 @@ namespace org.symefen.lumos.Kernel.Scene.Fanning
 	  var conv = ConverterManager.getInstance().getDefaultConverterInstance(t);
 	
 	  // More stored values than fixtures: fixture i draws between value i and value i+1, and value
-	  // i+1 exists because i < count < oo.Count.
-	  if (oo.Count > count) {
+	  // i+1 exists because i < count < values.Count.
+	  if (values.Count > count) {
 		  for (int i = 0; i < count; i++) {
-			  TypeConverterContext scene = conv.convertToDoubleVector(oo[i]);
-              TypeConverterContext targetScene = conv.convertToDoubleVector(oo[i + 1]);
-			  double[] calc = new double[scene.Value.Length];
+			  TypeConverterContext fromValue = conv.convertToDoubleVector(values[i]);
+              TypeConverterContext toValue = conv.convertToDoubleVector(values[i + 1]);
+			  double[] calc = new double[fromValue.Value.Length];
 			  for (int j = 0; j < calc.Length; j++) {
 				  // Equal components are kept as they are; otherwise the 0..1 random number is
 				  // mapped onto the range between the two values.
-				  calc[j] = (targetScene.Value[j] == scene.Value[j]) ? targetScene.Value[j] : NextDouble().RuleOfThree(1,0,targetScene.Value[j],scene.Value[j]);
+				  calc[j] = (toValue.Value[j] == fromValue.Value[j]) ? toValue.Value[j] : NextDouble().RuleOfThree(1,0,toValue.Value[j],fromValue.Value[j]);
 			  }
-              vv[i] = conv.convertFromDoubleVector(TypeConverterContext.FromTemplate(targetScene, calc));
+              vv[i] = conv.convertFromDoubleVector(TypeConverterContext.FromTemplate(toValue, calc));
 		  }
-	  } else if (oo.Count == count) {
-          TypeConverterContext scene = conv.convertToDoubleVector(oo.First());
-          TypeConverterContext targetScene = conv.convertToDoubleVector(oo.Last());
+	  } else if (values.Count == count) {
+          TypeConverterContext fromValue = conv.convertToDoubleVector(values.First());
+          TypeConverterContext toValue = conv.convertToDoubleVector(values.Last());
 		  for (int i = 0; i < count; i++) {
-			  double[] calc = new double[scene.Value.Length];
+			  double[] calc = new double[fromValue.Value.Length];
 			  for (int j = 0; j < calc.Length; j++) {
-				  calc[j] = (targetScene.Value[j] == scene.Value[j]) ? targetScene.Value[j] : NextDouble().RuleOfThree(1,0,targetScene.Value[j],scene.Value[j]);
+				  calc[j] = (toValue.Value[j] == fromValue.Value[j]) ? toValue.Value[j] : NextDouble().RuleOfThree(1,0,toValue.Value[j],fromValue.Value[j]);
 			  }
-               vv[i] = conv.convertFromDoubleVector(TypeConverterContext.FromTemplate(targetScene, calc));
+               vv[i] = conv.convertFromDoubleVector(TypeConverterContext.FromTemplate(toValue, calc));
 		  }
 	  } else {
-		  int fFannDistance = oo.Count - 1;
+		  int fFannDistance = values.Count - 1;
 		  // Fewer values than fixtures: fixtures are handed out over the gaps in blocks. Example:
 		  // 3 values and 7 fixtures give 2 gaps with blocks of 4 and 3.
 		  int fAnzFanning = (int) Math.Ceiling((double) count / fFannDistance);
@@ -86,14 +86,14 @@ namespace org.symefen.lumos.Kernel.Scene.Fanning
 		  int iFrom = 1;
 		  do{
 			  int minFann = Math.Min(fAnzFanning,count - xxFanned);
-              TypeConverterContext scene = conv.convertToDoubleVector(oo[iFrom - 1]);
-              TypeConverterContext targetScene = conv.convertToDoubleVector(oo[iFrom]);
+              TypeConverterContext fromValue = conv.convertToDoubleVector(values[iFrom - 1]);
+              TypeConverterContext toValue = conv.convertToDoubleVector(values[iFrom]);
 			  for (int i = 0; i < minFann; i++) {
-				  double[] calc = new double[scene.Value.Length];
+				  double[] calc = new double[fromValue.Value.Length];
 				  for (int j = 0; j < calc.Length; j++) {
-					  calc[j] = (targetScene.Value[j] == scene.Value[j]) ? targetScene.Value[j] : NextDouble().RuleOfThree(1,0,targetScene.Value[j],scene.Value[j]);
+					  calc[j] = (toValue.Value[j] == fromValue.Value[j]) ? toValue.Value[j] : NextDouble().RuleOfThree(1,0,toValue.Value[j],fromValue.Value[j]);
 				  }
-                  vv[xxFanned++] = conv.convertFromDoubleVector(TypeConverterContext.FromTemplate(targetScene,calc));
+                  vv[xxFanned++] = conv.convertFromDoubleVector(TypeConverterContext.FromTemplate(toValue,calc));
 			  }
 			  iFrom++;
 		  }while(xxFanned < count);
