@@ -222,8 +222,8 @@ namespace org.symefen.lumos.Kernel.Project
                 {
                     // With the ask-on-close setting off, only the requesting session itself is
                     // asked.
-                    ISession dds = Session.getSessionInstance(sessionName);
-                    b = dds.askCloseProject(sessionName);
+                    ISession session = Session.getSessionInstance(sessionName);
+                    b = session.askCloseProject(sessionName);
                 }
             }
             return b;

@@ -117,7 +117,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                 if (value != null && !Equals(value, _mainColor))
                 {
                     _mainColor = value;
-                    bool foo = true;
+                    bool useSolidBrush = true;
                     Brush oldBrush = _brush;
 
                     // A fan with two values becomes a gradient across the measured text width.
@@ -129,13 +129,13 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
 
                         if(fan.FanningValues.Length == 2)
                         {
-                            foo = false;
+                            useSolidBrush = false;
 
                             System.Drawing.Drawing2D.LinearGradientBrush gradient = null;
 
                             // With an empty operator the solid brush below is used instead.
                             if (fan.Operator.Length == 0)
-                                foo = true;
+                                useSolidBrush = true;
                             else if (fan.Operator.Length == 1)
                                 gradient = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.PointF(0.0f, 0.0f), new System.Drawing.PointF(Math.Max(_stringSize.Width, 1.0f), 0.0f),
                                     FannedValueManager.ToColor(fan.FanningValues[(fan.Operator.Equals("<") ? 1 : 0)]),
@@ -165,7 +165,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
                         }
                     }
 
-                    if(foo)
+                    if(useSolidBrush)
                     {
                         _brush = new SolidBrush(FannedValueManager.ToColor(_mainColor));
                     }
@@ -318,11 +318,11 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
         {
             System.Drawing.Text.InstalledFontCollection collection = new System.Drawing.Text.InstalledFontCollection();
 
-            FontFamily[] foo = collection.Families;
+            FontFamily[] families = collection.Families;
             List<string> res = new List<string>();
 
             //prüfen, ob die Schriftart normal gezeichnet werden kann
-            foreach (FontFamily family in foo)
+            foreach (FontFamily family in families)
             {
                 // Families without a Regular style are left out, since new Font(name, size) asks
                 // for Regular.

@@ -104,8 +104,8 @@ namespace org.symefen.lumos.Kernel.HAL.Handler.Misc
         /// </summary>
         private void DesklampIntensityHandlerNode_DeskLampIDChanged(object sender, EventArgs e)
         {
-            var devciestocast = sender as DeskLampDevice;
-            if (devciestocast != null) _instance.ID = devciestocast.DesklampID;
+            var device = sender as DeskLampDevice;
+            if (device != null) _instance.ID = device.DesklampID;
         }
 
 		protected override void initializeHandler()

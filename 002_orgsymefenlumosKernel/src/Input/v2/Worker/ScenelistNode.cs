@@ -868,18 +868,18 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                 var num = LumosTools.TryConvertToUInt32(val);
                 if (num.HasValue)
                 {
-                    var s = sm.GetSceneListByNumber(num.Value);
-                    if (s != null)
-                        return s;
+                    var byNumber = sm.GetSceneListByNumber(num.Value);
+                    if (byNumber != null)
+                        return byNumber;
                 }
 
-                var s2 = sm.GetSceneListByID(val);
-                if (s2 != null)
-                    return s2;
+                var byId = sm.GetSceneListByID(val);
+                if (byId != null)
+                    return byId;
 
                 // When several lists share a name, the first one in the manager's order wins.
-                var s3 = sm.SceneLists.FirstOrDefault(c => LumosTools.EqualsIgnoreCase(val, c.Name, true));
-                return s3;
+                var byName = sm.SceneLists.FirstOrDefault(c => LumosTools.EqualsIgnoreCase(val, c.Name, true));
+                return byName;
             }
 
             return null;

@@ -164,21 +164,21 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker {
             if(!String.IsNullOrWhiteSpace(value)) {
                 uint? timecodeNumber = value.TryConvertToUInt32();
                 if(timecodeNumber.HasValue) {
-                    ITimecode alltc = TimecodeManager.getInstance().GetTimecodeByNumber(timecodeNumber.Value);
-                    if(alltc != null) {
-                        return alltc;
+                    ITimecode byNumber = TimecodeManager.getInstance().GetTimecodeByNumber(timecodeNumber.Value);
+                    if(byNumber != null) {
+                        return byNumber;
                     }
                 }
 
-                ITimecode alltcc = TimecodeManager.getInstance().GetTimecodeByID(value);
-                if(alltcc != null) {
-                    return alltcc;
+                ITimecode byId = TimecodeManager.getInstance().GetTimecodeByID(value);
+                if(byId != null) {
+                    return byId;
                 }
     
                 // The name is read through ITimecodeDefaultableParameter; the first match wins
                 // when several timecodes share a name.
-                ITimecode alltccc = TimecodeManager.getInstance().Timecodes.FirstOrDefault(c => value.EqualsIgnoreCase(((ITimecodeDefaultableParameter)c).Name, true));
-                return alltccc;
+                ITimecode byName = TimecodeManager.getInstance().Timecodes.FirstOrDefault(c => value.EqualsIgnoreCase(((ITimecodeDefaultableParameter)c).Name, true));
+                return byName;
             }
 
             else return null;
