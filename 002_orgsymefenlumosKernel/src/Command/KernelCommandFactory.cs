@@ -1111,13 +1111,13 @@ namespace org.symefen.lumos.Kernel.Command
                 IScene newScene = programmerScene.copy(predicate);
                 oldPreset.PreviewReplace(
                     newScene,
-                    out IEnumerable<ISceneEntry> removedObjects,
                     out IEnumerable<ISceneEntry> addedObjects,
-                    out IEnumerable<ISceneEntry> modifiedObjects);
+                    out IEnumerable<ISceneEntry> removedObjects,
+                    out IEnumerable<ISceneEntry> mergedObjects);
 
                 var dependendObjects = DependencyManager.getInstance().GetDependendObjects<ISceneEntry, IPreset>(oldPreset);
-                // This is limited to dependents of added entries, unlike the subtract preview.
-                var presetEntryIDs = addedObjects.Select(c => c.ID).ToHashSet();
+                // As in the subtract preview, only dependents of removed entries count.
+                var presetEntryIDs = removedObjects.Select(c => c.ID).ToHashSet();
                 var ids = dependendObjects.OfType<PresetEntry>().Where(c => presetEntryIDs.Contains(c.PresetEntryID)).Select(c => c.ID).ToHashSet();
 
                 var result = DependencyManager.getInstance().GetDependencies(oldPreset);
