@@ -206,7 +206,7 @@ namespace org.symefen.lumos.Kernel.Scene
                         // shrinks linearly with progress. Example: delay 2000 of duration 10000
                         // gives start 20; at value 10 the delay left is 2000 - 2000 * 10/20 =
                         // 1000.
-                        _delayTimeLeft = (long)Math.Round(SceneDelayTime - ((double)SceneDelayTime * ((double)value / (double)start)), 0);
+                        _delayTimeLeft = (long)Math.Round(SceneDelayTime - ((double)SceneDelayTime * (value / start)), 0);
                     }
                     else
                     {

@@ -462,8 +462,7 @@ namespace org.symefen.lumos.Kernel.Settings {
             try {
                 // Any exception from the resource enumeration is logged and turned into null. A
                 // null name also ends up here, through c.Name.Equals.
-                var test = _projectDefaultConfigurations.FirstOrDefault(c => c.Name.Equals(name));
-                return test;
+                return _projectDefaultConfigurations.FirstOrDefault(c => c.Name.Equals(name));
                 
             } catch (Exception e) {
                 log.Error(string.Empty, e);

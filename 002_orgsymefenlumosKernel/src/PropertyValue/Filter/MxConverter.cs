@@ -452,8 +452,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
             /// </summary>
             protected override double getNormedEffectValue(double timeInMsRelative)
             {
-                float result = ((float) 0.5);
-                return result;
+                return 0.5;
             }
 
             public override string Name

@@ -716,7 +716,7 @@ namespace org.symefen.lumos.Kernel.Scene.Fanning
                         if (   test != null)
                         {
                             test.TryConvertToDouble(out erg);
-                            return (double) erg;
+                            return erg;
                         }
                     }
                 }

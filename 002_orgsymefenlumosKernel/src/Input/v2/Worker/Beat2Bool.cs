@@ -88,7 +88,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker {
         }
 
         protected override object getParameterInternal(GraphNodeParameter parameter) {
-            switch (((GraphNodeParameter)parameter).Name) {
+            switch (parameter.Name) {
                 case P_ONTIME:
                     return OnTime;
                 default:
@@ -97,7 +97,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker {
         }
 
         protected override bool setParameterInternal(GraphNodeParameter parameter, object value) {
-            switch (((GraphNodeParameter)parameter).Name) {
+            switch (parameter.Name) {
                 case P_ONTIME:
                     double? _valDouble = value.TryConvertToDouble();
                     if (_valDouble == null) return false;
@@ -108,7 +108,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker {
             }
         }
         protected override bool testParameterInternal(GraphNodeParameter parameter, object value) {
-            switch (((GraphNodeParameter)parameter).Name) {
+            switch (parameter.Name) {
                 case P_ONTIME:
                     return value.IsNumeric();
                 default:

@@ -83,8 +83,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
             if (proto == null) return null;
             // Needs the public constructor taking a GraphNodeID, which the scan checks for before
             // adding a prototype.
-            AbstractNode nprot = (AbstractNode) Activator.CreateInstance(proto.GetType(), id);
-            return nprot;
+            return (AbstractNode) Activator.CreateInstance(proto.GetType(), id);
         }
 
 
