@@ -18,7 +18,7 @@ namespace org.symefen.lumos.Kernel.DMX {
         /// <summary>
         /// Sized to one full universe of 512 channels.
         /// </summary>
-        private readonly byte[] fullUniverseBuffer = new byte[512];
+        private readonly byte[] fullUniverseBuffer = new byte[LumosDMXConstants.UNIVERSE_SIZE];
 
         public LoopBackDMXInterface(DMXInterfaceMetadata metadata) : base(metadata, false) {
         }

@@ -122,7 +122,7 @@ namespace org.symefen.lumos.Kernel.Electricity {
         // A consumer ID that is not registered yet is still kept with 0 A, so the assignment
         // survives until that consumer registers.
         if (consumer != null)
-          source.AddConsumer(consumer.ID, consumer.ConsumptionInWatts / 230);
+          source.AddConsumer(consumer.ID, consumer.ConsumptionInWatts / PowerSource.DEFAULT_VOLTAGE);
         else
           source.AddConsumer(consumerId, 0);
       }
@@ -305,7 +305,7 @@ namespace org.symefen.lumos.Kernel.Electricity {
           // A consumer is first removed from every source, so it belongs to at most one source
           // after the update. IDs of unregistered consumers are skipped.
           _powerSourcesFlatList.ForEach(e => e.RemoveConsumer(c));
-          ps.AddConsumer(c, cons.ConsumptionInWatts / 230);
+          ps.AddConsumer(c, cons.ConsumptionInWatts / PowerSource.DEFAULT_VOLTAGE);
         }
       }, false);
 
@@ -424,7 +424,7 @@ namespace org.symefen.lumos.Kernel.Electricity {
 
           // Current is derived from watts at a fixed 230 V, e.g. a 1150 W consumer gives 5 A. Only
           // the first power source holding the consumer is updated.
-          source[c.ID] = c.ConsumptionInWatts / 230;
+          source[c.ID] = c.ConsumptionInWatts / PowerSource.DEFAULT_VOLTAGE;
 
           if (toUpdate == null)
             toUpdate = new HashSet<PowerSource>();
