@@ -163,7 +163,7 @@ namespace org.symefen.lumos.Kernel.Scene
             get
             {
                 if (!initialized) initialize();
-                return Timestamp / 10000;
+                return Timestamp / TimeSpan.TicksPerMillisecond;
             }
         }
 
@@ -171,7 +171,7 @@ namespace org.symefen.lumos.Kernel.Scene
         {
             get
             {
-                return Timestamp100NanosecondsDelta / 10000;
+                return Timestamp100NanosecondsDelta / TimeSpan.TicksPerMillisecond;
             }
         }
 
@@ -197,7 +197,7 @@ namespace org.symefen.lumos.Kernel.Scene
             get
             {
                 if (!initialized) initialize();
-                return RealTimestamp / 10000;
+                return RealTimestamp / TimeSpan.TicksPerMillisecond;
             }
         }
 
@@ -205,7 +205,7 @@ namespace org.symefen.lumos.Kernel.Scene
         {
             get
             {
-                return RealTimestamp100NanosecondsDelta / 10000;
+                return RealTimestamp100NanosecondsDelta / TimeSpan.TicksPerMillisecond;
             }
         }
 
@@ -214,7 +214,7 @@ namespace org.symefen.lumos.Kernel.Scene
         {
             get
             {
-                return Interlocked.Read(ref _beatTimestampDelta) / 10000;
+                return Interlocked.Read(ref _beatTimestampDelta) / TimeSpan.TicksPerMillisecond;
             }
         }
 

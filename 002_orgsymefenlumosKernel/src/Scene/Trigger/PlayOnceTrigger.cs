@@ -234,13 +234,13 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger
 
             // WaitTime is in ms and the list clock is in 100 ns ticks, so the wait is scaled by
             // 10000 before comparing.
-            if (time - startdelta >= psb.WaitTime*10000) // ms -> 100ns
+            if (time - startdelta >= psb.WaitTime * TimeSpan.TicksPerMillisecond) // ms -> 100ns
             {
                 triggerScene(psb, true);
                 return;
             }
 
-            long msInTrigger = (time - startdelta) / 10000;
+            long msInTrigger = (time - startdelta) / TimeSpan.TicksPerMillisecond;
             long msLeft = psb.WaitTime - msInTrigger;
             // When WaitTime is 0, this line is never reached, because the check above has already
             // fired.
@@ -271,7 +271,7 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger
 
             // This offset is TriggerValue, the run count, scaled as if it were milliseconds, and
             // is sent as relative.
-            long triggerOffset = psb.TriggerValue*10000; // ms -> 100ns
+            long triggerOffset = psb.TriggerValue * TimeSpan.TicksPerMillisecond; // ms -> 100ns
             TriggerEventArgs.EOffsetOptions options = TriggerEventArgs.EOffsetOptions.NONE;
             return new TriggerEventArgs(psb.Scene.ID, psb.Scene.SceneIndex, triggerOffset, options, psb.Reason);
         }

@@ -237,7 +237,7 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger
         protected override TriggerEventArgs CreateTriggerArgs(SceneBag<long> bag)
         {
             // The timecode is an absolute position on the list clock, so it is sent with ABSOLUTE.
-            long triggerOffset = bag.TriggerValue * 10000; // ms -> 100ns
+            long triggerOffset = bag.TriggerValue * TimeSpan.TicksPerMillisecond; // ms -> 100ns
             TriggerEventArgs.EOffsetOptions options = TriggerEventArgs.EOffsetOptions.ABSOLUTE;
             return new TriggerEventArgs(bag.Scene.ID, bag.Scene.SceneIndex, triggerOffset, options);
         }

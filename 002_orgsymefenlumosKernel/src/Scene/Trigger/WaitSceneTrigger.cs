@@ -211,7 +211,7 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger
 
             // TriggerValue is in ms and is multiplied by 10000 to match the list clock's 100 ns
             // ticks.
-            if (time - startdelta >= wsb.TriggerValue*10000) // ms -> 100ns
+            if (time - startdelta >= wsb.TriggerValue * TimeSpan.TicksPerMillisecond) // ms -> 100ns
             {
                 triggerScene(wsb, true);
                 return;
@@ -219,7 +219,7 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger
 
             // Rounds down to whole ms. A TriggerValue of 0 has already fired above, so the
             // division below never divides by zero.
-            long msInWait = (time - startdelta) / 10000;
+            long msInWait = (time - startdelta) / TimeSpan.TicksPerMillisecond;
             long msLeft = wsb.TriggerValue - msInWait;
             double waitPercent = (double)msInWait / wsb.TriggerValue;
             // Reports only when the whole-ms count changes, which limits the number of waiting
@@ -245,7 +245,7 @@ namespace org.symefen.lumos.Kernel.Scene.Trigger
                 // Bei Go immer gleich triggern
                 return new TriggerEventArgs(wsb.Scene.ID, wsb.Scene.SceneIndex, 0, TriggerEventArgs.EOffsetOptions.ABSOLUTE, wsb.Reason);
 
-            long triggerOffset = wsb.TriggerValue*10000; // ms -> 100ns
+            long triggerOffset = wsb.TriggerValue * TimeSpan.TicksPerMillisecond; // ms -> 100ns
             // A follow wait is sent with PLUS_FADETIME, so the receiver shifts it by the current
             // fade time. A plain wait is sent as relative.
             TriggerEventArgs.EOffsetOptions options = (wsb.Wait)
