@@ -8,7 +8,7 @@ using Xunit;
 namespace Kernel.Tests
 {
     /// <summary>
-    /// The kernel's network services under -nonetwork (GUI sessions over .NET Remoting: GuiJobTests).
+    /// The kernel's network services under -nonetwork (GUI sessions over .NET Remoting: GuiSessionTests).
     /// </summary>
     public class RemotingTests
     {

@@ -13,7 +13,7 @@ namespace Kernel.Tests
     [Collection("Kernel")]
     public class RunTests
     {
-        // JOBS B.5: SortIndex highest first, then by name; Commands, Messaging and Naming only with -debug.
+        // SortIndex highest first, then by name; Commands, Messaging and Naming only with -debug.
         private static readonly string[] MenuOrder = { "DMX Command Line Control", "RDM Command Line Control", "DMX Output",
             "Assembly", "Commands", "Electricity", "Input", "Messaging", "Monitoring", "Naming", "Plugins", "Property Value Mixer", "Timecode" };
 

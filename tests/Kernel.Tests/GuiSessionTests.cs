@@ -23,7 +23,7 @@ namespace Kernel.Tests
 {
     /// <summary>
     /// The built kernel under Mono, with a dimmer DDF in its profile, and this process as a GUI with a NETWORK
-    /// session over .NET Remoting, as the GUI's jobs run.
+    /// session over .NET Remoting, as a GUI runs it.
     /// </summary>
     public sealed class GuiFixture : IDisposable
     {
@@ -53,7 +53,7 @@ namespace Kernel.Tests
 
         public GuiFixture()
         {
-            Profile = Path.Combine(Path.GetTempPath(), "gui-jobs-" + Guid.NewGuid().ToString("N"));
+            Profile = Path.Combine(Path.GetTempPath(), "gui-session-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Profile, "BrisaBex3", "Kernel", "UserDDF"));
             File.WriteAllText(Path.Combine(Profile, "BrisaBex3", "Kernel", "UserDDF", "GuiDimmer.xml"), "<device type=\"DMXDevice\" dmxcversion=\"3.0\" ddfversion=\"1.0\">"
                 + "<information><model>GuiDimmer</model></information><functions><dimmer dmxchannel=\"0\"/></functions></device>");
@@ -92,11 +92,11 @@ namespace Kernel.Tests
         }
     }
 
-    public class GuiJobTests : IClassFixture<GuiFixture>
+    public class GuiSessionTests : IClassFixture<GuiFixture>
     {
         private readonly GuiFixture gui;
 
-        public GuiJobTests(GuiFixture gui)
+        public GuiSessionTests(GuiFixture gui)
         {
             this.gui = gui;
         }
