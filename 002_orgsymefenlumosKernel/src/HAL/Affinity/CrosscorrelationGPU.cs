@@ -227,15 +227,15 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
                             {
                                 // k runs from -20 up to 19, so scale runs from 0.80 to 0.99 of the
                                 // original size.
-                                float num2 = 1f + (float)k / 100f;
-                                Matrix matrix2 = Matrix.Identity;
+                                float scale = 1f + (float)k / 100f;
+                                Matrix transform = Matrix.Identity;
                                 // The texture is rotated and scaled about its centre by moving to
                                 // the origin first and back afterwards.
-                                matrix2 *= Matrix.CreateTranslation(new Vector3(-0.5f, -0.5f, 0f));
-                                matrix2 *= Matrix.CreateRotationZ(MathHelper.ToRadians(i));
-                                matrix2 *= Matrix.CreateScale(num2, num2, 0f);
-                                matrix2 *= Matrix.CreateTranslation(new Vector3(0.5f, 0.5f, 0f));
-                                shader.Parameters["MatrixTransformPixel"].SetValue(matrix2);
+                                transform *= Matrix.CreateTranslation(new Vector3(-0.5f, -0.5f, 0f));
+                                transform *= Matrix.CreateRotationZ(MathHelper.ToRadians(i));
+                                transform *= Matrix.CreateScale(scale, scale, 0f);
+                                transform *= Matrix.CreateTranslation(new Vector3(0.5f, 0.5f, 0f));
+                                shader.Parameters["MatrixTransformPixel"].SetValue(transform);
                                 Rectangle destinationRectangle = new Rectangle(offsetX, offsetY, goboTex.Width, goboTex.Height);
                                 spriteBatch.Draw(this.gobos[goboTuple.Item1], destinationRectangle, Color.White);
                                 offsetX += goboTex.Width;
@@ -326,13 +326,13 @@ namespace org.symefen.lumos.Kernel.HAL.Affinity
                     {
                         for (int k = -20; k < 20; k += ScaleDelta)
                         {
-                            float num2 = 1f + (float)k / 100f;
-                            Matrix matrix2 = Matrix.Identity;
-                            matrix2 *= Matrix.CreateTranslation(new Vector3(-0.5f, -0.5f, 0f));
-                            matrix2 *= Matrix.CreateRotationZ(MathHelper.ToRadians(i));
-                            matrix2 *= Matrix.CreateScale(num2, num2, 0f);
-                            matrix2 *= Matrix.CreateTranslation(new Vector3(0.5f, 0.5f, 0f));
-                            shader.Parameters["MatrixTransformPixel"].SetValue(matrix2);
+                            float scale = 1f + (float)k / 100f;
+                            Matrix transform = Matrix.Identity;
+                            transform *= Matrix.CreateTranslation(new Vector3(-0.5f, -0.5f, 0f));
+                            transform *= Matrix.CreateRotationZ(MathHelper.ToRadians(i));
+                            transform *= Matrix.CreateScale(scale, scale, 0f);
+                            transform *= Matrix.CreateTranslation(new Vector3(0.5f, 0.5f, 0f));
+                            shader.Parameters["MatrixTransformPixel"].SetValue(transform);
                             Rectangle destinationRectangle = new Rectangle(offsetX, offsetY, goboTex.Width, goboTex.Height);
                             spriteBatch.Draw(this.gobos[goboTuple.Item1], destinationRectangle, Color.White);
                             offsetX += goboTex.Width;
