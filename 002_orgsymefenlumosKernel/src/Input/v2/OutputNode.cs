@@ -24,11 +24,7 @@ namespace org.symefen.lumos.Kernel.Input.v2 {
 		/// id.
 		/// </summary>
 		public OutputNode(GraphNodeID id, GraphNodePortID? pid, GraphNodePortID? upid, string lastSinkId) : this(id, pid, lastSinkId) {
-			var up = AddInputPort(upid, "Update");
-			up.InputValueChanged += (o, e) => {
-				var b = ConvertToBoolResult(e);
-				if (b.HasValue && b.Value) Sink?.UpdateValue(port.Value);
-			};
+			AddInputPort(upid, "Update").InputValueChanged += HandleUpdateEvent;
 		}
 
 		public override void AddDefaultPorts() {
@@ -74,12 +70,7 @@ namespace org.symefen.lumos.Kernel.Input.v2 {
 					if (port == null) {
 						port = AddInputPort(null, "Update");
 						port.ShortName = "Update";
-						port.InputValueChanged += (o, e) => {
-							var b = ConvertToBoolResult(e);
-							// Only a true result pushes the value; false or an unconvertible input
-							// does nothing.
-							if (b.HasValue && b.Value) Sink?.UpdateValue(this.port.Value);
-						};
+						port.InputValueChanged += HandleUpdateEvent;
 					}
 				}
 				OnNodeChanged();
@@ -88,6 +79,12 @@ namespace org.symefen.lumos.Kernel.Input.v2 {
 
 		private void HandleValueProducedEvent(GraphNodePortID id, object value) {
 			Sink?.UpdateValue(value);
+		}
+
+		private void HandleUpdateEvent(GraphNodePortID id, object value) {
+			var b = ConvertToBoolResult(value);
+			// Only a true result pushes the value; false or an unconvertible input does nothing.
+			if (b.HasValue && b.Value) Sink?.UpdateValue(port.Value);
 		}
 
 		protected override void DisposeHook() {
