@@ -68,8 +68,8 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
         public Object Corners
         {
             get { return _corners; }
-            // Every set rebuilds the unit-circle corner table; readers rebuild it again when the
-            // current count differs from the table length.
+            // Every set builds the unit-circle corner table for the new count; readers rebuild it
+            // when the current count differs from the table length.
             set
             {
                 // Null and fewer than two corners are rejected by throwing; a fractional count is
@@ -78,24 +78,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
                 _corners = value;
                 var n = (int)FannedValueManager.ToDouble(Corners, "Hz");
                 if (n <= 1) throw new IndexOutOfRangeException();
-                _cornerPoints = new PointF[n];
-                for (var i = 0; i < n; i++)
-                {
-                    // An even count is rotated by half a step so a flat side faces the axis: with
-                    // n = 4 the corners lie at 45°, 135°, 225° and 315°. An odd count starts its
-                    // first corner at 0°.
-                    if (n % 2 == 0)
-                    {
-                        _cornerPoints[i] = new PointF((float)Math.Cos(((2 * i + 1) * Math.PI) / n),
-                            (float)Math.Sin(((2 * i + 1) * Math.PI) / n));
-                    }
-                    else
-                    {
-                        _cornerPoints[i] = new PointF((float)Math.Cos(((2 * i) * Math.PI) / n),
-                            (float)Math.Sin(((2 * i) * Math.PI) / n));
-                    }
-
-                }
+                EnsureCornerPoints(n);
             }
         }
 
@@ -234,8 +217,19 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Effect
             var points = new PointF[n];
             for (var i = 0; i < n; i++)
             {
-                double a = (n % 2 == 0 ? 2 * i + 1 : 2 * i) * Math.PI / n;
-                points[i] = new PointF((float)Math.Cos(a), (float)Math.Sin(a));
+                // An even count is rotated by half a step so a flat side faces the axis: with
+                // n = 4 the corners lie at 45°, 135°, 225° and 315°. An odd count starts its
+                // first corner at 0°.
+                if (n % 2 == 0)
+                {
+                    points[i] = new PointF((float)Math.Cos(((2 * i + 1) * Math.PI) / n),
+                        (float)Math.Sin(((2 * i + 1) * Math.PI) / n));
+                }
+                else
+                {
+                    points[i] = new PointF((float)Math.Cos(((2 * i) * Math.PI) / n),
+                        (float)Math.Sin(((2 * i) * Math.PI) / n));
+                }
             }
             _cornerPoints = points;
         }
