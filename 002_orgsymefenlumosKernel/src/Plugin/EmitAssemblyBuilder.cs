@@ -150,16 +150,17 @@ namespace org.symefen.lumos.Kernel.Plugin
                     else
                     {
                         Object o = t.GetValue(dest);
+                        Object value = field.GetValue(source);
                         // A null destination member is created only when the source member is set
                         // and its type has a parameterless constructor. Otherwise the member is left
                         // null and its content is not copied.
-                        if (o == null && field.GetValue(source) != null && ReflectionTools.hasEmptyConstructor(t.FieldType))
+                        if (o == null && value != null && ReflectionTools.hasEmptyConstructor(t.FieldType))
                         {
                             o = Activator.CreateInstance(t.FieldType);
                             t.SetValue(dest, o);
                         }
-                        if (o != null && field.GetValue(source) != null)
-                            CopyContent(field.GetValue(source), o);
+                        if (o != null && value != null)
+                            CopyContent(value, o);
                     }
                 }
             }
@@ -178,13 +179,14 @@ namespace org.symefen.lumos.Kernel.Plugin
                         else
                         {
                             Object o = t.GetValue(dest, Type.EmptyTypes);
-                            if (o == null && prop.GetValue(source, Type.EmptyTypes) != null && ReflectionTools.hasEmptyConstructor(t.PropertyType))
+                            Object value = prop.GetValue(source, Type.EmptyTypes);
+                            if (o == null && value != null && ReflectionTools.hasEmptyConstructor(t.PropertyType))
                             {
                                 o = Activator.CreateInstance(t.PropertyType);
                                 t.SetValue(dest, o, Type.EmptyTypes);
                             }
-                            if (o != null && prop.GetValue(source, Type.EmptyTypes) != null)
-                                CopyContent(prop.GetValue(source, Type.EmptyTypes), o);
+                            if (o != null && value != null)
+                                CopyContent(value, o);
                         }
 
                     }
