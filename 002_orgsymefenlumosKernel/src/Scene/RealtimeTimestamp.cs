@@ -91,7 +91,7 @@ namespace org.symefen.lumos.Kernel.Scene
                         {
                             _taskToDoTime = 1000;
                             _beatRunning = true;
-                            _beatTask = Task.Factory.StartNew(FadeBeatDelta);
+                            Task.Factory.StartNew(FadeBeatDelta);
                         }
                         else
                         {
@@ -102,7 +102,6 @@ namespace org.symefen.lumos.Kernel.Scene
             }
         }
 
-        Task _beatTask;
         int _taskToDoTime;
         long _beatTimestampDelta;
         readonly object _beatLock = new object();

@@ -536,8 +536,7 @@ namespace org.symefen.lumos.Kernel.Timecode
         {
             get 
             {
-                List<TrackParameter> param = new List<TrackParameter>();
-                return param;
+                return new List<TrackParameter>();
             }
         }
 

@@ -177,7 +177,7 @@ namespace org.symefen.lumos.Kernel.HAL.Lists
                 if (fromPos < 0 || fromPos >= items.Count)
                     return;
                 // The target index is clamped to 0..Count-1 rather than rejected; after RemoveAt,
-                // Count-1 of the original list is the end position, so moving to 99 in a 5-item list puts the item last.
+                // that is the end position, so moving to 99 in a 5-item list puts the item last.
                 newPosition = LumosTools.Limit(newPosition, 0, items.Count - 1);
                 if (newPosition == fromPos)
                     return;
