@@ -240,6 +240,14 @@ namespace Kernel.Tests
         }
 
         [Fact]
+        public void DdfValueWithDotAndUnitIsReadWithoutTheUnit()
+        {
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml("<range minval=\"0\" maxval=\"12.5%\"/>");
+            Assert.Equal(12.5, new org.symefen.lumos.Kernel.HAL.Handler.DMXRangeWithValueRange(doc.DocumentElement).MaxValue);
+        }
+
+        [Fact]
         public void ItemListItemMovedPastTheEndGoesLast()
         {
             var lists = ItemListManager.getInstance();

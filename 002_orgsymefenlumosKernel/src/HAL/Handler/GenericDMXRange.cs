@@ -318,9 +318,9 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
         }
 
         /// <summary>
-        /// This returns the input unchanged when sanitising changes nothing or gives a non-number.
-        /// Only a successful conversion is logged as a warning and returned without its unit
-        /// suffix.
+        /// This returns the input without its unit suffix when sanitising changes nothing, and the
+        /// input unchanged when sanitising gives a non-number. Only a successful conversion is
+        /// logged as a warning and returned without its unit suffix.
         /// </summary>
         protected static string ConvertCommaToDotBecauseOfStupidUserEntryAndRemoveTrailingUnit(
             string stupidUserEntry, XmlNode node)
@@ -331,7 +331,7 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
             var userEntryWithoutUnits = ShittyUserInputTools.RemoveTrailingUnits(stupidUserEntry);
             var convertedCommaInputString = ShittyUserInputTools.SanitizeDoubleInputString(userEntryWithoutUnits);
             if (Equals(convertedCommaInputString, userEntryWithoutUnits))
-                return stupidUserEntry;
+                return userEntryWithoutUnits;
             // Wir erhalten nur einen Fehlschlag, wenn die Zahl ungültig ist. Unter den Annahmen, dass wir nur Zahlen
             // oder Bezeichner mit Zahlen als Ausgangsbasis erhalten, wobei die Zahlen dann mit den Einheit unser max
             // Input sind und die Vorraussetzung, dass SanitizeDoubleInputString zwar mehr normalisiert, aber die
