@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.DMX;
 using org.symefen.lumos.Kernel.DMX.Register;
+using org.symefen.lumos.Kernel.HAL.Handler;
 using org.symefen.lumos.Kernel.HAL.Lists;
 using org.symefen.lumos.Kernel.Master;
 using org.symefen.lumos.Kernel.Mixer;
@@ -244,7 +246,36 @@ namespace Kernel.Tests
         {
             var doc = new System.Xml.XmlDocument();
             doc.LoadXml("<range minval=\"0\" maxval=\"12.5%\"/>");
-            Assert.Equal(12.5, new org.symefen.lumos.Kernel.HAL.Handler.DMXRangeWithValueRange(doc.DocumentElement).MaxValue);
+            Assert.Equal(12.5, new DMXRangeWithValueRange(doc.DocumentElement).MaxValue);
+        }
+
+        /// <summary>A handler name list that stops its first reader until Go is set.</summary>
+        private class GatedList : List<LumosLIB.Tools.Pair<string, bool>>, IList<LumosLIB.Tools.Pair<string, bool>>
+        {
+            public readonly ManualResetEventSlim Entered = new ManualResetEventSlim(), Go = new ManualResetEventSlim();
+            LumosLIB.Tools.Pair<string, bool> IList<LumosLIB.Tools.Pair<string, bool>>.this[int i]
+            {
+                get { Entered.Set(); Go.Wait(); return this[i]; }
+                set { this[i] = value; }
+            }
+        }
+
+        [Fact]
+        public void ValueLookupsOnTwoThreadsDoNotDeadlock()
+        {
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml("<range><range for=\"x\"/></range>");
+            var value = new DMXRangeWithValueRange(doc.DocumentElement);
+            var names = new GatedList { new LumosLIB.Tools.Pair<string, bool>("x", false) };
+            // getSubValues holds the sub value lock while it reads the names, then wants the "for" lock.
+            var sub = new Thread(() => value.getSubValues("h", names)) { IsBackground = true };
+            sub.Start();
+            Assert.True(names.Entered.Wait(5000));
+            var has = new Thread(() => value.hasForValue(new List<string> { "y" })) { IsBackground = true };
+            has.Start();
+            Assert.True(Eventually(() => has.ThreadState.HasFlag(ThreadState.WaitSleepJoin)));
+            names.Go.Set();
+            Assert.True(sub.Join(5000) && has.Join(5000));
         }
 
         [Fact]

@@ -247,23 +247,24 @@ namespace org.symefen.lumos.Kernel.HAL.Handler
                     return false;
                 if (nestedHandlerNames.Count == 1 && forValues.ContainsKey(nestedHandlerNames[0]))
                     return true;
-
-                // Removes entries from the caller's list: leading names answered by sub values are
-                // skipped before the "for" lookup.
-                while(nestedHandlerNames.NotEmpty() && hasSubValue(nestedHandlerNames[0]))
-                    nestedHandlerNames.RemoveAt(0);
-
-                if (nestedHandlerNames.NotEmpty())
-                {
-                     AbstractValue val = getForValue(nestedHandlerNames[0]);
-                     if (val != null)
-                     {
-                         nestedHandlerNames.RemoveAt(0);
-                         return val.hasForValue(nestedHandlerNames);
-                     }
-                }
-                return false;
             }
+
+            // Removes entries from the caller's list: leading names answered by sub values are
+            // skipped before the "for" lookup. The "for" lock is not held here, as hasSubValue takes
+            // the sub value lock, which the other lookups take before the "for" lock.
+            while(nestedHandlerNames.NotEmpty() && hasSubValue(nestedHandlerNames[0]))
+                nestedHandlerNames.RemoveAt(0);
+
+            if (nestedHandlerNames.NotEmpty())
+            {
+                 AbstractValue val = getForValue(nestedHandlerNames[0]);
+                 if (val != null)
+                 {
+                     nestedHandlerNames.RemoveAt(0);
+                     return val.hasForValue(nestedHandlerNames);
+                 }
+            }
+            return false;
         }
 
         private void AddSubValue(AbstractValue value)
