@@ -178,6 +178,15 @@ namespace Kernel.Tests
         }
 
         [Fact]
+        public void BitmapFromResourceKeepsItsBitmapWhileTheNameStays()
+        {
+            var node = Node(BitmapFromResource.BITMAP_FROM_RESOURCE_TYPE);
+            object bitmap = Process(node, "ResourceName", "gobo.png");
+            Assert.NotNull(bitmap);
+            Assert.Same(bitmap, Process(node));
+        }
+
+        [Fact]
         public void ExpressionEvaluatesItsFormulaWithJace()
         {
             var node = Node(ExpressionNode.EXPRESSION_TYPE, "Variables", "a; b", "f(x)=", "a*b+2^3");

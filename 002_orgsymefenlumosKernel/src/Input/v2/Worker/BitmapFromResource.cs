@@ -66,8 +66,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker {
                 case string s: resourceName = s; break;
                 case IEnumObject io: resourceName = io.ImageFile; break;
             }
-            // For an unchanged name the block is skipped and the output is set to null below, so
-            // the bitmap only stays on the output for the pass that loaded it.
+            // For an unchanged name the block is skipped and the loaded bitmap stays on the output.
             if (!string.Equals(previousResourceString, resourceName))
             {
                 try {
@@ -81,10 +80,10 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker {
                 }
                 catch (Exception _e) {
                     log.Error(string.Empty,_e);
+                    // A failed load clears the output.
+                    bit.Value = null;
                 }
             }
-            // Reached after a failed load or an unchanged name; both clear the output.
-            bit.Value = null;
         }
 
     }
