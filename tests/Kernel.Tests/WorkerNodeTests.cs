@@ -187,6 +187,15 @@ namespace Kernel.Tests
         }
 
         [Fact]
+        public void DelayRefusesAZeroTime()
+        {
+            var id = InputTests.AddNode(graph, DelayNode.DELAY_TYPE);
+            var delay = graph.GetNodeParameters(id).Single(p => p.Name == DelayNode.P_DELAY);
+            Assert.False(graph.testNodeParameter(id, delay, 0u));
+            Assert.True(graph.testNodeParameter(id, delay, 1u));
+        }
+
+        [Fact]
         public void ExpressionEvaluatesItsFormulaWithJace()
         {
             var node = Node(ExpressionNode.EXPRESSION_TYPE, "Variables", "a; b", "f(x)=", "a*b+2^3");

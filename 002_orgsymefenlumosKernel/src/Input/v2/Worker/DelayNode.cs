@@ -74,8 +74,8 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         {
             if (((ParameterBase)parameter).Name == P_DELAY)
             {
-                // The value is unboxed straight to uint, so any other boxed type throws here; the
-                // checking happens in testParameterInternal.
+                // The value is unboxed straight to uint, so any other boxed type throws here, and the
+                // timer throws on zero; the checking happens in testParameterInternal.
                 _timer.Interval = (uint)value;
                 return true;
             }
@@ -85,7 +85,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
         protected override bool testParameterInternal(GraphNodeParameter parameter, object value)
         {
             if (((ParameterBase)parameter).Name == P_DELAY)
-                return value is uint;
+                return value is uint && (uint)value > 0;
             return base.testParameterInternal(parameter, value);
         }
     }
