@@ -1,12 +1,15 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using org.symefen.lumos.Kernel.Input.v2;
 using org.symefen.lumos.Kernel.Input.v2.Bank;
 using org.symefen.lumos.Kernel.Input.v2.Worker;
 using org.symefen.lumos.Kernel.Input.v2.Worker.FF;
+using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.Project;
+using org.symefen.lumos.Kernel.Resource;
 using org.symefen.lumos.Kernel.SceneList;
 using Xunit;
 
@@ -193,6 +196,20 @@ namespace Kernel.Tests
             var delay = graph.GetNodeParameters(id).Single(p => p.Name == DelayNode.P_DELAY);
             Assert.False(graph.testNodeParameter(id, delay, 0u));
             Assert.True(graph.testNodeParameter(id, delay, 1u));
+        }
+
+        [Fact]
+        public void ProjectLoadsTheFileOnItsLoadInput()
+        {
+            var node = Node("__Project");
+            Process(node);
+            graph.Active = true;
+            string file = Path.Combine(FileDatasourceConstants.ProfilePath, "Temp", (string)KernelFixture.Run("saveProject", "Kernel"));
+            byte[] saved = File.ReadAllBytes(file);
+            string later = (string)KernelFixture.Run("CreateBank");
+            node.Inputs.Single(p => p.Name == "LOAD").Value = file;
+            Assert.Null(NamingManager.getInstance().lookup("Bank/" + later));
+            Assert.Equal(saved, File.ReadAllBytes(file));
         }
 
         [Fact]

@@ -210,7 +210,7 @@ namespace org.symefen.lumos.Kernel.Input.v2.Worker
                 {
                     var file = (String)inputLoad?.Value;
                     if (File.Exists(file))
-                        ProjectManager.saveProject(file, SessionToUse.Name);
+                        ProjectManager.loadProject(file, SessionToUse.Name);
                 }
                 catch (Exception)
                 {
