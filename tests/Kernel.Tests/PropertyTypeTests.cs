@@ -128,6 +128,20 @@ namespace Kernel.Tests
         }
 
         [Fact]
+        public void LoadedDoubleTypeClampsItsValueAgainstTheSavedBounds()
+        {
+            var relative = new IntensityType<double>(0, 100);
+            relative.makeRelativeValue();
+            relative.Value = -50.0;
+            var item = new ManagedTreeItem("Value");
+            relative.saveToManagedTree(item, new LumosIOContext());
+            var loaded = new IntensityType<double>(0, 100);
+            loaded.loadFromManagedTree(item, new LumosIOContext());
+            Assert.Equal(-100.0, loaded.MIN);
+            Assert.Equal(-50.0, loaded.DoubleValue);
+        }
+
+        [Fact]
         public void PositionAndLumosDoubleKeepTheirPartsApart()
         {
             var pan = new Position(10, null);

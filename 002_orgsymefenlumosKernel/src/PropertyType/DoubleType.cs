@@ -311,18 +311,13 @@ namespace org.symefen.lumos.Kernel.PropertyType
         }
 
         /// <summary>
-        /// The value is loaded before MIN and MAX, so it is clamped against the bounds set by the
-        /// constructor, not against the saved ones.
+        /// MIN and MAX are loaded before the value, so it is clamped against the saved bounds, not
+        /// against the ones set by the constructor.
         /// </summary>
         protected override bool loadFromManagedTreeHook(ManagedTreeItem item, LumosIOContext context)
         {
             // A stored double is accepted when the typed entry is missing, so data written with
             // double values still loads for LumosDouble types.
-            if (item.hasValue<T>("Value"))
-                DoubleValue = item.getValue<T>("Value");
-            else if (item.hasValue<double>("Value"))
-                DoubleValue = (T)ConvertToT(item.getValue<double>("Value"));
-
             if (item.hasValue<T>("Min"))
                 MIN = item.getValue<T>("Min");
             else if (item.hasValue<double>("Min"))
@@ -332,6 +327,11 @@ namespace org.symefen.lumos.Kernel.PropertyType
                 MAX = item.getValue<T>("Max");
             else if (item.hasValue<double>("Max"))
                 MAX = (T)ConvertToT(item.getValue<double>("Max"));
+
+            if (item.hasValue<T>("Value"))
+                DoubleValue = item.getValue<T>("Value");
+            else if (item.hasValue<double>("Value"))
+                DoubleValue = (T)ConvertToT(item.getValue<double>("Value"));
 
             return true;
         }
