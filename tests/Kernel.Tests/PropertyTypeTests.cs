@@ -185,6 +185,14 @@ namespace Kernel.Tests
             Assert.Equal(gobos[1], copy.getPropertyValue(0).Value);
         }
 
+        [Fact]
+        public void MatrixRandomPixelCountIsOfferedAsANumber()
+        {
+            var random = new org.symefen.lumos.Kernel.PropertyValue.Filter.MxRandom();
+            var count = (LumosLIB.Kernel.Scene.Fanning.IFannedValueContainer)random.getParameter(random.Parameters.Single(p => p.Name == "Pixel Random"));
+            Assert.NotEqual(Lumos.GUI.UICustomization.EUiValueType.COLOR, count.UiValueType);
+        }
+
         [Theory]
         [InlineData("1", new[] { 1 })]
         [InlineData("2.1", new[] { 513 })]

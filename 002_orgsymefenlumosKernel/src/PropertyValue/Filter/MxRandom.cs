@@ -93,7 +93,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter
         protected override object getParameterInternal(string name)
         {
             if(LumosTools.EqualsIgnoreCase(name, "Pixel Random", true))
-                    return FannedValueManager.getInstance().convertToContainerInstance(PixelRandom, Lumos.GUI.UICustomization.EUiValueType.COLOR);
+                    return FannedValueManager.getInstance().convertToContainerInstance(PixelRandom, Lumos.GUI.UICustomization.EUiValueType.NONE);
             else if(LumosTools.EqualsIgnoreCase(name, "Pixel Color", true))
                 return FannedValueManager.getInstance().convertToContainerInstance(PixelColor, Lumos.GUI.UICustomization.EUiValueType.COLOR);
             else
