@@ -165,6 +165,8 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter.BitmapTransform
                      default: throw new ArgumentOutOfRangeException();
                 }
             }
+            // A texture that the cache does not keep is released once it has been drawn.
+            if (!textureBuffer.ContainsValue(textureIn)) textureIn.Dispose();
         }
 
         /// <summary>
