@@ -103,9 +103,10 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter.BitmapTransform
             // drawn with it.
             if(deviceService.GraphicsDevice.GraphicsDeviceStatus != GraphicsDeviceStatus.Normal) deviceService.GraphicsDevice.Reset();
             // A null SourceMatrix selects the bitmap source; otherwise the matrix is turned into a
-            // bitmap first. If texture creation fails, textureIn becomes null.
+            // bitmap first, which is new on every call, so neither it nor its texture is kept. If
+            // texture creation fails, textureIn becomes null.
             if(param.SourceMatrix is null) textureIn = BitmapToTexture(param.SourceImage);
-            else textureIn = BitmapToTexture(MatrixTools.CreateBitmapFromMatrix(param.SourceMatrix, 1, 1, 0));
+            else using (var matrixBitmap = MatrixTools.CreateBitmapFromMatrix(param.SourceMatrix, 1, 1, 0)) textureIn = BitmapToTexture(matrixBitmap, false);
 
             deviceService.GraphicsDevice.Clear(Color.Black);
 
@@ -207,7 +208,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter.BitmapTransform
         /// <summary>
         /// Converts a bitmap to a texture in loading time.
         /// </summary>
-        private Texture2D BitmapToTexture(Bitmap map)
+        private Texture2D BitmapToTexture(Bitmap map, bool cache = true)
         {
             var keyMap = map.GetHashCode();
             // The cache is keyed only by the bitmap's hash code, so two bitmaps with equal hash
@@ -224,7 +225,7 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter.BitmapTransform
                     newBitmap = Texture2D.FromStream(deviceService.GraphicsDevice, ms);
                     // Only textures of more than 10000 pixels are kept; a 100x100 source (exactly
                     // 10000) is converted again on every call, while a 101x100 one is reused.
-                    if(newBitmap.Width*newBitmap.Height > 10000) textureBuffer.Add(keyMap, newBitmap);
+                    if(cache && newBitmap.Width*newBitmap.Height > 10000) textureBuffer.Add(keyMap, newBitmap);
                 }                   
             }
             catch (Exception e)
