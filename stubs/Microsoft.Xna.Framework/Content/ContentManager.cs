@@ -39,6 +39,11 @@ namespace Microsoft.Xna.Framework.Content
             return (T)(object)new Effect(deviceService.GraphicsDevice, code);
         }
 
+        /// <summary>Load keeps nothing here, so there is nothing to dispose.</summary>
+        public virtual void Unload()
+        {
+        }
+
         protected virtual Stream OpenStream(string assetName)
         {
             string path = Path.Combine(RootDirectory, assetName + ".xnb");

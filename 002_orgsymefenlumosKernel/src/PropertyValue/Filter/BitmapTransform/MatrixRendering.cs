@@ -85,7 +85,9 @@ namespace org.symefen.lumos.Kernel.PropertyValue.Filter.BitmapTransform
             foreach (var v in textureBuffer) v.Value.Dispose();
             textureBuffer.Clear();
             spriteBatch?.Dispose();
-            shader?.Dispose();
+            // The content manager keeps what it loaded; unloading disposes the old shader and lets
+            // Load build a new one for the current device.
+            content.Unload();
 
             spriteBatch = new SpriteBatch(deviceService.GraphicsDevice);
             shader = content.Load<Effect>("TransformTexture");
