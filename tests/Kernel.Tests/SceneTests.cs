@@ -8,9 +8,11 @@ using LumosLIB.Kernel.Devices;
 using org.symefen.lumos.Kernel.DeviceProperties;
 using org.symefen.lumos.Kernel.Devices;
 using org.symefen.lumos.Kernel.GUISession;
+using org.symefen.lumos.Kernel.Master;
 using org.symefen.lumos.Kernel.Naming;
 using org.symefen.lumos.Kernel.Project;
 using org.symefen.lumos.Kernel.Scene.Fanning;
+using org.symefen.lumos.Kernel.Scene.Fanning.Parameter;
 using org.symefen.lumos.Kernel.Scene.Trigger;
 using org.symefen.lumos.Kernel.SceneList;
 using org.symefen.lumos.Kernel.Timecode;
@@ -177,6 +179,23 @@ namespace Kernel.Tests
                 Assert.Equal("", kernel.Menu("Timecode", step.Item1 + " " + pos));
                 Assert.True(Until(() => timecode.State == step.Item2), step.Item1 + ": " + timecode.State);
             }
+        }
+
+        [Fact]
+        public void SpeedMasterLookupNeverReturnsARemovedOrClosedMaster()
+        {
+            Assert.True((bool)Run("newProject", "Kernel"));
+            var masters = MasterManager.getInstance();
+            var first = (SpeedMaster)ParameterManager.getInstance().GetParameterInstance("SpeedMaster 1", true);
+            Assert.Contains(first, masters.SpeedMaster);
+            Assert.True(masters.removeSpeedMaster(first));
+            var fresh = (SpeedMaster)ParameterManager.getInstance().GetParameterInstance("SpeedMaster 1", true);
+            Assert.NotSame(first, fresh);
+            Assert.Contains(fresh, masters.SpeedMaster);
+            Assert.True((bool)Run("newProject", "Kernel"));
+            var next = (SpeedMaster)ParameterManager.getInstance().GetParameterInstance("SpeedMaster 1", false);
+            Assert.NotSame(fresh, next);
+            Assert.Contains(next, masters.SpeedMaster);
         }
     }
 }

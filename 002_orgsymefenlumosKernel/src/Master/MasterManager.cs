@@ -256,7 +256,7 @@ namespace org.symefen.lumos.Kernel.Master
 
             this._speedMasters.Add(speedMaster);
             // Registration is keyed by the current name. The name is not re-registered when it
-            // changes later, and the entry is not removed in removeSpeedMaster.
+            // changes later; removeSpeedMaster drops the entry under whatever name it has.
             lock (ParameterManager.getInstance().registeredParameterInstance)
                 ParameterManager.getInstance().registeredParameterInstance[speedMaster.Name] = speedMaster;
             MasterChanged?.Invoke(new MasterChangedMessage(((ISpeedMaster)speedMaster).ID, MasterChangedMessage.EMasterChangeType.SPEED, AbstractChangedMessage.EChangeType.ADDED));
@@ -276,6 +276,9 @@ namespace org.symefen.lumos.Kernel.Master
                 master.ValueChanged -= SpeedMaster_ValueOrNameChanged;
                 master.NameChanged -= SpeedMaster_ValueOrNameChanged;
                 this._speedMasters.Remove(master);
+                lock (ParameterManager.getInstance().registeredParameterInstance)
+                    foreach (string name in ParameterManager.getInstance().registeredParameterInstance.Where(p => p.Value == master).Select(p => p.Key).ToList())
+                        ParameterManager.getInstance().registeredParameterInstance.Remove(name);
                 MasterChanged?.Invoke(new MasterChangedMessage(master.ID, MasterChangedMessage.EMasterChangeType.SPEED, AbstractChangedMessage.EChangeType.REMOVED));
                 return true;
             }
@@ -392,6 +395,9 @@ namespace org.symefen.lumos.Kernel.Master
                 master.ValueChanged -= ParameterMaster_ValueOrNameChanged;
                 master.NameChanged -= ParameterMaster_ValueOrNameChanged;
                 this._parameterMasters.Remove(master);
+                lock (ParameterManager.getInstance().registeredParameterInstance)
+                    foreach (string name in ParameterManager.getInstance().registeredParameterInstance.Where(p => p.Value == master).Select(p => p.Key).ToList())
+                        ParameterManager.getInstance().registeredParameterInstance.Remove(name);
                 MasterChanged?.Invoke(new MasterChangedMessage(((IParameterMaster)master).ID, MasterChangedMessage.EMasterChangeType.PARAMETER, AbstractChangedMessage.EChangeType.REMOVED));
                 return true;
             }
