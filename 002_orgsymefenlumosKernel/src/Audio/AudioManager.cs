@@ -59,7 +59,7 @@ namespace org.symefen.lumos.Kernel.Audio
         private string calculateThreadState = null;
         private readonly List<AudioMetadata> audioMetadata = new List<AudioMetadata>();
 
-        public override ReadOnlyCollection<AudioMetadata> AudioMetadata => audioMetadata.AsReadOnly();
+        public override ReadOnlyCollection<AudioMetadata> AudioMetadata { get { lock (audioResourcesToCalculate) return audioMetadata.ToList().AsReadOnly(); } }
 
         /// <summary>
         /// All Players
@@ -179,7 +179,7 @@ namespace org.symefen.lumos.Kernel.Audio
                 {
                     // First throws if no metadata entry has exactly this name. That exception is
                     // not caught here, so the caller receives it.
-                    string wave = audioMetadata.First(s => string.Equals(s.Name, name)).WAVEPath;
+                    string wave = AudioMetadata.First(s => string.Equals(s.Name, name)).WAVEPath;
 
                     if (string.IsNullOrEmpty(wave))
                         return null;
@@ -262,7 +262,7 @@ namespace org.symefen.lumos.Kernel.Audio
                     // Matching is by EndsWith, so the name keeps its FFT or WAVE prefix and the
                     // first entry whose name is a suffix of it wins. A short name that is the tail
                     // of a longer one can match the wrong file.
-                    AudioMetadata audioInfo = audioMetadata.FirstOrDefault((s) => name.EndsWith(s.Name));
+                    AudioMetadata audioInfo = AudioMetadata.FirstOrDefault((s) => name.EndsWith(s.Name));
 
                     if (audioInfo == null)
                         return null;
@@ -303,23 +303,26 @@ namespace org.symefen.lumos.Kernel.Audio
 
         private bool removeAudio(string name)
         {
-            AudioMetadata ai = audioMetadata.FirstOrDefault(a => string.Equals(a.Name, name));
-            if (ai != null)
+            lock (audioResourcesToCalculate)
             {
-                // The entry leaves the list before its files are deleted. If File.Delete throws,
-                // the entry is already gone and the true result is not returned.
-                audioMetadata.Remove(ai);
-                if (!string.IsNullOrEmpty(ai.FFTPath) && File.Exists(ai.FFTPath))
-                    File.Delete(ai.FFTPath);
+                AudioMetadata ai = audioMetadata.FirstOrDefault(a => string.Equals(a.Name, name));
+                if (ai != null)
+                {
+                    // The entry leaves the list before its files are deleted. If File.Delete throws,
+                    // the entry is already gone and the true result is not returned.
+                    audioMetadata.Remove(ai);
+                    if (!string.IsNullOrEmpty(ai.FFTPath) && File.Exists(ai.FFTPath))
+                        File.Delete(ai.FFTPath);
 
-                if (!string.IsNullOrEmpty(ai.WAVEPath) && File.Exists(ai.WAVEPath))
-                    File.Delete(ai.WAVEPath);
+                    if (!string.IsNullOrEmpty(ai.WAVEPath) && File.Exists(ai.WAVEPath))
+                        File.Delete(ai.WAVEPath);
 
 
-                return true;
+                    return true;
+                }
+                else
+                    return false;
             }
-            else
-                return false;
         }
 
         /// <summary>
@@ -333,135 +336,150 @@ namespace org.symefen.lumos.Kernel.Audio
             if (!Supported(name))
                 return false;
 
-            // Duplicates are rejected by exact name. A file already listed is neither queued nor
-            // recalculated.
-            if (audioMetadata.Any(a => string.Equals(a.Name, name)))
-                return false;
+            lock (audioResourcesToCalculate)
+            {
+                // Duplicates are rejected by exact name. A file already listed is neither queued nor
+                // recalculated.
+                if (audioMetadata.Any(a => string.Equals(a.Name, name)))
+                    return false;
 
-            var rManager = ResourceManager.getInstance();
-            var res = rManager.allResources(EResourceDataType.AUDIO).SingleOrDefault(r => string.Equals(r.Name, name));
+                var rManager = ResourceManager.getInstance();
+                var res = rManager.allResources(EResourceDataType.AUDIO).SingleOrDefault(r => string.Equals(r.Name, name));
 
-            if (res == null)
-                return false;
+                if (res == null)
+                    return false;
 
-            AudioMetadata m = new AudioMetadata(res);
-            // The same object goes into the queue and the list, so the background thread fills in
-            // Duration and paths that readers of AudioMetadata then see.
-            audioResourcesToCalculate.Enqueue(m);
-            audioMetadata.Add(m);
-
+                AudioMetadata m = new AudioMetadata(res);
+                // The same object goes into the queue and the list, so the background thread fills in
+                // Duration and paths that readers of AudioMetadata then see.
+                audioResourcesToCalculate.Enqueue(m);
+                audioMetadata.Add(m);
+            }
 
             return true;
         }
 
         private void calculateAudioFiles()
         {
-            bool theadNotReady = false;
-
-            // A new thread starts only if none exists or the previous one has ended. While one is
-            // alive, files just enqueued are picked up by its running loop.
-            if (calculateThread == null)
-                theadNotReady = true;
-            else if (!calculateThread.IsAlive)
-                theadNotReady = true;
-
-            if (!theadNotReady)
-                return;
-
-            calculateThread = new Thread(() =>
+            lock (audioResourcesToCalculate)
             {
-                log.Info("Calculation Thread started. {0} Files are left", this.audioResourcesToCalculate.Count);
-                calculateThreadState = string.Format("{0} Files are left", this.audioResourcesToCalculate.Count);
+                bool theadNotReady = false;
 
-                // The queue and list are plain collections shared with the callers of
-                // checkAndAddAudio and closeProject, with no locking in this class.
-                while (audioResourcesToCalculate.Count > 0)
+                // A new thread starts only if none exists or the previous one has left its loop.
+                // While one is in it, files just enqueued are picked up by its running loop.
+                if (calculateThread == null)
+                    theadNotReady = true;
+                else if (!calculateThread.IsAlive)
+                    theadNotReady = true;
+
+                if (!theadNotReady)
+                    return;
+
+                calculateThread = new Thread(() =>
                 {
-                    AudioMetadata curAudioFile = null;
-                    try
+                    log.Info("Calculation Thread started. {0} Files are left", this.audioResourcesToCalculate.Count);
+                    calculateThreadState = string.Format("{0} Files are left", this.audioResourcesToCalculate.Count);
+
+                    // The queue and list are shared with the callers of checkAndAddAudio and
+                    // closeProject and are only touched under their lock. The loop ends under it
+                    // too, clearing calculateThread, so a file queued meanwhile starts a new thread.
+                    while (true)
                     {
-                        curAudioFile = audioResourcesToCalculate.Dequeue();
-                        if (curAudioFile == null)
+                        AudioMetadata curAudioFile = null;
+                        try
                         {
-                            continue;
-                        }
-
-                        // The file being checked is itself in audioMetadata, so this skips it only
-                        // when both generated paths are already set on an entry with that name.
-                        var alreadyCalculated = audioMetadata.Any(a => string.Equals(a.Name, curAudioFile.Name)
-                                                                && !string.IsNullOrEmpty(a.FFTPath)
-                                                                && !string.IsNullOrEmpty(a.WAVEPath));
-
-
-                        if (alreadyCalculated)
-                        {
-                            continue;
-                        }
-
-                        string relative = Path.GetFileName(curAudioFile.Name);
-                        var rManager = ResourceManager.getInstance();
-
-                        byte[] fileData = rManager.loadResource(EResourceDataType.AUDIO, relative);
-                        // ToMS is called on fileData without a null check. If loadResource returns
-                        // null, the exception is caught below and the file is only logged.
-                        using (Stream s = fileData.ToMS())
-                        {
-                            WaveStream realFile = null;
-
-                            switch (Path.GetExtension(relative)?.ToLowerInvariant())
+                            lock (audioResourcesToCalculate)
                             {
-                                case WAV:
-                                    realFile = new WaveFileReader(s);
+                                if (audioResourcesToCalculate.Count == 0)
+                                {
+                                    // A null state tells readers of CalculateThreadState that no
+                                    // calculation is running.
+                                    calculateThreadState = null;
+                                    calculateThread = null;
                                     break;
-                                case MP3:
-                                    realFile = new Mp3FileReader(s);
-                                    break;
-                                case FLAC:
-                                    // FLAC is accepted by Supported but gets no reader here, so
-                                    // Duration stays unset. Details, WAVE and FFT are still
-                                    // requested for it below.
-                                    break;
-                                default:
-                                    break;
+                                }
+                                curAudioFile = audioResourcesToCalculate.Dequeue();
+                            }
+                            if (curAudioFile == null)
+                            {
+                                continue;
                             }
 
-                            if (realFile != null)
+                            // The file being checked is itself in audioMetadata, so this skips it only
+                            // when both generated paths are already set on an entry with that name.
+                            bool alreadyCalculated;
+                            lock (audioResourcesToCalculate)
+                                alreadyCalculated = audioMetadata.Any(a => string.Equals(a.Name, curAudioFile.Name)
+                                                                    && !string.IsNullOrEmpty(a.FFTPath)
+                                                                    && !string.IsNullOrEmpty(a.WAVEPath));
+
+
+                            if (alreadyCalculated)
                             {
-                                // The stream is converted to PCM and block-aligned so TotalTime
-                                // reflects the decoded length, matching what the player uses.
-                                using (WaveStream blockAlignedStream = new BlockAlignReductionStream(WaveFormatConversionStream.CreatePcmStream(realFile)))
+                                continue;
+                            }
+
+                            string relative = Path.GetFileName(curAudioFile.Name);
+                            var rManager = ResourceManager.getInstance();
+
+                            byte[] fileData = rManager.loadResource(EResourceDataType.AUDIO, relative);
+                            // ToMS is called on fileData without a null check. If loadResource returns
+                            // null, the exception is caught below and the file is only logged.
+                            using (Stream s = fileData.ToMS())
+                            {
+                                WaveStream realFile = null;
+
+                                switch (Path.GetExtension(relative)?.ToLowerInvariant())
                                 {
-                                    curAudioFile.Duration = blockAlignedStream.TotalTime;
+                                    case WAV:
+                                        realFile = new WaveFileReader(s);
+                                        break;
+                                    case MP3:
+                                        realFile = new Mp3FileReader(s);
+                                        break;
+                                    case FLAC:
+                                        // FLAC is accepted by Supported but gets no reader here, so
+                                        // Duration stays unset. Details, WAVE and FFT are still
+                                        // requested for it below.
+                                        break;
+                                    default:
+                                        break;
+                                }
+
+                                if (realFile != null)
+                                {
+                                    // The stream is converted to PCM and block-aligned so TotalTime
+                                    // reflects the decoded length, matching what the player uses.
+                                    using (WaveStream blockAlignedStream = new BlockAlignReductionStream(WaveFormatConversionStream.CreatePcmStream(realFile)))
+                                    {
+                                        curAudioFile.Duration = blockAlignedStream.TotalTime;
+                                    }
                                 }
                             }
-                        }
 
-                        curAudioFile.Details = LumosTools.GetDetails(LumosTools.ToMS(fileData), Path.GetExtension(relative));
-                        curAudioFile.WAVEPath = AudioTools.GetWAVE(fileData, Path.GetExtension(relative), this.tmpDirectory);
-                        curAudioFile.FFTPath = AudioTools.GetFFT(fileData, Path.GetExtension(relative), this.tmpDirectory);
+                            curAudioFile.Details = LumosTools.GetDetails(LumosTools.ToMS(fileData), Path.GetExtension(relative));
+                            curAudioFile.WAVEPath = AudioTools.GetWAVE(fileData, Path.GetExtension(relative), this.tmpDirectory);
+                            curAudioFile.FFTPath = AudioTools.GetFFT(fileData, Path.GetExtension(relative), this.tmpDirectory);
 
-                        log.Info("The FFT & WAVE was calculated for {0} successfully. {1} Files are left", relative, this.audioResourcesToCalculate.Count);
+                            log.Info("The FFT & WAVE was calculated for {0} successfully. {1} Files are left", relative, this.audioResourcesToCalculate.Count);
                        
-                        // Subscribers are raised on the calculation thread, not the caller's
-                        // thread.
-                        AudioMetadataUpdated?.Invoke(this, new AudioMetadataUpdateEventArgs(curAudioFile));
+                            // Subscribers are raised on the calculation thread, not the caller's
+                            // thread.
+                            AudioMetadataUpdated?.Invoke(this, new AudioMetadataUpdateEventArgs(curAudioFile));
 
-                        calculateThreadState = string.Format("{0} Files are left", this.audioResourcesToCalculate.Count);
+                            calculateThreadState = string.Format("{0} Files are left", this.audioResourcesToCalculate.Count);
+                        }
+                        catch (Exception e)
+                        {
+                            // A failure only logs. That file's paths stay empty and the loop continues
+                            // with the next one.
+                            log.Error("Error at calculateThread when calculating {0}", e, curAudioFile?.Name ?? "null");
+                        }
                     }
-                    catch (Exception e)
-                    {
-                        // A failure only logs. That file's paths stay empty and the loop continues
-                        // with the next one.
-                        log.Error("Error at calculateThread when calculating {0}", e, curAudioFile?.Name ?? "null");
-                    }
-                }
-
-                // A null state tells readers of CalculateThreadState that no calculation is
-                // running.
-                calculateThreadState = null;
-            });
-            calculateThread.Name = "AudioManager-FFT Thread";
-            calculateThread.Start();
+                });
+                calculateThread.Name = "AudioManager-FFT Thread";
+                calculateThread.Start();
+            }
         }
         #endregion
         #region Utility Methods
@@ -1069,11 +1087,14 @@ namespace org.symefen.lumos.Kernel.Audio
         /// <inheritdoc />
         void ILumosProjectManager.closeProject(LumosIOContext context)
         {
-            this.audioResourcesToCalculate.Clear();
-            // removeAudio takes entries out of the list, so iteration runs over a copy. The outer
-            // loop repeats until the list is empty.
-            while (this.audioMetadata.Count > 0)
-                this.audioMetadata.ToList().ForEach(c => removeAudio(c.Name));
+            lock (this.audioResourcesToCalculate)
+            {
+                this.audioResourcesToCalculate.Clear();
+                // removeAudio takes entries out of the list, so iteration runs over a copy. The outer
+                // loop repeats until the list is empty.
+                while (this.audioMetadata.Count > 0)
+                    this.audioMetadata.ToList().ForEach(c => removeAudio(c.Name));
+            }
         }
 
         /// <inheritdoc />
