@@ -395,8 +395,8 @@ namespace org.symefen.lumos.Kernel.Run
 
             /// <summary>
             /// Sorts higher type and later registration first, so the run loop, walking from the
-            /// end, runs the highest type first and, within one type, the earliest registration
-            /// first.
+            /// end, runs the lowest type first (scene tick, mixer, then DMX output, the order the
+            /// values flow in) and, within one type, the earliest registration first.
             /// </summary>
             public int CompareTo(ActionBag other)
             {
