@@ -123,18 +123,22 @@ namespace Kernel.Tests
         }
 
         [Fact]
-        public void AutosaveKeepsTheSetNumberOfOlderFilesBesideTheNewOne()
+        public void AutosaveKeepsTheSetNumberOfOlderFilesBesideTheNewOneAndLeavesOtherProjects()
         {
             Assert.True((bool)Run("newProject", "Kernel"));
             var manager = (ProjectManager)ProjectManager.getInstance();
             string folder = Path.Combine(FileDatasourceConstants.ProfilePath, "Autosave");
             Directory.CreateDirectory(folder);
-            string[] older = Enumerable.Range(1, 3).Select(i => Path.Combine(folder, manager.ProjectData.ProjectName + "_old" + i + ".zip")).ToArray();
+            string[] older = Enumerable.Range(1, 3).Select(i => Path.Combine(folder, manager.ProjectData.ProjectName + "_2000010" + i + "_000000.zip")).ToArray();
             for (int i = 0; i < older.Length; i++)
             {
                 File.WriteAllBytes(older[i], new byte[] { 1 });
                 File.SetLastWriteTime(older[i], DateTime.Now.AddHours(i - 3));
             }
+            // The oldest autosave of another project whose name starts with this one's name.
+            string other = Path.Combine(folder, manager.ProjectData.ProjectName + "Live_20000101_000000.zip");
+            File.WriteAllBytes(other, new byte[] { 1 });
+            File.SetLastWriteTime(other, DateTime.Now.AddHours(-4));
             var settings = SettingsManager.getInstance();
             settings.setSetting(ESettingsType.APPLICATION, ProjectSettings.PROJECT_AUTO_SAVE_ENABLED, true);
             settings.setSetting(ESettingsType.APPLICATION, ProjectSettings.PROJECT_AUTO_SAVE_KEEP_FILES, 2);
@@ -157,7 +161,9 @@ namespace Kernel.Tests
             }
             string[] files = Directory.GetFiles(folder);
             Assert.Equal(older.Skip(1), files.Intersect(older).OrderBy(f => f));
-            Assert.Single(files.Except(older));
+            Assert.Contains(other, files);
+            File.Delete(other);
+            Assert.Single(files.Except(older).Except(new[] { other }));
         }
 
         [Theory]

@@ -20,6 +20,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -902,12 +903,13 @@ namespace org.symefen.lumos.Kernel.Project
                         // A keep count of zero or less turns off pruning by count.
                         if (iKeep > 0)
                         {
-                            // Matching is done by name prefix, so autosaves of another project
-                            // whose name starts with this one's name are counted too.
+                            // Only this project's autosaves match: the file name's project part,
+                            // then the "yyyyMMdd_HHmmss.zip" stamp that getAutosaveProjectFilename adds.
+                            string own = "^" + Regex.Escape(filename.Substring(0, filename.Length - "yyyyMMdd_HHmmss.zip".Length)) + @"\d{8}_\d{6}\.zip$";
                             List<LumosResourceMetadata> resources =
                                 ResourceManager.getInstance()
                                     .allResources(EResourceType.PROJECT_AUTOSAVE)
-                                    .Where(c => c.Name.StartsWith(pn) && !c.Name.Equals(filename))
+                                    .Where(c => Regex.IsMatch(c.Name, own) && !c.Name.Equals(filename))
                                     .OrderBy(c => c.ChangeDate).ToList();
                             // Only files older than the newest iKeep are touched, because the list
                             // is ordered oldest first. The file just written is excluded by the
