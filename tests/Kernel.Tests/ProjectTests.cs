@@ -85,6 +85,26 @@ namespace Kernel.Tests
             Assert.Empty(SYMEFENMixer.getInstance().getSnapshot("Kernel").SceneEntrys);
         }
 
+        [Fact]
+        public void ExecutorLoadedWithoutItsListIgnoresItsButtons()
+        {
+            Assert.True((bool)Run("newProject", "Kernel"));
+            string list = (string)Run("createScenelist");
+            string executor = (string)Run("createExecutor");
+            Run("addSceneListExecutor", executor, list);
+            var item = new ManagedTreeItem("Executor");
+            ((ILumosSaveable)ExecutorManager.getInstance().Executors.Single(e => e.ID == executor)).saveToManagedTree(item, new LumosIOContext());
+            // The saved list no longer exists when the executor is loaded.
+            item.setValue("SceneListID", "gone");
+            string other = (string)Run("createExecutor");
+            var loaded = ExecutorManager.getInstance().Executors.Single(e => e.ID == other);
+            loaded.loadFromManagedTree(item, new LumosIOContext());
+            Assert.Null(loaded.SceneList);
+            Assert.Equal("Flash", loaded.Button1Key);
+            loaded.button1(true);
+            loaded.button1(false);
+        }
+
         /// <summary>A new project with a device of a one-channel dimmer DDF (without device colour) in the UserDDF folder, saved.</summary>
         private static string SaveDimmerProject(string model, out string device)
         {

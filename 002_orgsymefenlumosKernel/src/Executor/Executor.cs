@@ -365,17 +365,17 @@ namespace org.symefen.lumos.Kernel.Executor
         }
 
         /// <summary>
-        /// The active flag is always stored, even when no action is bound. The dictionary indexer
-        /// throws KeyNotFoundException if the configured key is not one of the registered action
-        /// names, and it also throws while no list is attached, because the dictionary is then
-        /// empty.
+        /// The active flag is always stored, even when no action is bound. A configured key that is
+        /// not one of the registered action names does nothing; so does every key while no list is
+        /// attached (a loaded project keeps its keys when its list is gone), because the dictionary
+        /// is then empty.
         /// </summary>
         public void button1(bool active)
         {
             Button1Active = active;
 
             string k = _configuration?.Button1Key;
-            if (!string.IsNullOrWhiteSpace(k)) buttonDelegates[k]?.Invoke(active);
+            if (!string.IsNullOrWhiteSpace(k) && buttonDelegates.TryGetValue(k, out ButtonDelegate d)) d?.Invoke(active);
         }
 
         public void button2(bool active)
@@ -383,7 +383,7 @@ namespace org.symefen.lumos.Kernel.Executor
             Button2Active = active;
 
             string k = _configuration?.Button2Key;
-            if (!string.IsNullOrWhiteSpace(k)) buttonDelegates[k]?.Invoke(active);
+            if (!string.IsNullOrWhiteSpace(k) && buttonDelegates.TryGetValue(k, out ButtonDelegate d)) d?.Invoke(active);
         }
 
         public void button3(bool active)
@@ -391,7 +391,7 @@ namespace org.symefen.lumos.Kernel.Executor
             Button3Active = active;
 
             string k = _configuration?.Button3Key;
-            if (!string.IsNullOrWhiteSpace(k)) buttonDelegates[k]?.Invoke(active);
+            if (!string.IsNullOrWhiteSpace(k) && buttonDelegates.TryGetValue(k, out ButtonDelegate d)) d?.Invoke(active);
         }
 
         public void button4(bool active)
@@ -399,7 +399,7 @@ namespace org.symefen.lumos.Kernel.Executor
             Button4Active = active;
 
             string k = _configuration?.Button4Key;
-            if (!string.IsNullOrWhiteSpace(k)) buttonDelegates[k]?.Invoke(active);
+            if (!string.IsNullOrWhiteSpace(k) && buttonDelegates.TryGetValue(k, out ButtonDelegate d)) d?.Invoke(active);
         }
 
         private void setFadedValue(double value)
