@@ -165,6 +165,26 @@ namespace Kernel.Tests
         }
 
         [Fact]
+        public void UndoneClearRestoresAProgrammerSourceThatStillFollowsItsPreset()
+        {
+            string group = Patch(out _, out _);
+            var prop = DeviceManager.getInstance().GetDeviceGroupByID(group).PropertiesUnion.First(p => p.PropertyType == EPropertyType.INTENSITY);
+            Session.getSessionInstance(Session.KERNEL_SESSION_NAME).setProgrammerValue(group, prop.ID, 50, false);
+            string preset = (string)Run("addProgrammerPreset", Session.KERNEL_SESSION_NAME, null);
+            Run("editPresetInProgrammer", Session.KERNEL_SESSION_NAME, preset, false);
+            var programmer = Session.getSessionInstance(Session.KERNEL_SESSION_NAME).SessionProgrammer;
+            Assert.True(programmer.ProgrammerSourceUpdatePossible);
+
+            Run("clearProgrammer", Session.KERNEL_SESSION_NAME);
+            Run("undoClearProgrammer", Session.KERNEL_SESSION_NAME);
+            Assert.True(programmer.ProgrammerSourceUpdatePossible);
+            // The restored source still hears that its preset is gone.
+            Run("deletePreset", preset);
+            Assert.False(programmer.ProgrammerSourceUpdatePossible);
+            Run("clearProgrammer", Session.KERNEL_SESSION_NAME);
+        }
+
+        [Fact]
         public void TimecodeMenuDrivesATimecode()
         {
             string id = (string)Run("createTimecode");

@@ -256,11 +256,12 @@ namespace org.symefen.lumos.Kernel.GUISession {
             get { return _contentSource; }
             private set {
                 // The old validity is read before the old source is disposed. Listeners are told
-                // only when "update possible" actually changes.
+                // only when "update possible" actually changes. The source kept for undo is not
+                // disposed, as undoing a clear puts it back.
                 bool oldUpdateStatus = _contentSource != null && _contentSource.Valid;
                 if (_contentSource != null) {
                     _contentSource.PropertyChanged -= ContentSource_PropertyChanged;
-                    _contentSource.Dispose();
+                    if (_contentSource != _undoProgrammerContentSource) _contentSource.Dispose();
                 }
 
                 _contentSource = value;
@@ -1493,9 +1494,13 @@ namespace org.symefen.lumos.Kernel.GUISession {
             // entries are cleared.
             createNewRegister();
             List<ISceneEntry> lst = WorkingScene.SceneEntrys.ToList();
-            // The current content source is kept for undo before SetEditScene disposes it. The if
-            // leaves an earlier saved source in place when none is active.
-            if (ContentSource != null) _undoProgrammerContentSource = ContentSource;
+            // The current content source is kept for undo, so SetEditScene below does not dispose
+            // it; the source it replaces is disposed. The if leaves an earlier saved source in place
+            // when none is active.
+            if (ContentSource != null && ContentSource != _undoProgrammerContentSource) {
+                _undoProgrammerContentSource?.Dispose();
+                _undoProgrammerContentSource = ContentSource;
+            }
             // Leaves edit mode first, so the clear below hits the programmer's own scene rather
             // than the edited one.
             SetEditScene(null, OutputMode, null, false);
@@ -1719,9 +1724,10 @@ namespace org.symefen.lumos.Kernel.GUISession {
         protected override void DisposeHook(bool disposing) {
             SettingsManager.getInstance().SettingChanged -= SettingsManager_SettingChanged;
             MessageManager.getInstance().deregisterMessageListener(this, "DeviceManager", "SelectedDeviceGroupChanged");
-            // Clearing withdraws all output and disposes the content source before the base
-            // disposal runs.
+            // Clearing withdraws all output and keeps the content source for undo; that source is
+            // disposed before the base disposal runs.
             clear(false, false);
+            _undoProgrammerContentSource?.Dispose();
 
             base.DisposeHook(disposing);
 
