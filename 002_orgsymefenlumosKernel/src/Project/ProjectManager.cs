@@ -935,11 +935,12 @@ namespace org.symefen.lumos.Kernel.Project
                             // The setting is in megabytes and is converted to bytes here, using
                             // long arithmetic.
                             long maxsize = iMaxSpace*1024L*1024L;
-                            // Each leftover autosave file is overwritten with zero bytes rather
-                            // than deleted, so its size drops out of the sum. The loop stops once
-                            // the remaining total fits, or when the list is empty, because an
-                            // empty Sum is 0. Example: iMaxSpace 2 gives 2097152 bytes, and files
-                            // of 1.5 MB and 1 MB cause the 1.5 MB file to be emptied first.
+                            // Each leftover autosave file is saved with no data, which the
+                            // datastore takes as deleting it, so its size drops out of the sum.
+                            // The loop stops once the remaining total fits, or when the list is
+                            // empty, because an empty Sum is 0. Example: iMaxSpace 2 gives 2097152
+                            // bytes, and files of 1.5 MB and 1 MB cause the 1.5 MB file to be
+                            // deleted first.
                             while (resources.Sum(c => c.FileSize ?? 0) > maxsize)
                             {
                                 LumosResourceMetadata m = resources[0];
