@@ -84,6 +84,14 @@ namespace Kernel.Tests
             }
         }
 
+        // The main chain runs while the kernel runs; a mixer action registered then gets in between two cycles.
+        [Fact]
+        public void MixerActionRegistersWhileTheMainChainRuns()
+        {
+            var registering = System.Threading.Tasks.Task.Run(() => ThreadManager.getInstance().ProcessAction(ctx => false, EActionType.MIXER));
+            Assert.True(registering.Wait(10000));
+        }
+
         [Fact]
         public void ManagersStartAfterTheirDependencies()
         {

@@ -235,12 +235,12 @@ namespace org.symefen.lumos.Kernel.Run
 
                 // Sleeps the rest of the cycle minus a 3 ms margin, e.g. with 33 ms cycle time and
                 // 10 ms of work it sleeps 20 ms; waits of 2 ms or less are skipped. The lock is
-                // held while sleeping, so registering blocks until the sleep ends.
+                // given up while sleeping, so an action can be registered in the meantime.
                 timeOut = TargetCycletime - timeOut;
                 timeOut -= 3;
 
                 if (timeOut > 2)
-                    System.Threading.Thread.Sleep(timeOut);
+                    System.Threading.Monitor.Wait(this.actions, timeOut);
 
                 // The thread can't be started a second time, so while the kernel starts or runs it
                 // stays alive with no action, for actions registered later.
