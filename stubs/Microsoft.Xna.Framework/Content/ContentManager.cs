@@ -1,5 +1,6 @@
 // Stand-in for the XNA renderer's ContentManager (Microsoft.Xna.Framework.Content): loads compiled effects by asset name.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -17,11 +18,18 @@ namespace Microsoft.Xna.Framework.Content
 
         public string RootDirectory { get; set; }
 
-        /// <summary>Only Effect assets exist here; the graphics device comes from the IGraphicsDeviceService.</summary>
+        private readonly Dictionary<string, object> loadedAssets = new Dictionary<string, object>();
+
+        /// <summary>
+        /// Only Effect assets exist here; the graphics device comes from the IGraphicsDeviceService. An
+        /// asset is kept once loaded, and the same object is returned until Unload.
+        /// </summary>
         public virtual T Load<T>(string assetName)
         {
             if (string.IsNullOrEmpty(assetName))
                 throw new ArgumentNullException(nameof(assetName));
+            if (loadedAssets.TryGetValue(assetName, out object loaded))
+                return (T)loaded;
             if (typeof(T) != typeof(Effect))
                 throw new ContentLoadException($"Error loading \"{assetName}\". Cannot find ContentTypeReader for {typeof(T).Name}.");
 
@@ -36,12 +44,14 @@ namespace Microsoft.Xna.Framework.Content
                 stream.CopyTo(ms);
                 code = ms.ToArray();
             }
-            return (T)(object)new Effect(deviceService.GraphicsDevice, code);
+            return (T)(loadedAssets[assetName] = new Effect(deviceService.GraphicsDevice, code));
         }
 
-        /// <summary>Load keeps nothing here, so there is nothing to dispose.</summary>
+        /// <summary>Disposes every kept asset, so the next Load builds it again.</summary>
         public virtual void Unload()
         {
+            foreach (var asset in loadedAssets.Values) (asset as IDisposable)?.Dispose();
+            loadedAssets.Clear();
         }
 
         protected virtual Stream OpenStream(string assetName)
